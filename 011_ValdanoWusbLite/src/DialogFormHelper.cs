@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.Threading;
+using Valdano.Utility.WindowsAPI;
+using Valdano.Utility.Log;
+
+namespace Valdano.WusbLite
+{
+    public static class DialogFormHelper
+    {
+        /// <summary>
+        /// Every access to this list is guarded by locking on the list itself.
+        /// </summary>
+        private static List<Form> ActiveForm = new List<Form>();
+
+        /// <summary>
+        /// Gets the active forms.
+        /// </summary>
+        /// <value>The active forms.</value>
+        public static List<Form> ActiveForms
+        {
+            get
+            {
+                // Callers get a copy, so they can enumerate it while forms close and leave the
+                // list.
+                List<Form> dialogForms = new List<Form>();
+
+                lock (ActiveForm)
+                {
+                    dialogForms.AddRange(ActiveForm);
+                }
+
+                return dialogForms;
+            }
+        }
+
+        /// <summary>
+        /// Adds the active dialog.
+        /// </summary>
+        /// <param name="activeForm">The active form.</param>
+        public static void AddActiveDialog(Form activeForm)
+        {
+            try
+            {
+                lock (ActiveForm)
+                {
+                    ActiveForm.Add(activeForm);
+                    // The FormClosed handler takes the form back out of the list.
+                    activeForm.FormClosed += new FormClosedEventHandler(activeForm_FormClosed);
+                }
+            }
+            catch (Exception oops)
+            {
+                Logging.Add(oops);
+            }
+        }
+
+        /// <summary>
+        /// Closes the active dialogs.
+        /// </summary>
+        public static void CloseActiveDialogs()
+        {
+            AccurateTimer timer = new AccurateTimer();
+
+            try
+            {
+                lock (ActiveForm)
+                {
+                    foreach (Form dialogForm in ActiveForm)
+                    {
+                        dialogForm.Dispose();
+                    }
+                }
+
+                // After disposing, this waits up to 2000 ms for the FormClosed handlers to empty
+                // the list.
+                timer.StartTimer();
+
+                while (ActiveForm.Count > 0)
+                {
+                    if (timer.HasTimerElapsed(2000))
+                    {
+                        break;
+                    }
+
+                    if (ActiveForm.Count > 0)
+                    {
+                        // A 50 ms sleep gives at most about 40 checks before the timeout.
+                        Thread.Sleep(50);
+                    }
+
+                    // DoEvents pumps messages so the close handlers can run on this thread.
+                    Application.DoEvents();
+                }
+            }
+            catch (Exception oops)
+            {
+                Logging.Add(oops);
+            }
+        }
+
+        /// <summary>
+        /// Handles the FormClosed event of the activeForm control.
+        /// </summary>
+        /// <param name="sender">The source of the event.</param>
+        /// <param name="e">The <see cref="System.Windows.Forms.FormClosedEventArgs"/> instance containing the event data.</param>
+        static void activeForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            Form activeForm = sender as Form;
+
+            try
+            {
+                lock (ActiveForm)
+                {
+                    // A form not in the list is ignored. Removing the handler drops this helper's
+                    // hold on the form.
+                    if (ActiveForm.Contains(activeForm))
+                    {
+                        activeForm.FormClosed -= new FormClosedEventHandler(activeForm_FormClosed);
+                        ActiveForm.Remove(activeForm);
+                    }
+                }
+            }
+            catch (Exception oops)
+            {
+                Logging.Add(oops);
+            }
+        }
+    }
+}
