@@ -92,7 +92,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             // treated as failure and discards the data.
                             if (s.Read(elfData, 0, elfData.Length) != elfData.Length)
                             {
-                                Logging.Add("ExtractProductElfData: Did not read the file properly - the amount read was not the amount expected.", MessageLevel.warnings);
+                                Logging.Add("ExtractProductElfData: Did not read the file properly - the amount read was not the amount expected.", MessageLevel.Warning);
                                 elfData = null;
                             }
                             s.Close();

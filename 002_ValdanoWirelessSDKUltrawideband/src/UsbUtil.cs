@@ -142,7 +142,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // can return an empty list without flagging failure.
                 if (!enumerationFailed && drivesFound.Count > 0)
                 {
-                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDevice: Successfully enumerated {0} drives on {1}.", drivesFound.Count, usbDevice.Name), MessageLevel.Info);
+                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDevice: Successfully enumerated {0} drives on {1}.", drivesFound.Count, usbDevice.Name), MessageLevel.Informational);
                     if (usbDevice.Drives != null)
                     {
                         // Existing drive objects are disposed before the new ones are added, so
@@ -158,7 +158,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     // Success is returned even when Drives was null and nothing was stored.
                     return true;
                 }
-                Logging.Add(String.Format("Failed to enumerate drives on {0} - trying again.", usbDevice.Name), MessageLevel.Warn);
+                Logging.Add(String.Format("Failed to enumerate drives on {0} - trying again.", usbDevice.Name), MessageLevel.Warning);
             }
             else
             {
@@ -190,12 +190,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 if (usbDevice.EnumerationInProgress)
                 {
                     usbDevice.EnumerationRequestWhileEnumerating = true;
-                    Logging.Add(string.Format("UsbUtil.StartUsbDeviceEnumeration: Cannot Enumerate {0}, because it's already being attempted", usbDevice.Name), Valdano.Utility.Log.MessageLevel.Warn);
+                    Logging.Add(string.Format("UsbUtil.StartUsbDeviceEnumeration: Cannot Enumerate {0}, because it's already being attempted", usbDevice.Name), Valdano.Utility.Log.MessageLevel.Warning);
                     return;
                 }
 
                 usbDevice.EnumerationInProgress = true;
-                Logging.Add(String.Format("UsbUtil.StartUsbDeviceEnumeration: Device is starting enumeration..."), MessageLevel.Info);
+                Logging.Add(String.Format("UsbUtil.StartUsbDeviceEnumeration: Device is starting enumeration..."), MessageLevel.Informational);
                 // This thread is a critical thread that can NOT be aborted - once it starts it must be allowed to fail or succeed.
                 // Otherwise it causes big time issues...Hence why we use a ThreadPool...ThreadPools cant individually be aborted.
                 ThreadPool.QueueUserWorkItem(EnumerateMassStorageDeviceThreaded, usbDevice);
@@ -213,7 +213,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // Check if the device is reporting state
                 if (SetupApi.DoesDeviceHaveAProblem(hDevInst, ref problemState))
                 {
-                    Logging.Add(String.Format("UsbUtil.CheckErrorState: Device Problem: {0}: {1}", hDevInst, problemState), Valdano.Utility.Log.MessageLevel.Warn);
+                    Logging.Add(String.Format("UsbUtil.CheckErrorState: Device Problem: {0}: {1}", hDevInst, problemState), Valdano.Utility.Log.MessageLevel.Warning);
                     // Check if adapter has an incorrect driver
                     if (problemState == CmProblem.CmProbNeedRestart)
                     {
@@ -282,13 +282,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 massStorageDevice = thisDevice.PnpDev.MassStorageDevice;
                 deviceInst = massStorageDevice.DeviceInst;
-                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} starting...", deviceInst), Valdano.Utility.Log.MessageLevel.Info);
+                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} starting...", deviceInst), Valdano.Utility.Log.MessageLevel.Informational);
                 thisDevice.StartEnumeration();
                 // The device stays not safe to remove until a later successful pass changes it.
                 thisDevice.SafeToRemove = false; // Until we connect again set this to false.
 
                 // First see if the device is in a stable install state
-                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} is checking install and error states...", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Info);
+                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} is checking install and error states...", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Informational);
                 // This loop only ends once the device reports Functional. Otherwise the only way
                 // out is CheckForEnumerationExitRequest throwing, which the
                 // EnumerationExitedException handler absorbs.
@@ -310,7 +310,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     thisDevice.Drives.Clear();
                 }
 
-                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Device is masss storage - going to attempt to get its drives...", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Info);
+                Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Device is masss storage - going to attempt to get its drives...", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Informational);
                 // The post-increment allows attempts 0 through 99, so at most
                 // MaxDriveEnumerationAttempts (100) calls are made. Each failed attempt gives
                 // CheckForEnumerationExitRequest a chance to abort.
@@ -330,7 +330,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // A successful run does not restart, and the flag is not cleared here.
                 if (!enumerationSuccessful)
                 {
-                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Completed drive enumeration UNsuccessfully.", thisDevice.Name), MessageLevel.Warn);
+                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Completed drive enumeration UNsuccessfully.", thisDevice.Name), MessageLevel.Warning);
                     if (thisDevice.EnumerationRequestWhileEnumerating)
                         StartMassStorageEnumeration(thisDevice);
                 }
@@ -340,7 +340,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     // leaves them as they were.
                     thisDevice.SafelyRemoveAllowed = true;
                     thisDevice.MassStorageEnumCompleted = true;
-                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Completed drive enumeration successfully.", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Info);
+                    Logging.Add(String.Format("UsbUtil.EnumerateMassStorageDeviceThreaded: {0} : Completed drive enumeration successfully.", thisDevice.Name), Valdano.Utility.Log.MessageLevel.Informational);
                 }
             }
             catch (EnumerationExitedException) { /* Dont care */}
@@ -391,12 +391,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         if (commonDesc.bDescriptorType == UsbDescriptorType.Interface)
                         {
                             MarshalHelper.ByteArrayToObject<UsbInterfaceDescriptor>(configDescBytes, offSet, ref configInterface);
-                            Logging.Add("Parsing Interface Descriptor...", MessageLevel.Info);
-                            Logging.Add(String.Format("bInterfaceNumber  : {0}", configInterface.bInterfaceNumber), MessageLevel.Info);
-                            Logging.Add(String.Format("bInterfaceClass   : {0}", configInterface.bInterfaceClass), MessageLevel.Info);
-                            Logging.Add(String.Format("bInterfaceSubClass: {0}", configInterface.bInterfaceSubClass), MessageLevel.Info);
-                            Logging.Add(String.Format("bInterfaceProtocol: {0}", configInterface.bInterfaceProtocol), MessageLevel.Info);
-                            Logging.Add(String.Format("iInterface        : {0}", configInterface.iInterface), MessageLevel.Info);
+                            Logging.Add("Parsing Interface Descriptor...", MessageLevel.Informational);
+                            Logging.Add(String.Format("bInterfaceNumber  : {0}", configInterface.bInterfaceNumber), MessageLevel.Informational);
+                            Logging.Add(String.Format("bInterfaceClass   : {0}", configInterface.bInterfaceClass), MessageLevel.Informational);
+                            Logging.Add(String.Format("bInterfaceSubClass: {0}", configInterface.bInterfaceSubClass), MessageLevel.Informational);
+                            Logging.Add(String.Format("bInterfaceProtocol: {0}", configInterface.bInterfaceProtocol), MessageLevel.Informational);
+                            Logging.Add(String.Format("iInterface        : {0}", configInterface.iInterface), MessageLevel.Informational);
                             // Each interface's class, subclass and protocol are run through the
                             // device-level classifier. The first interface giving a known type
                             // wins. The descriptor built here has zero vendor and product IDs, so
@@ -787,31 +787,31 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             System.IO.DriveInfo driveInfo = null;
             DiskInfo[] diskData = null;
             driveType = UsbDeviceType.Unknown;
-            Logging.Add("UsbUtil.DetermineDriveType: Starting...", MessageLevel.Info);
+            Logging.Add("UsbUtil.DetermineDriveType: Starting...", MessageLevel.Informational);
             try
             {
                 bufferSize = 4096;
                 // 4096 bytes is the fixed output buffer for the query; only the marshalled
                 // structure is read from it.
                 buffer = Marshal.AllocHGlobal((int)bufferSize);
-                Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_STORAGE_GET_MEDIA_TYPES_EX...", MessageLevel.Info);
+                Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_STORAGE_GET_MEDIA_TYPES_EX...", MessageLevel.Informational);
                 if (Kernel32.DeviceIoControl(driveHandle, (uint)Kernel32.IOCTL_STORAGE_GET_MEDIA_TYPES_EX, IntPtr.Zero, 0, buffer, bufferSize, out bytesReturned, IntPtr.Zero))
                 {
-                    Logging.Add("UsbUtil.DetermineDriveType: IOCTL_STORAGE_GET_MEDIA_TYPES_EX success.", MessageLevel.Info);
+                    Logging.Add("UsbUtil.DetermineDriveType: IOCTL_STORAGE_GET_MEDIA_TYPES_EX success.", MessageLevel.Informational);
                     mediaTypes = (GET_MEDIA_TYPES)Marshal.PtrToStructure(buffer, typeof(GET_MEDIA_TYPES));
                     diskData = mediaTypes.DiskInfoList;
-                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: DeviceType     : {0}", mediaTypes.DeviceType), MessageLevel.Info);
-                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaInfoCount : {0}", mediaTypes.MediaInfoCount), MessageLevel.Info);
-                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: DiskInfo Count : {0}", diskData.Length), MessageLevel.Info);
+                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: DeviceType     : {0}", mediaTypes.DeviceType), MessageLevel.Informational);
+                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaInfoCount : {0}", mediaTypes.MediaInfoCount), MessageLevel.Informational);
+                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: DiskInfo Count : {0}", diskData.Length), MessageLevel.Informational);
                     foreach (DiskInfo s in diskData)
                     {
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: BytesPerSector        : {0}", s.BytesPerSector), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: Cylinders             : {0}", s.Cylinders), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaCharacteristics  : {0}", s.MediaCharacteristics), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaType             : {0}", s.MediaType), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: NumberMediaSides      : {0}", s.NumberMediaSides), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: SectorsPerTrack       : {0}", s.SectorsPerTrack), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: TracksPerCylinder     : {0}", s.TracksPerCylinder), MessageLevel.Info);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: BytesPerSector        : {0}", s.BytesPerSector), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: Cylinders             : {0}", s.Cylinders), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaCharacteristics  : {0}", s.MediaCharacteristics), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: MediaType             : {0}", s.MediaType), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: NumberMediaSides      : {0}", s.NumberMediaSides), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: SectorsPerTrack       : {0}", s.SectorsPerTrack), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: TracksPerCylinder     : {0}", s.TracksPerCylinder), MessageLevel.Informational);
                     }
                     // Optical devices are typed here but get no drive letter from this block.
                     // Because driveInfo stays null, the geometry fallback below still runs for
@@ -838,13 +838,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 }
                 else
                 {
-                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: IOCTL_STORAGE_GET_MEDIA_TYPES_EX: Failed: {0}", Kernel32.GetLastErrorCode()), Valdano.Utility.Log.MessageLevel.Info);
+                    Logging.Add(String.Format("UsbUtil.DetermineDriveType: IOCTL_STORAGE_GET_MEDIA_TYPES_EX: Failed: {0}", Kernel32.GetLastErrorCode()), Valdano.Utility.Log.MessageLevel.Informational);
 
                     // The second, warning-level message is suppressed for floppy devices, where
                     // this query failing is expected.
                     if (usbDeviceType != UsbDeviceType.FDDUsbDevice)
                     {
-                        Logging.Add(String.Format("IOCTL_STORAGE_GET_MEDIA_TYPES_EX Failed: {0}", Kernel32.GetLastErrorCode()), MessageLevel.Warn);
+                        Logging.Add(String.Format("IOCTL_STORAGE_GET_MEDIA_TYPES_EX Failed: {0}", Kernel32.GetLastErrorCode()), MessageLevel.Warning);
                     }
                 }
             }
@@ -868,10 +868,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 {
                     bufferSize = 4096;
                     buffer = Marshal.AllocHGlobal((int)bufferSize);
-                    Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_DISK_GET_DRIVE_GEOMETRY...", MessageLevel.Info);
+                    Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_DISK_GET_DRIVE_GEOMETRY...", MessageLevel.Informational);
                     if (!Kernel32.DeviceIoControl(driveHandle, (uint)Kernel32.IOCTL_DISK_GET_DRIVE_GEOMETRY, IntPtr.Zero, 0, buffer, bufferSize, out bytesReturned, IntPtr.Zero))
                     {
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: IOCTL_DISK_GET_DRIVE_GEOMETRY Failed: {0}", Kernel32.GetLastErrorCode()), Valdano.Utility.Log.MessageLevel.Warn);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: IOCTL_DISK_GET_DRIVE_GEOMETRY Failed: {0}", Kernel32.GetLastErrorCode()), Valdano.Utility.Log.MessageLevel.Warning);
                         // When geometry cannot be read, the drive letter is looked up by device
                         // path. The type is only overwritten for floppy and DVD devices; otherwise
                         // it keeps whatever the first query set.
@@ -884,10 +884,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     }
                     else
                     {
-                        Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_DISK_GET_DRIVE_GEOMETRY Success.", Valdano.Utility.Log.MessageLevel.Info);
+                        Logging.Add("UsbUtil.DetermineDriveType: Starting IOCTL_DISK_GET_DRIVE_GEOMETRY Success.", Valdano.Utility.Log.MessageLevel.Informational);
                         diskGeo = (DISK_GEOMETRY)Marshal.PtrToStructure(buffer, typeof(DISK_GEOMETRY));
 
-                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: DiskGeometry.MediaType: {0}", diskGeo.MediaType), MessageLevel.Info);
+                        Logging.Add(String.Format("UsbUtil.DetermineDriveType: DiskGeometry.MediaType: {0}", diskGeo.MediaType), MessageLevel.Informational);
                         if (diskGeo.MediaType == MEDIA_TYPE.RemovableMedia)
                         {
                             driveType = UsbDeviceType.RemovableMediaUsbDevice;
@@ -922,7 +922,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             }
             if (driveInfo != null)
                 driveInfos.Add(driveInfo);
-            Logging.Add(String.Format("UsbUtil.DetermineDriveType: Complete."), MessageLevel.Info);
+            Logging.Add(String.Format("UsbUtil.DetermineDriveType: Complete."), MessageLevel.Informational);
             return driveInfos;
         }
 
@@ -1043,25 +1043,25 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             string driveLetter = null;
             List<System.IO.DriveInfo> driveInfos = new List<System.IO.DriveInfo>();
             List<string> drivesFound = new List<string>();
-            Logging.Add("UsbUtil.GetFixedMediaDriveLetter: Starting...", MessageLevel.Info);
+            Logging.Add("UsbUtil.GetFixedMediaDriveLetter: Starting...", MessageLevel.Informational);
             try
             {
                 buffer = Marshal.AllocHGlobal((int)bufferSize);
                 if (Kernel32.DeviceIoControl(handle, Kernel32.IOCTL_DISK_GET_DRIVE_LAYOUT, IntPtr.Zero, 0, buffer, bufferSize, out written, IntPtr.Zero))
                 {
                     thisDRIVE_LAYOUT_INFORMATION = (DRIVE_LAYOUT_INFORMATION)Marshal.PtrToStructure(buffer, typeof(DRIVE_LAYOUT_INFORMATION));
-                    Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionCount  : {0}", thisDRIVE_LAYOUT_INFORMATION.PartitionCount), MessageLevel.Info);
-                    Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: Signature       : {0}", thisDRIVE_LAYOUT_INFORMATION.Signature), MessageLevel.Info);
+                    Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionCount  : {0}", thisDRIVE_LAYOUT_INFORMATION.PartitionCount), MessageLevel.Informational);
+                    Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: Signature       : {0}", thisDRIVE_LAYOUT_INFORMATION.Signature), MessageLevel.Informational);
                     foreach (PARTITION_INFORMATION p in thisDRIVE_LAYOUT_INFORMATION.Partitions)
                     {
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: RecognizedPartition: {0}", p.RecognizedPartition), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: StartingOffset     : {0}", p.StartingOffset), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionType      : {0}", p.PartitionType), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionNumber    : {0}", p.PartitionNumber), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionLength    : {0}", p.PartitionLength), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: BootIndicator      : {0}", p.BootIndicator), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: HiddenSectors      : {0}", p.HiddenSectors), MessageLevel.Info);
-                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: RewritePartition   : {0}", p.RewritePartition), MessageLevel.Info);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: RecognizedPartition: {0}", p.RecognizedPartition), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: StartingOffset     : {0}", p.StartingOffset), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionType      : {0}", p.PartitionType), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionNumber    : {0}", p.PartitionNumber), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: PartitionLength    : {0}", p.PartitionLength), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: BootIndicator      : {0}", p.BootIndicator), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: HiddenSectors      : {0}", p.HiddenSectors), MessageLevel.Informational);
+                        Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: RewritePartition   : {0}", p.RewritePartition), MessageLevel.Informational);
                         // Unrecognized partition entries are skipped without affecting the result.
                         if (p.RecognizedPartition)
                         {
@@ -1073,7 +1073,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             }
                             else
                             {
-                                Logging.Add("UsbUtil.GetFixedMediaDriveLetter: Could not get the partition Name - Failed.", Valdano.Utility.Log.MessageLevel.Warn);
+                                Logging.Add("UsbUtil.GetFixedMediaDriveLetter: Could not get the partition Name - Failed.", Valdano.Utility.Log.MessageLevel.Warning);
                                 // One recognized partition without a letter, or with a letter
                                 // already seen, discards every letter found so far and stops. The
                                 // result is all or nothing, and an empty list counts as failure
@@ -1097,7 +1097,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 }
                 buffer = IntPtr.Zero;
             }
-            Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: Completed - Found {0} drives.", driveInfos.Count), MessageLevel.Info);
+            Logging.Add(String.Format("UsbUtil.GetFixedMediaDriveLetter: Completed - Found {0} drives.", driveInfos.Count), MessageLevel.Informational);
             return driveInfos;
         }
 
@@ -1111,8 +1111,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         {
             Microsoft.Win32.RegistryKey mountedDevices = null;
             System.IO.DriveInfo driveInfo = null;
-            Logging.Add("UsbUtil.GetFloppyDriveLetter: Starting...", MessageLevel.Info);
-            Logging.Add(String.Format("UsbUtil.GetFloppyDriveLetter: DevicePath: {0} - DeviceHandle: {1}", devicePath, handle), MessageLevel.Info);
+            Logging.Add("UsbUtil.GetFloppyDriveLetter: Starting...", MessageLevel.Informational);
+            Logging.Add(String.Format("UsbUtil.GetFloppyDriveLetter: DevicePath: {0} - DeviceHandle: {1}", devicePath, handle), MessageLevel.Informational);
             try
             {
                 devicePath = devicePath.ToLower();
@@ -1184,7 +1184,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             string logicalDriveDeviceName = string.Empty;
             uint logicalDriveStorageNumber = 0;
             System.IO.DriveInfo driveInfo = null;
-            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Starting...", MessageLevel.Info);
+            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Starting...", MessageLevel.Informational);
             if (GetStorageNumber(handle, out deviceStorageNumber))
             {
                 // If no drive matches, null is returned and the caller may fall through to other
@@ -1196,42 +1196,42 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         // Network drives are skipped before any handle is opened on them.
                         if (thisDriveInfo.DriveType == System.IO.DriveType.Network)
                         {
-                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Ignoring Drive {0} - {1}", thisDriveInfo.ToString(), thisDriveInfo.DriveType), MessageLevel.Info);
+                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Ignoring Drive {0} - {1}", thisDriveInfo.ToString(), thisDriveInfo.DriveType), MessageLevel.Informational);
                             continue;
                         }
                         // A root such as "E:\" becomes "\\.\E:", the form CreateFile needs to open
                         // a volume rather than a directory.
                         logicalDriveDeviceName = completeDeviceNamePrefix + thisDriveInfo.Name.TrimEnd(new char[] { '\\' });
-                        Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Opening Handle to Drive: {0}", logicalDriveDeviceName), MessageLevel.Info);
+                        Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Opening Handle to Drive: {0}", logicalDriveDeviceName), MessageLevel.Informational);
                         logicalDiskHandle = Kernel32.CreateFile(logicalDriveDeviceName, Convert.ToUInt32(FileRead.Generic), Convert.ToUInt32(FileShare.ReadWrite), IntPtr.Zero, Convert.ToUInt32(CreateDisposition.OpenExisting), 0, IntPtr.Zero);
                         if (Kernel32.IsHandleValid(logicalDiskHandle))
                         {
-                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Opened Handle {0} to Logical Drive", logicalDiskHandle), MessageLevel.Info);
+                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Opened Handle {0} to Logical Drive", logicalDiskHandle), MessageLevel.Informational);
                             if (GetStorageNumber(logicalDiskHandle, out logicalDriveStorageNumber))
                             {
-                                Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: LogicalDriveNumber: {0}", logicalDriveStorageNumber), MessageLevel.Info);
+                                Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: LogicalDriveNumber: {0}", logicalDriveStorageNumber), MessageLevel.Informational);
                                 // A logical drive belongs to the physical device only when both
                                 // packed storage numbers match, so the type and the number must
                                 // both agree.
                                 if (logicalDriveStorageNumber == deviceStorageNumber)
                                 {
-                                    Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Found matching drive: {0}", thisDriveInfo.Name), MessageLevel.Info);
+                                    Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Found matching drive: {0}", thisDriveInfo.Name), MessageLevel.Informational);
                                     driveInfo = thisDriveInfo;
                                     break;
                                 }
                                 else
                                 {
-                                    Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Drive storage numbers did not match", MessageLevel.Info);
+                                    Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Drive storage numbers did not match", MessageLevel.Informational);
                                 }
                             }
                             else
                             {
-                                Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Failed to retrieve storage number for drive.", MessageLevel.Warn);
+                                Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Failed to retrieve storage number for drive.", MessageLevel.Warning);
                             }
                         }
                         else
                         {
-                            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Failed to open handle for drive.", Valdano.Utility.Log.MessageLevel.Warn);
+                            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Failed to open handle for drive.", Valdano.Utility.Log.MessageLevel.Warning);
                         }
                     }
                     catch (Exception e)
@@ -1245,7 +1245,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         if (Kernel32.IsHandleValid(logicalDiskHandle))
                         {
                             Kernel32.CloseHandle(logicalDiskHandle);
-                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Closed Handle {0} to logical drive", logicalDiskHandle), MessageLevel.Info);
+                            Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Closed Handle {0} to logical drive", logicalDiskHandle), MessageLevel.Informational);
                         }
                         logicalDiskHandle = IntPtr.Zero;
                     }
@@ -1253,9 +1253,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             }
             else
             {
-                Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Failed to retrieve storage number for Handle: {0}", handle), Valdano.Utility.Log.MessageLevel.Warn);
+                Logging.Add(String.Format("UsbUtil.GetRemovableMediaDriveLetter: Failed to retrieve storage number for Handle: {0}", handle), Valdano.Utility.Log.MessageLevel.Warning);
             }
-            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Completed.", MessageLevel.Info);
+            Logging.Add("UsbUtil.GetRemovableMediaDriveLetter: Completed.", MessageLevel.Informational);
             return driveInfo;
         }
      
@@ -1301,7 +1301,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     deviceInstallStatus = SetupApi.GetDeviceInstallState(hDevInst);
                     if (deviceInstallStatus == DEVICE_INSTALL_STATE.InstallStateInstalled)
                     {
-                        Logging.Add(String.Format("UsbUtil.FindDrives: DeviceInstallState: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Info);
+                        Logging.Add(String.Format("UsbUtil.FindDrives: DeviceInstallState: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Informational);
                         // Child Device.
                         hDevInst = SetupApi.GetDevNodeChild(hDevInst);
                         // With no child the loop is skipped and no failure is flagged, so an empty
@@ -1309,7 +1309,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         // attempt because the count is zero.
                         if (hDevInst == 0)
                         {
-                            Logging.Add("UsbUtil.FindDrives: Failed to enumerate Child Instance", Valdano.Utility.Log.MessageLevel.Warn);
+                            Logging.Add("UsbUtil.FindDrives: Failed to enumerate Child Instance", Valdano.Utility.Log.MessageLevel.Warning);
                         }
                         // The storage node's child and each of its siblings are visited in turn. A
                         // problem on any one of them marks the whole enumeration failed, which
@@ -1335,7 +1335,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                     if (!SetupApi.GetMassStorageDevicePath(hDevInst, ref massStorageDeviceLetter))
                                     {
                                         // No point in continuing this is a required field.
-                                        Logging.Add("UsbUtil.FindDrives: SetupApi failed to get the device path", Valdano.Utility.Log.MessageLevel.Warn);
+                                        Logging.Add("UsbUtil.FindDrives: SetupApi failed to get the device path", Valdano.Utility.Log.MessageLevel.Warning);
                                     }
 
                                     #endregion
@@ -1346,22 +1346,22 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                         {
                                             #region ************ if a drive path is set the drive can be and should be opened **************
 
-                                            Logging.Add(String.Format("UsbUtil.FindDrives: Opening a handle to device path: {0}", massStorageDeviceLetter), MessageLevel.Info);
+                                            Logging.Add(String.Format("UsbUtil.FindDrives: Opening a handle to device path: {0}", massStorageDeviceLetter), MessageLevel.Informational);
                                             driveHandle = Kernel32.CreateFile(massStorageDeviceLetter, Convert.ToUInt32(FileRead.Generic), Convert.ToUInt32(FileShare.ReadWrite), IntPtr.Zero, Convert.ToUInt32(CreateDisposition.OpenExisting), 0, IntPtr.Zero);
                                             if (Kernel32.IsHandleValid(driveHandle))
                                             {
                                                 // HandlesOpen is only a running count for the log
                                                 // messages; it is changed only here and when the
                                                 // handle is closed.
-                                                Logging.Add(String.Format("UsbUtil.FindDrives: Drive Handle Opened: {0} - HandlesOpen: {1}", driveHandle, ++HandlesOpen), MessageLevel.Info);
+                                                Logging.Add(String.Format("UsbUtil.FindDrives: Drive Handle Opened: {0} - HandlesOpen: {1}", driveHandle, ++HandlesOpen), MessageLevel.Informational);
                                                 driveInfoList = DetermineDriveType(massStorageDeviceLetter, driveHandle, usbDevice.DeviceType, out drivePartitionType);
-                                                Logging.Add(String.Format("UsbUtil.FindDrives: Drive infos count returned: {0}", driveInfoList.Count), MessageLevel.Info);
+                                                Logging.Add(String.Format("UsbUtil.FindDrives: Drive infos count returned: {0}", driveInfoList.Count), MessageLevel.Informational);
                                             }
                                             else
                                             {
                                                 // Set this to true - to specifically state that I am trying to attempt to open drives...& something bad is happening..
                                                 enumerationFailed = true;
-                                                Logging.Add(String.Format("UsbUtil.FindDrives: Failed '{0}' - to open the drive handle for drive: {1}", Kernel32.GetLastError(), massStorageDeviceLetter), Valdano.Utility.Log.MessageLevel.Warn);
+                                                Logging.Add(String.Format("UsbUtil.FindDrives: Failed '{0}' - to open the drive handle for drive: {1}", Kernel32.GetLastError(), massStorageDeviceLetter), Valdano.Utility.Log.MessageLevel.Warning);
                                             }
                                         }
                                         finally
@@ -1372,7 +1372,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                             if (Kernel32.IsHandleValid(driveHandle))
                                             {
                                                 Kernel32.CloseHandle(driveHandle);
-                                                Logging.Add(String.Format("UsbUtil.FindDrives: Closed Drive Handle: {0} - HandlesOpen: {1}", driveHandle, --HandlesOpen), MessageLevel.Info);
+                                                Logging.Add(String.Format("UsbUtil.FindDrives: Closed Drive Handle: {0} - HandlesOpen: {1}", driveHandle, --HandlesOpen), MessageLevel.Informational);
                                             }
                                             driveHandle = IntPtr.Zero;
                                         }
@@ -1400,26 +1400,26 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                         }
                                         else
                                         {
-                                            Logging.Add("UsbUtil.FindDrives: No DriveInfo's were found.. Enumeration failed.", Valdano.Utility.Log.MessageLevel.Warn);
+                                            Logging.Add("UsbUtil.FindDrives: No DriveInfo's were found.. Enumeration failed.", Valdano.Utility.Log.MessageLevel.Warning);
                                             enumerationFailed = true;
                                         }
                                     }
                                     else
                                     {
                                         enumerationFailed = true;
-                                        Logging.Add(String.Format("UsbUtil.FindDrives: Failed to find mass storage device path for: {0}", hDevInst), Valdano.Utility.Log.MessageLevel.Warn);
+                                        Logging.Add(String.Format("UsbUtil.FindDrives: Failed to find mass storage device path for: {0}", hDevInst), Valdano.Utility.Log.MessageLevel.Warning);
                                     }
                                 }
                                 else
                                 {
                                     enumerationFailed = true;
-                                    Logging.Add(String.Format("UsbUtil.FindDrives: Device is not finished installing: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Warn);
+                                    Logging.Add(String.Format("UsbUtil.FindDrives: Device is not finished installing: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Warning);
                                 }
                             }
                             else
                             {
                                 enumerationFailed = true;
-                                Logging.Add(String.Format("UsbUtil.FindDrives: Device is reporting that it has a problem: {0}", thisProblem), Valdano.Utility.Log.MessageLevel.Warn);
+                                Logging.Add(String.Format("UsbUtil.FindDrives: Device is reporting that it has a problem: {0}", thisProblem), Valdano.Utility.Log.MessageLevel.Warning);
                             }
 
                             #endregion
@@ -1431,25 +1431,25 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     else
                     {
                         enumerationFailed = true;
-                        Logging.Add(String.Format("UsbUtil.FindDrives: Device is not finished installing: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Warn);
+                        Logging.Add(String.Format("UsbUtil.FindDrives: Device is not finished installing: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Warning);
                     }
                 }
                 else
                 {
                     enumerationFailed = true;
-                    Logging.Add(String.Format("UsbUtil.FindDrives: Device is reporting that it has a problem: {0}", thisProblem), Valdano.Utility.Log.MessageLevel.Warn);
+                    Logging.Add(String.Format("UsbUtil.FindDrives: Device is reporting that it has a problem: {0}", thisProblem), Valdano.Utility.Log.MessageLevel.Warning);
                 }
             }
             else
             {
                 enumerationFailed = true;
-                Logging.Add(String.Format("UsbUtil.FindDrives: Failed to find Drive Instance Id for PDO: {0}", pdoPath), Valdano.Utility.Log.MessageLevel.Warn);
+                Logging.Add(String.Format("UsbUtil.FindDrives: Failed to find Drive Instance Id for PDO: {0}", pdoPath), Valdano.Utility.Log.MessageLevel.Warning);
             }
 
             // Clear out our list of objects if we abort it
             if (enumerationFailed)
             {
-                Logging.Add(String.Format("UsbUtil.FindDrives: Enumeration has failed - clearing {0} drives from our list", successfulOverlappedList.Count), Valdano.Utility.Log.MessageLevel.Warn);
+                Logging.Add(String.Format("UsbUtil.FindDrives: Enumeration has failed - clearing {0} drives from our list", successfulOverlappedList.Count), Valdano.Utility.Log.MessageLevel.Warning);
                 successfulOverlappedList.Clear();
             }
 

@@ -254,7 +254,7 @@ namespace Valdano.WiCenterService
                 }
                 else
                 {
-                    Logging.Add("BelvoNex: Cannot initialize SDK, because its already started", MessageLevel.Information);
+                    Logging.Add("BelvoNex: Cannot initialize SDK, because its already started", MessageLevel.Informational);
                 }
                 ReclaimActiveMemory();
             }

@@ -24,7 +24,7 @@ namespace Valdano.WiCenterService
             }
         }
 
-        [DefaultValue(MessageLevel.Information)]
+        [DefaultValue(MessageLevel.Informational)]
         public static MessageLevel MessageLevel
         {
             get
@@ -37,7 +37,7 @@ namespace Valdano.WiCenterService
                 {
                     return (MessageLevel)rselection;
                 }
-                return MessageLevel.Information;
+                return MessageLevel.Informational;
             }
         }
 

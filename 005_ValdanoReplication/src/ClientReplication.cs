@@ -50,7 +50,7 @@ namespace Valdano.Replication
                 throw new Exception("A Valid Ipc Method mustve been set");
             }
 
-            Logging.Add("ClientReplication.Start: Starting...", MessageLevel.Info);
+            Logging.Add("ClientReplication.Start: Starting...", MessageLevel.Informational);
 
             // A second Start while running logs a warning and returns false without reopening the
             // channel.
@@ -92,7 +92,7 @@ namespace Valdano.Replication
                 // not that the server has answered.
                 if (WiCenterRemoting.ClientChannel.Start(ClientGuid, ClientName))
                 {
-                    Logging.Add("ClientReplication.Start: Started - IPC Channel is open.", MessageLevel.Info);
+                    Logging.Add("ClientReplication.Start: Started - IPC Channel is open.", MessageLevel.Informational);
 
                     SendClientReplicationGuidList();
 
@@ -120,7 +120,7 @@ namespace Valdano.Replication
         /// </summary>
         public static bool Stop()
         {
-            Logging.Add("ClientReplication.Stop: Starting...", MessageLevel.Info);
+            Logging.Add("ClientReplication.Stop: Starting...", MessageLevel.Informational);
 
             if (Started)
             {
@@ -482,7 +482,7 @@ namespace Valdano.Replication
             {
                 Logging.Add($"ClientReplication.RegisterItem: Attempted to announce an object '{itemGuid.ToString()}', which we don't know of.", MessageLevel.Error);
             }
-            Logging.Add($"ClientReplication.RegisterItem: Announcing object '{itemGuid.ToString()}' to the client world.", MessageLevel.Info);
+            Logging.Add($"ClientReplication.RegisterItem: Announcing object '{itemGuid.ToString()}' to the client world.", MessageLevel.Informational);
         }
 
         /// <summary>
@@ -634,9 +634,9 @@ namespace Valdano.Replication
         {
             Type itemType = null;
 
-            Logging.Add("Creating client item", MessageLevel.Info);
-            Logging.Add(String.Format("Item Type Guid: {0}", itemTypeGuid), MessageLevel.Info);
-            Logging.Add(String.Format("Item Guid     : {0}", itemGuid), MessageLevel.Info);
+            Logging.Add("Creating client item", MessageLevel.Informational);
+            Logging.Add(String.Format("Item Type Guid: {0}", itemTypeGuid), MessageLevel.Informational);
+            Logging.Add(String.Format("Item Guid     : {0}", itemGuid), MessageLevel.Informational);
 
             try
             {
@@ -650,7 +650,7 @@ namespace Valdano.Replication
                 // message handler.
                 itemType = ReplicationManager.GetDefinedType(itemTypeGuid);
 
-                Logging.Add(String.Format("Item Type    : {0}", itemType), MessageLevel.Info);
+                Logging.Add(String.Format("Item Type    : {0}", itemType), MessageLevel.Informational);
 
                 ReplicationManager.ReplicationItemCreateInstance(itemType, itemGuid);
             }
@@ -674,11 +674,11 @@ namespace Valdano.Replication
 
             try
             {
-                Logging.Add("ClientReplication: HandleEventRaise: Starting...", MessageLevel.Info);
-                Logging.Add(String.Format("EnumIdentifier: {0}", msg.EnumIdentifier), MessageLevel.Info);
-                Logging.Add(String.Format("EnumValue     : {0}", msg.EnumValue), MessageLevel.Info);
-                Logging.Add(String.Format("EventArgsGuid : {0}", msg.EventArgsGuid), MessageLevel.Info);
-                Logging.Add(String.Format("ItemGuid      : {0}", msg.ItemGuid), MessageLevel.Info);
+                Logging.Add("ClientReplication: HandleEventRaise: Starting...", MessageLevel.Informational);
+                Logging.Add(String.Format("EnumIdentifier: {0}", msg.EnumIdentifier), MessageLevel.Informational);
+                Logging.Add(String.Format("EnumValue     : {0}", msg.EnumValue), MessageLevel.Informational);
+                Logging.Add(String.Format("EventArgsGuid : {0}", msg.EventArgsGuid), MessageLevel.Informational);
+                Logging.Add(String.Format("ItemGuid      : {0}", msg.ItemGuid), MessageLevel.Informational);
                 
                 // All three outputs must be present. Each missing one is logged separately, so a
                 // single log shows every gap.
@@ -721,7 +721,7 @@ namespace Valdano.Replication
             // the message handler's catch instead.
             if (ok == true)
             {
-                Logging.Add("ClientReplication: HandleEventRaise: Sending Event", MessageLevel.Info);
+                Logging.Add("ClientReplication: HandleEventRaise: Sending Event", MessageLevel.Informational);
                 // Subscribers receive the item as sender and the built args as the second
                 // argument.
                 ReplicationManager.SendEvent(eventDelegate, new object[] { item, args });                
@@ -776,7 +776,7 @@ namespace Valdano.Replication
                     RegisterItem(msg.ItemGuid);
                     break;
                 case ReplicationMessageEvent.RegistrationComplete:
-                    Logging.Add("ClientReplication.ProcessWiCenterMessage: Registration completed message.", MessageLevel.Info);
+                    Logging.Add("ClientReplication.ProcessWiCenterMessage: Registration completed message.", MessageLevel.Informational);
                     if (ClientRegistered != null)
                     {
                         // Raised with a null sender because the class is static.

@@ -167,7 +167,7 @@ namespace Valdano.Replication
       }
 
       BaseRegistryPath = registryPath;
-      Logging.Add(String.Format("PersistentReplication registry key: {0}", registryPath), MessageLevel.Information);
+      Logging.Add(String.Format("PersistentReplication registry key: {0}", registryPath), MessageLevel.Informational);
 
       BaseRegistryKey = Registry.LocalMachine.CreateSubKey(BaseRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
@@ -283,7 +283,7 @@ namespace Valdano.Replication
             ItemKey = BaseKey.OpenSubKey(itemGuid.ToString(), false);
             if (ItemKey != null)
             {
-              Logging.Add(String.Format("PersisentReplication.RemovePersistantSettings: Deleting: {0}\\{1}", registryPath, itemGuid), MessageLevel.Information);
+              Logging.Add(String.Format("PersisentReplication.RemovePersistantSettings: Deleting: {0}\\{1}", registryPath, itemGuid), MessageLevel.Informational);
               ItemKey.Close();
               ItemKey = null;
               BaseKey.DeleteSubKeyTree(itemGuid.ToString());
@@ -408,7 +408,7 @@ namespace Valdano.Replication
             // pass.
             Thread.Sleep(250);
 
-            Logging.Add(string.Format("PersisentReplication: Proccessing {0} Registry update requests", SaveRequestQueue.Count), MessageLevel.Information);
+            Logging.Add(string.Format("PersisentReplication: Proccessing {0} Registry update requests", SaveRequestQueue.Count), MessageLevel.Informational);
 
             while(SaveRequestQueue.Count > 0)
             {
@@ -475,7 +475,7 @@ namespace Valdano.Replication
       object storedVersion = BaseRegistryKey.GetValue("Version");
       if ((storedVersion is string) && (storedVersion as string == PersistentReplicationVersion))
       {
-        Logging.Add(String.Format("PersistentReplication: Version confirmed to match: {0}", PersistentReplicationVersion), MessageLevel.Information);
+        Logging.Add(String.Format("PersistentReplication: Version confirmed to match: {0}", PersistentReplicationVersion), MessageLevel.Informational);
         correctVersion = true;
       }
 
@@ -551,7 +551,7 @@ namespace Valdano.Replication
                         try
                         {
                           Guid itemGuid = new Guid(possibleItem);
-                          Logging.Add(String.Format("Creating a Persistent Replication Object: {0}:{1}", definedType, itemGuid), MessageLevel.Information);
+                          Logging.Add(String.Format("Creating a Persistent Replication Object: {0}:{1}", definedType, itemGuid), MessageLevel.Informational);
                           //Generate a new Replicated Object through this constructor
                           ReplicationManager.ReplicationItemCreateInstance(definedType, itemGuid);
                         }

@@ -574,7 +574,7 @@ namespace Valdano.Replication
 
             bool retval = false;
 
-            Logging.Add("ReplicationManager.StartReplication: Starting...", MessageLevel.Info);
+            Logging.Add("ReplicationManager.StartReplication: Starting...", MessageLevel.Informational);
             if (ReplicationStarted == false)
             {
                 switch (RegisteredEndPoint)
@@ -591,7 +591,7 @@ namespace Valdano.Replication
                         // OnItemInitialized call runs while that lock is held.
                         if (retval && PersistentReplicationEnabled)
                         {
-                            Logging.Add("ReplicationManager.StartReplication:: PersistentReplicationEnabled", MessageLevel.Info);
+                            Logging.Add("ReplicationManager.StartReplication:: PersistentReplicationEnabled", MessageLevel.Informational);
                             PersistentReplication.SetRegistryKey(PersistentReplicationRegistryPath);
                             PersistentReplication.Load();
 
@@ -599,14 +599,14 @@ namespace Valdano.Replication
                         }
                         else
                         {
-                            Logging.Add("ReplicationManager.StartReplication:: NOT PersistentReplicationEnabled", MessageLevel.Info);
+                            Logging.Add("ReplicationManager.StartReplication:: NOT PersistentReplicationEnabled", MessageLevel.Informational);
                         }
                         break;
                 }
 
                 if (retval == true)
                 {
-                    Logging.Add("ReplicationManager.StartReplication: Success.",MessageLevel.Info);
+                    Logging.Add("ReplicationManager.StartReplication: Success.",MessageLevel.Informational);
                     ReplicationStarted = true;
                     return true;
                 }
@@ -646,7 +646,7 @@ namespace Valdano.Replication
         /// <returns></returns>
         public static bool StopReplication()
         {
-            Logging.Add("ReplicationManager.StopReplication: Starting...", MessageLevel.Info);
+            Logging.Add("ReplicationManager.StopReplication: Starting...", MessageLevel.Informational);
             try
             {
                 if (ReplicationStarted == true)
@@ -658,7 +658,7 @@ namespace Valdano.Replication
                     // Have a minor wait for any outstanding network requests, since we will pull the rug under them.
                     while (OutstandingThreadPoolWorkItems > 0)
                     {
-                        Logging.Add("ReplicationManager.StopReplication: Waiting for ThreadPool Work Items to complete...", MessageLevel.Info);
+                        Logging.Add("ReplicationManager.StopReplication: Waiting for ThreadPool Work Items to complete...", MessageLevel.Informational);
                         System.Threading.Thread.Sleep(50);
                         if (accTimer.HasTimerElapsed(10000))
                         {
@@ -1328,7 +1328,7 @@ namespace Valdano.Replication
                 ParseAssembly(assm);
             }
 
-            Logging.Add(String.Format("ReplicationManager is parsing assembly: {0}", assembly.ToString()), MessageLevel.Info);
+            Logging.Add(String.Format("ReplicationManager is parsing assembly: {0}", assembly.ToString()), MessageLevel.Informational);
             GuidAttribute[] attribs = (GuidAttribute[])assembly.GetCustomAttributes(typeof(GuidAttribute), false);
             ReplicationAssembly rAssembly = new ReplicationAssembly(new Guid(attribs[0].Value));
             foreach (Type t in assembly.GetTypes())
@@ -1369,7 +1369,7 @@ namespace Valdano.Replication
                 }
             }
 
-            Logging.Add(String.Format("{0} was successfully parsed", assembly), MessageLevel.Info);
+            Logging.Add(String.Format("{0} was successfully parsed", assembly), MessageLevel.Informational);
         }
 
         private static void baseitem_OnPropertyUpdate(object sender, PropertyUpdateEventArgs e)

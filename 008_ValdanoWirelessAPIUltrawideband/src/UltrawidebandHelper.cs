@@ -288,7 +288,7 @@ namespace Valdano.Wireless.API.Ultrawideband
                         {
                             if ((occupiedChannels & allPhyChannels) == allPhyChannels)
                             {
-                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', it's already been classified as occupied.", allPhyChannels), Log.MessageLevel.Info);
+                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', it's already been classified as occupied.", allPhyChannels), Log.MessageLevel.Informational);
                                 continue;
                             }
 
@@ -296,14 +296,14 @@ namespace Valdano.Wireless.API.Ultrawideband
 
                             if ((supportedBandGroups & phyChannelBandGroup) != phyChannelBandGroup)
                             {
-                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', because our host does not support band group '{1}'", allPhyChannels, phyChannelBandGroup), Log.MessageLevel.Info);
+                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', because our host does not support band group '{1}'", allPhyChannels, phyChannelBandGroup), Log.MessageLevel.Informational);
                                 continue;
                             }
                             // All other channels will be in our preferred band group, with the
                             // exception of the fallback scan below.
                             if (j == 0 && (prioritizedBandGroup & phyChannelBandGroup) != phyChannelBandGroup)
                             {
-                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', because the band group '{1}' is not prioritized.", allPhyChannels, phyChannelBandGroup), Log.MessageLevel.Info);
+                                Log.Logging.Add(string.Format("Skipping scanning of channel '{0}', because the band group '{1}' is not prioritized.", allPhyChannels, phyChannelBandGroup), Log.MessageLevel.Informational);
                                 continue;
                             }
                             phyChannel = allPhyChannels;

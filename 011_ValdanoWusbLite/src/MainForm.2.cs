@@ -963,7 +963,7 @@ namespace Valdano.WusbLite
             catch (Exception e)
             {
                 // A failure here only affects memory use, so it is logged at Info level.
-                Logging.Add(e.Message, MessageLevel.Info);                
+                Logging.Add(e.Message, MessageLevel.Informational);                
             }
         }
         /// <summary>

@@ -126,7 +126,7 @@ namespace Valdano.WusbLite
         		//to come through.  It should never come through in such a short time.
         if (_lastMessage.HasTimerElapsed(1000) == true){
           _lastMessage.StartTimer();
-          Logging.Add(String.Format("WusbManager has recieved the message {0} - Maximizing.", m.Msg), MessageLevel.Information);
+          Logging.Add(String.Format("WusbManager has recieved the message {0} - Maximizing.", m.Msg), MessageLevel.Informational);
           if (_started == true)
           {
             ApplicationForm.ShowAndRemoveSystemTray();
@@ -144,7 +144,7 @@ namespace Valdano.WusbLite
       }
       else if ((m.Msg == WM_QUERYENDSESSION) || (m.Msg == Program.CloseId))
       {
-        Logging.Add(String.Format("WusbManager has recieved the message {0} - Shutting down.", m.Msg), MessageLevel.Information);
+        Logging.Add(String.Format("WusbManager has recieved the message {0} - Shutting down.", m.Msg), MessageLevel.Informational);
 
         // Before startup finishes there is no form to shut down, so _killRequest makes the
         // constructor skip creating one.
@@ -163,7 +163,7 @@ namespace Valdano.WusbLite
       else if (m.Msg == Program.OpenTabMsgId)
       {
         // This message is not consumed, and it is ignored until startup has finished.
-        Logging.Add(String.Format("WusbManager has recieved the message {0} - Opening the Tab '{1}'.", m.Msg, m.WParam), MessageLevel.Information);
+        Logging.Add(String.Format("WusbManager has recieved the message {0} - Opening the Tab '{1}'.", m.Msg, m.WParam), MessageLevel.Informational);
 
         if (_started == true)
         {

@@ -136,13 +136,13 @@ namespace Valdano.WusbLite
 
       if (ShouldWeShowThisNotification(notType) == false)
       {
-        Logging.Add("NotificationHandler.AddNotification: Not displaying notification", MessageLevel.Information);
+        Logging.Add("NotificationHandler.AddNotification: Not displaying notification", MessageLevel.Informational);
         return;
       }
 
       try
       {
-        Logging.Add(String.Format("NotificationHandler.AddNotification: {0}", tipText), MessageLevel.Information);
+        Logging.Add(String.Format("NotificationHandler.AddNotification: {0}", tipText), MessageLevel.Informational);
         
         // This is read once, because the cycle thread can clear CurrentNotification at any moment.
         Notification curNot = CurrentNotification;
@@ -157,7 +157,7 @@ namespace Valdano.WusbLite
             {
               if (tag.Equals(not.Tag))
               {
-                Logging.Add(String.Format("NotificationHandler.AddNotification: Removing 'old' notification: {0}", not.Title), MessageLevel.Information);
+                Logging.Add(String.Format("NotificationHandler.AddNotification: Removing 'old' notification: {0}", not.Title), MessageLevel.Informational);
                 NotificationQueue.Remove(not);
                 not.Dispose();
               }
@@ -169,7 +169,7 @@ namespace Valdano.WusbLite
 
         if ((tag != null) && (curNot != null) && (tag.Equals(curNot.Tag)))
         {
-          Logging.Add("NotificationHandler.AddNotification: Active notification will be killed - because incoming notification is more recent", MessageLevel.Information);
+          Logging.Add("NotificationHandler.AddNotification: Active notification will be killed - because incoming notification is more recent", MessageLevel.Informational);
           NotificationComplete.Set();
         }
 
@@ -204,7 +204,7 @@ namespace Valdano.WusbLite
             {
               if (Convert.ToInt32(val) == 1)
               {
-                Logging.Add("NotificationHandler.ValidateMicrosoftsBaloonTipSettings: EnableBalloonTips is enabled.", MessageLevel.Information);
+                Logging.Add("NotificationHandler.ValidateMicrosoftsBaloonTipSettings: EnableBalloonTips is enabled.", MessageLevel.Informational);
               }
               else
               {
@@ -218,7 +218,7 @@ namespace Valdano.WusbLite
           }
           else
           {
-            Logging.Add("NotificationHandler.ValidateMicrosoftsBaloonTipSettings: EnableBalloonTips key is not present", MessageLevel.Information);
+            Logging.Add("NotificationHandler.ValidateMicrosoftsBaloonTipSettings: EnableBalloonTips key is not present", MessageLevel.Informational);
           }
 
           key.Close();
@@ -262,7 +262,7 @@ namespace Valdano.WusbLite
       {
         NotificationThreadExitEvent.Reset();
 
-        Logging.Add("NotificationHandler.NotificationCycle: Starting...", MessageLevel.Information);
+        Logging.Add("NotificationHandler.NotificationCycle: Starting...", MessageLevel.Informational);
         UnregisterWaitWithThreadPool();
 
         while ((Started == true) && (NotificationQueue.Count > 0))
@@ -277,7 +277,7 @@ namespace Valdano.WusbLite
             NotificationQueue.RemoveAt(0);
           }
 
-          Logging.Add(String.Format("NotificationHandler.NotificationCycle: Dequeue'd notification: {0}", curNotification.Tip), MessageLevel.Information);
+          Logging.Add(String.Format("NotificationHandler.NotificationCycle: Dequeue'd notification: {0}", curNotification.Tip), MessageLevel.Informational);
 
           // While a screensaver runs, notifications are dropped, not kept for later.
           if (User32.IsScreenSaverRunning == false)
@@ -346,7 +346,7 @@ namespace Valdano.WusbLite
           }
           else
           {
-            Logging.Add("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active", MessageLevel.Information);
+            Logging.Add("NotificationHandler.NotificationCycle: Skipping notification, because a screensaver is active", MessageLevel.Informational);
           }
         }
       }
@@ -356,7 +356,7 @@ namespace Valdano.WusbLite
       }
       finally
       {
-        Logging.Add("NotificationHandler.NotificationCycle: Stopping...", MessageLevel.Information);
+        Logging.Add("NotificationHandler.NotificationCycle: Stopping...", MessageLevel.Informational);
         // This runs even after an exception. Re-registering is a no-op once Stop has cleared
         // Started, and setting the exit event releases Stop.
         RegisterWaitWithThreadPool();
@@ -500,7 +500,7 @@ namespace Valdano.WusbLite
 
       try
       {
-        Logging.Add("MainNotifyIcon_BalloonTipShown", MessageLevel.Information);
+        Logging.Add("MainNotifyIcon_BalloonTipShown", MessageLevel.Informational);
         NotificationShownEvent.Set();
       }
       catch (Exception x)
@@ -516,7 +516,7 @@ namespace Valdano.WusbLite
 
       try
       {
-        Logging.Add("MainNotifyIcon_BalloonTipClosed", MessageLevel.Information);
+        Logging.Add("MainNotifyIcon_BalloonTipClosed", MessageLevel.Informational);
         NotificationComplete.Set();
       }
       catch (Exception x)
@@ -538,7 +538,7 @@ namespace Valdano.WusbLite
 
       try 
       {
-        Logging.Add("MainNotifyIcon_BalloonTipClicked", MessageLevel.Information);
+        Logging.Add("MainNotifyIcon_BalloonTipClicked", MessageLevel.Informational);
         
         if (curNot != null)
           curNot.NotificationClicked();

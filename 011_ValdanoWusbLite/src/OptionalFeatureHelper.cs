@@ -52,8 +52,8 @@ namespace Valdano.WusbLite
           SupportedFeatures = attrib.SupportedFeatures;
         }
 
-        Logging.Add(String.Format("OptionalFeatureHeler.IsFeatureSupported: CurrentVendor    : {0}", CurrentVendor), MessageLevel.Information);
-        Logging.Add(String.Format("OptionalFeatureHeler.IsFeatureSupported: SupportedFeatures: {0}", SupportedFeatures), MessageLevel.Information);
+        Logging.Add(String.Format("OptionalFeatureHeler.IsFeatureSupported: CurrentVendor    : {0}", CurrentVendor), MessageLevel.Informational);
+        Logging.Add(String.Format("OptionalFeatureHeler.IsFeatureSupported: SupportedFeatures: {0}", SupportedFeatures), MessageLevel.Informational);
       }
       catch (Exception x)
       {

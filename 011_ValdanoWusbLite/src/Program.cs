@@ -74,7 +74,7 @@ namespace Valdano.WusbLite
           // and to the debugger.
           if (File.Exists(Application.StartupPath + "\\LOG"))
           {
-            Logging.MinimumMessageLevel = MessageLevel.Information;
+            Logging.MinimumMessageLevel = MessageLevel.Informational;
             Logging.LogFileName = Application.StartupPath + "\\LOG";
             Logging.WriteToFile = true;
             Logging.WriteToDebugger = true;

@@ -125,7 +125,7 @@ namespace Valdano.Utility.WindowsAPI
             // buffer length.
             uint pOutBufLen = (uint)Marshal.SizeOf(typeof(IP_INTERFACE_INFO));
             result = GetInterfaceInfo(ref pAdaptInfo, out pOutBufLen);
-            if (result == Win32ErrorCodes.NO_ERROR)
+            if (result == Win32ErrorCodes.ERROR_SUCCESS)
             {
                 // Preset so that finding no matching adapter ends in the failure branch and is
                 // logged.
@@ -151,7 +151,7 @@ namespace Valdano.Utility.WindowsAPI
 
             // Any failure, including a failed interface query, is logged as critical and returns
             // false rather than throwing.
-            if (result == Win32ErrorCodes.NO_ERROR)
+            if (result == Win32ErrorCodes.ERROR_SUCCESS)
             {
                 return true;
             }
@@ -194,7 +194,7 @@ namespace Valdano.Utility.WindowsAPI
                     }
                     else
                     {
-                        if (lReturn == Win32ErrorCodes.NO_ERROR)
+                        if (lReturn == Win32ErrorCodes.ERROR_SUCCESS)
                         {
                             break;
                         }
@@ -207,7 +207,7 @@ namespace Valdano.Utility.WindowsAPI
                     }
                 }
                 
-                if (lReturn == Win32ErrorCodes.NO_ERROR)
+                if (lReturn == Win32ErrorCodes.ERROR_SUCCESS)
                 {
                     ptr = ptrBase;
                     // GetAdaptersInfo links the records by pNextAdapterInfo inside the same

@@ -101,7 +101,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 // Reserved is explicitly zeroed before the structure is sent.
                 bootSelect.Reserved = 0;
 
-                Log.Logging.Add("Waiting to send BootSelect Parameters...", MessageLevel.Info);
+                Log.Logging.Add("Waiting to send BootSelect Parameters...", MessageLevel.Informational);
 
                 Log.Logging.Add(string.Format("BootSelect : {0}", bootImg), MessageLevel.Debug);
                 Log.Logging.Add(string.Format("MacAddress : {0}", macAddr), MessageLevel.Debug);
@@ -110,7 +110,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                 if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
                 {
-                    Log.Logging.Add("Waiting to send BootSelect Parameters... Completed", MessageLevel.Info);
+                    Log.Logging.Add("Waiting to send BootSelect Parameters... Completed", MessageLevel.Informational);
                     return true;
                 }
                 else
@@ -140,14 +140,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // device holds.
             palParams.GroupKey = WusbRadioId.Create();
 
-            Log.Logging.Add("Waiting to set PAL Parameters...", MessageLevel.Info);
+            Log.Logging.Add("Waiting to set PAL Parameters...", MessageLevel.Informational);
             Log.Logging.Add(string.Format("CHID : {0}", CHID), MessageLevel.Debug);
 
             NativeMethods.NativeMethodError err = SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PAL_PARAMETERS, palParams);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set PAL Parameters... Completed", MessageLevel.Info);
+                Log.Logging.Add("Waiting to set PAL Parameters... Completed", MessageLevel.Informational);
                 return true;
             }
             else
@@ -159,11 +159,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
         internal bool GetPalParameters(ref WUSBHOSTPAL_PARAMETERS palParams)
         {
-            Log.Logging.Add("Waiting to get PAL Parameters...", MessageLevel.Info);
+            Log.Logging.Add("Waiting to get PAL Parameters...", MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand<WUSBHOSTPAL_PARAMETERS>(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_PARAMETERS, ref palParams);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to get PAL Parameters.. Completed", MessageLevel.Info);
+                Log.Logging.Add("Waiting to get PAL Parameters.. Completed", MessageLevel.Informational);
                 Log.Logging.Add(string.Format("CHID   : {0}", palParams.CHID), MessageLevel.Debug);
                 return true;
             }
@@ -200,7 +200,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             NativeMethods.NativeMethodError err;
 
-            Log.Logging.Add("WirelessUSBPAL.GetPrepairedList: Starting...", MessageLevel.Info);
+            Log.Logging.Add("WirelessUSBPAL.GetPrepairedList: Starting...", MessageLevel.Informational);
 
             // Get Prepaired list (array)
 
@@ -208,7 +208,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add(string.Format("WirelessUSBPAL.GetPrepairedList: Pre-Paired Entry Count: {0}", prePairInfo.ListCount), MessageLevel.Info);
+                Log.Logging.Add(string.Format("WirelessUSBPAL.GetPrepairedList: Pre-Paired Entry Count: {0}", prePairInfo.ListCount), MessageLevel.Informational);
                 // The list query is only sent when the information query reports at least one
                 // entry. A zero count skips the second command and returns an empty list.
                 if (prePairInfo.ListCount.ToUInt32() > 0)
@@ -224,8 +224,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         // calls, the list response wins.
                         for (int x = 0; x < prePairInfo2.listCount.ToUInt32(); x++)
                         {
-                            Log.Logging.Add("WirelessUSBPAL.GetPrepairedList: Prepaired Entry", MessageLevel.Info);
-                            Log.Logging.Add(string.Format("CDID: {0}", prePairInfo2.entries[x].cdid), MessageLevel.Info);
+                            Log.Logging.Add("WirelessUSBPAL.GetPrepairedList: Prepaired Entry", MessageLevel.Informational);
+                            Log.Logging.Add(string.Format("CDID: {0}", prePairInfo2.entries[x].cdid), MessageLevel.Informational);
                             cdidList.Add(prePairInfo2.entries[x]);
                         }
                     }
@@ -251,18 +251,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // A null payload is passed, so this command carries no input data.
             object tmp = null;
 
-            Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: Starting..."), MessageLevel.Info);
+            Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: Starting..."), MessageLevel.Informational);
             // This clears every pre-paired entry at once. There is no per-entry removal here.
             err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_CLEAR_PREPAIR_EERPROM, tmp);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: Completed."), MessageLevel.Info);
+                Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: Completed."), MessageLevel.Informational);
                 return true;
             }
             else
             {
-                Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: FAILED."), MessageLevel.Info);
+                Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: FAILED."), MessageLevel.Informational);
                 return false;
             }
         }
@@ -275,14 +275,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             arg.cdid = cdid;
             arg.ck = ck;
 
-            Log.Logging.Add(string.Format("WirelessUSBPAL.AddPrePairedEntry: Cdid: {0}", arg.cdid), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("WirelessUSBPAL.AddPrePairedEntry: Cdid: {0}", arg.cdid), Log.MessageLevel.Informational);
 
             // Each call adds a single CDID and CK pair. Only the CDID is logged, never the key.
             err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_PREPAIRED_CDID_CK_EERPROM, arg);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add(string.Format("WirelessUSBPAL.AddPrePairedEntry: Success."), Log.MessageLevel.Info);
+                Log.Logging.Add(string.Format("WirelessUSBPAL.AddPrePairedEntry: Success."), Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -349,12 +349,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // entry, defaultMaxPacketSize is used instead, and the same wrap applies to it.
             work.MaxPacketSizeOverride = (ushort)UrcHelper.GetUIntValueFromRegistry(RegistryDevicePath, VID, PID, REV, UrcHelper.MaxPacketSizeOverride, defaultMaxPacketSize);
 
-            Log.Logging.Add("IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS starting...", MessageLevel.Info);
-            Log.Logging.Add(string.Format("WorkaroundFlags      : {0}", work.WorkaroundFlags), Log.MessageLevel.Info);
-            Log.Logging.Add(string.Format("WorkaroundFlags2     : {0}", work.WorkaroundFlags2), Log.MessageLevel.Info);
-            Log.Logging.Add(string.Format("WorkaroundFlags3     : {0}", work.WorkaroundFlags3), Log.MessageLevel.Info);
-            Log.Logging.Add(string.Format("WorkaroundFlags4     : {0}", work.WorkaroundFlags4), Log.MessageLevel.Info);
-            Log.Logging.Add(string.Format("MaxPacketSizeOverride: {0}", work.MaxPacketSizeOverride), Log.MessageLevel.Info);
+            Log.Logging.Add("IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS starting...", MessageLevel.Informational);
+            Log.Logging.Add(string.Format("WorkaroundFlags      : {0}", work.WorkaroundFlags), Log.MessageLevel.Informational);
+            Log.Logging.Add(string.Format("WorkaroundFlags2     : {0}", work.WorkaroundFlags2), Log.MessageLevel.Informational);
+            Log.Logging.Add(string.Format("WorkaroundFlags3     : {0}", work.WorkaroundFlags3), Log.MessageLevel.Informational);
+            Log.Logging.Add(string.Format("WorkaroundFlags4     : {0}", work.WorkaroundFlags4), Log.MessageLevel.Informational);
+            Log.Logging.Add(string.Format("MaxPacketSizeOverride: {0}", work.MaxPacketSizeOverride), Log.MessageLevel.Informational);
 
             if (SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS, work) == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
@@ -381,12 +381,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // authentication otherwise.
             deviceData.Flags = (performAssociation ? WUSBHostPALDeviceConnectionData_t.DeviceConnectionDataFlag.PerformAssociation : WUSBHostPALDeviceConnectionData_t.DeviceConnectionDataFlag.PerformAuthentication);
 
-            Log.Logging.Add(string.Format("Waiting to Set Device Information: {0}...", cdid), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("Waiting to Set Device Information: {0}...", cdid), Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_CONNECTION_DATA, deviceData);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to Set Device Information... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to Set Device Information... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -408,15 +408,15 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             securityData.CDID = CDID;
             securityData.CK = CK;
 
-            Log.Logging.Add("Waiting to set security data...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to set security data...", Log.MessageLevel.Informational);
             // Only the CDID is logged, never the CK.
-            Log.Logging.Add(string.Format("CDID   : {0}", CDID), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("CDID   : {0}", CDID), Log.MessageLevel.Informational);
 
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_SECURITY_DATA, securityData);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set security data... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to set security data... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -446,14 +446,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 return false;
             }
 
-            Log.Logging.Add("Waiting to delete security data...", Log.MessageLevel.Info);
-            Log.Logging.Add(string.Format("CDID: {0}...", CDID), Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to delete security data...", Log.MessageLevel.Informational);
+            Log.Logging.Add(string.Format("CDID: {0}...", CDID), Log.MessageLevel.Informational);
 
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DELETE_SECURITY_DATA, deleteSecurityData);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to delete security data. Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to delete security data. Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -467,12 +467,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             WUSBHOSTPAL_ASSOCIATIONMODE associationModeConstruct = new WUSBHOSTPAL_ASSOCIATIONMODE(associationMode);
 
-            Log.Logging.Add(string.Format("Waiting to set AssociationMode: {0}...", associationMode), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("Waiting to set AssociationMode: {0}...", associationMode), Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_ASSOCIATION_MODE, associationModeConstruct);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set AssociationMode. Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to set AssociationMode. Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -486,11 +486,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             WUSBHOSTPAL_ASSOCIATIONMODE associationModeConstruct = new WUSBHOSTPAL_ASSOCIATIONMODE();
 
-            Log.Logging.Add("Waiting to get AssociationMode...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to get AssociationMode...", Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand<WUSBHOSTPAL_ASSOCIATIONMODE>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_ASSOCIATION_MODE, ref associationModeConstruct);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add(string.Format("Waiting to get AssociationMode: {0}... Completed", associationModeConstruct.AssociationMode), Log.MessageLevel.Info);
+                Log.Logging.Add(string.Format("Waiting to get AssociationMode: {0}... Completed", associationModeConstruct.AssociationMode), Log.MessageLevel.Informational);
                 // The caller's value is only overwritten when the query succeeds. On failure it
                 // keeps whatever it held before the call.
                 associationMode = associationModeConstruct.AssociationMode;
@@ -518,7 +518,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // useTestVector flag is passed through unchanged.
             numericAssociationRequestData.RandomNumber.Initialize(useTestVector);
 
-            Log.Logging.Add("Waiting to set Numeric Association Request...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to set Numeric Association Request...", Log.MessageLevel.Informational);
             Log.Logging.Add(string.Format("HostFriendlyName       : {0}", friendlyname), Log.MessageLevel.Debug);
             Log.Logging.Add(string.Format("Name Length            : {0}", numericAssociationRequestData.HostFriendlyNameLength), Log.MessageLevel.Debug);
             Log.Logging.Add(string.Format("Random Number          : {0}", numericAssociationRequestData.RandomNumber.ToString()), Log.MessageLevel.Debug);
@@ -530,7 +530,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_REQUEST_DATA, numericAssociationRequestData.GetBytes());
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -547,12 +547,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             numericAssociationResultData.DeviceAddress = devAddress;
             numericAssociationResultData.Status = status;
 
-            Log.Logging.Add("Waiting to set Numeric Association Request...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to set Numeric Association Request...", Log.MessageLevel.Informational);
 
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_RESULT_DATA, numericAssociationResultData);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -576,12 +576,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // would not reach the device.
             ptrHostCommand = numericAssociationResultPinData.ToBytes;
 
-            Log.Logging.Add("Waiting to set Pin Association Result...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to set Pin Association Result...", Log.MessageLevel.Informational);
 
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_PIN_REQUEST_DATA, ptrHostCommand);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to set Pin Association Result... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to set Pin Association Result... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -597,11 +597,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             {
                 WUSBHostPALQueryNumberConnectedDevicesData_t numberConnectedDevicesData = new WUSBHostPALQueryNumberConnectedDevicesData_t();
 
-                Log.Logging.Add("Waiting to query number of connected devices...", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to query number of connected devices...", Log.MessageLevel.Informational);
                 NativeMethods.NativeMethodError err = SendCommand<WUSBHostPALQueryNumberConnectedDevicesData_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_NUMBER_CONNECTED_DEVICES, ref numberConnectedDevicesData);
                 if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
                 {
-                    Log.Logging.Add(string.Format("Waiting to query number of connected devices: {0}... Completed", numberConnectedDevicesData.NumberConnectedDevices), Log.MessageLevel.Info);
+                    Log.Logging.Add(string.Format("Waiting to query number of connected devices: {0}... Completed", numberConnectedDevicesData.NumberConnectedDevices), Log.MessageLevel.Informational);
                 }
                 else
                 {
@@ -619,7 +619,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             WUSBHostPALQueryExtraDeviceInformation_t queryPort = new WUSBHostPALQueryExtraDeviceInformation_t();
             WUSBHostPALQueryExtraDeviceInformationData_t queryResult = new WUSBHostPALQueryExtraDeviceInformationData_t();
 
-            Log.Logging.Add("Waiting to IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_PORT_INFORMATION...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_PORT_INFORMATION...", Log.MessageLevel.Informational);
             queryPort.DeviceAddress = usbDeviceAddress;
             // This overload sends queryPort as input and receives the answer in queryResult, so
             // the request and reply use different structure types.
@@ -635,7 +635,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 Log.Logging.Add("IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_PORT_INFORMATION FAILED!", Log.MessageLevel.Warning);
             }
 
-            Log.Logging.Add("IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_PORT_INFORMATION completed.", Log.MessageLevel.Info);
+            Log.Logging.Add("IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_PORT_INFORMATION completed.", Log.MessageLevel.Informational);
             return false;
         }
 
@@ -650,11 +650,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // success always yields an array, possibly empty.
             connectedDevices = null;
 
-            Log.Logging.Add("Waiting to query connected device list...", Log.MessageLevel.Info);
+            Log.Logging.Add("Waiting to query connected device list...", Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = this.SendCommand<WUSBHostPALQueryConnectedDeviceList_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_CONNECTED_DEVICE_LIST, ref connectedDeviceList);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add(string.Format("Waiting to query connected device list... Completed: {0} device connected", connectedDeviceList.TotalNumberConnectedDevices), Log.MessageLevel.Info);
+                Log.Logging.Add(string.Format("Waiting to query connected device list... Completed: {0} device connected", connectedDeviceList.TotalNumberConnectedDevices), Log.MessageLevel.Informational);
                 // The array is sized from DevicesAddressListCount, not from
                 // TotalNumberConnectedDevices, which is only logged. With a count of zero the
                 // caller gets an empty array, not null, and the method still returns true.
@@ -691,11 +691,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             hostConnect.MacAddresses[1] = macAddress2;
             hostConnect.HostConnectEnabled = hostConnectEnabled;
 
-            Log.Logging.Add(string.Format("WirelessUSBPAL.ConnectToMe: {0} & {1} : {2}", macAddress1, macAddress2, hostConnectEnabled), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("WirelessUSBPAL.ConnectToMe: {0} & {1} : {2}", macAddress1, macAddress2, hostConnectEnabled), Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_WUSB_HOST_CONNECT, hostConnect);
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("WirelessUSBPAL.ConnectToMe: Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("WirelessUSBPAL.ConnectToMe: Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -717,12 +717,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // The disconnect reason is always sent as 0.
             disconnectDevice.Reason = 0;
 
-            Log.Logging.Add(string.Format("Waiting to send Disconect Device: {0}...", devAddress), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("Waiting to send Disconect Device: {0}...", devAddress), Log.MessageLevel.Informational);
             NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DISCONNECT_DEVICE, disconnectDevice);
 
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
-                Log.Logging.Add("Waiting to send Disconect Device... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add("Waiting to send Disconect Device... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else
@@ -741,7 +741,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // Make Query Data Structure
             requestDevieInformation.DeviceAddress = devAddress;
 
-            Log.Logging.Add(string.Format("Waiting to query device information: {0}...", devAddress), Log.MessageLevel.Info);
+            Log.Logging.Add(string.Format("Waiting to query device information: {0}...", devAddress), Log.MessageLevel.Informational);
 
             // The request carries only the address. The driver fills result in place, and it is
             // logged only when the command succeeds.
@@ -749,10 +749,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
             {
 
-                Log.Logging.Add(string.Format("CDID          : {0}", result.CDID), Log.MessageLevel.Info);
-                Log.Logging.Add(string.Format("DeviceAddress : {0}", result.DeviceAddress), Log.MessageLevel.Info);
-                Log.Logging.Add(string.Format("LinkQuality   : {0}", result.LinkQuality), Log.MessageLevel.Info);
-                Log.Logging.Add("Waiting to query device information... Completed", Log.MessageLevel.Info);
+                Log.Logging.Add(string.Format("CDID          : {0}", result.CDID), Log.MessageLevel.Informational);
+                Log.Logging.Add(string.Format("DeviceAddress : {0}", result.DeviceAddress), Log.MessageLevel.Informational);
+                Log.Logging.Add(string.Format("LinkQuality   : {0}", result.LinkQuality), Log.MessageLevel.Informational);
+                Log.Logging.Add("Waiting to query device information... Completed", Log.MessageLevel.Informational);
                 return true;
             }
             else

@@ -441,7 +441,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     //Ignore this if we just disconnected
                     if (_disconnectTime.HasTimerElapsed(WirelessUsbRemoteRadioServer.TimerDueTimeMs) == false)
                     {
-                        Logging.Add("WirelessUsbRemoteRadioServer.IndicateConnectable: Ignoring - device recently disconnected", MessageLevel.Info);
+                        Logging.Add("WirelessUsbRemoteRadioServer.IndicateConnectable: Ignoring - device recently disconnected", MessageLevel.Informational);
                         return;
                     }
 
@@ -462,7 +462,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateConnecting: {0}", this.Name), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateConnecting: {0}", this.Name), MessageLevel.Informational);
                 lock (_stateLock)
                 {
                     ParentAdapterProtocol = parent;
@@ -482,7 +482,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateFailedConnectionAttempt: {0}", this.Name), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateFailedConnectionAttempt: {0}", this.Name), MessageLevel.Informational);
                 WirelessUsbError = WirelessUsbRemoteRadioError.IndicationFailedConnectionAttempt;
                 // The failed-attempt error is shown for 6 s and then cleared by
                 // ClearErrorTimerCallback.
@@ -499,7 +499,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             bool indicated = true;
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateAuthenticationFailed: {0}", this.Name), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateAuthenticationFailed: {0}", this.Name), MessageLevel.Informational);
                 // An authenticated but unsecured device that is not connected is offered as
                 // connectable again instead of being reported as a failure.
                 if (this.AuthenticationState == WirelessRadioAuthentication.Authenticated
@@ -552,7 +552,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.AddCompoundChild: {0} : {1}", cc.CDID, devAddr), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.AddCompoundChild: {0} : {1}", cc.CDID, devAddr), MessageLevel.Informational);
                 if (!cc.CDID.IsEmpty)
                 {
                     // Inside this branch the CDID is known to be non-empty, so this always sets
@@ -672,7 +672,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 // at least one of the five values counts. Example: stored values 10, 14, 8, -1, -1
                 // give x = 32 / 3 = 10 (integer division), which reads as Moderate.
                 x /= n;
-                Logging.Add(string.Format("LQI: {0}, RSSI: {1}, AVG LQI: {2}", lqi, rssi, x), MessageLevel.Info);
+                Logging.Add(string.Format("LQI: {0}, RSSI: {1}, AVG LQI: {2}", lqi, rssi, x), MessageLevel.Informational);
 
                 // Thresholds on the averaged LQI: 12 and above is Strong, 7 to 11 is Moderate, and
                 // below 7 is Weak.
@@ -700,7 +700,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 {
                     FirmwareVersion = DwaDevice.FirmwareVersionString;
                     MCUFirmwareVersion = DwaDevice.MCUFirmwareVersionString;
-                    Logging.Add(string.Format("Dwa device was linked to this Wireless USB Device: {0}", Name), MessageLevel.Info);
+                    Logging.Add(string.Format("Dwa device was linked to this Wireless USB Device: {0}", Name), MessageLevel.Informational);
                 }
                 else
                 {
@@ -874,7 +874,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 {
                     if (this.CompoundConnectionInUse)
                         connectionCount++;
-                    Logging.Add(string.Format("WirelessUsbRemoteRadioServer.SetNotConnected: {0} : {1}", Name, _numberConnections), MessageLevel.Info);
+                    Logging.Add(string.Format("WirelessUsbRemoteRadioServer.SetNotConnected: {0} : {1}", Name, _numberConnections), MessageLevel.Informational);
                     // The decrement runs only while the count is positive. Reaching zero tears
                     // down the device bindings; a nonzero result only adjusts the state.
                     if (_numberConnections > 0 && Interlocked.Decrement(ref _numberConnections) == 0)
@@ -960,7 +960,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     case UsbErrorState.NoError:
                         if (LastError != WirelessRadioErrorState.NoError)
                         {
-                            Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Clearing '{0}' error state", this.Name), MessageLevel.Info);
+                            Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Clearing '{0}' error state", this.Name), MessageLevel.Informational);
                             LastError = WirelessRadioErrorState.NoError;
                         }
                         break;
@@ -974,7 +974,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         LastError = WirelessRadioErrorState.WINUSBDriverTransactionOrRequestError;
                         break;
                     default:
-                        Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Uhandled error state: '{0}'", error), MessageLevel.Info);
+                        Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Uhandled error state: '{0}'", error), MessageLevel.Informational);
                         break;
                 }
             }
@@ -1032,14 +1032,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             {
                 if (AuthenticationState == WirelessRadioAuthentication.Authenticated)
                 {
-                    Logging.Add(string.Format("WirelessUsbDeviceServer.Authenticate: {0} is already authenticated.", Name), MessageLevel.Info);
+                    Logging.Add(string.Format("WirelessUsbDeviceServer.Authenticate: {0} is already authenticated.", Name), MessageLevel.Informational);
 
                     // When a different CDID replaces the stored one, the stale cache entry is
                     // removed first.
                     if (!ConnectionContext.CDID.IsEmpty && ConnectionContext.CDID != cc.CDID)
                     {
                         Logging.Add(string.Format("WirelessUsbDeviceServer.Authenticate: {0} is being deleted, since we're changing the CDID to {1}.",
-                            ConnectionContext.CDID, cc.CDID), MessageLevel.Info);
+                            ConnectionContext.CDID, cc.CDID), MessageLevel.Informational);
                         GlobalConnectionContextCache.Delete(ConnectionContext.CDID);
                     }
                 }
@@ -1101,7 +1101,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.UnAuthenticate: {0}", ConnectionContext.CDID), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.UnAuthenticate: {0}", ConnectionContext.CDID), MessageLevel.Informational);
                 
                 if (ConnectionState == WirelessProtocolConnectionState.Connected)
                 {
@@ -1130,7 +1130,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.ConnectToMe: {0}", Name), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteRadioServer.ConnectToMe: {0}", Name), MessageLevel.Informational);
                 // This only logs. The request is still forwarded to the parent even when the
                 // device is not Disconnected.
                 if (ConnectionState != WirelessProtocolConnectionState.Disconnected)
@@ -1221,7 +1221,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 if (currentState == WirelessProtocolConnectionState.Connected
                     || currentState == WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                 {
-                    Logging.Add(string.Format("Wireless USB Device [{0}] is being disconnected", this.Name), MessageLevel.Info);
+                    Logging.Add(string.Format("Wireless USB Device [{0}] is being disconnected", this.Name), MessageLevel.Informational);
                     if (parent != null)
                     {
                         // The state goes to Disconnecting before the parent call. On failure the
@@ -1490,11 +1490,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             if (_alreadyDisposed)
                 return;
 
-            Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_MonitorEvent", MessageLevel.Info);
+            Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_MonitorEvent", MessageLevel.Informational);
             try
             {
                 WirelessUSBPALMonitorEventArgs a = args as WirelessUSBPALMonitorEventArgs;
-                Logging.Add(string.Format("Dwa Monitor Event: {0}", a.ArgsHeader.EventType), MessageLevel.Info);
+                Logging.Add(string.Format("Dwa Monitor Event: {0}", a.ArgsHeader.EventType), MessageLevel.Informational);
                 switch ((WusbPalMonitorEventCode)a.ArgsHeader.EventType)
                 {
                     case WusbPalMonitorEventCode.WUSB_HOST_PAL_EVENT_TYPE_DEVICE_CONNECTION_STATUS:
@@ -1522,7 +1522,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 return;
             try
             {
-                Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_ClosedEvent", MessageLevel.Info);
+                Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_ClosedEvent", MessageLevel.Informational);
             }
             catch (Exception ex)
             {
@@ -1542,7 +1542,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 return;
             try
             {
-                Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_CompletelyClosed", MessageLevel.Info);
+                Logging.Add("WirelessUsbRemoteDeviceServer._dwaDevice_CompletelyClosed", MessageLevel.Informational);
                 // Through the setter, this disposes the closed device again before releasing it.
                 DwaDevice = null;
             }
@@ -1558,12 +1558,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             WirelessProtocolConnectionState state1;
             try
             {
-                Logging.Add(string.Format("WirelessUsbRemoteDeviceServer.ClearConnectingTimerCallback: {0}", Name), MessageLevel.Info);
+                Logging.Add(string.Format("WirelessUsbRemoteDeviceServer.ClearConnectingTimerCallback: {0}", Name), MessageLevel.Informational);
                 lock (_stateLock)
                 {
                     state1 = ConnectionState;
 
-                    Logging.Add(string.Format("WirelessUsbRemoteDeviceServer.ClearConnectingTimerCallback: {0}", state1), MessageLevel.Info);
+                    Logging.Add(string.Format("WirelessUsbRemoteDeviceServer.ClearConnectingTimerCallback: {0}", state1), MessageLevel.Informational);
                     // Acts only if the attempt is still Connecting after the 30 s timeout.
                     if (state1 == WirelessProtocolConnectionState.Connecting)
                     {
@@ -1780,7 +1780,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             AccurateTimer timer = new AccurateTimer();
             try
             {
-                Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Starting...", MessageLevel.Info);
+                Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Starting...", MessageLevel.Informational);
                 if (ConnectionState == WirelessProtocolConnectionState.ReadyForFirmwareUpdate)
                 {
                     if (_cbafDevice != null)
@@ -1789,13 +1789,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         // loop then waits up to 60 s, polling every 10 ms.
                         _cbafDevice.ForceDFUDetach();
                     }
-                    Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Waiting on Admin Device...", MessageLevel.Info);
+                    Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Waiting on Admin Device...", MessageLevel.Informational);
                     timer.StartTimer();
                     while ((_adminDevice == null || _adminDevice.IsOpen == false))
                     {
                         if (timer.HasTimerElapsed(60000))
                         {
-                            Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Admin device took too long, stopping...", MessageLevel.Info);
+                            Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Admin device took too long, stopping...", MessageLevel.Informational);
                             break;
                         }
                         Thread.Sleep(10);
@@ -1859,10 +1859,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             // The exception is logged below.
                             if (_firmwarePrepThreadEnabled == false)
                                 throw (new Exception("FirmwarePrepareThread has been killed"));
-                            Logging.Add("FlashPrepareDevice: Waiting on device to connect wirelessly...", MessageLevel.Info);
+                            Logging.Add("FlashPrepareDevice: Waiting on device to connect wirelessly...", MessageLevel.Informational);
                             if (timer.HasTimerElapsed(10000))
                             {
-                                Logging.Add("FlashPrepareDevice: Timed out waiting on device to connect.", MessageLevel.Info);
+                                Logging.Add("FlashPrepareDevice: Timed out waiting on device to connect.", MessageLevel.Informational);
                                 break;
                             }
                             Thread.Sleep(50);
@@ -1881,16 +1881,16 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             //if Device is Default Device, disable this check because we will run into loop trying to DFU Authenticate it.
                             if (IsDefault == false && ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel && ConnectionState == WirelessProtocolConnectionState.Disconnected)
                             {
-                                Logging.Add("FlashPrepareDevice: Issuing quick link request on Quick Link device", MessageLevel.Info);
+                                Logging.Add("FlashPrepareDevice: Issuing quick link request on Quick Link device", MessageLevel.Informational);
                                 if (ConnectToMe() == false)
                                 {
                                     Logging.Add("FlashPrepareDevice: QuickLink Request failed!", MessageLevel.Error);
                                 }
                             }
-                            Logging.Add("FlashPrepareDevice: Waiting on ADMIN device to connect wirelessly...", MessageLevel.Info);
+                            Logging.Add("FlashPrepareDevice: Waiting on ADMIN device to connect wirelessly...", MessageLevel.Informational);
                             if (timer.HasTimerElapsed(25000))
                             {
-                                Logging.Add("FlashPrepareDevice: Timed out waiting on ADMIN device to connect.", MessageLevel.Info);
+                                Logging.Add("FlashPrepareDevice: Timed out waiting on ADMIN device to connect.", MessageLevel.Informational);
                                 break;
                             }
                             Thread.Sleep(50);
@@ -1898,7 +1898,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                         if (_adminDevice != null && _adminDevice.IsOpen)
                         {
-                            Logging.Add("FlashPrepareDevice: Admin device has arrived.", MessageLevel.Info);
+                            Logging.Add("FlashPrepareDevice: Admin device has arrived.", MessageLevel.Informational);
                             // The boot selection is returned to product firmware so that the next
                             // power cycle leaves admin mode.
                             _prepFirmwareParent.BootSelect(MacAddress.Empty,WUSBHostPALDeviceBootSelect_t.BootSelectImage.ProductFirmware, false, false);
@@ -1931,7 +1931,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             FirmwareFlashWrapperServer wrapper = null;
             try
             {
-                Logging.Add("WirelessUsbDeviceServer.FlashDevice: Starting...", MessageLevel.Info);
+                Logging.Add("WirelessUsbDeviceServer.FlashDevice: Starting...", MessageLevel.Informational);
                 if (CanFlashFirmware)
                 {
                     // A wrapper is built only when the admin driver is open. Otherwise the method
@@ -1943,7 +1943,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 }
                 else
                 {
-                    Logging.Add("WirelessUsbDeviceServer.FlashDevice: Device is not connected via cable...", MessageLevel.Info);
+                    Logging.Add("WirelessUsbDeviceServer.FlashDevice: Device is not connected via cable...", MessageLevel.Informational);
                 }
 
             }

@@ -55,7 +55,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             if (cdid.IsEmpty)
             {
                 ConnectionContext.CDID = WusbRadioId.Create();
-                Logging.Add(string.Format("WhciDeviceAssociation Cdid was empty - generating a new one: {0}", ConnectionContext.CDID), MessageLevel.Information);
+                Logging.Add(string.Format("WhciDeviceAssociation Cdid was empty - generating a new one: {0}", ConnectionContext.CDID), MessageLevel.Informational);
             }
             else
             {

@@ -146,7 +146,7 @@ namespace Valdano.WusbLite.WindowsSkin
                     if (newImage == true)
                     {
                         System.Drawing.Bitmap bmp = null;
-                        image.CopyBitmap(ref bmp);
+                        image.CopyBitmap(out bmp);
 
                         _imageList.Images.Add(image.ImageName, bmp);
                     }
