@@ -1,0 +1,17 @@
+/* Stand-in for the Windows DLLs that the program P/Invokes (kernel32, advapi32, user32, gdi32,
+ * setupapi/cfgmgr32, hid, winmm), built into one libwinstub.so that the assemblies' .dll.config
+ * files map those DLL names to. Only the functions the program calls are here. */
+#ifndef WIN32_STANDIN_H
+#define WIN32_STANDIN_H
+
+#include <stdint.h>
+
+#define WINAPI
+#define EXPORT __attribute__((visibility("default")))
+
+typedef int32_t BOOL;
+typedef uint32_t DWORD;
+typedef uint32_t UINT;
+typedef void *HANDLE;
+
+#endif
