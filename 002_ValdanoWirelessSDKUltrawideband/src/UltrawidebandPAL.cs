@@ -98,7 +98,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         }
 
         /// <summary>
-        /// Returns true only when the driver reports WUSB_SUCCESS. Instance picks which firmware
+        /// Returns true only when the driver reports Success. Instance picks which firmware
         /// image is asked about.
         /// </summary>
         public bool QueryFirmwareInformation( QueryPalFirmwareInstanceId firmwareInstance, ref PAL_FIRMWARE_VERSION firmwareVersion )
@@ -107,7 +107,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             
             Logging.Add("Waiting to get PAL Firmware Information...");
             firmwareVersionArgs.Instance = firmwareInstance;
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_FIRMWARE_VERSION, firmwareVersionArgs, ref firmwareVersion) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_FIRMWARE_VERSION, firmwareVersionArgs, ref firmwareVersion) == WUSBErrorCode.Success)
             {
                 Logging.Add("Waiting to get PAL Firmware Information... Completed");
                 return true;
@@ -121,7 +121,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         }
         internal bool GetBandwithParameters(ref PAL_BANDWIDTHPARAMETERS bandwidthParams)
         {
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_BANDWIDTH_PARAMETERS, ref bandwidthParams) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_BANDWIDTH_PARAMETERS, ref bandwidthParams) == WUSBErrorCode.Success)
             {
                 return true;
             }
@@ -135,7 +135,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         internal bool GetBandwithStatistics(ref PAL_BANDWIDTHSTATISTICS bandwidthStats)
         {
             Logging.Add("Waiting to get PAL Bandwidth Statistics...");
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_BANDWIDTH_STATISTICS, ref bandwidthStats) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_BANDWIDTH_STATISTICS, ref bandwidthStats) == WUSBErrorCode.Success)
             {
                 Logging.Add("Waiting to get PAL Bandwidth Statistics... Completed");
                 return true;
@@ -166,7 +166,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
             phyParams.Initialize(rates);
             Logging.Add(String.Format("Waiting to set Phy Parameters: {0}...", rates));
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PHY_PARAMETERS, phyParams) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PHY_PARAMETERS, phyParams) == WUSBErrorCode.Success)
             {
                 Logging.Add("Waiting to set Phy Parameters... Completed");
                 return true;
@@ -183,7 +183,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             PAL_PHYPARAMETERS phyParams = new PAL_PHYPARAMETERS();
 
             Logging.Add("Waiting to get Phy Parameters...");
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PHY_PARAMETERS, ref phyParams) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PHY_PARAMETERS, ref phyParams) == WUSBErrorCode.Success)
             {
                 phyRates = phyParams.AllowablePHYRates;
                 Logging.Add(String.Format("Waiting to get Phy Parameters... Completed: {0}", phyParams.AllowablePHYRates));
@@ -205,7 +205,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             Logging.Add("Waiting to get PAL Channel Information...");
             if (SendCommand(
                 UltrawidebandPALIoctls.IOCTL_PAL_QUERY_CHANNEL_INFORMATION,
-                ref channelInfo) == WUSBErrorCode.WUSB_SUCCESS)
+                ref channelInfo) == WUSBErrorCode.Success)
             {
                 Logging.Add("Waiting to get PAL Channel Information... Completed");
                 return true;
@@ -226,7 +226,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             Logging.Add("Waiting to get URC Pal Information...");
             if(SendCommand(
                 UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_INFORMATION,
-                ref palInfo) == WUSBErrorCode.WUSB_SUCCESS)
+                ref palInfo) == WUSBErrorCode.Success)
             {
                 Logging.Add("Waiting to get URC Pal Information... Completed");
                 return true;
@@ -252,7 +252,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 Logging.Add("Waiting to _DISABLE_ WUSB PAL...");
             }
-            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PAL_ENABLE, enablePal) == WUSBErrorCode.WUSB_SUCCESS)
+            if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PAL_ENABLE, enablePal) == WUSBErrorCode.Success)
             {
                 Logging.Add("IOCTL_PAL_SET_PAL_ENABLE... Completed");
                 return true;
@@ -272,7 +272,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 PAL_ENABLEPAL enablePal = new PAL_ENABLEPAL();
 
                 Logging.Add("Waiting to get URC PalEnabled...");
-                if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_ENABLE, ref enablePal) == WUSBErrorCode.WUSB_SUCCESS)
+                if (SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_ENABLE, ref enablePal) == WUSBErrorCode.Success)
                 {
                     Logging.Add(String.Format("Waiting to get URC PalEnabled: {0} ... Completed", enablePal.Enable));
                     // A failed query also returns false, so "disabled" and "could not ask" look
@@ -310,7 +310,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     UltrawidebandPALIoctls.IOCTL_PAL_QUERY_UWB_RADIO_NAME,
                     radioName,
                     argsLength,
-                    out bytesReturned) == WUSBErrorCode.WUSB_SUCCESS && bytesReturned > 0)
+                    out bytesReturned) == WUSBErrorCode.Success && bytesReturned > 0)
                     {
                         radioNameParams = (PAL_RADIONAME)Marshal.PtrToStructure(radioName, typeof(PAL_RADIONAME));
                         Logging.Add(String.Format("Waiting to get URC RadioName: {0}... Completed", radioNameParams.RadioName));

@@ -1518,7 +1518,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // return the pal id and quit waiting for an event.  This logic is only needed
                 // for HWA devices as the FW sends a Registration Event in nearly all instances for
                 // all other devices...
-                uint[] palIdList = URC.GetPalIdentifiers();
+                List<uint> palIdList = URC.GetPalIdentifiers();
                 foreach (uint palId in palIdList)
                 {
                     Logging.Add(string.Format("UltrawidebandRadioServer.WaitForPalIdEvent: Found registered PAL: {0}", palId));
@@ -2120,7 +2120,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 if (IsOpen)
                 {
-                    if (URC.SendCommand(ioctl, inData, out outData) != S_ResultCode.URC_SUCCESS)
+                    if (URC.SendCommand(ioctl, inData, out outData) != WUSBErrorCode.Success)
                     {
                         Logging.Add("URC: Failed to SendIoctl command", MessageLevel.Error); 
                     }

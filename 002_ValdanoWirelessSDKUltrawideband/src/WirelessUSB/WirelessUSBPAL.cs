@@ -106,9 +106,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 Log.Logging.Add(string.Format("BootSelect : {0}", bootImg), MessageLevel.Debug);
                 Log.Logging.Add(string.Format("MacAddress : {0}", macAddr), MessageLevel.Debug);
 
-                NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_DEVICE_BOOT_SELECT, bootSelect);
+                WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_DEVICE_BOOT_SELECT, bootSelect);
 
-                if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+                if (err == WUSBErrorCode.Success)
                 {
                     Log.Logging.Add("Waiting to send BootSelect Parameters... Completed", MessageLevel.Informational);
                     return true;
@@ -143,9 +143,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             Log.Logging.Add("Waiting to set PAL Parameters...", MessageLevel.Informational);
             Log.Logging.Add(string.Format("CHID : {0}", CHID), MessageLevel.Debug);
 
-            NativeMethods.NativeMethodError err = SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PAL_PARAMETERS, palParams);
+            WUSBErrorCode err = SendCommand(UltrawidebandPALIoctls.IOCTL_PAL_SET_PAL_PARAMETERS, palParams);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set PAL Parameters... Completed", MessageLevel.Informational);
                 return true;
@@ -160,8 +160,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         internal bool GetPalParameters(ref WUSBHOSTPAL_PARAMETERS palParams)
         {
             Log.Logging.Add("Waiting to get PAL Parameters...", MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand<WUSBHOSTPAL_PARAMETERS>(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_PARAMETERS, ref palParams);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand<WUSBHOSTPAL_PARAMETERS>(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_PARAMETERS, ref palParams);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to get PAL Parameters.. Completed", MessageLevel.Informational);
                 Log.Logging.Add(string.Format("CHID   : {0}", palParams.CHID), MessageLevel.Debug);
@@ -198,7 +198,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             WUSB_PREPAIR_CDID_INFORMATION prePairInfo = new WUSB_PREPAIR_CDID_INFORMATION();
             WUSB_PREPAIR_CDID_LIST prePairInfo2 = new WUSB_PREPAIR_CDID_LIST();
 
-            NativeMethods.NativeMethodError err;
+            WUSBErrorCode err;
 
             Log.Logging.Add("WirelessUSBPAL.GetPrepairedList: Starting...", MessageLevel.Informational);
 
@@ -206,7 +206,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_PREPAIR_CDID_INFORMATION, ref prePairInfo);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add(string.Format("WirelessUSBPAL.GetPrepairedList: Pre-Paired Entry Count: {0}", prePairInfo.ListCount), MessageLevel.Informational);
                 // The list query is only sent when the information query reports at least one
@@ -217,7 +217,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                     err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_PREPAIR_CDID_LIST, ref prePairInfo2);
 
-                    if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+                    if (err == WUSBErrorCode.Success)
                     {
                         // The loop bound comes from the list response, not from the ListCount of
                         // the earlier information query. If the two counts differ between the
@@ -247,7 +247,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
         internal bool ClearPrepairedList()
         {
-            NativeMethods.NativeMethodError err;
+            WUSBErrorCode err;
             // A null payload is passed, so this command carries no input data.
             object tmp = null;
 
@@ -255,7 +255,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // This clears every pre-paired entry at once. There is no per-entry removal here.
             err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_CLEAR_PREPAIR_EERPROM, tmp);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add(string.Format("WirelessUSBPAL.ClearPrepairedList: Completed."), MessageLevel.Informational);
                 return true;
@@ -269,7 +269,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
         internal bool AddPrePairedEntry(WusbRadioId cdid, WusbRadioId ck)
         {
-            NativeMethods.NativeMethodError err;
+            WUSBErrorCode err;
             WUSB_SET_PREPAIRED_CDID_CK_EERPROM arg = new WUSB_SET_PREPAIRED_CDID_CK_EERPROM();
 
             arg.cdid = cdid;
@@ -280,7 +280,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // Each call adds a single CDID and CK pair. Only the CDID is logged, never the key.
             err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_PREPAIRED_CDID_CK_EERPROM, arg);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add(string.Format("WirelessUSBPAL.AddPrePairedEntry: Success."), Log.MessageLevel.Informational);
                 return true;
@@ -298,7 +298,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             stats.Cdid = cdid;
             // The statistics are cleared only for the given CDID.
-            if (SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_CLEAR_BANDWIDTH_STATS, stats) == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_CLEAR_BANDWIDTH_STATS, stats) == WUSBErrorCode.Success)
             {
                 return true;
             }
@@ -320,10 +320,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             query.Size = (UInt32)Marshal.SizeOf(typeof(WUSBHostPALBandwidthStatisticsRequest_t));
             query.Version = WUSBHostPALBandwidthStatisticsRequest_t.PalBandwidthStaticsticsRequestVersion.Version1;
 
-            NativeMethods.NativeMethodError err;
+            WUSBErrorCode err;
             err = SendCommand<WUSBHostPALBandwidthStatisticsRequest_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_GET_BANDWIDTH_STATS, ref query);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 return true;
             }
@@ -356,7 +356,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             Log.Logging.Add(string.Format("WorkaroundFlags4     : {0}", work.WorkaroundFlags4), Log.MessageLevel.Informational);
             Log.Logging.Add(string.Format("MaxPacketSizeOverride: {0}", work.MaxPacketSizeOverride), Log.MessageLevel.Informational);
 
-            if (SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS, work) == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS, work) == WUSBErrorCode.Success)
             {
                 return true;
             }
@@ -382,9 +382,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             deviceData.Flags = (performAssociation ? WUSBHostPALDeviceConnectionData_t.DeviceConnectionDataFlag.PerformAssociation : WUSBHostPALDeviceConnectionData_t.DeviceConnectionDataFlag.PerformAuthentication);
 
             Log.Logging.Add(string.Format("Waiting to Set Device Information: {0}...", cdid), Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_CONNECTION_DATA, deviceData);
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_CONNECTION_DATA, deviceData);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to Set Device Information... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -412,9 +412,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             // Only the CDID is logged, never the CK.
             Log.Logging.Add(string.Format("CDID   : {0}", CDID), Log.MessageLevel.Informational);
 
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_SECURITY_DATA, securityData);
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_SECURITY_DATA, securityData);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set security data... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -449,9 +449,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             Log.Logging.Add("Waiting to delete security data...", Log.MessageLevel.Informational);
             Log.Logging.Add(string.Format("CDID: {0}...", CDID), Log.MessageLevel.Informational);
 
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DELETE_SECURITY_DATA, deleteSecurityData);
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DELETE_SECURITY_DATA, deleteSecurityData);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to delete security data. Completed", Log.MessageLevel.Informational);
                 return true;
@@ -468,9 +468,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             WUSBHOSTPAL_ASSOCIATIONMODE associationModeConstruct = new WUSBHOSTPAL_ASSOCIATIONMODE(associationMode);
 
             Log.Logging.Add(string.Format("Waiting to set AssociationMode: {0}...", associationMode), Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_ASSOCIATION_MODE, associationModeConstruct);
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_ASSOCIATION_MODE, associationModeConstruct);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set AssociationMode. Completed", Log.MessageLevel.Informational);
                 return true;
@@ -487,8 +487,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             WUSBHOSTPAL_ASSOCIATIONMODE associationModeConstruct = new WUSBHOSTPAL_ASSOCIATIONMODE();
 
             Log.Logging.Add("Waiting to get AssociationMode...", Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand<WUSBHOSTPAL_ASSOCIATIONMODE>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_ASSOCIATION_MODE, ref associationModeConstruct);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand<WUSBHOSTPAL_ASSOCIATIONMODE>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_ASSOCIATION_MODE, ref associationModeConstruct);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add(string.Format("Waiting to get AssociationMode: {0}... Completed", associationModeConstruct.AssociationMode), Log.MessageLevel.Informational);
                 // The caller's value is only overwritten when the query succeeds. On failure it
@@ -527,8 +527,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             // The request is serialized through GetBytes rather than sent as the structure itself,
             // so the byte layout the driver receives is defined by that method.
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_REQUEST_DATA, numericAssociationRequestData.GetBytes());
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_REQUEST_DATA, numericAssociationRequestData.GetBytes());
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -549,8 +549,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             Log.Logging.Add("Waiting to set Numeric Association Request...", Log.MessageLevel.Informational);
 
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_RESULT_DATA, numericAssociationResultData);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_RESULT_DATA, numericAssociationResultData);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set Numeric Association Request... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -578,8 +578,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             Log.Logging.Add("Waiting to set Pin Association Result...", Log.MessageLevel.Informational);
 
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_PIN_REQUEST_DATA, ptrHostCommand);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_PIN_REQUEST_DATA, ptrHostCommand);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to set Pin Association Result... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -598,8 +598,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 WUSBHostPALQueryNumberConnectedDevicesData_t numberConnectedDevicesData = new WUSBHostPALQueryNumberConnectedDevicesData_t();
 
                 Log.Logging.Add("Waiting to query number of connected devices...", Log.MessageLevel.Informational);
-                NativeMethods.NativeMethodError err = SendCommand<WUSBHostPALQueryNumberConnectedDevicesData_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_NUMBER_CONNECTED_DEVICES, ref numberConnectedDevicesData);
-                if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+                WUSBErrorCode err = SendCommand<WUSBHostPALQueryNumberConnectedDevicesData_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_NUMBER_CONNECTED_DEVICES, ref numberConnectedDevicesData);
+                if (err == WUSBErrorCode.Success)
                 {
                     Log.Logging.Add(string.Format("Waiting to query number of connected devices: {0}... Completed", numberConnectedDevicesData.NumberConnectedDevices), Log.MessageLevel.Informational);
                 }
@@ -623,7 +623,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             queryPort.DeviceAddress = usbDeviceAddress;
             // This overload sends queryPort as input and receives the answer in queryResult, so
             // the request and reply use different structure types.
-            if (NativeMethods.NativeMethodError.ERROR_SUCCESS == SendCommand<WUSBHostPALQueryExtraDeviceInformationData_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_EXTRA_DEVICE_INFORMATION, queryPort, ref queryResult))
+            if (WUSBErrorCode.Success == SendCommand<WUSBHostPALQueryExtraDeviceInformationData_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_EXTRA_DEVICE_INFORMATION, queryPort, ref queryResult))
             {
                 // The pdo string is only assigned on success. On failure the caller's original
                 // value is left untouched.
@@ -651,8 +651,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             connectedDevices = null;
 
             Log.Logging.Add("Waiting to query connected device list...", Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = this.SendCommand<WUSBHostPALQueryConnectedDeviceList_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_CONNECTED_DEVICE_LIST, ref connectedDeviceList);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = this.SendCommand<WUSBHostPALQueryConnectedDeviceList_t>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_CONNECTED_DEVICE_LIST, ref connectedDeviceList);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add(string.Format("Waiting to query connected device list... Completed: {0} device connected", connectedDeviceList.TotalNumberConnectedDevices), Log.MessageLevel.Informational);
                 // The array is sized from DevicesAddressListCount, not from
@@ -692,8 +692,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             hostConnect.HostConnectEnabled = hostConnectEnabled;
 
             Log.Logging.Add(string.Format("WirelessUSBPAL.ConnectToMe: {0} & {1} : {2}", macAddress1, macAddress2, hostConnectEnabled), Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_WUSB_HOST_CONNECT, hostConnect);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_WUSB_HOST_CONNECT, hostConnect);
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("WirelessUSBPAL.ConnectToMe: Completed", Log.MessageLevel.Informational);
                 return true;
@@ -718,9 +718,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             disconnectDevice.Reason = 0;
 
             Log.Logging.Add(string.Format("Waiting to send Disconect Device: {0}...", devAddress), Log.MessageLevel.Informational);
-            NativeMethods.NativeMethodError err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DISCONNECT_DEVICE, disconnectDevice);
+            WUSBErrorCode err = SendCommand(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_DISCONNECT_DEVICE, disconnectDevice);
 
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            if (err == WUSBErrorCode.Success)
             {
                 Log.Logging.Add("Waiting to send Disconect Device... Completed", Log.MessageLevel.Informational);
                 return true;
@@ -745,8 +745,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             // The request carries only the address. The driver fills result in place, and it is
             // logged only when the command succeeds.
-            NativeMethods.NativeMethodError err = this.SendCommand<WUSBHOSTPAL_QUERYDEVICEINFORMATIONDATA_RESULT>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_INFORMATION, requestDevieInformation, ref result);
-            if (err == NativeMethods.NativeMethodError.ERROR_SUCCESS)
+            WUSBErrorCode err = this.SendCommand<WUSBHOSTPAL_QUERYDEVICEINFORMATIONDATA_RESULT>(WirelessUsbPALIoctls.IOCTL_WUSB_HOST_PAL_QUERY_DEVICE_INFORMATION, requestDevieInformation, ref result);
+            if (err == WUSBErrorCode.Success)
             {
 
                 Log.Logging.Add(string.Format("CDID          : {0}", result.CDID), Log.MessageLevel.Informational);
