@@ -38,7 +38,7 @@ namespace Valdano.WiCenterService
             CanShutdown = true;
             CanStop = true;
 
-            Advapi32.QueryServiceStatus(ServiceHandle, ref _serviceStatus);
+            Advapi32.QueryServiceStatus(ServiceHandle, out _serviceStatus);
         }
         #endregion
 

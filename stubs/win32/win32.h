@@ -4,6 +4,7 @@
 #ifndef WIN32_STANDIN_H
 #define WIN32_STANDIN_H
 
+#include <pthread.h>
 #include <stdint.h>
 
 #define WINAPI
@@ -13,5 +14,35 @@ typedef int32_t BOOL;
 typedef uint32_t DWORD;
 typedef uint32_t UINT;
 typedef void *HANDLE;
+typedef uint16_t WCHAR; /* UTF-16, as on Windows */
+typedef struct { uint32_t Data1; uint16_t Data2; uint16_t Data3; uint8_t Data4[8]; } GUID;
+
+/* user32_devnotify.c: sends a device-interface event (DBT_DEVICEARRIVAL, ...) to the services
+ * registered for its class; returns how many it reached. */
+EXPORT int WinStubDeviceInterfaceEvent(DWORD deviceEvent, const GUID *classGuid, const WCHAR *devicePath);
+
+/* setupapi.c: the plug-and-play device tree, a plain table that stand-in devices fill in while
+ * holding winstub_devnodes_lock; a devnode's DEVINST is its index + 1. Text is ASCII. */
+#define WINSTUB_MAX_DEVNODES 32
+#define WINSTUB_MAX_INTERFACES 4
+struct winstub_devnode {
+    const char *instance_id;    /* e.g. USB\VID_xxxx&PID_xxxx\serial; its enumerator names the bus */
+    DWORD parent;               /* DEVINST of the parent, 0 for a device at the top */
+    BOOL present;
+    DWORD status;               /* DN_* */
+    DWORD problem;              /* CM_PROB_* */
+    const char *description, *friendly_name, *manufacturer, *service, *driver, *class_guid, *pdo_name;
+    const char *hardware_ids;   /* REG_MULTI_SZ: each string ends with '\0', the list with an empty one */
+    DWORD address, capabilities, install_state, device_type;
+    int interface_count;
+    struct { GUID class_guid; const char *path; } interfaces[WINSTUB_MAX_INTERFACES];
+};
+extern struct winstub_devnode winstub_devnodes[WINSTUB_MAX_DEVNODES];
+extern int winstub_devnode_count;
+extern pthread_mutex_t winstub_devnodes_lock;
+
+/* advapi32.c: runs the control handler of the service with this status handle, as the service
+ * control manager does. FALSE when no handler is registered under the handle. */
+BOOL winstub_service_control(HANDLE status, DWORD control, DWORD eventType, void *eventData, DWORD *result);
 
 #endif
