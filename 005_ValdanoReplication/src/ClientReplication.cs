@@ -45,7 +45,7 @@ namespace Valdano.Replication
                 throw new Exception("Client Guid and Name must first be set.");
             }
 
-            if (ReplicationManager.IpcMethod == ReplicationIpc.Unspecified)
+            if (ReplicationManager.IpcMethod == ReplicationIpc.Invalid)
             {
                 throw new Exception("A Valid Ipc Method mustve been set");
             }
@@ -369,7 +369,7 @@ namespace Valdano.Replication
         /// </summary>
         private static void SendRequestForAllReplicatedItems()
         {
-            using (ReplicationRequestClass request = new ReplicationRequestClass(ReplicationMessageEvent.RequestAllItems))
+            using (ReplicationRequestClass request = new ReplicationRequestClass(ReplicationMessageEvent.RequestAllObjects))
             {
                 SendAsyncMessage(request);
             }
@@ -525,7 +525,7 @@ namespace Valdano.Replication
 
             sendMessage = ReplicationMessageHelper.MessageToBytes(replicationMsg);
 
-            if (WiCenterRemoting.ClientChannel.SendSyncMessage(ref sendMessage, ref responseMsg))
+            if (WiCenterRemoting.ClientChannel.SendSyncMessage(ref sendMessage, out responseMsg))
             {
                 if (responseMsg != null)
                 {

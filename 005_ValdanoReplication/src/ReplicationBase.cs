@@ -1338,6 +1338,22 @@ namespace Valdano.Replication
         }
 
         /// <summary>
+        /// Sets the property and, when the value changed while replication runs, sends it across
+        /// IPC: from the server to every client, from a client to the server, which passes it on
+        /// to all clients.
+        /// </summary>
+        protected bool SetProperty<T>(Enum propertyIdentifier, T value)
+        {
+            bool changed = this.SetProperty(propertyIdentifier, (object)value);
+            if (changed && ReplicationManager.Started)
+            {
+                ReplicationProperty info = this.GetReplicationProperty(propertyIdentifier);
+                ReplicationManager.SetPropertyAcrossIpc(this, info.EnumGuid, Convert.ToInt32(propertyIdentifier), value);
+            }
+            return changed;
+        }
+
+        /// <summary>
         /// Maps the list that raised the update back to its property by reference. It then reports
         /// the update with the enum type's Guid and the enum's numeric value, for example 3 for a
         /// member declared as 3.
@@ -1450,7 +1466,7 @@ namespace Valdano.Replication
             return (ReturnType)this.Invoke(methodEnum, null, typeof(ReturnType));
         }
 
-        protected ReturnType Invoke<ReturnType>(Enum methodEnum, object[] parameters)
+        protected ReturnType Invoke<ReturnType>(Enum methodEnum, params object[] parameters)
         {
             return (ReturnType)this.Invoke(methodEnum, parameters, typeof(ReturnType));
         }
@@ -1458,7 +1474,7 @@ namespace Valdano.Replication
         /// <summary>
         /// typeof(object) is not a value type, so a timeout here returns ReturnObject unchanged.
         /// </summary>
-        protected object Invoke(Enum memberInfoEnum, object[] parameters)
+        protected object Invoke(Enum memberInfoEnum, params object[] parameters)
         {
             return this.Invoke(memberInfoEnum, parameters, typeof(object));
         }

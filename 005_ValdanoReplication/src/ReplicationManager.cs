@@ -8,15 +8,6 @@ using System.Threading;
 
 namespace Valdano.Replication
 {
-    #region delegates
-    /// <summary>
-    /// The delegate will be used eventually to allow the library to automatically invoke cross-thread calls in whichever environment the library is running.
-    /// this will allow us to update for instance a WindowsForm as yuo need to invoke events on the same thread that created the form.
-    /// </summary>
-    /// <param name="del"></param>
-    /// <param name="args"></param>
-    public delegate void OverrideEventSendDelegate(Delegate del, object[] args);
-    #endregion
 
     public static class ReplicationManager
     {
@@ -120,7 +111,7 @@ namespace Valdano.Replication
             return retval;
         }
 
-        internal static void SendEvent(Delegate del, object[] args)
+        internal static void SendEvent(Delegate del, params object[] args)
         {
             // A null delegate is an event with no subscribers, so there is nothing to send.
             if (del == null) return;

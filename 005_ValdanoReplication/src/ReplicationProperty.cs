@@ -36,16 +36,16 @@ namespace Valdano.Replication
             // The flags start at zero, so every permission or option that is not passed stays
             // unset.
             if (canWrite == true)
-                _propertyFlags |= ReplicationPropertyFlags.CanWrite;
+                _propertyFlags |= ReplicationPropertyFlags.Set;
 
             if (canRead == true)
-                _propertyFlags |= ReplicationPropertyFlags.CanRead;
+                _propertyFlags |= ReplicationPropertyFlags.Get;
 
             if (isCached == true)
-                _propertyFlags |= ReplicationPropertyFlags.IsCached;
+                _propertyFlags |= ReplicationPropertyFlags.Cached;
 
             if (isPersistent == true)
-                _propertyFlags |= ReplicationPropertyFlags.IsPersistent;
+                _propertyFlags |= ReplicationPropertyFlags.Persistent;
 
             _propertyParent = parent;
             _propertyEnum = propertyEnum;
@@ -65,7 +65,7 @@ namespace Valdano.Replication
 
         public Boolean CanWrite
         {
-            get { return ((_propertyFlags & ReplicationPropertyFlags.CanWrite) == ReplicationPropertyFlags.CanWrite); }
+            get { return ((_propertyFlags & ReplicationPropertyFlags.Set) == ReplicationPropertyFlags.Set); }
         }
 
         public Guid EnumGuid //This is the Guid of the PropertyEnunm
@@ -75,12 +75,12 @@ namespace Valdano.Replication
 
         public Boolean IsCached
         {
-            get { return ((_propertyFlags & ReplicationPropertyFlags.IsCached) == ReplicationPropertyFlags.IsCached); }
+            get { return ((_propertyFlags & ReplicationPropertyFlags.Cached) == ReplicationPropertyFlags.Cached); }
         }
 
         public Boolean IsPersistent
         {
-            get { return ((_propertyFlags & ReplicationPropertyFlags.IsPersistent) == ReplicationPropertyFlags.IsPersistent); }
+            get { return ((_propertyFlags & ReplicationPropertyFlags.Persistent) == ReplicationPropertyFlags.Persistent); }
         }
 
 

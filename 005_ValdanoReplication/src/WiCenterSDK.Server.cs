@@ -384,7 +384,7 @@ namespace Valdano.Replication
 				// A reply is only sent for a synchronous request that asks for one. If the lookup
 				// fails, the exception is logged and no reply is sent, so a waiting client
 				// receives nothing.
-				if (msg.ReturnExpected && ipcMessage.MessageType == IpcMessageType.SynchronousRequest)
+				if (msg.ReturnExpected && ipcMessage.MessageType == IpcMessageType.SyncronousRequest)
 				{
 					using (ReplicationResponseClass wcResponse = new ReplicationResponseClass(msg.RequestMessageId, propertyValue))
 					{
@@ -427,7 +427,7 @@ namespace Valdano.Replication
 				parametersAsByte = msg.GetParameters(new Type[] { wiProp.PropertyType });
 				propertyValue = parametersAsByte[0];
 				wiProp.SetValue(propertyValue);
-				if (msg.ReturnExpected && ipcMessage.MessageType == IpcMessageType.SynchronousRequest)
+				if (msg.ReturnExpected && ipcMessage.MessageType == IpcMessageType.SyncronousRequest)
 				{
 					// A set has no value to return, so the acknowledgement carries null.
 					using (ReplicationResponseClass wcResponse = new ReplicationResponseClass(msg.RequestMessageId, null))
@@ -551,7 +551,7 @@ namespace Valdano.Replication
 		{
 			if (ci == null)
 				throw new ArgumentNullException("ci");
-			using (ReplicationUnsolicitedEventClass e = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.InitialCreationComplete))
+			using (ReplicationUnsolicitedEventClass e = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.RegistrationComplete))
 			{
 				byte[] eBytes = ReplicationMessageHelper.MessageToBytes(e);
 				ci.SendAsyncMessage(ref eBytes);
@@ -641,7 +641,7 @@ namespace Valdano.Replication
 				ci.BeginExclusiveAccess();
 				try
 				{
-					using (ReplicationUnsolicitedEventClass e = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.ObjectCreationComplete))
+					using (ReplicationUnsolicitedEventClass e = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.ItemComplete))
 					{
 						e.ItemGuid = item.Guid;
 
@@ -716,7 +716,7 @@ namespace Valdano.Replication
 				try
 				{
 					Logging.Add(String.Format("ServerReplication.SendItemDestroy: is sending a Destroy Message for item {0} to Client: {1}", serverItem.Guid, ci.ClientGuid), MessageLevel.Normal);
-					using (ReplicationUnsolicitedEventClass itemDestroyed = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.ItemDestroyed))
+					using (ReplicationUnsolicitedEventClass itemDestroyed = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.Destroy))
 					{
 						itemDestroyed.ItemGuid = serverItem.Guid;
 						byte[] itemDestroyedBytes = ReplicationMessageHelper.MessageToBytes(itemDestroyed);
@@ -748,7 +748,7 @@ namespace Valdano.Replication
 				ci.BeginExclusiveAccess();
 				try
 				{
-					using (ReplicationUnsolicitedEventClass itemCreated = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.ItemCreated))
+					using (ReplicationUnsolicitedEventClass itemCreated = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.Create))
 					{
 						itemCreated.ItemGuid = serverItem.Guid;
 						// The client is told the item's type through the manager's Guid for its
@@ -1213,7 +1213,7 @@ namespace Valdano.Replication
 
 		static ReplicationUnsolicitedEventClass PopulateWiCenterMessage_UpdateField(Guid itemGuid, Guid enumIdentifier, int propertyEnum, object updatedValue)
 		{
-			ReplicationUnsolicitedEventClass returnMessage = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.PropertyUpdate);
+			ReplicationUnsolicitedEventClass returnMessage = new ReplicationUnsolicitedEventClass(ReplicationMessageEvent.UpdateField);
 			returnMessage.ItemGuid = itemGuid;
 			returnMessage.EnumIdentifier = enumIdentifier;
 			returnMessage.EnumId = propertyEnum;

@@ -26,8 +26,8 @@ namespace Valdano.Wireless.SDK
             {
                 Valdano.Utility.Log.Logging.Add("WiCenterSDK Server is starting...");
 
-                ReplicationManager.RegisterEndPoint(ReplicationEndPoint.ClientServer);
-                ReplicationManager.RegisterIpcMethod(ReplicationIpc.Tcp);
+                ReplicationManager.RegisterEndPoint(ReplicationEndPoint.Server);
+                ReplicationManager.RegisterIpcMethod(ReplicationIpc.NamedPipes);
                 // Radio assemblies must already be loaded by WiCenterDaemon, or their replicated
                 // types will not be registered.
                 if (ReplicationManager.RegisterAssemblies(WiCenterDaemon.RadioAssemblies))
@@ -59,8 +59,8 @@ namespace Valdano.Wireless.SDK
             {
                 Valdano.Utility.Log.Logging.Add("WiCenterSDK.Server is stoping...");
                 ReplicationManager.StopReplication();
-                ReplicationManager.RegisterEndPoint(ReplicationEndPoint.None);
-                ReplicationManager.RegisterIpcMethod(ReplicationIpc.None);
+                ReplicationManager.RegisterEndPoint(ReplicationEndPoint.Invalid);
+                ReplicationManager.RegisterIpcMethod(ReplicationIpc.Invalid);
                 Started = false;
                 return true;
             }

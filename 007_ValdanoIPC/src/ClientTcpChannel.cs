@@ -44,6 +44,10 @@ namespace Valdano.IPC
         AutoResetEvent _recievedMessageEvent;
         Queue<byte[]> _recievedQueuedData;
         Byte[] _serverReadBytes;
+        /// <summary>
+        /// Tail of a frame split across reads; it is prepended to the next read.
+        /// </summary>
+        Byte[] _leftOverData;
         List<SyncronousRequestWrapper> _requestMessages;
 
         #region events
@@ -307,7 +311,6 @@ namespace Valdano.IPC
         void ProccessReadData(Object state, Boolean timedOut)
         {
             Byte[] queueData = null;
-            Byte[] leftOver = null;
             Byte[] dataToProccess = null;
             while (_started && _recievedQueuedData.Count > 0)
             {
@@ -315,16 +318,16 @@ namespace Valdano.IPC
                 {
                     queueData = _recievedQueuedData.Dequeue();
                 }
-                if (leftOver != null)
+                if (_leftOverData != null)
                 {
-                    dataToProccess = new Byte[queueData.Length + leftOver.Length];
-                    Array.Copy(leftOver, dataToProccess, leftOver.Length);
-                    Array.Copy(queueData, 0, dataToProccess, leftOver.Length, queueData.Length);
-                    leftOver = ProcessReadMessage(dataToProccess);
+                    dataToProccess = new Byte[queueData.Length + _leftOverData.Length];
+                    Array.Copy(_leftOverData, dataToProccess, _leftOverData.Length);
+                    Array.Copy(queueData, 0, dataToProccess, _leftOverData.Length, queueData.Length);
+                    _leftOverData = ProcessReadMessage(dataToProccess);
                 }
                 else
                 {
-                    leftOver = ProcessReadMessage(queueData);
+                    _leftOverData = ProcessReadMessage(queueData);
                 }
             }
             RegisterForThreadPoolRecieveEvent();

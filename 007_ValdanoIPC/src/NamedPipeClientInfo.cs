@@ -2,6 +2,7 @@ using System;
 
 using Valdano.Utility.Log;
 using Valdano.Utility.WindowsAPI;
+using Valdano.IPC.Channels;
 
 namespace Valdano.IPC
 {

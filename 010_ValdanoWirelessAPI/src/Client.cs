@@ -33,7 +33,7 @@ namespace Valdano.Wireless.API
 
  				ClientReplication.RegisterClient(clientName, clientGuid);
         
-        ReplicationManager.RegisterIpcMethod(ReplicationIpc.Pipe);
+        ReplicationManager.RegisterIpcMethod(ReplicationIpc.NamedPipes);
         // The assembly list is passed by reference, so extensions registered before this point are
         // the ones in use.
         ReplicationManager.RegisterAssemblies(WiCenterAPI.RadioAssemblies);

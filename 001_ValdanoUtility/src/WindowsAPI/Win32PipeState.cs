@@ -18,6 +18,14 @@ namespace Valdano.Utility.WindowsAPI
         Reading,
         Closing,
         Closed,
-        Error
+        Error,
+        /// <summary>
+        /// ConnectToPipe found no pipe of that name, so trying again is pointless.
+        /// </summary>
+        NoPipe,
+        /// <summary>
+        /// CreatePipe could not create the pipe.
+        /// </summary>
+        InternalError
     }
 }

@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+
+namespace Valdano.Utility.WindowsAPI
+{
+    /// <summary>
+    /// A one-way named pipe, built on System.IO.Pipes (a Unix domain socket under Mono). An object
+    /// either listens and reads (CreatePipe) or connects and writes (ConnectToPipe, Write, Close).
+    /// The pipe carries a byte stream: each writer's data reaches DataAvailable whole and in
+    /// order, and the data of two writers is never mixed, because one writer at a time is read
+    /// until it closes.
+    /// </summary>
+    public class Win32NamedPipe : IDisposable
+    {
+        private const int ReadBufferSize = 8192;
+        /// <summary>
+        /// A pipe that exists but does not accept a connection within this time is reported as
+        /// an Error, so the caller may try again.
+        /// </summary>
+        private const int ConnectTimeout = 1000;
+
+        private readonly string _pipeName;
+        private volatile Win32PipeState _pipeState = Win32PipeState.Unknown;
+        private volatile bool _waitingForConnection;
+        private volatile bool _alreadyDisposed;
+
+        private NamedPipeServerStream _listeningStream;
+        private List<NamedPipeServerStream> _connectedStreams = new List<NamedPipeServerStream>();
+        /// <summary>
+        /// Held by the writer whose data is being delivered, from its first read until it closes.
+        /// </summary>
+        private SemaphoreSlim _readerTurn = new SemaphoreSlim(1, 1);
+
+        private NamedPipeClientStream _writeStream;
+        private object _writeLock = new object();
+
+        #region events
+
+        public event EventHandler<FileDataEventArgs> DataAvailable;
+        /// <summary>
+        /// A writer connected to this listening pipe has closed its end.
+        /// </summary>
+        public event EventHandler PipeBrokenEvent;
+        /// <summary>
+        /// The reader of this writing pipe has gone; it is found at the next Write.
+        /// </summary>
+        public event EventHandler PipeClosed;
+
+        #endregion
+
+        public Win32NamedPipe(string pipeName)
+        {
+            _pipeName = pipeName;
+        }
+
+        #region properties
+
+        public Win32PipeState PipeState
+        {
+            get { return _pipeState; }
+        }
+
+        /// <summary>
+        /// True while the listening pipe waits for a writer to connect.
+        /// </summary>
+        public bool WaitingForConnection
+        {
+            get { return _waitingForConnection; }
+        }
+
+        #endregion
+
+        #region listening / reading
+
+        /// <summary>
+        /// Creates the pipe and accepts writers one after another on a background thread. The
+        /// next instance is created before the connected one is handed on, because writers that
+        /// connect while no instance exists are lost.
+        /// </summary>
+        public void CreatePipe()
+        {
+            _pipeState = Win32PipeState.Creating;
+            try
+            {
+                _listeningStream = NewServerStream();
+            }
+            catch (Exception)
+            {
+                _pipeState = Win32PipeState.InternalError;
+                return;
+            }
+            _pipeState = Win32PipeState.Created;
+            Thread listenThread = new Thread(ListenThread);
+            listenThread.IsBackground = true;
+            listenThread.Name = "Win32NamedPipe " + _pipeName;
+            listenThread.Start();
+        }
+
+        private NamedPipeServerStream NewServerStream()
+        {
+            return new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
+
+        private void ListenThread()
+        {
+            try
+            {
+                while (!_alreadyDisposed)
+                {
+                    NamedPipeServerStream stream = _listeningStream;
+                    _waitingForConnection = true;
+                    stream.WaitForConnection();
+                    _waitingForConnection = false;
+                    lock (_connectedStreams)
+                    {
+                        if (_alreadyDisposed)
+                        {
+                            stream.Dispose();
+                            return;
+                        }
+                        _connectedStreams.Add(stream);
+                        _listeningStream = NewServerStream();
+                    }
+                    Thread readThread = new Thread(ReadThread);
+                    readThread.IsBackground = true;
+                    readThread.Start(stream);
+                }
+            }
+            catch (Exception)
+            {
+                // Dispose closed the listening instance.
+            }
+            finally
+            {
+                _waitingForConnection = false;
+            }
+        }
+
+        /// <summary>
+        /// Reads one writer until it closes. Example: two writers A and B connected at once; A's
+        /// reads are all delivered, then B's, so a reader that cuts frames by length never sees
+        /// half of A's frame followed by B's.
+        /// </summary>
+        private void ReadThread(object state)
+        {
+            NamedPipeServerStream stream = (NamedPipeServerStream)state;
+            byte[] buffer = new byte[ReadBufferSize];
+            bool holdsTurn = false;
+            try
+            {
+                int length;
+                while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    if (!holdsTurn)
+                    {
+                        _readerTurn.Wait();
+                        holdsTurn = true;
+                    }
+                    byte[] data = new byte[length];
+                    Buffer.BlockCopy(buffer, 0, data, 0, length);
+                    EventHandler<FileDataEventArgs> handler = DataAvailable;
+                    if (!_alreadyDisposed && handler != null) handler(this, new FileDataEventArgs(data));
+                }
+            }
+            catch (Exception)
+            {
+                // The writer went away or Dispose closed the stream: the same as a close.
+            }
+            finally
+            {
+                if (holdsTurn) _readerTurn.Release();
+                lock (_connectedStreams)
+                {
+                    _connectedStreams.Remove(stream);
+                }
+                stream.Dispose();
+                EventHandler handler = PipeBrokenEvent;
+                if (!_alreadyDisposed && handler != null) handler(this, EventArgs.Empty);
+            }
+        }
+
+        #endregion
+
+        #region connecting / writing
+
+        /// <summary>
+        /// Connects to the pipe for writing, closing any earlier connection. PipeState is
+        /// Connected on success, NoPipe when no pipe of that name exists, else Error.
+        /// </summary>
+        public void ConnectToPipe()
+        {
+            Close();
+            if (!File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _pipeName)))
+            {
+                _pipeState = Win32PipeState.NoPipe;
+                return;
+            }
+            _pipeState = Win32PipeState.Connecting;
+            NamedPipeClientStream stream = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out);
+            try
+            {
+                stream.Connect(ConnectTimeout);
+            }
+            catch (Exception)
+            {
+                stream.Dispose();
+                _pipeState = Win32PipeState.Error;
+                return;
+            }
+            lock (_writeLock)
+            {
+                _writeStream = stream;
+            }
+            _pipeState = Win32PipeState.Connected;
+        }
+
+        /// <summary>
+        /// Writes the whole array before returning. A failed write closes the connection and
+        /// raises PipeClosed.
+        /// </summary>
+        public void Write(ref byte[] data)
+        {
+            lock (_writeLock)
+            {
+                if (_writeStream == null) throw new InvalidOperationException("The pipe is not connected.");
+                try
+                {
+                    _pipeState = Win32PipeState.Writing;
+                    _writeStream.Write(data, 0, data.Length);
+                    _pipeState = Win32PipeState.Connected;
+                    return;
+                }
+                catch (Exception)
+                {
+                    _writeStream.Dispose();
+                    _writeStream = null;
+                    _pipeState = Win32PipeState.Closed;
+                }
+            }
+            EventHandler handler = PipeClosed;
+            if (handler != null) handler(this, EventArgs.Empty);
+        }
+
+        public void WaitForWriteCompleted()
+        {
+            lock (_writeLock)
+            {
+                if (_writeStream != null) _writeStream.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Closes the writing connection; ConnectToPipe may connect again afterwards.
+        /// </summary>
+        public void Close()
+        {
+            lock (_writeLock)
+            {
+                if (_writeStream != null)
+                {
+                    _writeStream.Dispose();
+                    _writeStream = null;
+                    _pipeState = Win32PipeState.Closed;
+                }
+            }
+        }
+
+        #endregion
+
+        #region dispose
+
+        public void Dispose()
+        {
+            if (_alreadyDisposed) return;
+            _alreadyDisposed = true;
+            Close();
+            lock (_connectedStreams)
+            {
+                if (_listeningStream != null) _listeningStream.Dispose();
+                _listeningStream = null;
+                foreach (NamedPipeServerStream stream in _connectedStreams)
+                {
+                    stream.Dispose();
+                }
+            }
+            _pipeState = Win32PipeState.Closed;
+        }
+
+        #endregion
+    }
+}
