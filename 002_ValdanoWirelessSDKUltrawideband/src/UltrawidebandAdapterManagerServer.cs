@@ -446,7 +446,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             dwaDevice.PdoPath = systemDevice.PdoPath;
             dwaDevice.OpenDwaDevice(dwaAdapter, dwaParentType);
             // The DWA is bound to its remote device only once that remote is Connected or
-            // Authenticated. The loop polls every 50 ms and gives up after about 201 tries,
+            // ConnectedInterferenceCheck. The loop polls every 50 ms and gives up after about 201 tries,
             // roughly ten seconds. It also ends at once if the DWA device closes.
             while (dwaDevice.IsOpen)
             {
@@ -455,7 +455,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 dwaParent = FindWirelessDevice(dwaParentPal, systemDevice.DeviceAddress);
                 if (dwaParent != null)
                 {
-                    if (dwaParent.ConnectionState == WirelessProtocolConnectionState.Connected || dwaParent.ConnectionState == WirelessProtocolConnectionState.Authenticated)
+                    if (dwaParent.ConnectionState == WirelessProtocolConnectionState.Connected || dwaParent.ConnectionState == WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                     {
                         dwaParent.SetDwaDevice(dwaDevice);
                         break;
@@ -998,12 +998,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         {
             try
             {
-                // Only protocols in the Running state are stopped. LeaveSuspendMode does not
+                // Only protocols in the Enabled state are stopped. LeaveSuspendMode does not
                 // restart them.
                 foreach (WirelessUsbAdapterProtocolServer adapterProtocol in AdapterProtocols.SafeList)
                 {
                     // Unload the devices...
-                    if (adapterProtocol.InitializationState == AdapterProtocolInitializationState.Running)
+                    if (adapterProtocol.InitializationState == AdapterProtocolInitializationState.Enabled)
                     {
                         adapterProtocol.StopManagement();
                     }
@@ -1205,7 +1205,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             Logging.Add(string.Format("UltrawidebandAdapterManagerServer.EnableAirplaneMode: Completed."), MessageLevel.Debug);
         }
 
-        protected override void OnItemInitialized()
+        protected internal override void OnItemInitialized()
         {
             try
             {
@@ -1340,11 +1340,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 foreach (WirelessUsbRemoteRadioServer temp in WirelessProtocols.SafeList)
                 {
-                    // Resets the connection state of every remote under this parent to None. After
+                    // Resets the connection state of every remote under this parent to NotConnected. After
                     // disposal it does nothing.
                     if (temp.ParentAdapterProtocol == parent)
                     {
-                        temp.SetConnectionState(WirelessProtocolConnectionState.None);
+                        temp.SetConnectionState(WirelessProtocolConnectionState.NotConnected);
                     }
                 }
             }

@@ -162,7 +162,7 @@ namespace Valdano.Wireless.Core
     /// radio device should be turned off.
     /// </summary>
     [ReplicationProperty(AdapterManagerProperties.AirplaneModeState, IsPersistant = true)]
-    [DefaultValue(AirplaneMode.AirplaneModeDisabled)]
+    [DefaultValue(AirplaneMode.Disabled)]
     public virtual AirplaneMode AirplaneModeState
     {
       get { return GetProperty<AirplaneMode>(AdapterManagerProperties.AirplaneModeState); }
@@ -207,11 +207,11 @@ namespace Valdano.Wireless.Core
       var success = WiCenterResultCode.OperationFailed;
       if (!_alreadyDisposed)
       {
-        if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.ClientEnd)
+        if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.Client)
         {
           success = Invoke<WiCenterResultCode>(AdapterManagerMethods.InitiateRemoteDeviceSearch);
         }
-        else if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.ServerEnd)
+        else if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.Server)
         {
           try
           {
@@ -263,11 +263,11 @@ namespace Valdano.Wireless.Core
       var success = WiCenterResultCode.OperationFailed;
       if (!_alreadyDisposed)
       {
-        if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.ClientEnd)
+        if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.Client)
         {
           success = Invoke<WiCenterResultCode>(AdapterManagerMethods.CancelRemoteDeviceSearch);
         }
-        else if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.ServerEnd)
+        else if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.Server)
         {
           try
           {
@@ -364,6 +364,23 @@ namespace Valdano.Wireless.Core
     internal virtual void OnManageAdaptersStopped() { }
 
     internal virtual void OnManageAdaptersStarted() { }
+
+    /// <summary>
+    /// Adds to protocolList the protocols this manager creates for the adapter; true when it
+    /// added any.
+    /// </summary>
+    internal virtual bool HandleAdapterCreation(Adapter adapter, ref List<AdapterProtocol> protocolList)
+    {
+      return false;
+    }
+
+    /// <summary>
+    /// The device interface classes whose devices this manager handles.
+    /// </summary>
+    internal virtual List<Guid> GetSupportedDevices()
+    {
+      return new List<Guid>();
+    }
 
     /// <summary>
     /// The parent is always assigned, even when the protocol is already listed, while the Contains
@@ -498,14 +515,14 @@ namespace Valdano.Wireless.Core
       if (_alreadyDisposed) return;
       switch (e.ListUpdate)
       {
-        case ReplicatedListUpdateEnum.Add:
+        case ReplicatedListUpdateEnum.ItemAdded:
           {
             e.Item.Disposed += protocol_Disposed;
             e.Item.DiscoveryCompletedEvent += protocol_DiscoveryCompletedEvent;
             e.Item.DiscoveryInitiatedEvent += protocol_DiscoveryInitiatedEvent;
             break;
           }
-        case ReplicatedListUpdateEnum.Remove:
+        case ReplicatedListUpdateEnum.ItemRemoved:
           {
             e.Item.Disposed -= protocol_Disposed;
             e.Item.DiscoveryCompletedEvent -= protocol_DiscoveryCompletedEvent;
@@ -546,9 +563,9 @@ namespace Valdano.Wireless.Core
     /// The list handler is attached only on the server end, so only the server relays protocol
     /// discovery events; clients get them through replication of the manager's own events.
     /// </summary>
-    protected override void OnItemInitialized()
+    protected internal override void OnItemInitialized()
     {
-      if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.ServerEnd)
+      if (ReplicationManager.ReplicationEndPoint == ReplicationEndPoint.Server)
       {
         AdapterProtocols.ListUpdated += AdapterProtocols_ListUpdated;
       }
@@ -558,13 +575,13 @@ namespace Valdano.Wireless.Core
     #endregion Event Handling
 
     /// <summary>
-    /// The state is set to Started before the loop, so it reads Started even if every protocol
+    /// The state is set to Running before the loop, so it reads Running even if every protocol
     /// fails to start. Only adapters that are present and enabled are started.
     /// </summary>
     protected void HandleStartManagement()
     {
       if (_alreadyDisposed) return;
-      ManagerState = AdapterManagerState.Started;
+      ManagerState = AdapterManagerState.Running;
       try
       {
         //instruct all available adapters to begin management...

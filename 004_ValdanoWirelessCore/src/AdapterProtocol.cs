@@ -6,7 +6,6 @@ using System.Timers;
 
 using Valdano.Replication;
 using Valdano.Utility.Log;
-using Valdano.Utility.Type;
 using Valdano.Utility.Helpers;
 
 namespace Valdano.Wireless.Core

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Timers;
 
-using Valdano.Utility.Type;
 using Valdano.Replication;
 
 namespace Valdano.Wireless.Core

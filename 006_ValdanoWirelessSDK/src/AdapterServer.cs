@@ -39,12 +39,12 @@ namespace Valdano.Wireless.SDK
 				Logging.Add("AdapterServer.AdapterRemoved: Starting...");
 
 				// Set Adapter properties...
-				this.Availability = AdapterAvailability.NotAvailable;
+				this.Availability = AdapterAvailability.NotPresent;
 				this.IsPresent = false;
 
 				foreach (AdapterProtocol adapterProtocol in this.Protocols.SafeList)
 				{
-					adapterProtocol.Availability = AdapterAvailability.NotAvailable;
+					adapterProtocol.Availability = AdapterAvailability.NotPresent;
 					adapterProtocol.IsPresent = false;
 
 					// Management stops before the wireless protocols are disconnected, so a
@@ -84,7 +84,7 @@ namespace Valdano.Wireless.SDK
 				Logging.Add("AdapterServer.AdapterArrival: Starting...");
 
 				// Set Adapter properties...
-				this.Availability = AdapterAvailability.Ready;
+				this.Availability = AdapterAvailability.PresentEnabled;
 				this.IsPresent = true;
 
 				if ((this.ParentManager != null) && (this.ParentManager.ManageAdapters == true))

@@ -456,7 +456,7 @@ namespace Valdano.Wireless.SDK
         /// </summary>
         internal static void TestResultCode(WiCenterResultCode Code)
         {
-            if (Code != WiCenterResultCode.WI_RESULT_SUCCESS)
+            if (Code != WiCenterResultCode.Success)
             {
                 Logging.Add(string.Format("WiCenterAPI has encountered a failed result code [{0}:{1}]", (int)Code, Code.ToString()), MessageLevel.Alert);
             }

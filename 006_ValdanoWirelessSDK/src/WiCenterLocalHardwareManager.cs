@@ -139,7 +139,7 @@ namespace Valdano.Wireless.SDK
 				{
 					// Protocols are registered only when creation succeeds and yields at least
 					// one; an absent adapter with none gives up its manager.
-					if (adapterManager.HandleAdapterCreation(adapter, out allAdapterProtocols))
+					if (adapterManager.HandleAdapterCreation(adapter, ref allAdapterProtocols))
 					{
 						if (allAdapterProtocols != null && allAdapterProtocols.Count > 0)
 						{

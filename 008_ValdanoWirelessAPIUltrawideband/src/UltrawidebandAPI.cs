@@ -61,11 +61,11 @@ namespace Valdano.Wireless.API.Ultrawideband
 
                 try
                 {
-                    // Only protocols whose InitializationState is Ready are counted. Exceptions
+                    // Only protocols whose InitializationState is Enabled are counted. Exceptions
                     // are logged, and the partial count is returned.
                     foreach (AdapterProtocol protocol in _manager.AdapterProtocols.SafeList)
                     {
-                        if (protocol.InitializationState == AdapterProtocolInitializationState.Ready)
+                        if (protocol.InitializationState == AdapterProtocolInitializationState.Enabled)
                         {
                             iRet += 1;
                         }

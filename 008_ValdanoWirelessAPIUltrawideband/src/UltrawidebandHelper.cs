@@ -6,6 +6,7 @@ namespace Valdano.Wireless.API.Ultrawideband
     using System.Reflection;
 
     using Valdano.Utility;
+    using Log = Valdano.Utility.Log;
     using Valdano.Utility.Helpers;
     using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
     using Valdano.Wireless.Core;
@@ -112,7 +113,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         {
             return (devType == ValdanoWusbDeviceType.fd_device_type_dock_one_radio)
                 || (devType == ValdanoWusbDeviceType.fd_device_type_dock_two_radio)
-                || (devType == ValdanoWusbDeviceType.fd_device_type_zalsato_2Radio)
+                || (devType == ValdanoWusbDeviceType.fd_device_type_han_shin_2Radio)
                 || (devType == ValdanoWusbDeviceType.fd_device_type_dock_two_radio)
                 || (devType == ValdanoWusbDeviceType.fd_device_type_dock_one_radio);
         }
@@ -134,7 +135,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         /// </summary>
         /// <param name="phyChannel">The phy channel.</param>
         /// <returns>The band group corresponding to the specified PHY channel.</returns>
-        public static UwbBandGroups GetBandGroup(UwbPhyChannels phyChannel)
+        public static UwbBandGroups GetBandGroup(this UwbPhyChannels phyChannel)
         {
             UwbPhyChannelLinkAttribute[] phyChannelLinkAttributes = null;
             try
@@ -154,7 +155,7 @@ namespace Valdano.Wireless.API.Ultrawideband
             return UwbBandGroups.BandGroup1_FFI;
         }
 
-        public static uint GetChannelNumber(UwbPhyChannels phyChannel)
+        public static uint GetChannelNumber(this UwbPhyChannels phyChannel)
         {
             // Example: Channel_29 gives 29. An unnamed value makes GetName return null, so Replace
             // throws, and the result is 0 after logging.

@@ -67,12 +67,12 @@ namespace Valdano.Wireless.API
     {
       // Subscriptions follow list membership: hooked on add, unhooked while the item is still
       // being removed.
-      if (e.ListUpdate == ReplicatedListUpdateEnum.AddedItem)
+      if (e.ListUpdate == ReplicatedListUpdateEnum.ItemAdded)
       {
         e.Item.DiscoveryInitiatedEvent += new ReplicationEventHandler<DiscoveryInitiatedArgs>(adapterProtocol_DiscoveryInitiatedEvent);
         e.Item.DiscoveryCompletedEvent += new ReplicationEventHandler<DiscoveryCompletedArgs>(adapterProtocol_DiscoveryCompletedEvent);
       }
-      else if (e.ListUpdate == ReplicatedListUpdateEnum.RemovingItem)
+      else if (e.ListUpdate == ReplicatedListUpdateEnum.ItemRemoved)
       {
         e.Item.DiscoveryInitiatedEvent -= new ReplicationEventHandler<DiscoveryInitiatedArgs>(adapterProtocol_DiscoveryInitiatedEvent);
         e.Item.DiscoveryCompletedEvent -= new ReplicationEventHandler<DiscoveryCompletedArgs>(adapterProtocol_DiscoveryCompletedEvent);
@@ -150,7 +150,7 @@ namespace Valdano.Wireless.API
     }
 
     /// <summary>
-    /// Builds a new list on each get. Only Enabled protocols on Available adapters are included;
+    /// Builds a new list on each get. Only Enabled protocols on PresentEnabled adapters are included;
     /// after an error the partial list so far is returned.
     /// </summary>
     public List<AdapterProtocol> EnabledProtocols
@@ -162,7 +162,7 @@ namespace Valdano.Wireless.API
         {
           foreach (Adapter a in Adapters.SafeList)
           {
-            if (a.Availability == AdapterAvailability.Available)
+            if (a.Availability == AdapterAvailability.PresentEnabled)
             {
               foreach (AdapterProtocol ap in a.Protocols.SafeList)
               {

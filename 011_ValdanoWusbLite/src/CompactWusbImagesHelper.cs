@@ -70,7 +70,7 @@ namespace Valdano.WusbLite
             switch (ss)
             {
                 // Icon numbers run one below the level: Level6 uses Signal5 down to Level3 using
-                // Signal2, and Level1 and Level2 share Signal1. Disconnected and any other value
+                // Signal2, and Level1 and Level2 share Signal1. None and any other value
                 // use the unknown icon.
                 case Valdano.Wireless.Core.SignalStrength.Level6:
                     return ImageHandler.GetImageLease(CompactWusbImages.NewIcon_Signal5);
@@ -83,7 +83,7 @@ namespace Valdano.WusbLite
                 case Valdano.Wireless.Core.SignalStrength.Level1:
                 case Valdano.Wireless.Core.SignalStrength.Level2:
                     return ImageHandler.GetImageLease(CompactWusbImages.NewIcon_Signal1);
-                case Valdano.Wireless.Core.SignalStrength.Disconnected:
+                case Valdano.Wireless.Core.SignalStrength.None:
                 default:
                     return ImageHandler.GetImageLease(CompactWusbImages.RemoteDevice_Status_SignalUnknown);
             }

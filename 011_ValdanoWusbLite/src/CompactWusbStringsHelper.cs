@@ -460,19 +460,19 @@ namespace Valdano.WusbLite
             {
                 switch (ss)
                 {
-                    case SignalStrength.Excellent:
+                    case SignalStrength.Level6:
                         localizedString = GetString(CompactWusbStrings.Signal_Excellent);
                         break;
-                    case SignalStrength.Good:
+                    case SignalStrength.Level4:
                         localizedString = GetString(CompactWusbStrings.Signal_Good);
                         break;
-                    case SignalStrength.Low:
+                    case SignalStrength.Level3:
                         localizedString = GetString(CompactWusbStrings.Signal_Low);
                         break;
-                    case SignalStrength.VeryGood:
+                    case SignalStrength.Level5:
                         localizedString = GetString(CompactWusbStrings.Signal_VeryGood);
                         break;
-                    case SignalStrength.VeryLow:
+                    case SignalStrength.Level2:
                         localizedString = GetString(CompactWusbStrings.Signal_VeryLow);
                         break;
                     // Any level not listed, including new ones, is shown as extremely weak.

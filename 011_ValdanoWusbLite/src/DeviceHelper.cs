@@ -34,9 +34,9 @@ namespace Valdano.WusbLite
             try
             {
                 WirelessProtocolConnectionState state = remoteDevice.ConnectionState;
-                // Authenticated and Connected both count as connected. Any other state, including
+                // ConnectedInterferenceCheck and Connected both count as connected. Any other state, including
                 // Connecting, leads to a connect attempt.
-                if (state == WirelessProtocolConnectionState.Authenticated ||
+                if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                     state == WirelessProtocolConnectionState.Connected)
                 {
                     DisconnectDevice(remoteDevice);
@@ -57,10 +57,10 @@ namespace Valdano.WusbLite
             bool success = false;
             try
             {
-                // Only IPv6AndAvc devices still in the Discovered state can be connected here.
+                // Only IPv6AndAvc devices still in the Disconnected (connectable) state can be connected here.
                 // Anything else is logged and returns false.
                 if (remoteDevice.ConnectionModel == WirelessUsbConnectionModel.IPv6AndAvc &&
-                    remoteDevice.ConnectionState == WirelessProtocolConnectionState.Discovered)
+                    remoteDevice.ConnectionState == WirelessProtocolConnectionState.Disconnected)
                 {
                     success = PerformQuickLink(remoteDevice);
                 }
@@ -82,7 +82,7 @@ namespace Valdano.WusbLite
             try
             {
                 WirelessProtocolConnectionState state = remoteDevice.ConnectionState;
-                if (state == WirelessProtocolConnectionState.Authenticated ||
+                if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                     state == WirelessProtocolConnectionState.Connected)
                 {
                     // The default device is never disconnected by this helper.
@@ -207,7 +207,7 @@ namespace Valdano.WusbLite
                         if (dev != remoteDevice)
                         {
                             WirelessProtocolConnectionState state = dev.ConnectionState;
-                            if (state == WirelessProtocolConnectionState.Authenticated ||
+                            if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                                 state == WirelessProtocolConnectionState.Connected ||
                                 state == WirelessProtocolConnectionState.Connecting)
                             {

@@ -675,7 +675,7 @@ namespace Valdano.WusbLite
 			{
 				Groups.Clear();
 				Groups.Add(WirelessProtocolConnectionState.Connected.ToString(), CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Connected));
-				Groups.Add(WirelessProtocolConnectionState.None.ToString(), CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_NotConnected));
+				Groups.Add(WirelessProtocolConnectionState.NotConnected.ToString(), CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_NotConnected));
 				UpdateItemGroups(null);
 			}
 			catch (System.Exception ex)
@@ -698,11 +698,11 @@ namespace Valdano.WusbLite
 					{
 						if (!item.IsEmptyItem)
 						{
-							// Connected, Transitioning and Idle all count as connected. Every
+							// Connected, Disconnecting and ConnectedInterferenceCheck all count as connected. Every
 							// other state goes to the not-connected group.
 							if (item.LastConnectionState == WirelessProtocolConnectionState.Connected ||
-								item.LastConnectionState == WirelessProtocolConnectionState.Transitioning ||
-								item.LastConnectionState == WirelessProtocolConnectionState.Idle)
+								item.LastConnectionState == WirelessProtocolConnectionState.Disconnecting ||
+								item.LastConnectionState == WirelessProtocolConnectionState.ConnectedInterferenceCheck)
 							{
 								connectedCount++;
 								group = Groups[WirelessProtocolConnectionState.Connected.ToString()];
@@ -710,7 +710,7 @@ namespace Valdano.WusbLite
 							else
 							{
 								nonConnectedCount++;
-								group = Groups[WirelessProtocolConnectionState.None.ToString()];
+								group = Groups[WirelessProtocolConnectionState.NotConnected.ToString()];
 							}
 							// With a specificItem, every other item sets needSort even when its
 							// group is unchanged. InsertIntoGroup then does nothing for it, but a
@@ -740,7 +740,7 @@ namespace Valdano.WusbLite
 				}
 				if (nonConnectedCount == 0)
 				{
-					InsertIntoGroup(_emptyNonConnectedItem, Groups[WirelessProtocolConnectionState.None.ToString()]);
+					InsertIntoGroup(_emptyNonConnectedItem, Groups[WirelessProtocolConnectionState.NotConnected.ToString()]);
 				}
 				else
 				{

@@ -211,7 +211,7 @@ namespace Valdano.WusbLite {
 
 		public bool IsConnectableOrConnecting {
 			get {
-				return _lastConState == WirelessProtocolConnectionState.Connectable ||
+				return _lastConState == WirelessProtocolConnectionState.Disconnected ||
 					   _lastConState == WirelessProtocolConnectionState.Connecting;
 			}
 		}
@@ -305,9 +305,9 @@ namespace Valdano.WusbLite {
 		internal void UpdateImageTransparency() {
 			float alpha = 1f;
 			try {
-				if(_lastConState == WirelessProtocolConnectionState.Connectable) {
+				if(_lastConState == WirelessProtocolConnectionState.Disconnected) {
 					DateTime lastSeen = _remoteDevice.LastSeen;
-					// Fade for a Connectable device: alpha = (40 - seconds since LastSeen) / 30,
+					// Fade for a Disconnected (connectable) device: alpha = (40 - seconds since LastSeen) / 30,
 					// clamped to [0.1, 1]. For example, 10 s ago gives 1.0, 25 s gives 0.5, and 37
 					// s or more gives 0.1. All other states stay fully opaque.
 					alpha = (float)((40 - DateTime.Now.Subtract(lastSeen).TotalSeconds) / 30);
@@ -655,7 +655,7 @@ namespace Valdano.WusbLite {
 
 		private bool UpdateRemoteDeviceProperties() {
 			if(_alreadyDisposed || _disposing || _remoteDevice == null) return false;
-			WirelessProtocolConnectionState newConState = WirelessProtocolConnectionState.NoRadioOrDisabled;
+			WirelessProtocolConnectionState newConState = WirelessProtocolConnectionState.NotConnected;
 			WirelessRadioErrorState newErrorState = WirelessRadioErrorState.None;
 			DeviceFamily newFamilyType = DeviceFamily.Unknown;
 			// Local copies keep the same device objects for the whole read, even if the fields are
@@ -748,9 +748,9 @@ namespace Valdano.WusbLite {
 			if(_lastConState != newConState) {
 				_lastConState = newConState;
 				try {
-					// Only Connectable devices get the connect button and are faded via the
-					// parent's transparency list. Leaving Connectable restores full opacity.
-					if(_lastConState == WirelessProtocolConnectionState.Connectable) {
+					// Only Disconnected (connectable) devices get the connect button and are faded via the
+					// parent's transparency list. Leaving Disconnected restores full opacity.
+					if(_lastConState == WirelessProtocolConnectionState.Disconnected) {
 						CreateConnectionAlertButton();
 						_parent.AddTransparentItem(this);
 					} else {
@@ -793,12 +793,12 @@ namespace Valdano.WusbLite {
 				eventUpdated = true;
 				forceSortItems = true;
 			}
-			if((_lastConState == WirelessProtocolConnectionState.Connected || _lastConState == WirelessProtocolConnectionState.PartiallyConnected)) {
+			if((_lastConState == WirelessProtocolConnectionState.Connected || _lastConState == WirelessProtocolConnectionState.ConnectedInterferenceCheck)) {
 				if(_isDock) {
 					if(_lastConState == WirelessProtocolConnectionState.Connected) {
 						UpdateCollumnText(CollumName.DeviceType, CompactWusbStringsHelper.GetStringFormatted(CompactWusbStrings.RemoteDevice_Status_Docked, CompactWusbStringsHelper.GetString(_lastFamily)));
 					} else {
-						UpdateCollumnText(CollumName.DeviceType, String.Format(CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_NotDocked), CompactWusbStringsHelper.GetString(DeviceFamily.WirelessDocking)));
+						UpdateCollumnText(CollumName.DeviceType, String.Format(CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_NotDocked), CompactWusbStringsHelper.GetString(DeviceFamily.Docking)));
 					}
 				} else if(_isHub) {
 					// With exactly one attached device the singular string is used; otherwise,
@@ -838,11 +838,11 @@ namespace Valdano.WusbLite {
 			try {
 				if(_lastConState == WirelessProtocolConnectionState.Connected) {
 					UpdateCollumnText(CollumName.ConnectionSpecific, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Connected));
-				} else if(_lastConState == WirelessProtocolConnectionState.NoRadioOrDisabled) {
+				} else if(_lastConState == WirelessProtocolConnectionState.NotConnected) {
 					UpdateCollumnText(CollumName.ConnectionSpecific, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_NotConnected));
 				} else if(_lastConState == WirelessProtocolConnectionState.Disconnecting) {
 					UpdateCollumnText(CollumName.ConnectionSpecific, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Disconnecting));
-				} else if(_lastConState == WirelessProtocolConnectionState.RadioConnected) {
+				} else if(_lastConState == WirelessProtocolConnectionState.Associated) {
 					if(OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate)) {
 						UpdateCollumnText(CollumName.ConnectionSpecific, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_CableConnected));
 					} else {
@@ -850,8 +850,8 @@ namespace Valdano.WusbLite {
 					}
 				}
 
-				if(_lastConState == WirelessProtocolConnectionState.NoRadioOrDisabled ||
-					_lastConState == WirelessProtocolConnectionState.RadioConnected) {
+				if(_lastConState == WirelessProtocolConnectionState.NotConnected ||
+					_lastConState == WirelessProtocolConnectionState.Associated) {
 					// MinValue and MaxValue both mean the device has never connected.
 					if(_lastConnected == DateTime.MinValue || _lastConnected == DateTime.MaxValue) {
 						UpdateCollumnText(CollumName.LastConnected, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_LastConnected_Never));
@@ -876,13 +876,13 @@ namespace Valdano.WusbLite {
 
 				if(_lastConState == WirelessProtocolConnectionState.Connected) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Connected);
-				} else if(_lastConState == WirelessProtocolConnectionState.PartiallyConnected) {
+				} else if(_lastConState == WirelessProtocolConnectionState.ConnectedInterferenceCheck) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_PartiallyConnected);
-				} else if(_lastConState == WirelessProtocolConnectionState.Connectable) {
+				} else if(_lastConState == WirelessProtocolConnectionState.Disconnected) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Connectable);
 				} else if(_lastConState == WirelessProtocolConnectionState.Connecting) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Connecting);
-				} else if(_lastConState == WirelessProtocolConnectionState.RadioConnected && OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate)) {
+				} else if(_lastConState == WirelessProtocolConnectionState.Associated && OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate)) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_CableConnected);
 				} else if(_lastConState == WirelessProtocolConnectionState.Disconnecting) {
 					str = CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_Disconnecting);
@@ -995,9 +995,9 @@ namespace Valdano.WusbLite {
 					// Active states draw the status line in green; the rest draw it in gray.
 					if(_lastConState == WirelessProtocolConnectionState.Connected ||
 						_lastConState == WirelessProtocolConnectionState.Disconnecting ||
-						_lastConState == WirelessProtocolConnectionState.Connectable ||
+						_lastConState == WirelessProtocolConnectionState.Disconnected ||
 						_lastConState == WirelessProtocolConnectionState.Connecting ||
-						(_lastConState == WirelessProtocolConnectionState.RadioConnected && OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate))) {
+						(_lastConState == WirelessProtocolConnectionState.Associated && OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate))) {
 						g.DrawString(GetCollumnText(CollumName.ExtendedConnection), Font, Brushes.Green, _statusRect);
 					} else {
 						g.DrawString(GetCollumnText(CollumName.ExtendedConnection), Font, Brushes.Gray, _statusRect);
@@ -1049,32 +1049,32 @@ namespace Valdano.WusbLite {
 					// The signal image shares the row at Top + 18 with the connect button.
 					signalConnectPos = new Point(_bounds.Right - 60, (_bounds.Top + 18));
 					if(_lastConState == WirelessProtocolConnectionState.Connected ||
-						_lastConState == WirelessProtocolConnectionState.Connectable ||
+						_lastConState == WirelessProtocolConnectionState.Disconnected ||
 						_lastConState == WirelessProtocolConnectionState.Connecting ||
-						_lastConState == WirelessProtocolConnectionState.PartiallyConnected
+						_lastConState == WirelessProtocolConnectionState.ConnectedInterferenceCheck
 					) {
 						if(_ssImg != null) {
 							_ssImg.DrawImage(g, signalConnectPos);
 						}
-					} else if(_lastConState == WirelessProtocolConnectionState.NoRadioOrDisabled) {
+					} else if(_lastConState == WirelessProtocolConnectionState.NotConnected) {
 						if(_parent != null) {
 							ImageLease lease = _parent.SignalNone;
 							if(lease != null) {
 								lease.DrawImage(g, signalConnectPos);
 							}
 						}
-					} else if(_lastConState == WirelessProtocolConnectionState.RadioConnected &&
+					} else if(_lastConState == WirelessProtocolConnectionState.Associated &&
 						OptionalFeatureHeler.IsFeatureSupported(OptionalFeatures.DeviceFirmwareUpdate
 					)) {
 						_parent.UsbCableImageLease.DrawImage(g, signalConnectPos);
 					}
-					if(_lastConState != WirelessProtocolConnectionState.Connectable) {
+					if(_lastConState != WirelessProtocolConnectionState.Disconnected) {
 						if(_lastConState == WirelessProtocolConnectionState.Connecting ||
 							_lastConState == WirelessProtocolConnectionState.Disconnecting) {
 							if(_circleProgress != null) {
 								_circleProgress.PaintThis(g, new Rectangle(_bounds.X + 65, _bounds.Bottom - 35, 32, 32));
 							}
-						} else if(_lastConState == WirelessProtocolConnectionState.PartiallyConnected) {
+						} else if(_lastConState == WirelessProtocolConnectionState.ConnectedInterferenceCheck) {
 							_parent.LimitedConnectImageLease.DrawImage(g, _imgDestRect);
 						}
 					}

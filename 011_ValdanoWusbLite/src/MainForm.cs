@@ -233,8 +233,8 @@ namespace Valdano.WusbLite
         airplaneModeSwitchToolStripMenuItem.Enabled = true;
         airplaneModeSwitchToolStripMenuItem.Checked = false;
       }
-      else if( UltrawidebandAPI.Manager.AirplaneModeState == AirplaneMode.TransitioningTo ||
-              UltrawidebandAPI.Manager.AirplaneModeState == AirplaneMode.TransitioningFrom )
+      else if( UltrawidebandAPI.Manager.AirplaneModeState == AirplaneMode.Enabling ||
+              UltrawidebandAPI.Manager.AirplaneModeState == AirplaneMode.Disabling )
       {
         lbAirplaneMode.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.Tab_Radios_AirplaneMode_Transition);
         pnAirplaneMode.Enabled = false;
@@ -735,7 +735,7 @@ namespace Valdano.WusbLite
           // A row is shown for adapters that are present and fully initialized. After Ctrl+H,
           // every adapter is shown, present or not.
           if( (adapterProtocol.IsPresent &&
-              adapterProtocol.InitializationState == AdapterProtocolInitializationState.FullyInitialized) ||
+              adapterProtocol.InitializationState == AdapterProtocolInitializationState.Enabled) ||
             _displayNonPresentHardware )
           {
             radio = adapterProtocol.ParentRadio as UltrawidebandRadio;

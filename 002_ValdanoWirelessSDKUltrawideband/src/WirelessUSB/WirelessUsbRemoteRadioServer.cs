@@ -279,17 +279,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         //the CONNECTED state, the admin device communication is dead and we cannot get any new gigabit link errors
                         //from the device.
                         if (wpcs != WirelessProtocolConnectionState.Connected && wpcs != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
-                            LastError = WirelessRadioErrorState.NoError;
+                            LastError = WirelessRadioErrorState.None;
 
 
                         IsPerformanceActive = (wpcs == WirelessProtocolConnectionState.Connected) ||
                                               (wpcs == WirelessProtocolConnectionState.ConnectedInterferenceCheck);
                         // The device counts as present while it waits for a firmware update, or
                         // while an admin driver is attached.
-                        IsPresent = (wpcs == WirelessProtocolConnectionState.ReadyForFirmwareUpdate) ||
+                        IsPresent = (wpcs == WirelessProtocolConnectionState.Associated) ||
                                     (_adminDevice != null);
                     }
-                    else if (p == Wireless.Core.WirelessProtocol.Properties.FriendlyName)
+                    else if (p == Wireless.Core.WirelessProtocol.Properties.Name)
                     {
                         string str = args.PropertyValue as string;
                         // An empty name from the device falls back to the stored friendly name,
@@ -670,18 +670,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                 // n is never zero here because the slot just written holds a non-negative LQI, so
                 // at least one of the five values counts. Example: stored values 10, 14, 8, -1, -1
-                // give x = 32 / 3 = 10 (integer division), which reads as Moderate.
+                // give x = 32 / 3 = 10 (integer division), which reads as Level4.
                 x /= n;
                 Logging.Add(string.Format("LQI: {0}, RSSI: {1}, AVG LQI: {2}", lqi, rssi, x), MessageLevel.Informational);
 
-                // Thresholds on the averaged LQI: 12 and above is Strong, 7 to 11 is Moderate, and
-                // below 7 is Weak.
+                // Thresholds on the averaged LQI: 12 and above is Level6, 7 to 11 is Level4, and
+                // below 7 is Level2.
                 if (x >= 12)
-                    signal = SignalStrength.Strong;
+                    signal = SignalStrength.Level6;
                 else if (x >= 7)
-                    signal = SignalStrength.Moderate;
+                    signal = SignalStrength.Level4;
                 else
-                    signal = SignalStrength.Weak;
+                    signal = SignalStrength.Level2;
 
                 Signal = signal;
             }
@@ -837,7 +837,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             this._clearConnectableTimer.Change(Timeout.Infinite, Timeout.Infinite);
                             this._clearConnectingTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-                            Signal = SignalStrength.Strong;
+                            Signal = SignalStrength.Level6;
                             // usb can be null here if UnderlyingUsbDevice is not a
                             // UsbDeviceServer. In that case this throws and the remaining
                             // first-connection steps are skipped, with the exception logged.
@@ -951,17 +951,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     ConnectionState != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                 {
 
-                    LastError = WirelessRadioErrorState.NoError;
+                    LastError = WirelessRadioErrorState.None;
                     return;
                 }
 
                 switch (error)
                 {
                     case UsbErrorState.NoError:
-                        if (LastError != WirelessRadioErrorState.NoError)
+                        if (LastError != WirelessRadioErrorState.None)
                         {
                             Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Clearing '{0}' error state", this.Name), MessageLevel.Informational);
-                            LastError = WirelessRadioErrorState.NoError;
+                            LastError = WirelessRadioErrorState.None;
                         }
                         break;
                     case UsbErrorState.MemoryAllocationIssue:
@@ -1432,7 +1432,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 CanFlashFirmware = false;
                 // A device that was waiting for an update without an admin driver is no longer
                 // reachable, so it is marked NotConnected.
-                if (ConnectionState == WirelessProtocolConnectionState.ReadyForFirmwareUpdate)
+                if (ConnectionState == WirelessProtocolConnectionState.Associated)
                     SetConnectionState(WirelessProtocolConnectionState.NotConnected);
             }
             catch (Exception ex)
@@ -1781,7 +1781,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             try
             {
                 Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Starting...", MessageLevel.Informational);
-                if (ConnectionState == WirelessProtocolConnectionState.ReadyForFirmwareUpdate)
+                if (ConnectionState == WirelessProtocolConnectionState.Associated)
                 {
                     if (_cbafDevice != null)
                     {

@@ -216,7 +216,7 @@ namespace Valdano.WusbLite.WindowsSkin
                     {
                         // Only present, started adapters report; each adds a row with the same
                         // name, so two such adapters give two identically named rows.
-                        if (wap.IsPresent && wap.InitializationState == Wireless.Core.AdapterProtocolInitializationState.Started)
+                        if (wap.IsPresent && wap.InitializationState == Wireless.Core.AdapterProtocolInitializationState.Enabled)
                         {
                             string version = wap.FirmwareVersion;
                             if (!string.IsNullOrEmpty(version))

@@ -71,7 +71,7 @@ namespace Valdano.WusbLite.WindowsSkin
             {
             }
 
-            groupBox1.Enabled = (_adapter != null) && (_adapter.InitializationState == AdapterProtocolInitializationState.Ready);
+            groupBox1.Enabled = (_adapter != null) && (_adapter.InitializationState == AdapterProtocolInitializationState.Enabled);
             btSendIoctl.Enabled = enable;
         }
 

@@ -90,7 +90,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
         public WirelessUsbRemoteRadioServer RemoteDevice {
             get { return _remoteDevice; }
             // Assigning the same device twice does nothing. A new device is linked and marked
-            // Associated before the old one is unlinked. The old device drops to NoConnection only
+            // Associated before the old one is unlinked. The old device drops to NotConnected only
             // if it is still Associated.
             set {
                 if (_remoteDevice != value) {
@@ -102,7 +102,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     if (_remoteDevice != null) {
                         _remoteDevice.CbafDevice = null;
                         if (_remoteDevice.ConnectionState == WirelessProtocolConnectionState.Associated) {
-                            _remoteDevice.SetConnectionState(WirelessProtocolConnectionState.NoConnection);
+                            _remoteDevice.SetConnectionState(WirelessProtocolConnectionState.NotConnected);
                         }
                     }
 

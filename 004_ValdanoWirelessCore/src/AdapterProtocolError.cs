@@ -1,0 +1,10 @@
+namespace Valdano.Wireless.Core
+{
+	/// <summary>
+	/// Last error of an adapter protocol.
+	/// </summary>
+	public enum AdapterProtocolError
+	{
+		None
+	}
+}
