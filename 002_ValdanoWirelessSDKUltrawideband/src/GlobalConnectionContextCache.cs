@@ -506,7 +506,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             WusbRadioId compoundParent = WusbRadioId.Empty;
             bool deviceIsCompoundChild = false;
 
-            UsbDeviceType deviceType = UsbDeviceType.Unknown;
+            UsbDeviceType deviceType = UsbDeviceType.Invalid;
             
             int deviceTypeNum = 0;
             long deviceMacAddressUlong = 0;
@@ -597,10 +597,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                     // at Ok.
                                     if (remoteDevice.AddCompoundChild(cc, new MacAddress(Convert.ToUInt64(deviceMacAddressUlong))) == true)
                                     {
-                                        if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Ok)
+                                        if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic)
                                         {
                                             remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Initiating;
-                                            remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Ok;
+                                            remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                                         }
                                     }
                                 }
@@ -611,7 +611,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                     if (remoteDevice == null)
                                     {
                                         remoteDevice = (WirelessUsbRemoteRadioServer)UltrawidebandSDK.Manager.FindOrCreateWirelessDevice(cc);
-                                        remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Ok;
+                                        remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                                         remoteDevice.UnderlyingUsbDevice.DeviceType = deviceType;
                                         anyChanges = true;
                                     }
@@ -643,9 +643,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
                                     // Only an unassociated device is marked as a prior
                                     // association. Any existing method is left unchanged.
-                                    if (remoteDevice.MethodAssociated == AssociationMethod.NotAssociated)
+                                    if (remoteDevice.MethodAssociated == AssociationMethod.Unknown)
                                     {
-                                        remoteDevice.MethodAssociated = AssociationMethod.PriorAssociation;
+                                        remoteDevice.MethodAssociated = AssociationMethod.PrePaired;
                                     }
 
                                     if (remoteDevice.AuthenticationState != WirelessRadioAuthentication.Authenticated)
@@ -796,7 +796,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
             string userName = null;
 
-            UsbDeviceType deviceType = UsbDeviceType.Unknown;
+            UsbDeviceType deviceType = UsbDeviceType.Invalid;
 
             MacAddress deviceMacAddress = MacAddress.Empty;
 

@@ -410,7 +410,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             DwaDevice dwaDevice = null;
             uint hParent = 0;
             WirelessUsbAdapterProtocolServer dwaParentPal = null;
-            PhysicalDeviceType dwaParentType = PhysicalDeviceType.None;
+            PhysicalDeviceType dwaParentType = PhysicalDeviceType.PAL_PHYSICAL_DEVICE_TYPE_UNKNOWN;
             int timeToWait = 0;
 
             systemDevice = SetupApi.GetSystemDevice(DwaDeviceClass, dwaAdapter.AdapterDevicePath, HardwarePresent.Present);
@@ -699,9 +699,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         if (dockAlreadySecure)
                         {
-                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         }
-                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Encrypted)
+                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic)
                         {
                             dockAlreadySecure = true;
                         }
@@ -710,9 +710,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         if (monitorAlreadySecure)
                         {
-                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         }
-                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Encrypted)
+                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic)
                         {
                             monitorAlreadySecure = true;
                         }
@@ -757,7 +757,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             try
             {
                 ValdanoWusbDeviceType remoteType = remoteRadio.ValdanoDeviceType;
-                if (val == RemoteConnectionSecurityStatus.Encrypted)
+                if (val == RemoteConnectionSecurityStatus.Automatic)
                 {
                     // Encrypting one remote downgrades the others, but only those with exactly the
                     // same ValdanoDeviceType, and only when the matching limit-to-one setting is
@@ -771,7 +771,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             {
                                 if (radio.ValdanoDeviceType == remoteType)
                                 {
-                                    radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                                    radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                                 }
                             }
                         }
@@ -991,7 +991,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             }
             // The event is raised even when no association matches the identifier. Only matching
             // associations record the args for later resends.
-            base.RaiseEvent(UltrawidebandAdapterManagerEvents.AdapterManagerAssociationEvent, e);
+            base.RaiseEvent(UltrawidebandAdapterManagerEvents.AssociationEvent, e);
         }
 
         internal override void EnterSuspendMode()
@@ -1267,7 +1267,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         session.FriendlyName = base.MasterFriendlyName;
                     }
                 }
-                else if (property == UltrawidebandAdapterManagerProperty.OpenToNewDevices)
+                else if (property == UltrawidebandAdapterManagerProperty.CbafStatus)
                 {
                     // Records that the user changed whether new devices may connect.
                     HasUserCbafStatusBeenChanged = true;
@@ -1284,7 +1284,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         public override AssociationError AssociationComplete(Guid associationId, bool success)
         {
             UltrawidebandAssociation assoc = null;
-            AssociationError resultCode = AssociationError.Failure;
+            AssociationError resultCode = AssociationError.CommandFailed;
             try
             {
                 assoc = FindAssociation(associationId);
@@ -1297,7 +1297,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 else
                 {
                     Logging.Add("UltrawidebandAdapterManagerServer.AssociationComplete: Could not find the specified association", MessageLevel.Warning);
-                    resultCode = AssociationError.UnknownErrorCode;
+                    resultCode = AssociationError.Unknown;
                 }
             }
             catch (Exception ex)
@@ -1309,7 +1309,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         public override AssociationError AssociationComplete(Guid associationId, String pinCode, bool success)
         {
             UltrawidebandAssociation assoc = null;
-            AssociationError resultCode = AssociationError.Failure;
+            AssociationError resultCode = AssociationError.CommandFailed;
             try
             {
                 assoc = FindAssociation(associationId);
@@ -1320,7 +1320,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 else
                 {
                     Logging.Add("UltrawidebandAdapterManagerServer.AssociationComplete: Could not find the specified association", MessageLevel.Warning);
-                    resultCode = AssociationError.UnknownErrorCode;
+                    resultCode = AssociationError.Unknown;
                 }
             }
             catch (Exception ex)

@@ -155,7 +155,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             // Every request gets the default rate, then every defined rate below the highest one
             // set. A caller never has to list the lower rates. Asking only for the top rate
             // enables all rates from the lowest defined value up to it.
-            rates |= PhyDataRates.PHY53_DEFAULT; // 53Mbps by default
+            rates |= PhyDataRates.FIFTYTHREE_3_MEGA_BITS_VALUE; // 53Mbps by default
             maxBit = FlagsEnumHelper<PhyDataRates>.MaxFlagValue(rates);
             foreach( PhyDataRates rate in Enum.GetValues(typeof(PhyDataRates)))
             {
@@ -389,7 +389,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
     {
         protected Byte[]  _eventBytes = null;
         public PALEventDataHeader_t  ArgsHeader = new  PALEventDataHeader_t();
-        PhysicalDeviceType _parentDevType = PhysicalDeviceType.PAL_PDT_NONE;
+        PhysicalDeviceType _parentDevType = PhysicalDeviceType.PAL_PHYSICAL_DEVICE_TYPE_UNKNOWN;
 
         private UltrawidebandPalMonitorEventArgs() : base() { }
         public UltrawidebandPalMonitorEventArgs(PhysicalDeviceType parentDevType)

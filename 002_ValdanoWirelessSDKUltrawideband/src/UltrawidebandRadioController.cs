@@ -1131,7 +1131,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
         public bool SetBeaconMode(bool bEnabled)
         {
-            return SetBeaconMode((bEnabled ? BeaconMode.BeaconEnabled : BeaconMode.BeaconDisabled));
+            return SetBeaconMode((bEnabled ? BeaconMode.Enabled : BeaconMode.Disabled));
         }
 
         public bool GetBeaconMode(ref BeaconMode beaconMode)

@@ -622,10 +622,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             }
 
                             // Clear the RadioState information
-                            BeaconState = BeaconState.Uninitialized;
+                            BeaconState = BeaconState.NotBeaconing;
                             RadioEnabled = false;
-                            RadioMode = RadioMode.Disable;
-                            BeaconMode = BeaconMode.BeaconDisable;
+                            RadioMode = RadioMode.Disabled;
+                            BeaconMode = BeaconMode.Disabled;
                             BeaconEnabled = false;
                             // Mark this as success
                             bClosed = true;
@@ -977,7 +977,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     return phyChannel;
                 }
             }
-            return UwbPhyChannels.Channel1;
+            return UwbPhyChannels.Channel_9;
         }
 
         private bool DebugActOnSpectrumData
@@ -1070,7 +1070,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             UwbBands uwbBands = UrcHelper.GetUwbBands(phyChannel);
                             foreach (UwbBands bandID in Enum.GetValues(typeof(UwbBands)))
                             {
-                                if (bandID == UwbBands.Band0)
+                                if (bandID == UwbBands.None)
                                     continue;
                                 if ((bandID & uwbBands) == bandID)
                                 {
@@ -1977,11 +1977,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 if (IsOpen)
                 {
-                    RadioMode radioModeState = global::Valdano.Wireless.API.Ultrawideband.RadioMode.Disable;
+                    RadioMode radioModeState = global::Valdano.Wireless.API.Ultrawideband.RadioMode.Disabled;
                     if (URC.GetRadioMode(ref radioModeState))
                     {
                         this.RadioMode = radioModeState;
-                        this.RadioEnabled = (radioModeState == global::Valdano.Wireless.API.Ultrawideband.RadioMode.Enable);
+                        this.RadioEnabled = (radioModeState == global::Valdano.Wireless.API.Ultrawideband.RadioMode.Enabled);
                     }
                 }
                 else
@@ -2034,14 +2034,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 if (IsOpen)
                 {
-                    BeaconMode beaconModeState = BeaconMode.BeaconDisable;
-                    BeaconState beaconState = BeaconState.Uninitialized;
+                    BeaconMode beaconModeState = BeaconMode.Disabled;
+                    BeaconState beaconState = BeaconState.NotBeaconing;
                     // It's a simple workaround to call retrieve the beacon state regardless 
                     // of the beacon mode status.
                     if (URC.GetBeaconMode(ref beaconModeState))
                     {
                         this.BeaconMode = beaconModeState;
-                        this.BeaconEnabled = (beaconModeState == global::Valdano.Wireless.API.Ultrawideband.BeaconMode.BeaconEnable);
+                        this.BeaconEnabled = (beaconModeState == global::Valdano.Wireless.API.Ultrawideband.BeaconMode.Enabled);
                     }
 
                     if (URC.GetBeaconState(ref beaconState))
@@ -2177,8 +2177,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                 // I have to switch the the Scanning state to "Scanning active" and wait for an event,
                                 // otherwise the channel performance will hang the card.
                                 if (SetChannel(GenerateRandomStartingChannel())
-                                    && URC.SetRadioMode(RadioMode.Enable)
-                                    && WaitForRadioMode(RadioMode.Enable))
+                                    && URC.SetRadioMode(RadioMode.Enabled)
+                                    && WaitForRadioMode(RadioMode.Enabled))
                                 {
                                     // Simply wait to give the system some time to get going before switching 
                                     // over to Scanning mode.  This will allow the device to initialize hardware components that are needed
@@ -2188,7 +2188,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                     if (FindChannelForUse(false, true, out selectedChannel, out chOccpd))
                                     {
                                         Logging.Add(string.Format("UltrawidebandRadioServer.InitializeRadio: Selected Channel: {0}", selectedChannel));
-                                        if (SetChannel(selectedChannel) && URC.SetBeaconMode(BeaconMode.BeaconEnable) && WaitForBeaconMode(BeaconMode.BeaconEnable) && WaitForBeaconState(BeaconState.Beaconing))
+                                        if (SetChannel(selectedChannel) && URC.SetBeaconMode(BeaconMode.Enabled) && WaitForBeaconMode(BeaconMode.Enabled) && WaitForBeaconState(BeaconState.Beaconing))
                                         {
                                             Logging.Add("UltrawidebandRadioServer.EnableRadio: Beaconing...");
                                             radiowasEnabled = true;
@@ -2330,8 +2330,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         UpdateRadioState();
                         t.StartTimer();
                         // It takes the FW time to exit the transition states
-                        while (BeaconState == BeaconState.DisablingBeacon ||
-                                BeaconState == BeaconState.EnablingBeacon)
+                        while (BeaconState == BeaconState.StopInProgress ||
+                                BeaconState == BeaconState.StartInProgress)
                         {
                             if (t.HasTimerElapsed(8000) || _stopActivity) break;
                             Logging.Add("UltrawidebandRadioServer.DisableRadio: Waiting for BeaconState to exit transition period.");
@@ -2339,8 +2339,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         }
                         // Yeah, I don't know why it gets in a state of EnablingBeacon - this is a bug that
                         // needed to be worked around for flall 2010
-                        if (BeaconState == BeaconState.EnablingBeacon ||
-                                BeaconState == BeaconState.DisablingBeacon)
+                        if (BeaconState == BeaconState.StartInProgress ||
+                                BeaconState == BeaconState.StopInProgress)
                         {
                             Logging.Add("UltrawidebandRadioServer.DisableRadio: Radio is stuck, going to attempt to enable and then disable the radio.");
                             // A beacon stuck in transition with the radio off is kicked by
@@ -2349,9 +2349,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             // the disable steps are skipped.
                             if (!RadioEnabled)
                             {
-                                if (URC.SetRadioMode(RadioMode.Enable))
+                                if (URC.SetRadioMode(RadioMode.Enabled))
                                 {
-                                    WaitForRadioMode(RadioMode.Enable);
+                                    WaitForRadioMode(RadioMode.Enabled);
                                     WaitForBeaconState(BeaconState.Beaconing);
                                 }
                                 UpdateBeaconInformation();
@@ -2368,18 +2368,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         {
                             // Really, you can just disable the radio, but call it in through beacon
                             // to be safe about the state transitions of the beacon state machine.
-                            if (RadioMode != global::Valdano.Wireless.API.Ultrawideband.RadioMode.Disable)
+                            if (RadioMode != global::Valdano.Wireless.API.Ultrawideband.RadioMode.Disabled)
                             {
                                 // It is likely that the device is not able to be disabled as it is actively beaconing.
                                 // Most software will mark the device as unavailable and gray out the device (i.e. the slider on a Thinkpad T61m)
                                 // but the driver shouldn't be managing that element of the handling of this case
                                 // If we want to get really fancy, we can possibly disable the beaconing then disable the radio.
-                                if (BeaconMode != global::Valdano.Wireless.API.Ultrawideband.BeaconMode.BeaconDisable)
+                                if (BeaconMode != global::Valdano.Wireless.API.Ultrawideband.BeaconMode.Disabled)
                                 {
                                     URC.SetBeaconMode(false);
-                                    WaitForBeaconState(BeaconState.Uninitialized);
+                                    WaitForBeaconState(BeaconState.NotBeaconing);
                                 }
-                                if (URC.SetRadioMode(RadioMode.Disable) && WaitForRadioMode(RadioMode.Disable))
+                                if (URC.SetRadioMode(RadioMode.Disabled) && WaitForRadioMode(RadioMode.Disabled))
                                 {
                                     Logging.Add("UltrawidebandRadioServer.DisableRadio: RadioMode has been disabled.");
                                 }

@@ -93,85 +93,85 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             UwbBands retVal = 0;
             switch ( phyChannel )
             {
-                case UwbPhyChannels.Channel_1:
-                case UwbPhyChannels.Channel_2:
-                case UwbPhyChannels.Channel_3:
-                case UwbPhyChannels.Channel_4:
-                    retVal = UwbBands.Band_1 | UwbBands.Band_2 | UwbBands.Band_3;
+                case UwbPhyChannels.Channel_9:
+                case UwbPhyChannels.Channel_10:
+                case UwbPhyChannels.Channel_11:
+                case UwbPhyChannels.Channel_12:
+                    retVal = UwbBands.Band1 | UwbBands.Band2 | UwbBands.Band3;
                     break;
 
-                case UwbPhyChannels.Channel_5:
-                    retVal = UwbBands.Band_1;
+                case UwbPhyChannels.Channel_13:
+                    retVal = UwbBands.Band1;
                     break;
-                case UwbPhyChannels.Channel_6:
-                    retVal = UwbBands.Band_2;
+                case UwbPhyChannels.Channel_14:
+                    retVal = UwbBands.Band2;
                     break;
-                case UwbPhyChannels.Channel_7:
-                    retVal = UwbBands.Band_3;
-                    break;
-
                 case UwbPhyChannels.Channel_15:
-                case UwbPhyChannels.Channel_16:
-                case UwbPhyChannels.Channel_17:
-                case UwbPhyChannels.Channel_18:
-                    retVal = UwbBands.Band_7 | UwbBands.Band_8 | UwbBands.Band_9;
+                    retVal = UwbBands.Band3;
                     break;
 
-                case UwbPhyChannels.Channel_19:
-                    retVal = UwbBands.Band_7;
-                    break;
-                case UwbPhyChannels.Channel_20:
-                    retVal = UwbBands.Band_8;
-                    break;
-                case UwbPhyChannels.Channel_21:
-                    retVal = UwbBands.Band_9;
+                case UwbPhyChannels.Channel_25:
+                case UwbPhyChannels.Channel_26:
+                case UwbPhyChannels.Channel_27:
+                case UwbPhyChannels.Channel_28:
+                    retVal = UwbBands.Band7 | UwbBands.Band8 | UwbBands.Band9;
                     break;
 
+                case UwbPhyChannels.Channel_29:
+                    retVal = UwbBands.Band7;
+                    break;
+                case UwbPhyChannels.Channel_30:
+                    retVal = UwbBands.Band8;
+                    break;
                 case UwbPhyChannels.Channel_31:
-                case UwbPhyChannels.Channel_32:
-                case UwbPhyChannels.Channel_33:
-                case UwbPhyChannels.Channel_34:
-                    retVal = UwbBands.Band_9 | UwbBands.Band_10 | UwbBands.Band_11;
+                    retVal = UwbBands.Band9;
                     break;
 
-                case UwbPhyChannels.Channel_35:
-                    retVal = UwbBands.Band_9;
-                    break;
-                case UwbPhyChannels.Channel_36:
-                    retVal = UwbBands.Band_10;
-                    break;
-                case UwbPhyChannels.Channel_37:
-                    retVal = UwbBands.Band_11;
-                    break;
-
-                case UwbPhyChannels.Channel_38:
-                    retVal = UwbBands.Band_1 | UwbBands.Band_2;
-                    break;
-                case UwbPhyChannels.Channel_39:
-                    retVal = UwbBands.Band_3 | UwbBands.Band_11;
-                    break;
-                case UwbPhyChannels.Channel_40:
-                    retVal = UwbBands.Band_2 | UwbBands.Band_3;
-                    break;
-
-                case UwbPhyChannels.Channel_44:
-                    retVal = UwbBands.Band_7 | UwbBands.Band_8;
-                    break;
-                case UwbPhyChannels.Channel_45:
-                    retVal = UwbBands.Band_7 | UwbBands.Band_9;
-                    break;
-                case UwbPhyChannels.Channel_46:
-                    retVal = UwbBands.Band_8 | UwbBands.Band_9;
-                    break;
-
+                case UwbPhyChannels.Channel_49:
+                case UwbPhyChannels.Channel_50:
                 case UwbPhyChannels.Channel_51:
-                    retVal = UwbBands.Band_9 | UwbBands.Band_10;
-                    break;
                 case UwbPhyChannels.Channel_52:
-                    retVal = UwbBands.Band_9 | UwbBands.Band_11;
+                    retVal = UwbBands.Band9 | UwbBands.Band10 | UwbBands.Band11;
                     break;
+
                 case UwbPhyChannels.Channel_53:
-                    retVal = UwbBands.Band_10 | UwbBands.Band_11;
+                    retVal = UwbBands.Band9;
+                    break;
+                case UwbPhyChannels.Channel_54:
+                    retVal = UwbBands.Band10;
+                    break;
+                case UwbPhyChannels.Channel_55:
+                    retVal = UwbBands.Band11;
+                    break;
+
+                case UwbPhyChannels.Channel_72:
+                    retVal = UwbBands.Band1 | UwbBands.Band2;
+                    break;
+                case UwbPhyChannels.Channel_73:
+                    retVal = UwbBands.Band1 | UwbBands.Band3;
+                    break;
+                case UwbPhyChannels.Channel_74:
+                    retVal = UwbBands.Band2 | UwbBands.Band3;
+                    break;
+
+                case UwbPhyChannels.Channel_88:
+                    retVal = UwbBands.Band7 | UwbBands.Band8;
+                    break;
+                case UwbPhyChannels.Channel_89:
+                    retVal = UwbBands.Band7 | UwbBands.Band9;
+                    break;
+                case UwbPhyChannels.Channel_90:
+                    retVal = UwbBands.Band8 | UwbBands.Band9;
+                    break;
+
+                case UwbPhyChannels.Channel_112:
+                    retVal = UwbBands.Band9 | UwbBands.Band10;
+                    break;
+                case UwbPhyChannels.Channel_113:
+                    retVal = UwbBands.Band9 | UwbBands.Band11;
+                    break;
+                case UwbPhyChannels.Channel_114:
+                    retVal = UwbBands.Band10 | UwbBands.Band11;
                     break;
             }
 

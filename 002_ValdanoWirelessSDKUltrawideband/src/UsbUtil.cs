@@ -294,7 +294,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // EnumerationExitedException handler absorbs.
                 while (true)
                 {
-                    if (CheckErrorState(deviceInst) == UsbErrorState.Functional)
+                    if (CheckErrorState(deviceInst) == UsbErrorState.None)
                         break;
                     thisDevice.CheckForEnumerationExitRequest();
                 }
@@ -403,7 +403,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             // the VID/PID fallback inside cannot match any table entry.
                             usbDevType = GetUsbDeviceType(new UsbDeviceDescriptor() { bDeviceClass = configInterface.bInterfaceClass, bDeviceProtocol = configInterface.bInterfaceProtocol, bDeviceSubClass = configInterface.bInterfaceSubClass });
                             // Exit our loop, we found our device
-                            if (usbDevType != UsbDeviceType.Unknown)
+                            if (usbDevType != UsbDeviceType.Invalid)
                                 break;
                         }
 
@@ -426,7 +426,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         private static UsbDeviceType ParseVidPidLookupTable(UsbDeviceDescriptor deviceDesc)
         {
             // Vendor and product pairs not listed here stay Unknown.
-            UsbDeviceType usbDevType = UsbDeviceType.Unknown;
+            UsbDeviceType usbDevType = UsbDeviceType.Invalid;
 
             // Lookup for Vid & Pid
             switch ((UInt16)deviceDesc.idVendor)
@@ -462,19 +462,19 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 case 0x058F:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0x6362)
                     {
-                        usbDevType = UsbDeviceType.CardReaderDevice;
+                        usbDevType = UsbDeviceType.CardReader;
                     }
                     break;
                 case 0x045E:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0x0027)
                     {
-                        usbDevType = UsbDeviceType.HID;
+                        usbDevType = UsbDeviceType.GenericHID;
                     }
                     break;
                 case 0x0BDA:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0x7105)
                     {
-                        usbDevType = UsbDeviceType.DeviceWireAdapter;
+                        usbDevType = UsbDeviceType.DWA;
                     }
                     break;
                 case 0x413C:
@@ -483,30 +483,30 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         (UInt16)deviceDesc.idProduct == (UInt16)0x0FA2 ||
                         (UInt16)deviceDesc.idProduct == (UInt16)0x0FA3)
                     {
-                        usbDevType = UsbDeviceType.ActiveSyncDevice;
+                        usbDevType = UsbDeviceType.ActiveSync;
                     }
                     break;
                 case 0x05DC:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0xA575)
                     {
-                        usbDevType = UsbDeviceType.RemovableMediaUsbDevice;
+                        usbDevType = UsbDeviceType.FlashDrive;
                     }
                     break;
                 case 0x0781:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0x5406)
                     {
-                        usbDevType = UsbDeviceType.RemovableMediaUsbDevice;
+                        usbDevType = UsbDeviceType.FlashDrive;
                     }
                     break;
                 case 0x3495:
                     // Every product under this vendor ID is treated as a wire adapter; the other
                     // vendors require a listed product ID.
-                    usbDevType = UsbDeviceType.DeviceWireAdapter;
+                    usbDevType = UsbDeviceType.DWA;
                     break;
                 case 0x5084:
                     if ((UInt16)deviceDesc.idProduct == (UInt16)0x7703)
                     {
-                        usbDevType = UsbDeviceType.DeviceWireAdapter;
+                        usbDevType = UsbDeviceType.DWA;
                     }
                     break;
                 default:
@@ -553,13 +553,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             UsbInterfaceClass bDeviceClass = deviceDesc.bDeviceClass;
             byte bDevSubClass = deviceDesc.bDeviceSubClass;
             byte bDevProtocol = deviceDesc.bDeviceProtocol;
-            UsbDeviceType usbDevType = UsbDeviceType.Unknown;
+            UsbDeviceType usbDevType = UsbDeviceType.Invalid;
 
             // Determine the device type based on the class code
             switch (bDeviceClass)
             {
                 case UsbInterfaceClass.Audio:
-                    usbDevType = UsbDeviceType.AudioDevice;
+                    usbDevType = UsbDeviceType.Audio;
 
                     // Subclasses 0 and 1 keep the plain audio type. Subclass 2 returns
                     // immediately, and any other subclass also stays plain audio.
@@ -571,17 +571,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         // Returning here skips the VID/PID fallback, since the type is already
                         // known.
-                        return UsbDeviceType.AudioOutDevice;
+                        return UsbDeviceType.Audio;
                     }
 
 
                     break;
-                case UsbInterfaceClass.CommunicationsAndCDCControl:
+                case UsbInterfaceClass.Communications:
                     // CDC subclasses outside 1 to 11 stay Unknown, so the VID/PID table gets a
                     // chance to classify them.
                     if (bDevSubClass == (Byte)0x00)
                     {
-                        usbDevType = UsbDeviceType.Unknown;
+                        usbDevType = UsbDeviceType.Invalid;
                     }
                     else if (bDevSubClass == (Byte)0x01 ||
                         bDevSubClass == (Byte)0x02 ||
@@ -590,27 +590,27 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         bDevSubClass == (Byte)0x06 ||
                         bDevSubClass == (Byte)0x07)
                     {
-                        usbDevType = UsbDeviceType.AbstractCDC;
+                        usbDevType = UsbDeviceType.Modem;
                     }
                     else if (bDevSubClass == (Byte)0x03)
                     {
-                        usbDevType = UsbDeviceType.TelephoneCDC;
+                        usbDevType = UsbDeviceType.Phone;
                     }
                     else if (bDevSubClass == (Byte)0x08 ||
                         bDevSubClass == (Byte)0x09 ||
                         bDevSubClass == (Byte)0x0A ||
                         bDevSubClass == (Byte)0x0B)
                     {
-                        usbDevType = UsbDeviceType.MultiChannelCDC;
+                        usbDevType = UsbDeviceType.CellPhone;
                     }
                     else
                     {
-                        usbDevType = UsbDeviceType.Unknown;
+                        usbDevType = UsbDeviceType.Invalid;
                     }
 
                     break;
                 case UsbInterfaceClass.HID:
-                    usbDevType = UsbDeviceType.HID;
+                    usbDevType = UsbDeviceType.GenericHID;
 
                     // Following the HID boot interface convention, subclass 1 with protocol 1 is a
                     // keyboard and protocol 2 is a mouse. Anything else stays generic HID.
@@ -618,148 +618,148 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         if (bDevProtocol == (byte)0x01)
                         {
-                            return UsbDeviceType.KeyboardHID;
+                            return UsbDeviceType.Keyboard;
                         }
                         else if (bDevProtocol == (byte)0x02)
                         {
-                            return UsbDeviceType.MouseHID;
+                            return UsbDeviceType.Mouse;
                         }
                     }
 
                     break;
                 case UsbInterfaceClass.Physical:
-                    usbDevType = UsbDeviceType.HID;
+                    usbDevType = UsbDeviceType.GenericHID;
 
                     break;
                 case UsbInterfaceClass.Image:
-                    usbDevType = UsbDeviceType.MediaTransferDevice;
+                    usbDevType = UsbDeviceType.ImagingGeneric;
 
                     break;
                 case UsbInterfaceClass.Printer:
-                    usbDevType = UsbDeviceType.PrinterDevice;
+                    usbDevType = UsbDeviceType.Printer;
 
                     break;
                 case UsbInterfaceClass.MassStorage:
-                    usbDevType = UsbDeviceType.FixedDiskUsbDevice;
+                    usbDevType = UsbDeviceType.MassStorage_Generic;
 
                     // Mass storage defaults to fixed disk; subclasses 1 to 6 narrow it, and any
                     // other subclass keeps the fixed-disk type.
                     if (bDevSubClass == (Byte)0x01)
                     {
-                        usbDevType = UsbDeviceType.RemovableMediaUsbDevice;
+                        usbDevType = UsbDeviceType.FlashDrive;
                     }
                     else if (bDevSubClass == (Byte)0x02)
                     {
-                        usbDevType = UsbDeviceType.DVDRomUsbDevice;
+                        usbDevType = UsbDeviceType.CD_DVD_Drive;
                     }
                     else if (bDevSubClass == (Byte)0x03)
                     {
-                        usbDevType = UsbDeviceType.TapeUsbDevice;
+                        usbDevType = UsbDeviceType.TapeDrive;
                     }
                     else if (bDevSubClass == (Byte)0x04 ||
                         bDevSubClass == (Byte)0x05)
                     {
-                        usbDevType = UsbDeviceType.FDDUsbDevice;
+                        usbDevType = UsbDeviceType.Floppy_Drive;
                     }
                     else if (bDevSubClass == (Byte)0x06)
                     {
-                        usbDevType = UsbDeviceType.ScsiUsbDevice;
+                        usbDevType = UsbDeviceType.ScsiDevice;
                     }
 
                     break;
                 case UsbInterfaceClass.Hub:
-                    usbDevType = UsbDeviceType.HubDevice;
+                    usbDevType = UsbDeviceType.Hub;
 
                     break;
                 case UsbInterfaceClass.CDCData:
-                    usbDevType = UsbDeviceType.USBCDCData;
+                    usbDevType = UsbDeviceType.Network;
 
                     break;
                 case UsbInterfaceClass.SmartCard:
-                    usbDevType = UsbDeviceType.SmartCardDevice;
+                    usbDevType = UsbDeviceType.SmartCard;
 
                     break;
                 case UsbInterfaceClass.Video:
-                    usbDevType = UsbDeviceType.VideoDevice;
+                    usbDevType = UsbDeviceType.Video;
 
                     // Video subclass 0 falls back to Unknown, so it is classified by VID/PID
                     // instead.
                     if (bDevSubClass == (Byte)0x00)
                     {
-                        usbDevType = UsbDeviceType.Unknown;
+                        usbDevType = UsbDeviceType.Invalid;
                     }
 
                     break;
                 case UsbInterfaceClass.Diagnostic:
-                    usbDevType = UsbDeviceType.DiagnosticDevice;
+                    usbDevType = UsbDeviceType.Diagnostic;
 
                     break;
-                case UsbInterfaceClass.WirelessController:
+                case UsbInterfaceClass.Wireless:
                     // Wireless controller class combinations not listed here stay Unknown and go
                     // to the VID/PID table.
                     if (bDevSubClass == (Byte)0x01)
                     {
                         if (bDevProtocol == (byte)0x01)
                         {
-                            usbDevType = UsbDeviceType.BluetoothDevice;
+                            usbDevType = UsbDeviceType.BluetoothRadio;
                         }
                         else if (bDevProtocol == (byte)0x02)
                         {
-                            usbDevType = UsbDeviceType.UwbRadioControllerDevice;
+                            usbDevType = UsbDeviceType.HWA;
                         }
                         else if (bDevProtocol == (byte)0x03)
                         {
-                            usbDevType = UsbDeviceType.RndisDevice;
+                            usbDevType = UsbDeviceType.RemoteNDIS;
                         }
                     }
                     else if (bDevSubClass == (Byte)0x02)
                     {
                         if (bDevProtocol == (byte)0x01)
                         {
-                            usbDevType = UsbDeviceType.UwbRadioControllerDevice;
+                            usbDevType = UsbDeviceType.HWA;
                         }
                         else if (bDevProtocol == (byte)0x02 ||
                             bDevProtocol == (byte)0x03)
                         {
-                            usbDevType = UsbDeviceType.DeviceWireAdapter;
+                            usbDevType = UsbDeviceType.DWA;
                         }
                     }
 
                     break;
-                case UsbInterfaceClass.Miscellaneous:
+                case UsbInterfaceClass.Misc:
                     // Miscellaneous class combinations other than the sync protocols and subclass
                     // 3 stay Unknown.
                     if (bDevSubClass == (Byte)0x01)
                     {
                         if (bDevProtocol == (byte)0x01)
                         {
-                            usbDevType = UsbDeviceType.ActiveSyncDevice;
+                            usbDevType = UsbDeviceType.ActiveSync;
                         }
                         else if (bDevProtocol == (byte)0x02)
                         {
-                            usbDevType = UsbDeviceType.PalmSyncDevice;
+                            usbDevType = UsbDeviceType.PalmSync;
                         }
                     }
                     else if (bDevSubClass == (Byte)0x03)
                     {
-                        usbDevType = UsbDeviceType.CableAssociationDevice;
+                        usbDevType = UsbDeviceType.CBAF;
                     }
 
                     break;
-                case UsbInterfaceClass.VendorSpecificClass:
+                case UsbInterfaceClass.VendorSpecific:
                     // If the device type was not determined by the UsbDeviceDescriptor
                     // with the first look up, look it up with Manufacturer's Vendor Id and Product Id
-                    usbDevType = UsbDeviceType.Unknown;
+                    usbDevType = UsbDeviceType.Invalid;
 
                     break;
                 default:
-                    usbDevType = UsbDeviceType.Unknown;
+                    usbDevType = UsbDeviceType.Invalid;
                     break;
             }
 
             // If the device type was not determined by the UsbDeviceDescriptor
             // with the first look up, look it up with Manufacturer's Vendor Id and Product Id
-            if (usbDevType == UsbDeviceType.Unknown)
+            if (usbDevType == UsbDeviceType.Invalid)
                 usbDevType = ParseVidPidLookupTable(deviceDesc);
 
             return usbDevType;
@@ -786,7 +786,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             List<System.IO.DriveInfo> driveInfos = new List<System.IO.DriveInfo>();
             System.IO.DriveInfo driveInfo = null;
             DiskInfo[] diskData = null;
-            driveType = UsbDeviceType.Unknown;
+            driveType = UsbDeviceType.Invalid;
             Logging.Add("UsbUtil.DetermineDriveType: Starting...", MessageLevel.Informational);
             try
             {
@@ -820,18 +820,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         mediaTypes.DeviceType == FILE_DEVICE.Dvd ||
                         mediaTypes.DeviceType == FILE_DEVICE.Cd)
                     {
-                        driveType = UsbDeviceType.DVDRomUsbDevice;
+                        driveType = UsbDeviceType.CD_DVD_Drive;
                     }
                     else if (mediaTypes.DeviceType == FILE_DEVICE.Disk && diskData.Length > 0)
                     {
                         // Only the first DiskInfo entry decides between fixed and removable.
                         if (diskData[0].MediaType == MEDIA_TYPE.FixedMedia)
                         {
-                            driveType = UsbDeviceType.FixedDiskUsbDevice;
+                            driveType = UsbDeviceType.MassStorage_Generic;
                         }
                         else
                         {
-                            driveType = UsbDeviceType.RemovableMediaUsbDevice;
+                            driveType = UsbDeviceType.FlashDrive;
                             driveInfo = GetRemovableMediaDriveLetter(driveHandle);
                         }
                     }
@@ -842,7 +842,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
                     // The second, warning-level message is suppressed for floppy devices, where
                     // this query failing is expected.
-                    if (usbDeviceType != UsbDeviceType.FDDUsbDevice)
+                    if (usbDeviceType != UsbDeviceType.Floppy_Drive)
                     {
                         Logging.Add(String.Format("IOCTL_STORAGE_GET_MEDIA_TYPES_EX Failed: {0}", Kernel32.GetLastErrorCode()), MessageLevel.Warning);
                     }
@@ -876,10 +876,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         // path. The type is only overwritten for floppy and DVD devices; otherwise
                         // it keeps whatever the first query set.
                         driveInfo = GetFloppyDriveLetter(drivePath, driveHandle);
-                        if (usbDeviceType == UsbDeviceType.FDDUsbDevice)
-                            driveType = UsbDeviceType.FDDUsbDevice;
-                        else if (usbDeviceType == UsbDeviceType.DVDRomUsbDevice)
-                            driveType = UsbDeviceType.DVDRomUsbDevice;
+                        if (usbDeviceType == UsbDeviceType.Floppy_Drive)
+                            driveType = UsbDeviceType.Floppy_Drive;
+                        else if (usbDeviceType == UsbDeviceType.CD_DVD_Drive)
+                            driveType = UsbDeviceType.CD_DVD_Drive;
 
                     }
                     else
@@ -890,12 +890,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         Logging.Add(String.Format("UsbUtil.DetermineDriveType: DiskGeometry.MediaType: {0}", diskGeo.MediaType), MessageLevel.Informational);
                         if (diskGeo.MediaType == MEDIA_TYPE.RemovableMedia)
                         {
-                            driveType = UsbDeviceType.RemovableMediaUsbDevice;
+                            driveType = UsbDeviceType.FlashDrive;
                             driveInfo = GetRemovableMediaDriveLetter(driveHandle);
                         }
                         else if (diskGeo.MediaType == MEDIA_TYPE.FixedMedia)
                         {
-                            driveType = UsbDeviceType.FixedDiskUsbDevice;
+                            driveType = UsbDeviceType.MassStorage_Generic;
 
                             // Fixed media can yield several letters, one per recognized partition,
                             // whereas the other branches yield at most one.
@@ -905,7 +905,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         else
                         {
                             // Any media type other than removable or fixed is treated as a floppy.
-                            driveType = UsbDeviceType.FDDUsbDevice;
+                            driveType = UsbDeviceType.Floppy_Drive;
                             driveInfo = GetFloppyDriveLetter(drivePath, driveHandle);
                         }
                     }
@@ -1320,7 +1320,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             UsbDriveInfoServer thisDriveInfo = null;
                             IntPtr driveHandle = IntPtr.Zero;
                             string massStorageDeviceLetter = string.Empty;
-                            UsbDeviceType drivePartitionType = UsbDeviceType.Unknown;
+                            UsbDeviceType drivePartitionType = UsbDeviceType.Invalid;
 
                             deviceReportingProblem = SetupApi.DoesDeviceHaveAProblem(hDevInst, ref thisProblem);
                             if (!deviceReportingProblem)

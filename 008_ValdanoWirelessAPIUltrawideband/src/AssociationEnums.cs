@@ -54,6 +54,14 @@ namespace Valdano.Wireless.API.Ultrawideband
         /// The connecting device timed out
         /// </summary>
         AssociationTimedOut,
+        CbafClaimInterfaceFailed,
+        CbafOperationInProgress,
+        InternalError,
+        InvalidParameter,
+        Other,
+        PinNotEntered,
+        UnresponsiveRemote,
+        AssociationConfigurationRefreshed
     }
 
     /// <summary>
@@ -87,6 +95,9 @@ namespace Valdano.Wireless.API.Ultrawideband
         /// <summary>
         /// The device is pre-paired with its host(s)
         /// </summary>
-        PrePaired = 4
+        PrePaired = 4,
+        Auto = 5,
+        Direct = 6,
+        Replicated = 7
     }
 }

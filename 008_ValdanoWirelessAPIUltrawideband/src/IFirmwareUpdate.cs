@@ -67,7 +67,8 @@ namespace Valdano.Wireless.API.Ultrawideband
         IsPresent,
         IsFirmwareFlashable,
         FirmwareUpdateRequiresComputerRestart,
-        FirmwareUpdateUpdateRequiresPowerCycle
+        FirmwareUpdateUpdateRequiresPowerCycle,
+        ForceDeviceFirmwareUpdate
     };
 
 

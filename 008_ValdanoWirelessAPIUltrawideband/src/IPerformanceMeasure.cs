@@ -53,7 +53,8 @@ namespace Valdano.Wireless.API.Ultrawideband
         PerformanceParent,
         IsPerformanceParent,
         IsPerformanceActive,
-        PerformanceUniqueString
+        PerformanceUniqueString,
+        WUSB_PM_ACTIVEMETRIC
     }
 
     /// <summary>

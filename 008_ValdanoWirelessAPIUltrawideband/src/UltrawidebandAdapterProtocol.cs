@@ -14,7 +14,8 @@ namespace Valdano.Wireless.API.Ultrawideband
         public enum UltrawidebandAdapterProtocolProperties
         {
             AutomaticPhyRateSelection = 0,
-            ManualPhyRate = 1
+            ManualPhyRate = 1,
+            ChannelChangeAllowed
         }
 
         protected UltrawidebandAdapterProtocol()

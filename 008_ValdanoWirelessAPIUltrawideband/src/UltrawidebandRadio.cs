@@ -72,7 +72,8 @@ namespace Valdano.Wireless.API.Ultrawideband
             /// <summary>
             /// Supported Phy Channels Property
             /// </summary>
-            SupportedChannels
+            SupportedChannels,
+            Intent
         }
 
         /// <summary>

@@ -23,6 +23,11 @@ namespace Valdano.Wireless.API.Ultrawideband
         BandGroup6_TFI = 0x0400,
         BandGroup6_FFI = 0x0800,
         TFI2 = 0x8000,
+        BandGroup1AndBandGroup2 = BandGroup1_TFI | BandGroup1_FFI | BandGroup2_TFI | BandGroup2_FFI,
+        /// <summary>
+        /// The mandatory band group 1.
+        /// </summary>
+        StandardSet = BandGroup1_TFI | BandGroup1_FFI
     }
 
     /// <summary>
@@ -226,6 +231,7 @@ namespace Valdano.Wireless.API.Ultrawideband
     [FlagsAttribute]
     public enum PhyDataRates : uint
     {
+        None = 0,
         /// <summary>
         /// There is one bit per rate, from the lowest to the highest rate in eight bits.
         /// </summary>
@@ -268,6 +274,8 @@ namespace Valdano.Wireless.API.Ultrawideband
         PAL_PHYSICAL_BUS_TYPE_PCI = 1,
         PAL_PHYSICAL_BUS_TYPE_USB = 2,
         PAL_PHYSICAL_BUS_TYPE_UNKNOWN = 0xFFFF,
+        WiHD = 3,
+        Emulated = 4
     }
 
     // Type of device attached to the bus
@@ -279,6 +287,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         PAL_PHYSICAL_DEVICE_TYPE_WHCI = 1,
         PAL_PHYSICAL_DEVICE_TYPE_HWA = 2,
         PAL_PHYSICAL_DEVICE_TYPE_UNKNOWN = 0xFFFF,
+        PAL_PDT_UWBRC = 3
     }
 
     // Usb Descriptor Types
@@ -439,7 +448,15 @@ namespace Valdano.Wireless.API.Ultrawideband
 
         ToshibaMiniDock,
 
-        ValdanoAdminDevice
+        ValdanoAdminDevice,
+
+        DaneElecZen,
+
+        DaneElecStingray,
+
+        unsupportedUsbController,
+
+        MicrosoftSdkDevice
     };
 
     // Wireless USB hosts can connect up to a certain number of devices at one time
@@ -473,6 +490,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         /// Manual is ordinal 0, so it is the default when no value is set.
         /// </summary>
         Manual,
-        Automatic
+        Automatic,
+        Initiating
     };
 }

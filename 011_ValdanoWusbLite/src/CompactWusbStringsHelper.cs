@@ -307,13 +307,13 @@ namespace Valdano.WusbLite
             {
                 switch (error)
                 {
-                    case WirelessUsbRemoteRadioError.ConnectAttemptFailed:
+                    case WirelessUsbRemoteRadioError.FailedConnectAttempt:
                         localizedString = GetString(CompactWusbStrings.RemoteDevice_Error_FailedConnectAttempt);
                         break;
-                    case WirelessUsbRemoteRadioError.DevicesBandGroupsDoNotMatch:
+                    case WirelessUsbRemoteRadioError.HostBandGroupsIndicateNonConnectable:
                         localizedString = GetString(CompactWusbStrings.RemoteDevice_Error_HostOnNonMatchingBandGroup);
                         break;
-                    case WirelessUsbRemoteRadioError.DevicesHaveNoBandGroupsInCommon:
+                    case WirelessUsbRemoteRadioError.HostSupportedBandGroupsIndicateDeviceNotSupported:
                         localizedString = GetString(CompactWusbStrings.RemoteDevice_Error_HostHasNoMatchingBandGroups);
                         break;
                     // Errors without a message of their own show nothing rather than a generic
@@ -497,10 +497,10 @@ namespace Valdano.WusbLite
             {
                 switch (bus)
                 {
-                    case PhysicalBusType.PCI:
+                    case PhysicalBusType.PAL_PHYSICAL_BUS_TYPE_PCI:
                         localizedString = GetString(CompactWusbStrings.Application_WirelessUsb_Hardware_PCI);
                         break;
-                    case PhysicalBusType.USB:
+                    case PhysicalBusType.PAL_PHYSICAL_BUS_TYPE_USB:
                         localizedString = GetString(CompactWusbStrings.Application_WirelessUsb_Hardware_USB);
                         break;
                     default:
@@ -528,28 +528,28 @@ namespace Valdano.WusbLite
 
                 switch (phyRate)
                 {
-                    case PhyDataRates.P53_3:
+                    case PhyDataRates.FIFTYTHREE_3_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_53_3);
                         break;
-                    case PhyDataRates.P80_0:
+                    case PhyDataRates.EIGHTY_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_80_0);
                         break;
-                    case PhyDataRates.P106_7:
+                    case PhyDataRates.ONEOHHSIX_7_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_106_7);
                         break;
-                    case PhyDataRates.P160_0:
+                    case PhyDataRates.ONESIXTY_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_160_0);
                         break;
-                    case PhyDataRates.P200_0:
+                    case PhyDataRates.TWENTYOHH_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_200_0);
                         break;
-                    case PhyDataRates.P320_0:
+                    case PhyDataRates.THIRTYTWOOHH_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_320_0);
                         break;
-                    case PhyDataRates.P400_0:
+                    case PhyDataRates.FORTYOHH_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_400_0);
                         break;
-                    case PhyDataRates.P480_0:
+                    case PhyDataRates.FOUREIGHTY_MEGA_BITS_VALUE:
                         phyRateString = GetString(CompactWusbStrings.Wusb_Phy_Rate_480_0);
                         break;
                     // An unlisted rate goes to the catch, so the method logs and returns an empty

@@ -78,7 +78,7 @@ namespace Valdano.WusbLite
                                 if (adapter != null)
                                 {
                                     radio = adapter.ParentRadio as UltrawidebandRadio;
-                                    if ((radio != null) && radio.RadioEnabled && (radio.BeaconState == BeaconState.Available))
+                                    if ((radio != null) && radio.RadioEnabled && (radio.BeaconState == BeaconState.Beaconing))
                                     {
                                         result = true; 
                                         break;
@@ -119,7 +119,7 @@ namespace Valdano.WusbLite
                             try
                             {
                                 adapter = p as WirelessUsbAdapterProtocol;
-                                if ((adapter != null) && FlagsEnumHelper<Connectibility>.IsSet(adapter.ConnectibilityStatus, Connectibility.Connectable))
+                                if ((adapter != null) && FlagsEnumHelper<Connectibility>.IsSet(adapter.ConnectibilityStatus, Connectibility.NewConnections))
                                 {
                                     result = true;
                                     break;
@@ -150,8 +150,8 @@ namespace Valdano.WusbLite
             {
                 if (WiCenterAPI.ApplicationRegistered)
                 {
-                    rbAutoCbafVerbal.Checked = UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.AutomaticVerbal;
-                    rbCbafManual.Checked = UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.ManualPrompt;
+                    rbAutoCbafVerbal.Checked = UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.Automatic;
+                    rbCbafManual.Checked = UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.Manual;
                     rbCbafIgnore.Checked = UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.Ignore;
                 }
             }
@@ -189,7 +189,7 @@ namespace Valdano.WusbLite
                         {
                             adapter = p as WirelessUsbAdapterProtocol;
                             radio = adapter.ParentRadio as UltrawidebandRadio;
-                            if ((radio != null) && radio.RadioEnabled && (radio.BeaconState == BeaconState.Available))
+                            if ((radio != null) && radio.RadioEnabled && (radio.BeaconState == BeaconState.Beaconing))
                             {
                                 adapter.SetConnectable(connectable);
                             }
@@ -308,11 +308,11 @@ namespace Valdano.WusbLite
                 {
                     if (rbAutoCbafVerbal.Checked)
                     {
-                        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.AutomaticVerbal;
+                        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.Automatic;
                     }
                     if (rbCbafManual.Checked)
                     {
-                        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.ManualPrompt;
+                        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.Manual;
                     }
                     if (rbCbafIgnore.Checked)
                     {

@@ -113,7 +113,7 @@ namespace Valdano.WusbLite
             {
                 // A device that is already secure and connected is disconnected before its
                 // security is changed.
-                if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Secure &&
+                if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic &&
                     remoteDevice.ConnectionState == WirelessProtocolConnectionState.Connected)
                 {
                     remoteDevice.Disconnect();
@@ -156,17 +156,17 @@ namespace Valdano.WusbLite
                             {
                                 // Lowered to Unsecure before the disconnect, so the two devices
                                 // are never both secure.
-                                discRemoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                                discRemoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                                 discRemoteDevice.Disconnect();
                             }
 
-                            if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Unsecure)
+                            if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Manual)
                             {
-                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Secure;
+                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                             }
                             else
                             {
-                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                             }
                         }
                         catch (Exception ex)

@@ -354,7 +354,7 @@ namespace Valdano.WusbLite {
 				Monitor.Enter(_createDestroyObjLock, ref lockWasTaken);
 				if(_checkbox == null) {
 					_checkbox = new CustomCheckbox();
-					_checkbox.Checked = _lastSecurityState == RemoteConnectionSecurityStatus.Enabled ? true : false;
+					_checkbox.Checked = _lastSecurityState == RemoteConnectionSecurityStatus.Automatic ? true : false;
 					_checkbox.CustomPaint = false;
 					_checkbox.TabStop = false;
 					_checkbox.CheckChangedRequestEvent += _checkbox_CheckChangedRequestEvent;
@@ -713,7 +713,7 @@ namespace Valdano.WusbLite {
 				_lastSecurityState = connectionSecurity;
 				eventUpdated = true;
 				if(_checkbox != null) {
-					_checkbox.Checked = _lastSecurityState == RemoteConnectionSecurityStatus.Enabled ? true : false;
+					_checkbox.Checked = _lastSecurityState == RemoteConnectionSecurityStatus.Automatic ? true : false;
 				}
 			}
 			if(newFamilyType != _lastFamily) {
@@ -929,14 +929,14 @@ namespace Valdano.WusbLite {
 		}
 
 		private bool UpdateDeviceImages() {
-			UsbDeviceType newType = UsbDeviceType.Unknown;
+			UsbDeviceType newType = UsbDeviceType.Invalid;
 			bool returnVal = false;
 			try {
 				if(_remoteDevice != null) {
 					if(_underlyingDevice != null) {
 						newType = _underlyingDevice.DeviceType;
 					} else {
-						newType = UsbDeviceType.Unknown;
+						newType = UsbDeviceType.Invalid;
 					}
 	
 					if(_lastDevtype != newType) {
@@ -1010,7 +1010,7 @@ namespace Valdano.WusbLite {
 						if(_mouseOverCheckBox) {
 							if(_lastConModel == WirelessUsbConnectionModel.SharedRfAndData) {
 								g.DrawString(CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_SharedDevice), Font, Brushes.Black, _addTextRect);
-							} else if(_lastSecurityState == RemoteConnectionSecurityStatus.Enabled) {
+							} else if(_lastSecurityState == RemoteConnectionSecurityStatus.Automatic) {
 								g.DrawString(CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_AutoConnectionEnabled), Font, Brushes.Black, _addTextRect);
 							} else {
 								g.DrawString(CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_AutoConnectionDisabled), Font, Brushes.Black, _addTextRect);

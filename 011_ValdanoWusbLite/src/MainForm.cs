@@ -1075,7 +1075,7 @@ namespace Valdano.WusbLite
 
         if( radio.RadioEnabled )
         {
-          if( radio.BeaconState == BeaconState.Active )
+          if( radio.BeaconState == BeaconState.Beaconing )
           {
             lbDeviceStatusText.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.LocalHardware_Status_WorkingProperly);
             lbCurrentChannelText.Text = CompactWusbStringsHelper.GetString(radio.Channel);
@@ -1219,7 +1219,7 @@ namespace Valdano.WusbLite
         // Restoring defaults also resets the manager's friendly name to the computer name and
         // re-enables cable association. This is done only while registered.
         UltrawidebandAPI.Manager.MasterFriendlyName = AppInfo.ComputerName;
-        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.Enabled;
+        UltrawidebandAPI.Manager.CbafStatus = CbafAssociationStatus.Manual;
       }
       Settings.Default.Reset();
       // Saving after Reset raises SettingsSaving, so the controls reload and show the defaults.
@@ -1486,7 +1486,7 @@ namespace Valdano.WusbLite
                               (remoteDevice.ConnectionState == WirelessProtocolConnectionState.Connected ||
                               remoteDevice.ConnectionState == WirelessProtocolConnectionState.Connecting);
 
-            connectionSecurityChecked = remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.PreventAutomaticConnection;
+            connectionSecurityChecked = remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Manual;
 
             connectionSecurityVisible = !remoteDevice.IsValdanoAutoAssociateCapable;
 
@@ -2501,7 +2501,7 @@ namespace Valdano.WusbLite
         Logging.Add("HandlePinAssociationEvent: Pin Association Feature is not supported.", MessageLevel.Warning);
         // Without the PIN feature, only the Initiate stage produces a warning, so each attempt
         // notifies once.
-        if( args.AssociationStage == PinAssociationStage.Initiate )
+        if( args.AssociationStage == PinAssociationStage.WaitingForPin )
         {
           NotificationHandler.AddNotification("Warning: Pin Association Attempt",
                                               "A wireless device has attempted a pin association, which is not supported in this software version.",
@@ -2517,7 +2517,7 @@ namespace Valdano.WusbLite
         return;
       }
 
-      if( args.AssociationStage == PinAssociationStage.Initiate )
+      if( args.AssociationStage == PinAssociationStage.WaitingForPin )
       {
         PinAssociationControl ctrl = new PinAssociationControl();
         ctrl.InitializeAssociation(args);
@@ -2578,7 +2578,7 @@ namespace Valdano.WusbLite
       }
 
       // Only Initiate creates a control here. Other stages are not forwarded from this method.
-      if( args.AssociationStage == NumericCompareAssociationStage.Initiate )
+      if( args.AssociationStage == NumericCompareAssociationStage.WaitingForResponse )
       {
         NumericCompareControl ctrl = new NumericCompareControl();
         ctrl.AddArguments(args);
@@ -2622,7 +2622,7 @@ namespace Valdano.WusbLite
 
         // AssociationConfigurationRefreshed is reported as information. Other errors are reported
         // as failures, and None produces nothing.
-        if( args.Error != AssociationError.None )
+        if( args.Error != AssociationError.Success )
         {
           if( args.Error != AssociationError.AssociationConfigurationRefreshed )
           {
@@ -2646,7 +2646,7 @@ namespace Valdano.WusbLite
         return;
       }
 
-      if( args.AssociationStage == CbafAssociationStage.Conclude )
+      if( args.AssociationStage == CbafAssociationStage.Complete )
       {
         NotificationHandler.AddNotification(CompactWusbStringsHelper.GetString(CompactWusbStrings.Notification_Cbaf_AssociationSuccess_Title),
                                             CompactWusbStringsHelper.GetStringFormatted
@@ -2655,10 +2655,10 @@ namespace Valdano.WusbLite
                                             DeviceNotificationClickedEventHandler);
       }
 
-      else if( args.AssociationStage == CbafAssociationStage.Initiate )
+      else if( args.AssociationStage == CbafAssociationStage.WaitingForResponse )
       {
         // The cable pairing panel opens only when cable association is Enabled in the manager.
-        if( UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.Enabled )
+        if( UltrawidebandAPI.Manager.CbafStatus == CbafAssociationStatus.Manual )
         {
           CbafControl ctrl = new CbafControl();
           ctrl.AddArguments(args);

@@ -52,7 +52,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
 		}
 
     public override FirmwareVerifyResult VerifyFirmware() {
-      FirmwareVerifyResult ret = FirmwareVerifyResult.Error;
+      FirmwareVerifyResult ret = FirmwareVerifyResult.Invalid;
 
       try {
         if (_flash != null) {

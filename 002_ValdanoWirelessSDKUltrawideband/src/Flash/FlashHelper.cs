@@ -1221,7 +1221,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
             if ((progStart > 0) && (null!=FlashWrapper))
             {
                 FlashWrapper.SetProgress(progStart);
-                FlashWrapper.Event = FirmwareFlashEvent.FIRMWARE_ERASING;
+                FlashWrapper.Event = FirmwareFlashEvent.EraseInProgress;
             }
 
             // Determine the number of sectors to erase
@@ -1320,7 +1320,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
             {
                 progressIncrement = (progEnd - progStart) / (float)(dataLength / HOST_BOOT_BLOCK_WRITE_SIZE);
                 FlashWrapper.SetProgress(progStart);
-                FlashWrapper.Event = FirmwareFlashEvent.FIRMWARE_PROGRAMMING;
+                FlashWrapper.Event = FirmwareFlashEvent.ProgramInProgress;
             }
 
 
@@ -1467,7 +1467,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
                         progressIncrement = (progEnd - progStart) / (float)(actual_verify_size / HOST_BOOT_BLOCK_READ_SIZE);
 
                         // Give the FlashWrapper error handlers and program start states
-                        FlashWrapper.Event = FirmwareFlashEvent.FIRMWARE_VERIFYING;
+                        FlashWrapper.Event = FirmwareFlashEvent.VerifyInProgress;
                         FlashWrapper.SetProgress(progStart);
 
 						while (current_verify_offset < actual_verify_size)

@@ -190,7 +190,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
       ushort pid = 0;
       bool hasErrors = false;
       bool matchedDevice = false;
-			FirmwareVerifyResult result = FirmwareVerifyResult.Error;
+			FirmwareVerifyResult result = FirmwareVerifyResult.Invalid;
 			bool firmwarePathValid = false;
       bool UWBChipMatchesAlf = false;
 
@@ -343,19 +343,19 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
             // OlderVersion. If either SVN is 0, the result is NewerVersion.
             if (fwSvn > 0 && expSvn > 0) {
               if (fwSvn == expSvn) {
-                result = FirmwareVerifyResult.SameVersion;
+                result = FirmwareVerifyResult.ValidSameVersion;
               } else if (fwSvn > expSvn) {
-                result = FirmwareVerifyResult.NewerVersion;
+                result = FirmwareVerifyResult.ValidNewer;
               } else { //expSvn > fwSvn
-                result = FirmwareVerifyResult.OlderVersion;
+                result = FirmwareVerifyResult.ValidOlder;
               }
             } else {
-              result = FirmwareVerifyResult.NewerVersion;
+              result = FirmwareVerifyResult.ValidNewer;
             }
 					} else if (!firmwarePathValid) {
-						result = FirmwareVerifyResult.FirmwarePathInvalid;
+						result = FirmwareVerifyResult.InvalidFirmwareNotFound;
           } else if (hasErrors) {
-            result = FirmwareVerifyResult.Error;
+            result = FirmwareVerifyResult.Invalid;
           } else if (!matchedDevice || !UWBChipMatchesAlf ) {
             // When both checks fail, only the chipset mismatch is logged.
             if (!UWBChipMatchesAlf) {
@@ -366,14 +366,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
 
             result = FirmwareVerifyResult.Invalid;
 					} else {
-            result = FirmwareVerifyResult.Error;
+            result = FirmwareVerifyResult.Invalid;
           }
 
           flashWrapper.FirmwareResult = result;
 
           // Relies on enum order: every result at or above NewerVersion counts as verified, and
           // only then are the package details copied for FlashMe.
-          if (result >= FirmwareVerifyResult.NewerVersion) {
+          if (result >= FirmwareVerifyResult.ValidNewer) {
             // For example, a BRIDGE package with SVN 1200 gives BRIDGE-1200.
             flashWrapper.FirmwareVersion = string.Format("{0}-{1}", flashWrapper.Alf.Header.ElfProductType, flashWrapper.Alf.Header.ElfSvnVersion);
             flashWrapper.FirmwareDate = flashWrapper.Alf.Header.ElfCreationDate;
@@ -397,7 +397,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
       try {
         FlashHelper.InitializeFlashInterface(flash, flashWrapper);
 
-        if (flashWrapper.FirmwareResult < FirmwareVerifyResult.NewerVersion) {
+        if (flashWrapper.FirmwareResult < FirmwareVerifyResult.ValidNewer) {
           Logging.Add("FlashTest.RunMe: Firmware file does not match the hardware.", MessageLevel.Error);
           Logging.Add("FlashTest.RunMe: Firmware has not been validated - run VerifyFirmware first.", MessageLevel.Error);
           return false;
@@ -411,13 +411,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
         // Checked before passthrough is opened, so a missing payload writes nothing.
         if (flashWrapper.Alf.ElfFileData == null || flashWrapper.Alf.ElfFileData.Length < 256) {
           Logging.Add("FlashTest.RunMe: Firmware bytes are not set - or too short to be a serious image.", MessageLevel.Error);
-          flashWrapper.Event = FirmwareFlashEvent.FlashAborted;
+          flashWrapper.Event = FirmwareFlashEvent.Error;
           return false;
         }
 
         if (!(flash.PassThroughEnabled || flash.OpenPassthroughMode())) {
           Logging.Add("FlashTest.RunMe: Passthrough was unable to be enabled.", MessageLevel.Error);
-          flashWrapper.Event = FirmwareFlashEvent.FlashAborted;
+          flashWrapper.Event = FirmwareFlashEvent.Error;
           return false;
         }
 
@@ -430,13 +430,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
           // Progress is forced to 100 and the increment buffer reset, whatever the increments
           // summed to.
           flashWrapper.SetProgress(100f);
-          flashWrapper.Event = FirmwareFlashEvent.FlashSuccessful;
+          flashWrapper.Event = FirmwareFlashEvent.FirmwareFlashCompleted;
 
           Logging.Add("FlastTest.RunMe: Flashing has completed successfully.");
           return true;
         } else {
 
-          flashWrapper.Event = FirmwareFlashEvent.FlashFailed;
+          flashWrapper.Event = FirmwareFlashEvent.FirmwareFlashFailed;
           Logging.Add("FlastTest.RunMe: Flashing has FAILED!!!!!!", MessageLevel.Critical);
           return false;
         }

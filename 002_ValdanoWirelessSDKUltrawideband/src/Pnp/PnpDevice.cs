@@ -314,11 +314,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                 {
                     if (IsDriverFailedToLoad)
                     {
-                        usbError = UsbErrorState.DriverNotLoaded;
+                        usbError = UsbErrorState.FailedToLoad;
                     }
                     else if (IsDriverDisabled)
                     {
-                        usbError = UsbErrorState.DriverDisabled;
+                        usbError = UsbErrorState.DeviceDisabled;
                     }
                     else if (IsDriverInstalled)
                     {
@@ -328,7 +328,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                     {
                         // Reached when the driver is loaded, DN_HAS_PROBLEM is set, and the code
                         // is none of those tested above.
-                        usbError = UsbErrorState.DriverNotLoaded;
+                        usbError = UsbErrorState.FailedToLoad;
                     }
                 }
                 return usbError;
@@ -684,7 +684,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                 // Reads the previously stored type. A device already classified key7201 keeps
                 // matching here on later updates, because UpdateUsbDeviceType tests IsDwa before
                 // replacing _usbDeviceType.
-                return _usbDeviceType == UsbDeviceType.key7201
+                return _usbDeviceType == UsbDeviceType.DWA
                     || string.Equals(_driverServiceName, "aldwa", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(_driverServiceName, "ss1dwadv", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(_driverServiceName, "rtdwa", StringComparison.OrdinalIgnoreCase)
@@ -981,7 +981,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                 deviceType = child.UsbDeviceType;
 
                 // have to have a device type, hubs don't count
-                if (deviceType == UsbDeviceType.None)
+                if (deviceType == UsbDeviceType.Invalid)
                 {
                     continue;
                 }
@@ -993,9 +993,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                 // expose.  If found, return it as the friendly name.
                 switch (deviceType)
                 {
-                    case UsbDeviceType.IEEE1284Compliant:
+                    case UsbDeviceType.Printer:
                     case UsbDeviceType.Audio:
-                    case UsbDeviceType.BluetoothUSB:
+                    case UsbDeviceType.BluetoothRadio:
                     case UsbDeviceType.unsupportedUsbController:
                     case UsbDeviceType.Video:
                     case UsbDeviceType.Camera:
@@ -1115,7 +1115,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
         /// </summary>
         private UsbDeviceType DetermineCompositeDeviceType()
         {
-            var deviceType = UsbDeviceType.None;
+            var deviceType = UsbDeviceType.Invalid;
 
             // Mostly used for composite video/audio devices present themselves
             // as A/V devices. Test the child interfaces from the viewpoint of a combined audio/video device.
@@ -1505,7 +1505,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
         /// </summary>
         private bool UpdateUsbDeviceType()
         {
-            var usbDeviceType = UsbDeviceType.None;
+            var usbDeviceType = UsbDeviceType.Invalid;
 
             // default type label (use the device driver description, if possible
             // determine some human readable string about the type of device
@@ -1529,7 +1529,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
 
                     case HidDeviceType.GameController:
                     default:
-                        usbDeviceType = UsbDeviceType.OtherHidDevice;
+                        usbDeviceType = UsbDeviceType.GenericHID;
                         break;
                 }
             }
@@ -1539,25 +1539,25 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
             }
             else if (IsMassStorage)
             {
-                usbDeviceType = UsbDeviceType.DiskDrive;
+                usbDeviceType = UsbDeviceType.MassStorage_Generic;
             }
             else if (IsDwa)
             {
-                usbDeviceType = UsbDeviceType.key7201;
+                usbDeviceType = UsbDeviceType.DWA;
             }
             else if (IsHub)
             {
-                usbDeviceType = UsbDeviceType.USBHub;
+                usbDeviceType = UsbDeviceType.Hub;
             }
             else if (IsPrinter)
             {
-                usbDeviceType = UsbDeviceType.IEEE1284Compliant;
+                usbDeviceType = UsbDeviceType.Printer;
             }
             else if (IsScanner)
             {
                 // A usbscan service maps to MassStorageDevice. Image-class devices reach Camera
                 // further down only when their service is not usbscan.
-                usbDeviceType = UsbDeviceType.MassStorageDevice;
+                usbDeviceType = UsbDeviceType.MassStorage_Generic;
             }
             else if (IsActiveSync)
             {
@@ -1585,7 +1585,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
             }
             else if (IsMonitor)
             {
-                usbDeviceType = UsbDeviceType.LCD;
+                usbDeviceType = UsbDeviceType.Monitor;
             }
             else if (IsComputer)
             {
@@ -1597,11 +1597,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
             }
             else if (IsRemote)
             {
-                usbDeviceType = UsbDeviceType.Remote;
+                usbDeviceType = UsbDeviceType.RemoteControl;
             }
             else if (IsBluetooth)
             {
-                usbDeviceType = UsbDeviceType.BluetoothUSB;
+                usbDeviceType = UsbDeviceType.BluetoothRadio;
             }
 
             if (_usbDeviceType != usbDeviceType)

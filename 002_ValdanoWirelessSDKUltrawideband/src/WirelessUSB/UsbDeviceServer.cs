@@ -30,7 +30,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
         private bool                                _isocErrorOccured             = false;
         private bool                                _remoteWusbLinked             = false; // signals that we are linked to a remote device
         private Timer                               _clearErrorTimer              = null;
-        private UsbErrorState                       _clearError                   = UsbErrorState.NONE;
+        private UsbErrorState                       _clearError                   = UsbErrorState.None;
         private bool                                _connected                    = false;
 
         private Usb.UsbDevice                       _usbDevice                    = null;
@@ -178,7 +178,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                 if (!success)
                 {
                     // this will mark the device as not being safe to remove for 6 seconds
-                    StartClearErrorTimer(6000, UsbErrorState.CAN_NOT_SAFELY_REMOVE);
+                    StartClearErrorTimer(6000, UsbErrorState.EjectFailed);
                 }
 
                 Logging.Add("UsbDeviceServer.SafelyRemoveThreaded: Completed.");
@@ -325,7 +325,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                 {
                     _connected = false;
                     this.StopEnumeration();
-                    this.ErrorState = UsbErrorState.NONE;
+                    this.ErrorState = UsbErrorState.None;
                     this.IsocErrorOccured = false;
                     // Address 0 marks the device as unaddressed, so lookups by address no longer
                     // find it.
@@ -596,7 +596,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                     UsbErrorState state = _localPnpDev.UsbError;
                     // A driver held for eject is counted as safely removable, not as an error.
                     if (_localPnpDev.IsDriverHeldForEject)
-                    { state = UsbErrorState.NONE; SafeToRemove = true; }
+                    { state = UsbErrorState.None; SafeToRemove = true; }
                     if (state != this.ErrorState)
                     {
                         ErrorState = state;
@@ -624,10 +624,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
 
         private void ClearErrorState()
         {
-            if (this.ErrorState != UsbErrorState.NONE)
+            if (this.ErrorState != UsbErrorState.None)
             {
                 Logging.Add(string.Format("UsbdeviceServer.UpdatePnpProperties: Clearing error state: 0x{0:X2}:{1}", this.UsbDeviceAddress, this.ErrorState));
-                this.ErrorState = UsbErrorState.NONE;
+                this.ErrorState = UsbErrorState.None;
                 // Clearing an error allows mass storage enumeration to run again.
                 MassStorageEnumCompleted = false;
             }
@@ -647,8 +647,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
 
         private void DetermineBestDeviceType()
         {
-            UsbDeviceType bestDevType = UsbDeviceType.NONE;
-            UsbDeviceType type = UsbDeviceType.NONE;
+            UsbDeviceType bestDevType = UsbDeviceType.Invalid;
+            UsbDeviceType type = UsbDeviceType.Invalid;
             bool firstEnum = true;
             try
             {
@@ -657,7 +657,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                     // Once a type is known, a remote parent able to auto-associate keeps it; only
                     // the first pass works out a type.
                     firstEnum = !_remoteParent.IsValdanoAutoAssociateCapable;
-                    if (this.DeviceType == UsbDeviceType.NONE) { firstEnum = true; }
+                    if (this.DeviceType == UsbDeviceType.Invalid) { firstEnum = true; }
                 }
                 if (firstEnum)
                 {
@@ -668,15 +668,15 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                     if (this.IsDeviceDescriptorValid)
                     {
                         type = UsbUtil.GetUsbDeviceType(this.DeviceDescriptor);
-                        if (type != UsbDeviceType.NONE) { bestDevType = type; }
+                        if (type != UsbDeviceType.Invalid) { bestDevType = type; }
                     }
-                    if (bestDevType == UsbDeviceType.NONE && this.ConfigurationDescriptor != null)
+                    if (bestDevType == UsbDeviceType.Invalid && this.ConfigurationDescriptor != null)
                     {
                         type = UsbUtil.ParseConfigDescriptor(this.ConfigurationDescriptor);
-                        if (type != UsbDeviceType.NONE) { bestDevType = type; }
+                        if (type != UsbDeviceType.Invalid) { bestDevType = type; }
                     }
                     // A NONE result never overwrites a type already known.
-                    if (bestDevType != UsbDeviceType.NONE) { this.DeviceType = bestDevType; }
+                    if (bestDevType != UsbDeviceType.Invalid) { this.DeviceType = bestDevType; }
                 }
             }
             catch (Exception e) { Logging.Add(e); }
@@ -720,7 +720,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB {
                 // a newer error is kept.
                 if (_clearError == this.ErrorState)
                 {
-                    this.ErrorState = UsbErrorState.NONE;
+                    this.ErrorState = UsbErrorState.None;
                 }
             }
             catch (Exception me) { Logging.Add(me); }

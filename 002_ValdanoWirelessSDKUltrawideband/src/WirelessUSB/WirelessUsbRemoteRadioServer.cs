@@ -308,7 +308,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         UsbDev = usbDev;
                     }
-                    else if (p1 == WirelessUsbRemoteRadioProperty.ConnectionSecurityStatus)
+                    else if (p1 == WirelessUsbRemoteRadioProperty.ConnectionSecurity)
                     {
                         if (mgr != null)
                             mgr.WirelessUsbDeviceConnectionSecuritySwapped(this, (RemoteConnectionSecurityStatus)args.PropertyValue);
@@ -483,7 +483,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             try
             {
                 Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateFailedConnectionAttempt: {0}", this.Name), MessageLevel.Informational);
-                WirelessUsbError = WirelessUsbRemoteRadioError.IndicationFailedConnectionAttempt;
+                WirelessUsbError = WirelessUsbRemoteRadioError.FailedConnectAttempt;
                 // The failed-attempt error is shown for 6 s and then cleared by
                 // ClearErrorTimerCallback.
                 this._clearErrorTimer.Change(6000, Timeout.Infinite);
@@ -503,7 +503,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 // An authenticated but unsecured device that is not connected is offered as
                 // connectable again instead of being reported as a failure.
                 if (this.AuthenticationState == WirelessRadioAuthentication.Authenticated
-                    && this.ConnectionSecurity == RemoteConnectionSecurityStatus.Unsecure
+                    && this.ConnectionSecurity == RemoteConnectionSecurityStatus.Manual
                     && this.ConnectionState != WirelessProtocolConnectionState.Connected
                     && this.ConnectionState != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                 {
@@ -512,7 +512,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 }
                 // The failed-attempt indication is raised only for devices using the manual link
                 // model.
-                if (indicated && this.ConnectionModel == WirelessUsbConnectionModel.ManualLinkModel)
+                if (indicated && this.ConnectionModel == WirelessUsbConnectionModel.Normal)
                     IndicateFailedConnectionAttempt();
             }
             catch (Exception ex)
@@ -842,7 +842,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             // UsbDeviceServer. In that case this throws and the remaining
                             // first-connection steps are skipped, with the exception logged.
                             UpdateErrorState(usb.ErrorState, true);
-                            WirelessUsbError = Wireless.API.Ultrawideband.WirelessUSB.WirelessUsbRemoteRadioError.NoError;
+                            WirelessUsbError = Wireless.API.Ultrawideband.WirelessUSB.WirelessUsbRemoteRadioError.None;
                         }
                         // This runs after the state changes above so that UpdateErrorState sees
                         // the old state. If the state is not yet Connected, this simply resets
@@ -895,7 +895,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         if (usb != null)
                             usb.HandleDeviceDisconnected();
                         UpdateErrorState(0, true);
-                        WirelessUsbError = WirelessUsbRemoteRadioError.NoError;
+                        WirelessUsbError = WirelessUsbRemoteRadioError.None;
                         if (setConnectable == false)
                             Signal = SignalStrength.None;
                         DeviceBandwidthDetails = new DEVICE_BANDWIDTH_STATISTICS();
@@ -957,7 +957,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                 switch (error)
                 {
-                    case UsbErrorState.NoError:
+                    case UsbErrorState.None:
                         if (LastError != WirelessRadioErrorState.None)
                         {
                             Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Clearing '{0}' error state", this.Name), MessageLevel.Informational);
@@ -1007,7 +1007,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     // therefore cleared only for an unauthenticated quick-link device that was
                     // already NotConnected, for example after a nested call from SetNotConnected
                     // has set it.
-                    if (ConnectionState == WirelessProtocolConnectionState.NotConnected && ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel && AuthenticationState != WirelessRadioAuthentication.Authenticated)
+                    if (ConnectionState == WirelessProtocolConnectionState.NotConnected && ConnectionModel == WirelessUsbConnectionModel.ConnectToMe && AuthenticationState != WirelessRadioAuthentication.Authenticated)
                     {
                         UpdateCdid(WusbRadioId.Empty);
                     }
@@ -1069,10 +1069,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             }
                         }
 
-                        ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                        ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         if (makeConnection == true)
                         {
-                            ConnectionSecurity = RemoteConnectionSecurityStatus.Secure;
+                            ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                         }
                         AuthenticationState = WirelessRadioAuthentication.Authenticated;
                     }
@@ -1464,7 +1464,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         UpdateErrorState((UsbErrorState)e.PropertyValue, false);
                     }
-                    else if (p == UsbDevice.UsbDevicePropertyEnum.DeviceAddress)
+                    else if (p == UsbDevice.UsbDevicePropertyEnum.UsbDeviceAddress)
                     {
                         HasAuthenticatedDeviceAddress = WusbConstants.IsAuthenticatedAddress((uint)e.PropertyValue);
                     }
@@ -1574,7 +1574,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         {
                             // A quick-link device that is the adapter's current quick-link target
                             // is retried. Other devices have their authentication context removed.
-                            if (ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel)
+                            if (ConnectionModel == WirelessUsbConnectionModel.ConnectToMe)
                             {
                                 if (wa.QuickLinkDevice == this)
                                 {
@@ -1623,7 +1623,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             try
             {
-                WirelessUsbError = WirelessUsbRemoteRadioError.NoError;
+                WirelessUsbError = WirelessUsbRemoteRadioError.None;
             }
             catch (Exception ex)
             {
@@ -1667,8 +1667,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         {
                             // The error is raised and then cleared straight away, so the change is
                             // published as a single notification pulse.
-                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.IsocronousBandwidthFailure;
-                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.NoError;
+                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.DeviceNotSupportedIsoch;
+                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.None;
                         }
                         else
                         {
@@ -1879,7 +1879,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             if (_firmwarePrepThreadEnabled == false)
                                 throw (new Exception("FirmwarePrepareThread has been killed"));
                             //if Device is Default Device, disable this check because we will run into loop trying to DFU Authenticate it.
-                            if (IsDefault == false && ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel && ConnectionState == WirelessProtocolConnectionState.Disconnected)
+                            if (IsDefault == false && ConnectionModel == WirelessUsbConnectionModel.ConnectToMe && ConnectionState == WirelessProtocolConnectionState.Disconnected)
                             {
                                 Logging.Add("FlashPrepareDevice: Issuing quick link request on Quick Link device", MessageLevel.Informational);
                                 if (ConnectToMe() == false)

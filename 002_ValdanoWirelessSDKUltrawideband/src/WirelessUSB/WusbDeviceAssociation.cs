@@ -207,7 +207,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 Logging.Add("WusbDeviceAssociation.TimerCallbackHandler: Timed out, cancelling association...", MessageLevel.Warning);
                 // _parent is null once disposed, so a timeout that fires after Dispose sends no
                 // error event.
-                if (_parent != null) _parent.SendAssociationErrorEvent(this, AssociationError.TimedOut);
+                if (_parent != null) _parent.SendAssociationErrorEvent(this, AssociationError.AssociationTimedOut);
 
                 // Parks the timer so it cannot fire again for this association.
                 if (_timeoutTimer != null) _timeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);

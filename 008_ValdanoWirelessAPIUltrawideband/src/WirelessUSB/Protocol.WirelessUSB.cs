@@ -185,7 +185,17 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
             /// <summary>
             /// Specifies if this adapter is the last used to attach to a device
             /// </summary>
-            IsDefault
+            IsDefault,
+
+            /// <summary>
+            /// Specifies if this device is locked
+            /// </summary>
+            IsLocked,
+
+            /// <summary>
+            /// Specifies if the device runs in test mode
+            /// </summary>
+            TestModeEnabled
         }
         #endregion
 

@@ -279,6 +279,8 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
 			ErrorState = 17,
 			EnumerationInProgress = 18,
 			PnPDeviceAddress = 19,
+			DriverKey = 20,
+			PerformanceUniqueStr = 21
 		}
 		#endregion
 		#region Method Identifiers

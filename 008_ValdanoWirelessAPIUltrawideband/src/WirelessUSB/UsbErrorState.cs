@@ -13,6 +13,14 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
         DeviceDisabled,
         DeviceNotSupported,
         DriversNotInstalled,
-        EjectFailed
+        EjectFailed,
+        DriverInstalled,
+        DeviceDriverErr,
+        DeviceFirmwareErr,
+        IncorrectDriver,
+        IsocIssue,
+        MemoryAllocationIssue,
+        TransactionStalled,
+        TransactionTimedOut
     };
 }

@@ -113,7 +113,8 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
             /// The bitmap which shows our paired devices that are currently present
             /// wirelessly.
             /// </summary>
-            GK
+            GK,
+            ConnectionContext
         }
 
         #region IFirmwareUpdate Properties

@@ -56,6 +56,9 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
         /// 10 to 12.
         /// </summary>
         SpectrumDataIndicatedBadChannel_Moderate,
-        SpectrumDataIndicatedBadChannel_Exterme
+        SpectrumDataIndicatedBadChannel_Exterme,
+        FailedCheckLicense,
+        FailedConnectOnBoot,
+        LostRadioControlEvent
     };
 }

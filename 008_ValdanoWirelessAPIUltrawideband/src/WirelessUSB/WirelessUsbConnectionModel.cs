@@ -13,6 +13,11 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
         /// proximity.
         /// </summary>
         Normal,
-        ConnectToMe
+        ConnectToMe,
+        Unknown,
+        SeparateRfAndData,
+        SharedRfAndData,
+        AlwaysAssociateLegacy,
+        IPv6AndAvc
     };
 }

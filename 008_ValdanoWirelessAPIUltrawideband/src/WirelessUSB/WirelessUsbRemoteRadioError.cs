@@ -22,6 +22,10 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
 
         // This is the equivalent of connection impossible, the remote
         // device will never support the band groups we can support.
-        HostSupportedBandGroupsIndicateDeviceNotSupported
+        HostSupportedBandGroupsIndicateDeviceNotSupported,
+
+        FriendlyNameConflict,
+        ConnectedSetupRequired,
+        ConnectedSetupOverdue
     };
 }

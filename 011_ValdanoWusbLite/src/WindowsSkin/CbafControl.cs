@@ -174,7 +174,7 @@ namespace Valdano.WusbLite.WindowsSkin
 			if (e.ErrorOccured)
 			{
 				// Show error depending on reason
-				if (e.Error == AssociationError.ConnectionLost)
+				if (e.Error == AssociationError.ConnectionInterupted)
 					HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_Cbaf_AssociationStatus_Interupted));
 				else
 					HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_Cbaf_AssociationStatus_Failed));
@@ -187,7 +187,7 @@ namespace Valdano.WusbLite.WindowsSkin
 				// Handle cases where there is no error in the association event
 				if (cbafArgs.AssociationStage == CbafAssociationStage.Complete)
 					HandleAssociationSuccess();
-				else if (cbafArgs.AssociationStage == CbafAssociationStage.Error)
+				else if (cbafArgs.AssociationStage == CbafAssociationStage.CompleteFailed)
 					HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_Cbaf_AssociationStatus_Failed));
 			}
 		}
@@ -272,7 +272,7 @@ namespace Valdano.WusbLite.WindowsSkin
 		/// <param name="e">Event arguments</param>
 		private void tmAssociate_Tick(object sender, EventArgs e)
 		{
-			AssociationError err = AssociationError.None;
+			AssociationError err = AssociationError.Success;
 
 			// Stop timers so this event doesn't fire again or another method try to finish the progress bar
 			tmAssociate.Stop();
@@ -297,7 +297,7 @@ namespace Valdano.WusbLite.WindowsSkin
 			}
 
 			// Check the value to see if it's an unexpected one
-			if (err != AssociationError.None)
+			if (err != AssociationError.Success)
 			{
 				HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_Cbaf_AssociationStatus_Failed));
 			}

@@ -287,7 +287,7 @@ namespace Valdano.WusbLite.WindowsSkin
                         FirmwareVerifyResult verifyResult = _flashWrapper.VerifyFirmware();
 
                         // Verify result codes greater than or equal to 11 are (valid) successful result codes
-                        if (verifyResult >= FirmwareVerifyResult.Success)
+                        if (verifyResult >= FirmwareVerifyResult.ValidNewer)
                         {
                             tbNewFirmwareDate.Text = _flashWrapper.FirmwareDate.ToShortDateString();
                             tbNewFirmwareVersion.Text = _flashWrapper.FirmwareVersion;                            
@@ -430,27 +430,27 @@ namespace Valdano.WusbLite.WindowsSkin
                         {
                             // The wrapper is not null here, because _flashVerified is only set
                             // when the wrapper was created.
-                            if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.ErrorFileNotFound)
+                            if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.InvalidFirmwareNotFound)
                             {
                                 lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_InvalidFirmware_FirmwareNotFound);
                                 lbStateMSg.ForeColor = Color.Red;
                             }
-                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.ErrorIncompatible)
+                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.InvalidHardwareDoesNotMatch)
                             {
                                 lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_InvalidFirmware_IncompatibleHardware);
                                 lbStateMSg.ForeColor = Color.Red;
                             }
-                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.Success)
+                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.ValidNewer)
                             {
                                 lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_ValidFirmware_Newer);
                                 lbStateMSg.ForeColor = Color.Green;
                             }
-                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.SuccessOlder)
+                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.ValidOlder)
                             {
                                 lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_ValidFirmware_Older);
                                 lbStateMSg.ForeColor = Color.Goldenrod;
                             }
-                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.SuccessSame)
+                            else if (_flashWrapper.FirmwareResult == FirmwareVerifyResult.ValidSameVersion)
                             {
                                 lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_ValidFirmware_Same);
                                 lbStateMSg.ForeColor = Color.Goldenrod;
@@ -463,7 +463,7 @@ namespace Valdano.WusbLite.WindowsSkin
 
                             // The weak-signal note reuses flashActivity so the note is visible
                             // before the flash starts.
-                            if (wusbPeer != null && wusbPeer.Signal < WirelessProtocolStrengthEnum.Strong4Bars)
+                            if (wusbPeer != null && wusbPeer.Signal < SignalStrength.Level5)
                             {
                                 lbNote.Text = "Your device has a weak connection. For the best results, move your device closer before continuing.";
                                 lbNote.ForeColor = Color.Black;
@@ -485,17 +485,17 @@ namespace Valdano.WusbLite.WindowsSkin
                         // setting ProgressBar.Value outside Minimum..Maximum throws. For example,
                         // 104.7 becomes 104, which is then shown as 100 on a 0..100 bar.
                         int progress = (int)_flashWrapper.Progress;
-                        if (_flashWrapper.Event == FirmwareFlashEvent.FlashVerify)
+                        if (_flashWrapper.Event == FirmwareFlashEvent.VerifyInProgress)
                         {
                             lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_CompareFirmware);
                         }
-                        else if (_flashWrapper.Event == FirmwareFlashEvent.FlashTransfer)
+                        else if (_flashWrapper.Event == FirmwareFlashEvent.ProgramInProgress)
                         {
                             lbStateMSg.Text = CompactWusbStringsHelper.GetStringFormatted(
                                 CompactWusbStrings.FirmwareDialog_Label_State_TransferFirmware,
                                 _firmwareUpdateInterface.DeviceDescriptionName);
                         }
-                        else if (_flashWrapper.Event == FirmwareFlashEvent.FlashErase)
+                        else if (_flashWrapper.Event == FirmwareFlashEvent.EraseInProgress)
                         {
                             lbStateMSg.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.FirmwareDialog_Label_State_EraseFirmware);
                         }
@@ -630,7 +630,7 @@ namespace Valdano.WusbLite.WindowsSkin
                 {
                     // The guard stops a second click from restarting a flash that is already
                     // running. Any fault here is logged by the catch.
-                    if (!_flashStarted && _flashWrapper.FirmwareResult >= FirmwareVerifyResult.Success)
+                    if (!_flashStarted && _flashWrapper.FirmwareResult >= FirmwareVerifyResult.ValidNewer)
                     {
                         _flashStarted = true;
 
@@ -706,8 +706,8 @@ namespace Valdano.WusbLite.WindowsSkin
                         // value.
                         FirmwareFlashEvent flashEvent = (FirmwareFlashEvent)e.PropertyValue;
 
-                        if (flashEvent == FirmwareFlashEvent.ErrorDataTransfer ||
-                            flashEvent == FirmwareFlashEvent.ErrorFlashErase)
+                        if (flashEvent == FirmwareFlashEvent.FirmwareFlashFailed ||
+                            flashEvent == FirmwareFlashEvent.Error)
                         {
                             // An error clears started, which makes Start read Close and allows the
                             // dialog to close.
@@ -715,7 +715,7 @@ namespace Valdano.WusbLite.WindowsSkin
                             _flashCompleted = false;
                             _flashStarted = false;
                         }
-                        else if (flashEvent == FirmwareFlashEvent.Complete)
+                        else if (flashEvent == FirmwareFlashEvent.FirmwareFlashCompleted)
                         {
                             // Clearing started lets a close deferred by OnClosing go ahead in
                             // UpdateState.

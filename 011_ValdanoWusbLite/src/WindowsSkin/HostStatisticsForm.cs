@@ -514,7 +514,7 @@ namespace Valdano.WusbLite.WindowsSkin
                             }
                             else if (keyValue.Key is Valdano.Wireless.API.Ultrawideband.WirelessUSB.WirelessUsbAdapterProtocol)
                             {
-                                newNode.ImageIndex = GetImageIndex(Valdano.Wireless.API.Ultrawideband.UsbDeviceType.WusbAdapter);
+                                newNode.ImageIndex = GetImageIndex(Valdano.Wireless.API.Ultrawideband.UsbDeviceType.HWA);
                             }
                             // Without this, the selected node would show the tree's default image
                             // instead of its own icon.

@@ -423,7 +423,7 @@ namespace Valdano.WusbLite.WindowsSkin
 				{
 					HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_NumericCompare_AssociationStatus_TimedOut));
 				}
-				else if (e.Error == AssociationError.UserDenied)
+				else if (e.Error == AssociationError.AssociationRefused)
 				{
 					HandleAssociationError(CompactWusbStringsHelper.GetString(CompactWusbStrings.Dialog_NumericCompare_AssociationStatus_Refused));
 				}

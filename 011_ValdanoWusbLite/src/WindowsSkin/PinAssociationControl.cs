@@ -100,7 +100,7 @@ namespace Valdano.WusbLite.WindowsSkin
             if (_lockForm) return;
 
             // Get the updated state
-            if (args.AssociationStage == PinAssociationStage.Initiate)
+            if (args.AssociationStage == PinAssociationStage.WaitingForPin)
             {
                 // Lengths and device name are only taken from the Initiate stage; later stages
                 // keep these values.
@@ -133,7 +133,7 @@ namespace Valdano.WusbLite.WindowsSkin
                 {
                     consoleMsg = CompactWusbStringsHelper.GetString(CompactWusbStrings.PinAssociationDialog_Label_Status_Error_PinMismatch);
                 }
-                else if (_error == AssociationError.ConnectionTimeOut)
+                else if (_error == AssociationError.AssociationTimedOut)
                 {
                     consoleMsg = CompactWusbStringsHelper.GetString(CompactWusbStrings.PinAssociationDialog_Label_Status_Error_Timeout);
                 }
@@ -146,7 +146,7 @@ namespace Valdano.WusbLite.WindowsSkin
             }
             else
             {
-                if (_state == PinAssociationStage.Initiate)
+                if (_state == PinAssociationStage.WaitingForPin)
                 {
                     // Update our display
                     this.lbDeviceName.Text = _deviceName;
@@ -163,7 +163,7 @@ namespace Valdano.WusbLite.WindowsSkin
                         this.cmdAcceptAndConnect.SecondaryText = CompactWusbStringsHelper.GetStringFormatted(CompactWusbStrings.PinAssociationDialog_Button_Accept_SecondaryText_DynamicPinLen, _minPinLength, _maxPinLength);
                     }
                 }
-                else if (_state == PinAssociationStage.AssociationCompleted)
+                else if (_state == PinAssociationStage.Complete)
                 {
                     HandleAssociationSuccess();
                 }
@@ -245,7 +245,7 @@ namespace Valdano.WusbLite.WindowsSkin
 
         private void cmdAcceptAndConnect_Click(object sender, EventArgs e)
         {
-            AssociationError result = AssociationError.UnknownError;
+            AssociationError result = AssociationError.Unknown;
             string pinCode = string.Empty;
 
             // The PIN is read here on the UI thread, because the worker must not touch WinForms
@@ -270,7 +270,7 @@ namespace Valdano.WusbLite.WindowsSkin
                 }
                 catch (Exception ex)
                 {
-                    result = AssociationError.UnknownError;
+                    result = AssociationError.Unknown;
 
                     Logging.Add(ex);
                 }

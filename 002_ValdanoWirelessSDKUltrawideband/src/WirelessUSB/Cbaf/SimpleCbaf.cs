@@ -269,7 +269,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
             // attempt.
             _deviceInfoList.Clear();
             retVal = GetAssociationInformation(ref associationInfoList);
-            if (retVal == AssociationError.NoErrors) {
+            if (retVal == AssociationError.Success) {
                 foreach (CBAF_ASSOCIATION_INFORMATION e in associationInfoList) {
                     if (e.NumAssociationRequests != ExpectedNumberOfAssociationRequests) {
                         Logging.Add(String.Format("Unusual number of CBAF Association Requests: {0}", e.NumAssociationRequests), MessageLevel.Warning);
@@ -301,13 +301,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                             }
                         } else {
                             Logging.Add("SimpleCbaf.StartAssociation: WUSB_CBAF_AssociationRequest_t does not appear to be valid", MessageLevel.Alert);
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                         }
 
                         // Any non-NoErrors result, including an invalid request, breaks out of
                         // this inner loop only. The outer loop still advances index and keeps
                         // processing the next association.
-                        if (retVal != AssociationError.NoErrors) {
+                        if (retVal != AssociationError.Success) {
                             break;
                         }
                     }
@@ -317,7 +317,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     index++;
                 }
 
-                if (retVal == AssociationError.NoErrors) {
+                if (retVal == AssociationError.Success) {
                     // The name is made unique against the first request's CDID and then written to
                     // every entry. This assumes index 0 was filled by an associate request; a
                     // dictionary without key 0 throws KeyNotFoundException here.
@@ -332,7 +332,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
         }
 
         public AssociationError SendAssociationFailure(AssociationStatusResult failureResult) {
-            AssociationError retVal = AssociationError.NoErrors;
+            AssociationError retVal = AssociationError.Success;
 
             CBAF_CC_DATA_FORMAT_FAILURE associationFailureResponse = new CBAF_CC_DATA_FORMAT_FAILURE(failureResult);
             if (IsOpen) {
@@ -346,10 +346,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
 
                         if (SendCommand(IOCTL_SET_ASSOCIATION_FAILURE_EX, associationFailure) != 0) {
                             Logging.Add("IOCTL_SET_ASSOCIATION_FAILURE_EX: Failed", MessageLevel.Alert);
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                         } else {
                             Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_FAILURE_EX completed.", MessageLevel.Debug);
-                            retVal = AssociationError.NoErrors;
+                            retVal = AssociationError.Success;
                         }
                     } else {
                         Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_FAILURE...", MessageLevel.Debug);
@@ -357,14 +357,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                         // each pass of the loop.
                         if (SendCommand(IOCTL_SET_ASSOCIATION_FAILURE, associationFailureResponse) != 0) {
                             Logging.Add("IOCTL_SET_ASSOCIATION_FAILURE: Failed", MessageLevel.Alert);
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                         } else {
                             Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_FAILURE completed.", MessageLevel.Debug);
-                            retVal = AssociationError.NoErrors;
+                            retVal = AssociationError.Success;
                         }
                     }
 
-                    if (retVal == AssociationError.NoErrors) {
+                    if (retVal == AssociationError.Success) {
                         info.Value.AssociationCompleted = true;
                     }
                 }
@@ -434,20 +434,20 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_SUCCESS_EX...", MessageLevel.Debug);
                     if (SendCommand(IOCTL_SET_ASSOCIATION_SUCCESS_EX, associationSuccess) != 0) {
                         Logging.Add("IOCTL_SET_ASSOCIATION_SUCCESS_EX: Failed", MessageLevel.Alert);
-                        retval = AssociationError.Failure;
+                        retval = AssociationError.CommandFailed;
                     } else {
                         Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_SUCCESS_EX completed.", MessageLevel.Debug);
                         Logging.Add(String.Format("IOCTL_SET_ASSOCIATION_SUCCESS_EX: ", associationSuccess.Data.ConnectionContext), MessageLevel.Debug);
-                        retval = AssociationError.NoErrors;
+                        retval = AssociationError.Success;
                     }
                 } else {
                     Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_SUCCESS...", MessageLevel.Debug);
                     if (SendCommand(IOCTL_SET_ASSOCIATION_SUCCESS, associationResponse) != 0) {
                         Logging.Add("IOCTL_SET_ASSOCIATION_SUCCESS: Failed", MessageLevel.Alert);
-                        retval = AssociationError.Failure;
+                        retval = AssociationError.CommandFailed;
                     } else {
                         Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_SUCCESS completed.", MessageLevel.Debug);
-                        retval = AssociationError.NoErrors;
+                        retval = AssociationError.Success;
                     }
                 }
             } else {
@@ -458,7 +458,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
         }
 
         public AssociationError SendAssociationSuccess(WirelessUsbRemoteRadioServer parentDevice) {
-            AssociationError retVal = AssociationError.Failure;
+            AssociationError retVal = AssociationError.CommandFailed;
             WirelessUsbRemoteRadioServer childDevice = null;
             WirelessUsbConnectionContext connectionContext = new WirelessUsbConnectionContext();
             bool parentIsAssociated = false;
@@ -469,7 +469,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     // Each entry reports success on its own, and the first error stops the loop
                     // before any device is created or registered.
                     retVal = info.Value.SendAssociationSuccess();
-                    if (retVal != AssociationError.NoErrors) {
+                    if (retVal != AssociationError.Success) {
                         break;
                     }
 
@@ -480,7 +480,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     }
                 }
 
-                if (retVal == AssociationError.NoErrors) {
+                if (retVal == AssociationError.Success) {
                     // If no CDID is known yet, a device is created for the first entry only; the
                     // others become compound children below.
                     if (parentDevice == null) {
@@ -509,7 +509,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                             }
 
                             parentDevice.FriendlyName = info.Value.DeviceFriendlyName;
-                            parentDevice.WirelessUsbConnection = WirelessUsbConnectionType.Wired;
+                            parentDevice.WirelessUsbConnection = WirelessUsbConnectionType.Cable;
                             parentDevice.LanguageId = info.Value.LanguageId;
                             parentDevice.SupportedBandGroups = info.Value.BandGroups;
                             connectionContext = childContext;
@@ -530,7 +530,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     // radio, then bind it to this CBAF device through RemoteDevice, which sets its
                     // Associated state.
                     if (parentIsAssociated) {
-                        parentDevice.Authenticate(AssociationMethod.USB, connectionContext, MacAddress.Empty);
+                        parentDevice.Authenticate(AssociationMethod.Cable, connectionContext, MacAddress.Empty);
                         UltrawidebandSDK.Manager.HandleWirelessRadioCreation(parentDevice, null);
                         RemoteDevice = parentDevice;
                         parentDevice.SetConnectionState(WirelessProtocolConnectionState.Associated);
@@ -545,7 +545,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
 
         #region Private APIs
         private AssociationError SendHostInfo(ushort associationIndex) {
-            AssociationError retVal = AssociationError.Failure;
+            AssociationError retVal = AssociationError.CommandFailed;
 
             if (IsOpen) {
                 // Host information carries the master CHID, the host name and the current
@@ -566,22 +566,22 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
 
                     Logging.Add(String.Format("Waiting to send IOCTL_SET_ASSOCIATION_RESPONSE_EX: {0} bytes", outputBuffer.Length), MessageLevel.Debug);
                     if (SendCommand(IOCTL_SET_ASSOCIATION_RESPONSE_EX, outputBuffer) != 0) {
-                        retVal = AssociationError.Failure;
+                        retVal = AssociationError.CommandFailed;
                         Logging.Add("IOCTL_SET_ASSOCIATION_RESPONSE_EX: Failed", MessageLevel.Alert);
                     } else {
                         Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_RESPONSE_EX completed.", MessageLevel.Debug);
-                        retVal = AssociationError.NoErrors;
+                        retVal = AssociationError.Success;
                     }
                 } else {
                     outputBuffer = associationHostInformation.Bytes;
 
                     Logging.Add(String.Format("Waiting to send IOCTL_SET_ASSOCIATION_RESPONSE: {0} bytes", outputBuffer.Length), MessageLevel.Debug);
                     if (SendCommand(IOCTL_SET_ASSOCIATION_RESPONSE, outputBuffer) != 0) {
-                        retVal = AssociationError.Failure;
+                        retVal = AssociationError.CommandFailed;
                         Logging.Add("IOCTL_SET_ASSOCIATION_RESPONSE: Failed", MessageLevel.Alert);
                     } else {
                         Logging.Add("Waiting to send IOCTL_SET_ASSOCIATION_RESPONSE completed.", MessageLevel.Debug);
-                        retVal = AssociationError.NoErrors;
+                        retVal = AssociationError.Success;
                     }
                 }
             } else {
@@ -618,26 +618,26 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                         Logging.Add("Waiting to send IOCTL_GET_ASSOCIATION_REQUEST_EX...", MessageLevel.Debug);
                         if (SendCommand(IOCTL_GET_ASSOCIATION_REQUEST_EX, requestParameter, inputBuffer, bufferSize, 
                                         out bytesRead) == 0) {
-                            retVal = AssociationError.NoErrors;
+                            retVal = AssociationError.Success;
                             Logging.Add("Waiting to send IOCTL_GET_ASSOCIATION_REQUEST_EX completed.", MessageLevel.Debug);
                         } else {
                             Logging.Add("IOCTL_GET_ASSOCIATION_REQUEST_EX: Failed", MessageLevel.Alert);
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                         }
                     } else {
                         Logging.Add("Waiting to send IOCTL_GET_ASSOCIATION_REQUEST...", MessageLevel.Debug);
                         if (SendCommand(IOCTL_GET_ASSOCIATION_REQUEST, inputBuffer, bufferSize, out bytesRead) == 0) {
-                            retVal = AssociationError.NoErrors;
+                            retVal = AssociationError.Success;
                             Logging.Add("Waiting to send IOCTL_GET_ASSOCIATION_REQUEST completed.", MessageLevel.Debug);
                         } else {
                             Logging.Add("IOCTL_GET_ASSOCIATION_REQUEST: Failed", MessageLevel.Alert);
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                         }
                     }
 
 
                     // If everything was successful, copy friendly name
-                    if (retVal == AssociationError.NoErrors) {
+                    if (retVal == AssociationError.Success) {
                         CbafDeviceAssociationInfo info = null;
                         string deviceFriendlyName = String.Empty;
                         deviceInformation = (CBAF_DEVICE_INFORMATION)Marshal.PtrToStructure(inputBuffer,
@@ -665,7 +665,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     }
                 } catch (Exception e) {
                     Logging.Add(e);
-                    retVal = AssociationError.Failure;
+                    retVal = AssociationError.CommandFailed;
                 } finally {
                     // The buffer is freed in finally, so a failed ioctl or a marshalling exception
                     // cannot leak the unmanaged memory.
@@ -700,10 +700,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                         // The same structure is reused on each pass and added by value, since it
                         // is a struct, so each list entry keeps its own copy.
                         if (SendCommand(IOCTL_GET_ASSOCIATION_INFORMATION_EX, requestParameter, ref associationRequest) == 0) {
-                            retVal = AssociationError.NoErrors;
+                            retVal = AssociationError.Success;
                             associationInfoList.Add(associationRequest);
                         } else {
-                            retVal = AssociationError.Failure;
+                            retVal = AssociationError.CommandFailed;
                             break;
                         }
                     }
@@ -711,10 +711,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     if (SendCommand(IOCTL_GET_ASSOCIATION_INFORMATION, ref associationRequest) == 0) {
                         Logging.Add("Waiting to send IOCTL_GET_ASSOCIATION_INFORMATION completed.", MessageLevel.Debug);
                         associationInfoList.Add(associationRequest);
-                        retVal = AssociationError.NoErrors;
+                        retVal = AssociationError.Success;
                     } else {
                         Logging.Add("IOCTL_GET_ASSOCIATION_INFORMATION: Failed", MessageLevel.Alert);
-                        retVal = AssociationError.Failure;
+                        retVal = AssociationError.CommandFailed;
                     }
                 }
             } else {

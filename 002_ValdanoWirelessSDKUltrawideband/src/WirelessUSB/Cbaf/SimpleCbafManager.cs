@@ -138,7 +138,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
             // A known device stays listed and registered because it has already been reported as a
             // success; any other error, including None, destroys the interface.
-            if (error != AssociationError.DeviceAlreadyKnown)
+            if (error != AssociationError.KnownDeviceDetected)
             {
                 // Lets close out this interface since it is an association error and we don't know what to do once we have gotten a bad status..
                 DestroySimpleCbaf(simpleCbaf);
@@ -162,12 +162,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
             if (!simpleCbaf.AssociationCompleted)
             {
                 Logging.Add("SimpleCbaf interface was closed, and association was not completed...", Valdano.Utility.Log.MessageLevel.Warning);
-                SendErrorOccured(simpleCbaf, AssociationError.AssociationFailed);
+                SendErrorOccured(simpleCbaf, AssociationError.CommandFailed);
             }
             else
             {
                 Logging.Add("SimpleCbaf interface was closed, and association is completed...", Valdano.Utility.Log.MessageLevel.Success);
-                SendErrorOccured(simpleCbaf, AssociationError.None);
+                SendErrorOccured(simpleCbaf, AssociationError.Success);
             }
         }
 
@@ -235,7 +235,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                     if (simpleCbaf.Open() == true)
                     {
                         // Start the association with simpleCbaf
-                        if (simpleCbaf.StartAssociation() == AssociationError.None)
+                        if (simpleCbaf.StartAssociation() == AssociationError.Success)
                         {
                             // Wait for all associations to load
                             WaitForCompositeDeviceToFullyLoad(simpleCbaf);
@@ -244,7 +244,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                             if (DetermineIfThisDeviceIsKnown(simpleCbaf))
                             {
                                 // We already know about this device..
-                                SendErrorOccured(simpleCbaf, AssociationError.DeviceAlreadyKnown);
+                                SendErrorOccured(simpleCbaf, AssociationError.KnownDeviceDetected);
                             }
                             else
                             {
@@ -260,7 +260,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                     else
                     {
 
-                        SendErrorOccured(simpleCbaf, AssociationError.CbafOpenFailed);
+                        SendErrorOccured(simpleCbaf, AssociationError.DeviceNotOpen);
                     }
                 }
             }
@@ -452,13 +452,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
         /// </summary>
         private static AssociationError StartAssocation(SimpleCbaf simpleCbaf, UltrawidebandAssociation association)
         {
-            AssociationError error = AssociationError.None;
+            AssociationError error = AssociationError.Success;
 
             // Do some checking...
             if (simpleCbaf == null)
                 error = AssociationError.InvalidParameter;
 
-            if (error == AssociationError.None)
+            if (error == AssociationError.Success)
             {
                 if (simpleCbaf.IsOpen)
                 {
@@ -469,17 +469,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                         error = simpleCbaf.StartAssociation();
                     }
 
-                    if (error == AssociationError.None)
+                    if (error == AssociationError.Success)
                     {
                         // Determine if the association has been no started..
-                        if (UltrawidebandSDK.Manager.CbafStatus == CbafAssociationStatus.NotStarted)
+                        if (UltrawidebandSDK.Manager.CbafStatus == CbafAssociationStatus.Automatic)
                         {
                             // Complete the association right away..
                             error = UltrawidebandAssociationCompleteAssociation(association, true);
                         }
                         else
                         {
-                            SendAssocationEvent(simpleCbaf, CbafAssociationStage.Pending);
+                            SendAssocationEvent(simpleCbaf, CbafAssociationStage.WaitingForResponse);
                         }
 
 
@@ -487,11 +487,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                 }
                 else
                 {
-                    error = AssociationError.CbafOpenFailed;
+                    error = AssociationError.DeviceNotOpen;
                 }
             }
 
-            if (error != AssociationError.None)
+            if (error != AssociationError.Success)
             {
                 SendErrorOccured(simpleCbaf, error);
             }
@@ -595,7 +595,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                         // Report Success
                         error = cbaf.SendAssociationSuccess(parentDevice);
 
-                        if (error == AssociationError.None)
+                        if (error == AssociationError.Success)
                         {
                             // Send good event....
                             SendAssocationEvent(cbaf, CbafAssociationStage.Complete);
@@ -615,7 +615,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                         cbaf.SendAssociationFailure(AssociationStatusResult.WUSB_CBAF_ASSOCIATION_STATUS_UNSUCCESSFUL);
 
                         // Generate an association stage event here (we are done with this one)
-                        SendAssocationEvent(cbaf, CbafAssociationStage.Failed);
+                        SendAssocationEvent(cbaf, CbafAssociationStage.CompleteFailed);
 
                         // We need to find any other CBAF interfaces which are waiting for completion.. and send them their monies...
                         AutoCompleteRelatedCbafInterfaces(cbaf, false);
@@ -757,27 +757,27 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
         {
             ushort result = 0;
 
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG1) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG2))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup1_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup1_FFI))
             {
                 result |= 0x1;
             }
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG3) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG4))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup2_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup2_FFI))
             {
                 result |= 0x2;
             }
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG5) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG6))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup3_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup3_FFI))
             {
                 result |= 0x4;
             }
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG7) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG8))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup4_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup4_FFI))
             {
                 result |= 0x8;
             }
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG9) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG10))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup5_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup5_FFI))
             {
                 result |= 0x10;
             }
-            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG11) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BG12))
+            if (FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup6_TFI) && FlagsEnumHelper<UwbBandGroups>.IsSet(bandGroups, UwbBandGroups.BandGroup6_FFI))
             {
                 result |= 0x20;
             }
@@ -795,27 +795,27 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
             if ((bandGroup & 0x1) == 0x1)
             {
-                result |= UwbBandGroups.BG1 | UwbBandGroups.BG2;
+                result |= UwbBandGroups.BandGroup1_TFI | UwbBandGroups.BandGroup1_FFI;
             }
             if ((bandGroup & 0x2) == 0x2)
             {
-                result |= UwbBandGroups.BG3 | UwbBandGroups.BG4;
+                result |= UwbBandGroups.BandGroup2_TFI | UwbBandGroups.BandGroup2_FFI;
             }
             if ((bandGroup & 0x4) == 0x4)
             {
-                result |= UwbBandGroups.BG5 | UwbBandGroups.BG6;
+                result |= UwbBandGroups.BandGroup3_TFI | UwbBandGroups.BandGroup3_FFI;
             }
             if ((bandGroup & 0x8) == 0x8)
             {
-                result |= UwbBandGroups.BG7 | UwbBandGroups.BG8;
+                result |= UwbBandGroups.BandGroup4_TFI | UwbBandGroups.BandGroup4_FFI;
             }
             if ((bandGroup & 0x10) == 0x10)
             {
-                result |= UwbBandGroups.BG9 | UwbBandGroups.BG10;
+                result |= UwbBandGroups.BandGroup5_TFI | UwbBandGroups.BandGroup5_FFI;
             }
             if ((bandGroup & 0x20) == 0x20)
             {
-                result |= UwbBandGroups.BG11 | UwbBandGroups.BG12;
+                result |= UwbBandGroups.BandGroup6_TFI | UwbBandGroups.BandGroup6_FFI;
             }
 
             return result;
