@@ -12,6 +12,15 @@ namespace Valdano.Utility.Helpers
     {
         private static List<RegistryWatcherRegistration> WatcherList;
 
+        /// <summary>
+        /// The predefined root keys a watch can start from (the keyLocation of
+        /// RegisterForRegistryUpdates).
+        /// </summary>
+        public enum RootKey : uint
+        {
+            HKLM = 0x80000002,
+        }
+
         #region Data Members
         private static ISynchronizeInvoke InvokeObj;
         #endregion

@@ -16,6 +16,10 @@ namespace Valdano.Utility.WindowsAPI
         CM_PROB_REINSTALL = 0x12,
         CM_PROB_DISABLED = 0x16,
         CM_PROB_DRIVER_FAILED_LOAD = 0x27,
+        /// <summary>
+        /// The device failed after it started, as a USB device whose enumeration broke off does.
+        /// </summary>
+        CM_PROB_FAILED_POST_START = 0x2B,
         CM_PROB_HELD_FOR_EJECT = 0x2F,
     }
 }
