@@ -1,4 +1,3 @@
-using Valdano.Wireless.Ultrawideband;
 using Valdano.Utility.Log;
 using System.IO;
 using System.Reflection;

@@ -468,7 +468,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         break;
                     }
-                    _eventsQueued.WaitOne(MonitorPollMs, false);
+                    _eventsQueued.WaitOne((int)MonitorPollMs, false);
                     continue;
                 }
 

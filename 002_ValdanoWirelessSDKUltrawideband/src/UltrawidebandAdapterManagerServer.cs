@@ -420,7 +420,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 // This walks up the device tree one parent at a time until it reaches a devnode
                 // that matches a known PAL handle. It stops when CM_Get_Parent fails or gives back
                 // zero. If no PAL is found, dwaParentType stays None and dwaParentPal stays null.
-                while (SetupApi.CM_Get_Parent(ref hParent, hParent, 0) == CrStatus.Success)
+                while (SetupApi.CM_Get_Parent(ref hParent, hParent, 0) == CrStatus.CR_SUCCESS)
                 {
                     if (hParent <= 0)
                     {

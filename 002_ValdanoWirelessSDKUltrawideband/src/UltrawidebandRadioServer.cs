@@ -1271,7 +1271,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             bool succeeded = false;
             ScanningState currentState = ScanningState.ScanOnly;
             AccurateTimer timer = new AccurateTimer();
-            ScanningState scanEnableState = inactiveScan ? ScanningState.InactiveScanning : ScanningState.ScanOnly;
+            ScanningState scanEnableState = inactiveScan ? ScanningState.WhileInactive : ScanningState.ScanOnly;
             channelInUseByHost = true;
             goodFramesRx = uint.MaxValue;
             errorFramesRx = uint.MaxValue;

@@ -215,17 +215,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 {
                     Logging.Add(String.Format("UsbUtil.CheckErrorState: Device Problem: {0}: {1}", hDevInst, problemState), Valdano.Utility.Log.MessageLevel.Warning);
                     // Check if adapter has an incorrect driver
-                    if (problemState == CmProblem.CmProbNeedRestart)
+                    if (problemState == CmProblem.CM_PROB_NEED_RESTART)
                     {
                         usbErrorState = UsbErrorState.IncorrectDriver;
                     }
                         // Check if the Paring Process aborted because the coordinator was grabbed by another device
-                    else if (problemState == CmProblem.CmProbAbortedInMidEnum)
+                    else if (problemState == CmProblem.CM_PROB_FAILED_POST_START)
                     {
                         usbErrorState = UsbErrorState.DeviceFirmwareErr;
                     }
                         // Check if there's an error or Check if there's an incorrect driver
-                    else if (problemState == CmProblem.CmProbFailedStart || problemState == CmProblem.CmProbNormalConflict)
+                    else if (problemState == CmProblem.CM_PROB_FAILED_START || problemState == CmProblem.CM_PROB_NORMAL_CONFLICT)
                     {
                         usbErrorState = UsbErrorState.DeviceDriverErr;
                     }
@@ -1299,7 +1299,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 if (!deviceReportingProblem)
                 {
                     deviceInstallStatus = SetupApi.GetDeviceInstallState(hDevInst);
-                    if (deviceInstallStatus == DEVICE_INSTALL_STATE.InstallStateInstalled)
+                    if (deviceInstallStatus == DEVICE_INSTALL_STATE.INSTALLSTATE_INSTALLED)
                     {
                         Logging.Add(String.Format("UsbUtil.FindDrives: DeviceInstallState: {0}", deviceInstallStatus), Valdano.Utility.Log.MessageLevel.Informational);
                         // Child Device.
@@ -1326,7 +1326,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             if (!deviceReportingProblem)
                             {
                                 deviceInstallStatus = SetupApi.GetDeviceInstallState(hDevInst);
-                                if (deviceInstallStatus == DEVICE_INSTALL_STATE.InstallStateInstalled)
+                                if (deviceInstallStatus == DEVICE_INSTALL_STATE.INSTALLSTATE_INSTALLED)
                                 {
                                     #region ============== Get the drive path for the mass storage device =============
 

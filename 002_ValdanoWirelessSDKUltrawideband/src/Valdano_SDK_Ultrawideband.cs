@@ -888,16 +888,4 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         /// </summary>
         public byte iInterface;
     }
-    #region Interface Delegate
-    /// <summary>
-    /// Called when association finishes; the returned error code reports the outcome to the caller.
-    /// </summary>
-    delegate AssociationError UltrawidebandAssociationCompleteAssociation(
-        UltrawidebandAssociation sender, bool success);
-    /// <summary>
-    /// This is the PIN variant; the pin code used is passed back with the result.
-    /// </summary>
-    delegate AssociationError UltrawidebandAssociationCompletePinAssociation(
-        UltrawidebandAssociation sender, string pinCode, bool success);
-    #endregion
 }

@@ -2,8 +2,6 @@ using System;
 using Valdano.Replication;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes;
-using Valdano.Wireless.SDK.Ultrawideband.Helper;
-using Valdano.Wireless.SDK.Ultrawideband.Helper.Classes;
 using Valdano.Utility.Log;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.Flash {

@@ -1,12 +1,8 @@
 using System.Runtime.InteropServices;
 using Valdano.Utility.Log;
-using Valdano.Wireless.Core.Log;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes;
 using Valdano.ElfToAlf;
-using Valdano.Wireless.SDK.Ultrawideband.Helper;
-using Valdano.Wireless.SDK.Ultrawideband.Helper.Classes;
-using Valdano.Wireless.SDK.Ultrawideband.Properties;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
   /// <summary>

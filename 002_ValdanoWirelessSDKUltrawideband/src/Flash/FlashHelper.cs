@@ -8,7 +8,6 @@ using Valdano.Wireless.API.Ultrawideband.Classes;
 using Valdano.Utility;
 using Valdano.Utility.Log;
 using Valdano.Utility.WindowsAPI;
-using Valdano.Wireless.Core.Functions.Common;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.Flash
 {

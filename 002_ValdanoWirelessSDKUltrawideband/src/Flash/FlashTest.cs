@@ -7,9 +7,6 @@ using Valdano.Utility.Log;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes;
 using Valdano.ElfToAlf;
-using Valdano.Wireless.SDK.Ultrawideband.Helper;
-using Valdano.Wireless.SDK.Ultrawideband.Helper.Classes;
-using Valdano.Wireless.SDK.Ultrawideband.Properties;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
   static class FlashTest {

@@ -164,8 +164,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
 
         public static List<PnpDevice> GetDeviceList(uint hDevInst)
         {
-            DnProblem pnpStatus;
-            CmProblem pnpProblem;
+            DnProblem pnpStatus = 0;
+            CmProblem pnpProblem = 0;
 
             // hDevInst is unsigned, so this rejects only 0.
             if (hDevInst <= 0)
@@ -177,7 +177,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
             if (Started)
             {
                 // Walk the device tree until we reach the end
-                SetupApi.CM_Get_Child(out hDevInst, hDevInst, 0);
+                SetupApi.CM_Get_Child(ref hDevInst, hDevInst, 0);
                 // Lists the direct children of the given node: its first child, then that child's
                 // siblings. hDevInst is reused as the cursor, and the walk ends when it becomes 0.
                 // Returns an empty list when not started.
@@ -186,12 +186,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                     // Try to get the current status of the current device.
                     // If we get a 'device not installed' error, then 
                     // try the next
-                    SetupApi.CM_Get_DevNode_Status(out pnpStatus, out pnpProblem, hDevInst, 0);
                     // A node reported as absent is not added; the walk moves on to that node's
                     // child instead.
-                    if (FlagsEnumHelper<DnProblem>.IsSet(pnpStatus, DnProblem.DN_NO_SUCH_DEVNODE))
+                    if (SetupApi.CM_Get_DevNode_Status(ref pnpStatus, ref pnpProblem, hDevInst, 0) == CrStatus.CR_NO_SUCH_DEVNODE)
                     {
-                        SetupApi.CM_Get_Child(out hDevInst, hDevInst, 0);
+                        SetupApi.CM_Get_Child(ref hDevInst, hDevInst, 0);
                         continue;
                     }
 
@@ -201,7 +200,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Pnp
                         // on every call.
                         pnpDevice = FindOrCreatePnpDevice(hDevInst);
                         pnpList.Add(pnpDevice);
-                        SetupApi.CM_Get_Sibling(out hDevInst, hDevInst, 0);
+                        SetupApi.CM_Get_Sibling(ref hDevInst, hDevInst, 0);
                     }
                 }
             }

@@ -362,7 +362,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                             ptrRequest,
                             Convert.ToUInt32(nBytes),
-                            ref nBytesReturned)
+                            out nBytesReturned)
                             && nBytesReturned == nBytes)
                         {
                             configDescriptor =
@@ -399,7 +399,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                                 ptrRequest,
                                 Convert.ToUInt32(nBytes),
-                                ref nBytesReturned) && nBytesReturned == nBytes)
+                                out nBytesReturned) && nBytesReturned == nBytes)
                             {
                                 // Only wTotalLength bytes are copied. The request header in front
                                 // of the data is left out.
@@ -497,7 +497,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                             ptrRequest,
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                             request.SetupPacket.wLength), ref nBytesReturned))
+                                             request.SetupPacket.wLength), out nBytesReturned))
                         {
                             stringDescr = (USB_STRING_DESCRIPTOR)
                                           Marshal.PtrToStructure(ptrStringDesc,
@@ -515,7 +515,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                                 ptrRequest,
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                                 request.SetupPacket.wLength), ref nBytesReturned))
+                                                 request.SetupPacket.wLength), out nBytesReturned))
                             {
                                 stringDescr = (USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrStringDesc,
                                     typeof(USB_STRING_DESCRIPTOR));
@@ -560,7 +560,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                             ptrRequest,
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                             request.SetupPacket.wLength), ref nBytesReturned))
+                                             request.SetupPacket.wLength), out nBytesReturned))
                         {
                             stringDescr = (USB_STRING_DESCRIPTOR)
                                           Marshal.PtrToStructure(ptrStringDesc,
@@ -576,7 +576,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                                 ptrRequest,
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                                 request.SetupPacket.wLength), ref nBytesReturned))
+                                                 request.SetupPacket.wLength), out nBytesReturned))
                             {
                                 stringDescr = (USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrStringDesc,
                                     typeof(USB_STRING_DESCRIPTOR));
@@ -620,7 +620,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                             ptrRequest,
                             Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                             request.SetupPacket.wLength), ref nBytesReturned))
+                                             request.SetupPacket.wLength), out nBytesReturned))
                         {
                             stringDescr = (USB_STRING_DESCRIPTOR)
                                           Marshal.PtrToStructure(ptrStringDesc,
@@ -636,7 +636,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST))),
                                 ptrRequest,
                                 Convert.ToUInt32(Marshal.SizeOf(typeof(USB_DESCRIPTOR_REQUEST)) +
-                                                 request.SetupPacket.wLength), ref nBytesReturned))
+                                                 request.SetupPacket.wLength), out nBytesReturned))
                             {
                                 stringDescr = (USB_STRING_DESCRIPTOR)Marshal.PtrToStructure(ptrStringDesc,
                                     typeof(USB_STRING_DESCRIPTOR));
@@ -775,7 +775,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                         Convert.ToUInt32(nBytes),
                         ptrNodeInfo,
                         Convert.ToUInt32(nBytes),
-                        ref nBytesReturned))
+                        out nBytesReturned))
                     {
                         connectionName = (USB_NODE_CONNECTION_NAME)
                             Marshal.PtrToStructure(ptrNodeInfo, typeof(USB_NODE_CONNECTION_NAME));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Valdano.Utility;
 using Valdano.Utility.Log;
+using Log = Valdano.Utility.Log;
 using System.Globalization;
 using System.Runtime.InteropServices;
 

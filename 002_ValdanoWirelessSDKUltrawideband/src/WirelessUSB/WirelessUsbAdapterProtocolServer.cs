@@ -9,7 +9,6 @@ using Valdano.Wireless.API.Ultrawideband.Classes.WirelessUsb;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 using Valdano.Wireless.Core;
 using Valdano.Wireless.SDK.Ultrawideband.Pnp;
-using Valdano.Wireless.SDK.Ultrawideband.Usb;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 {
@@ -147,7 +146,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             get
             {
                 WirelessUSBPAL pal = _pal;
-                return pal != null ? pal.PalDeviceType : PhysicalDeviceType.None;
+                return pal != null ? pal.PalDeviceType : PhysicalDeviceType.PAL_PHYSICAL_DEVICE_TYPE_UNKNOWN;
             }
         }
 
@@ -161,7 +160,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
         private bool IsRunning
         {
-            get { return InitializationState == AdapterProtocolInitializationState.Running; }
+            get { return InitializationState == AdapterProtocolInitializationState.Enabled; }
         }
 
         private static UltrawidebandAdapterManagerServer Manager
@@ -224,7 +223,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     }
 
                     ConnectibilityStatus = Connectibility.AssociatedDevices;
-                    InitializationState = AdapterProtocolInitializationState.Running;
+                    InitializationState = AdapterProtocolInitializationState.Enabled;
                 }
                 catch (Exception ex)
                 {
@@ -572,7 +571,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 {
                     WirelessUsbRemoteRadioServer remote = protocol as WirelessUsbRemoteRadioServer;
                     if (remote != null && remote.IsDefault
-                        && remote.ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel
+                        && remote.ConnectionModel == WirelessUsbConnectionModel.ConnectToMe
                         && remote.AuthenticationState == WirelessRadioAuthentication.Authenticated
                         && remote.ConnectionState == WirelessProtocolConnectionState.Disconnected
                         && !remote.DeviceAddress.IsEmpty)
@@ -821,8 +820,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         continue;
                     }
 
-                    UsbHub hub = UsbHelper.EnumerateHub(hubInterface.DevicePath);
-                    foreach (UsbDevice usbDevice in hub.UsbDevices)
+                    Usb.UsbHub hub = Usb.UsbHelper.EnumerateHub(hubInterface.DevicePath);
+                    foreach (Usb.UsbDevice usbDevice in hub.UsbDevices)
                     {
                         WirelessUsbRemoteRadioServer remote = null;
                         lock (_connectedDevices)
@@ -969,7 +968,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
             if (request.Status != WUSBHostPALEventNumericAssociationPINRequestEvent_t.PinRequestStatus.WUSB_HOST_PAL_EVENT_NUMERIC_ASSOCIATION_PIN_REQUEST_STATUS_SUCCESS)
             {
-                SendAssociationErrorEvent(association, AssociationError.Failure);
+                SendAssociationErrorEvent(association, AssociationError.CommandFailed);
                 return;
             }
 
@@ -1179,7 +1178,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             if (!success)
             {
                 SendAssociationErrorEvent(association, AssociationError.AssociationRefused);
-                return AssociationError.NoErrors;
+                return AssociationError.Success;
             }
 
             MacAddress macAddress;
@@ -1200,7 +1199,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             args.ErrorOccured = false;
             Manager.SendAssociationEvent(args);
             RemovePendingAssociation(association.ConnectionContext.CDID);
-            return AssociationError.NoErrors;
+            return AssociationError.Success;
         }
 
         /// <summary>
@@ -1226,7 +1225,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             {
                 SendAssociationErrorEvent(association, AssociationError.AssociationRefused);
             }
-            return AssociationError.NoErrors;
+            return AssociationError.Success;
         }
 
         /// <summary>

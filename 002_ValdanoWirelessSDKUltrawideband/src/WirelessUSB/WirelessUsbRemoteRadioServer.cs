@@ -9,11 +9,8 @@ using Valdano.Utility.Log;
 using Valdano.Utility.WindowsAPI;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes;
-using Valdano.Wireless.API.Ultrawideband.Configuration;
 using Valdano.Wireless.SDK.Ultrawideband.Pnp;
-using Valdano.Wireless.API.Ultrawideband.Usb;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
-using Valdano.Wireless.API.Ultrawideband.WirelessUSB.Commands;
 using Valdano.Wireless.Core;
 using Valdano.Wireless.SDK.Ultrawideband.Flash;
 using Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf;
@@ -1297,6 +1294,40 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         }
 
         #endregion
+        /// <summary>
+        /// Clears, on a pool thread, the counters of the device at usbDeviceAddress behind this
+        /// device: the host clears this link's counters and the device's details start at zero.
+        /// The callback, if any, gets state once that is done.
+        /// </summary>
+        internal void ClearDeviceBandwidthStatisticsAsync(uint usbDeviceAddress, WaitCallback callback, object state)
+        {
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    WirelessUsbAdapterProtocolServer parent = ParentAdapterProtocol as WirelessUsbAdapterProtocolServer;
+                    if (parent != null)
+                    {
+                        parent.ClearDeviceBandwidthStatistics(ConnectionContext.CDID);
+                    }
+                    UsbDeviceServer usb = UnderlyingUsbDevice as UsbDeviceServer;
+                    UsbDeviceServer child = usb == null ? null : usb.FindCascadedAttachedDevice(usbDeviceAddress);
+                    if (child != null)
+                    {
+                        child.DeviceBandwidthDetails = new DEVICE_BANDWIDTH_STATISTICS();
+                    }
+                    if (callback != null)
+                    {
+                        callback(state);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logging.Add(ex);
+                }
+            });
+        }
+
         internal void PerformBandwidthQuery()
         {
             if (_alreadyDisposed)

@@ -62,7 +62,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
             }
 
             AssociationError result = _cbaf.SendAssociationSuccess(this);
-            if (result == AssociationError.NoErrors)
+            if (result == AssociationError.Success)
             {
                 _associationCompleted = true;
             }

@@ -297,7 +297,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                     if (parent > 0)
                     {
                         // Get the service of the parent, we are expecting to see usbccgp...
-                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.Service);
+                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.CM_DRP_SERVICE);
 
                         // Not sure what should happen if this parent is anything other then USBCCGP...
                         if (string.Equals(service, "usbccgp", StringComparison.OrdinalIgnoreCase))
@@ -332,14 +332,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                                 {
                                     if (childNode > 0)
                                     {
-                                        service = SetupApi.GetRegistryProperty(childNode, CmDevNodeRegistry.Service);
+                                        service = SetupApi.GetRegistryProperty(childNode, CmDevNodeRegistry.CM_DRP_SERVICE);
 
                                         if (string.Equals(service, "ALCBAF", StringComparison.OrdinalIgnoreCase))
                                         {
                                             // Make sure it is in the correct status...
                                             SetupApi.CM_Get_DevNode_Status(ref problem, ref problemCode, childNode, 0);
 
-                                            if ((problem & DnProblem.Started) == DnProblem.Started && (problemCode == CmProblem.None))
+                                            if ((problem & DnProblem.DN_STARTED) == DnProblem.DN_STARTED && (problemCode == CmProblem.CM_PROB_OK))
                                             {
                                                 // Its up and running...
                                                 cbafsFullyLoaded++;
@@ -390,7 +390,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
             {
                 // The parent's Address property is taken as the hub port index; a non-numeric
                 // value throws and yields 0.
-                port = uint.Parse(SetupApi.GetRegistryProperty(parentId, CmDevNodeRegistry.Address));
+                port = uint.Parse(SetupApi.GetRegistryProperty(parentId, CmDevNodeRegistry.CM_DRP_ADDRESS));
 
                 // Get the parent of the parent (the iteration moves upwards on the tree)...
                 usbDubParentId = SetupApi.GetDevNodeParent(parentId);
@@ -398,10 +398,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                 // We would expect after two parents up, that we are at the USBHUB for our adapter...
                 if (usbDubParentId > 0)
                 {
-                    service = SetupApi.GetRegistryProperty(usbDubParentId, CmDevNodeRegistry.Service);
+                    service = SetupApi.GetRegistryProperty(usbDubParentId, CmDevNodeRegistry.CM_DRP_SERVICE);
                     if (string.Equals(service, "usbhub", StringComparison.OrdinalIgnoreCase))
                     {
-                        hardwareId = SetupApi.GetRegistryProperty(usbDubParentId, CmDevNodeRegistry.PhysicalDeviceObjectName);
+                        hardwareId = SetupApi.GetRegistryProperty(usbDubParentId, CmDevNodeRegistry.CM_DRP_PHYSICAL_DEVICE_OBJECT_NAME);
 
                         usbHostController = SetupApi.GetSystemDevice(hardwareId);
 
@@ -433,7 +433,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                 {
                     foreach (UsbInterfaceDescriptor i in interfaces)
                     {
-                        if (i.bInterfaceClass == (byte)UsbClass.MISC && i.bInterfaceSubClass == (byte)UsbSubClass.WIRELESS_USB)
+                        if ((byte)i.bInterfaceClass == (byte)UsbClass.MISC && i.bInterfaceSubClass == (byte)UsbSubClass.WIRELESS_USB)
                             numberOfCbafInterfaces++;
                     }
                 }
@@ -657,7 +657,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
                     if (parent > 0)
                     {
-                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.Service);
+                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.CM_DRP_SERVICE);
 
                         // We would expect after two parents up, that we are at the USBCCGP for our adapter...
                         if (string.Equals(service, "usbccgp", StringComparison.OrdinalIgnoreCase))
@@ -716,7 +716,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
                     if (parent > 0)
                     {
-                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.Service);
+                        service = SetupApi.GetRegistryProperty(parent, CmDevNodeRegistry.CM_DRP_SERVICE);
 
                         // We would expect after two parents up, that we are at the USBCCGP for our adapter...
                         if (string.Equals(service, "usbccgp", StringComparison.OrdinalIgnoreCase))
