@@ -45,4 +45,23 @@ extern pthread_mutex_t winstub_devnodes_lock;
  * control manager does. FALSE when no handler is registered under the handle. */
 BOOL winstub_service_control(HANDLE status, DWORD control, DWORD eventType, void *eventData, DWORD *result);
 
+/* kernel32_io.c: the devices CreateFile can open. A stand-in device adds itself with
+ * winstub_add_device; its ioctl handler answers an IOCTL with ERROR_SUCCESS (*returned bytes
+ * written to out) or an error code, or returns ERROR_IO_PENDING and keeps io to finish it later
+ * with winstub_io_complete, after writing its answer to the out buffer it was given. cancel (may
+ * be NULL) is told of a kept request that CancelIo or CloseHandle ends. */
+struct winstub_io;
+struct winstub_device {
+    const char *path; /* the device path, compared without case */
+    DWORD (*ioctl)(void *context, struct winstub_io *io, DWORD code, const void *in, DWORD in_length,
+                   void *out, DWORD out_length, DWORD *returned);
+    void (*cancel)(void *context, struct winstub_io *io);
+    void *context;
+};
+int winstub_add_device(const struct winstub_device *device);
+void winstub_remove_device(const struct winstub_device *device);
+void winstub_io_complete(struct winstub_io *io, DWORD error, DWORD bytes);
+/* A DeviceIoControl without OVERLAPPED on a handle CreateFile returned; 0 or the Win32 error. */
+DWORD winstub_device_ioctl(HANDLE device, DWORD code, const void *in, DWORD in_length, void *out, DWORD out_length, DWORD *returned);
+
 #endif
