@@ -13,5 +13,22 @@ typedef int32_t BOOL;
 typedef uint32_t DWORD;
 typedef uint32_t UINT;
 typedef void *HANDLE;
+typedef void *HWND;
+typedef void *HDC;
+typedef void *HGDIOBJ;
+typedef uint32_t COLORREF;
+
+typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef struct { int32_t x, y; } POINT;
+typedef struct { int32_t cx, cy; } SIZE;
+typedef struct { uint8_t BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; } BLENDFUNCTION;
+typedef struct {
+    HDC hdc;
+    BOOL fErase;
+    RECT rcPaint;
+    BOOL fRestore;
+    BOOL fIncUpdate;
+    uint8_t rgbReserved[32];
+} PAINTSTRUCT;
 
 #endif

@@ -15,5 +15,23 @@ namespace Valdano.Utility.WindowsAPI
 
         [DllImport(User32Dll, SetLastError = true)]
         public static extern bool DestroyIcon(IntPtr hIcon);
+
+        [DllImport(User32Dll)]
+        public static extern IntPtr BeginPaint(IntPtr hwnd, ref PAINTSTRUCT lpPaint);
+
+        [DllImport(User32Dll)]
+        public static extern bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT lpPaint);
+
+        [DllImport(User32Dll)]
+        public static extern bool GetWindowRect(IntPtr hWnd, ref RECT lpRect);
+
+        [DllImport(User32Dll)]
+        public static extern IntPtr GetDC(IntPtr hWnd);
+
+        [DllImport(User32Dll)]
+        public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+        [DllImport(User32Dll)]
+        public static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr hdcDst, ref POINT pptDst, ref SIZE psize, IntPtr hdcSrc, ref POINT pptSrc, int crKey, ref BLENDFUNCTION pblend, LayeredWindowFlags dwFlags);
     }
 }
