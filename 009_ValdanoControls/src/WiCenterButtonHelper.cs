@@ -24,14 +24,14 @@ namespace Valdano.Controls {
                     // state.
                     button.AddIcon(WiCenterButtonState.Normal, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.Normal));
                     button.AddIcon(WiCenterButtonState.Pressed, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.Pressed));
-                    button.AddIcon(WiCenterButtonState.Disabled, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.Gray));
-                    button.AddIcon(WiCenterButtonState.PressedHot, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.PressedHot));
+                    button.AddIcon(WiCenterButtonState.Disabled, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.Disabled));
+                    button.AddIcon(WiCenterButtonState.PressedHot, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Minus, ImageState.Pressed_Hot));
                     break;
                 case WiCenterButtonIconType.NavIconPlus:
                     button.AddIcon(WiCenterButtonState.Normal, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.Normal));
                     button.AddIcon(WiCenterButtonState.Pressed, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.Pressed));
-                    button.AddIcon(WiCenterButtonState.Disabled, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.Gray));
-                    button.AddIcon(WiCenterButtonState.PressedHot, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.PressedHot));
+                    button.AddIcon(WiCenterButtonState.Disabled, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.Disabled));
+                    button.AddIcon(WiCenterButtonState.PressedHot, ImageHandler.GetImageLease(ControlImages.Nav_Icon_Plus, ImageState.Pressed_Hot));
                     break;
                 case WiCenterButtonIconType.NavOther:
                     button.AddIcon(WiCenterButtonState.Normal, ImageHandler.GetImageLease(ControlImages.NavBar_Other_Icon, ImageState.Normal));
@@ -83,7 +83,7 @@ namespace Valdano.Controls {
             // Both PressedHot and Hot reuse ImageState.Pressed, which Button_Dialog_* map to the
             // ".Hot" files, so hover and press look the same on dialog buttons.
             button.AddImageSet(WiCenterButtonState.PressedHot, CreateImageSet(ControlImages.Button_Dialog_Left, ControlImages.Button_Dialog_Center, ControlImages.Button_Dialog_Right, ImageState.Pressed, false));
-            button.AddImageSet(WiCenterButtonState.Disabled, CreateImageSet(ControlImages.Button_Dialog_Left, ControlImages.Button_Dialog_Center, ControlImages.Button_Dialog_Right, ImageState.Gray, false));
+            button.AddImageSet(WiCenterButtonState.Disabled, CreateImageSet(ControlImages.Button_Dialog_Left, ControlImages.Button_Dialog_Center, ControlImages.Button_Dialog_Right, ImageState.Disabled, false));
             button.AddImageSet(WiCenterButtonState.Hot, CreateImageSet(ControlImages.Button_Dialog_Left, ControlImages.Button_Dialog_Center, ControlImages.Button_Dialog_Right, ImageState.Pressed, false));
             // Only the Normal fore colour is set here; the other states get no colour from this
             // template.
@@ -100,10 +100,10 @@ namespace Valdano.Controls {
             // Nav sets pass true, so each set caches a centre lease of the painted width and
             // reuses it until that width changes.
             WiCenterImageSet normalImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Normal, true);
-            WiCenterImageSet disabledImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Gray, true);
+            WiCenterImageSet disabledImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Disabled, true);
             WiCenterImageSet hotImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Hot, true);
             WiCenterImageSet pressedImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Pressed, true);
-            WiCenterImageSet pressedHotImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.PressedHot, true);
+            WiCenterImageSet pressedHotImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Pressed_Hot, true);
             // The focused look reuses ImageState.Hot, so a focused nav button draws like a hovered
             // one.
             WiCenterImageSet focusedImageSet = CreateImageSet(ControlImages.NavBar_Button_Custom_Left, ControlImages.NavBar_Button_Custom_Center, ControlImages.NavBar_Button_Custom_Right, ImageState.Hot, true);

@@ -204,19 +204,19 @@ namespace Valdano.WusbLite
         /// </summary>
         [EmbeddedImage("button.normal.left.png", State = ImageState.Normal)]
         [EmbeddedImage("button.pressed.left.png", State = ImageState.Pressed)]
-        [EmbeddedImage("button.over.left.png", State = ImageState.Mouse_Over)]
+        [EmbeddedImage("button.over.left.png", State = ImageState.Hover)]
         QuavilorButtonLeft,
         /// <summary>
         /// Custom button, right side of button
         /// </summary>
-        [EmbeddedImage("button.over.right.png", State = ImageState.Mouse_Over)]
+        [EmbeddedImage("button.over.right.png", State = ImageState.Hover)]
         [EmbeddedImage("button.pressed.right.png", State = ImageState.Pressed)]
         [EmbeddedImage("button.normal.right.png", State = ImageState.Normal)]
         QuavilorButtonRight,
         /// <summary>
         /// Custom button, center of button
         /// </summary>
-        [EmbeddedImage("button.over.center.png", State = ImageState.Mouse_Over)]
+        [EmbeddedImage("button.over.center.png", State = ImageState.Hover)]
         [EmbeddedImage("button.pressed.center.png", State = ImageState.Pressed)]
         [EmbeddedImage("button.normal.center.png", State = ImageState.Normal)]
         QuavilorButtonCenter,

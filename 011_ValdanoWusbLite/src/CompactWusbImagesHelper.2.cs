@@ -75,8 +75,8 @@ namespace Valdano.WusbLite
 
         public static ImageLease GetImage(CompactWusbImages image)
         {
-            // State0 is the default image state for callers that do not name one.
-            return GetImage(image, ImageState.State0);
+            // Normal is the default image state for callers that do not name one.
+            return GetImage(image, ImageState.Normal);
         }
 
         public static ImageLease GetImage(CompactWusbImages image, ImageState state)

@@ -112,7 +112,7 @@ namespace Valdano.WusbLite
 
         public static ImageLease GetImage(CompactWusbImages image)
         {
-            return CompactWusbImagesHelper.GetImage(image, ImageState.Default);
+            return CompactWusbImagesHelper.GetImage(image, ImageState.Normal);
         }
 
         public static ImageLease GetImage(CompactWusbImages image, ImageState state)

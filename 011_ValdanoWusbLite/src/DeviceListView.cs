@@ -1521,11 +1521,11 @@ namespace Valdano.WusbLite
 
 		#region ITransparentParent Members
 
-		void ITransparentParent.PaintBackground(PaintEventArgs pea)
+		void ITransparentParent.ITransparentParent_PaintBackground(PaintEventArgs pea)
 		{
 		}
 
-		void ITransparentParent.Paint(PaintEventArgs pea)
+		void ITransparentParent.ITransparentParent_Paint(PaintEventArgs pea)
 		{
 			try
 			{

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Threading;
 
 using Valdano.Utility.Log;
-using Valdano.Utility.Support;
 
 namespace Valdano.Controls.Charting
 {

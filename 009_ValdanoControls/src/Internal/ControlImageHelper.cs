@@ -1,6 +1,5 @@
 using System;
 using Valdano.Utility.ResourceManagement;
-using Valdano.Controls.Properties;
 
 namespace Valdano.Controls.Internal {
     public static class ControlImageHelper {

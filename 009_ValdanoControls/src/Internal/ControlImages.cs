@@ -9,7 +9,7 @@ namespace Valdano.Controls.Internal {
         /// One enum value may declare several EmbeddedImage attributes, one for each ImageState;
         /// the Pressed image here is the same file as Hot.
         /// </summary>
-        [EmbeddedImage("button.dialog.left.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("button.dialog.left.Gray.png", State = ImageState.Disabled)]
         [EmbeddedImage("button.dialog.left.png", State = ImageState.Normal)]
         [EmbeddedImage("button.dialog.left.Hot.png", State = ImageState.Hot)]
         [EmbeddedImage("button.dialog.left.Hot.png", State = ImageState.Pressed)]
@@ -19,7 +19,7 @@ namespace Valdano.Controls.Internal {
         /// pressed.
         /// </summary>
         [EmbeddedImage("button.dialog.right.Hot.png", State = ImageState.Hot)]
-        [EmbeddedImage("button.dialog.right.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("button.dialog.right.Gray.png", State = ImageState.Disabled)]
         [EmbeddedImage("button.dialog.right.png", State = ImageState.Normal)]
         [EmbeddedImage("button.dialog.right.Hot.png", State = ImageState.Pressed)]
         Button_Dialog_Right,
@@ -27,33 +27,33 @@ namespace Valdano.Controls.Internal {
         /// The centre tile is repeated across the width, so its files are expected to match the
         /// left and right caps in height.
         /// </summary>
-        [EmbeddedImage("button.dialog.center.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("button.dialog.center.Gray.png", State = ImageState.Disabled)]
         [EmbeddedImage("button.dialog.center.Hot.png", State = ImageState.Pressed)]
         [EmbeddedImage("button.dialog.center.Hot.png", State = ImageState.Hot)]
         [EmbeddedImage("button.dialog.center.png", State = ImageState.Normal)]
         Button_Dialog_Center,
 
         /// <summary>
-        /// The nav parts provide every state that LoadTemplate_NavCustom asks for: Normal, Gray,
-        /// Hot, Pressed and PressedHot.
+        /// The nav parts provide every state that LoadTemplate_NavCustom asks for: Normal, Disabled,
+        /// Hot, Pressed and Pressed_Hot.
         /// </summary>
         [EmbeddedImage("nav.left.png", State = ImageState.Normal)]
         [EmbeddedImage("nav.left.On.png", State = ImageState.Pressed)]
-        [EmbeddedImage("nav.left.On.Hot.png", State = ImageState.PressedHot)]
+        [EmbeddedImage("nav.left.On.Hot.png", State = ImageState.Pressed_Hot)]
         [EmbeddedImage("nav.left.Hot.png", State = ImageState.Hot)]
-        [EmbeddedImage("nav.left.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("nav.left.Gray.png", State = ImageState.Disabled)]
         NavBar_Button_Custom_Left,
-        [EmbeddedImage("nav.right.On.Hot.png", State = ImageState.PressedHot)]
+        [EmbeddedImage("nav.right.On.Hot.png", State = ImageState.Pressed_Hot)]
         [EmbeddedImage("nav.right.png", State = ImageState.Normal)]
         [EmbeddedImage("nav.right.On.png", State = ImageState.Pressed)]
         [EmbeddedImage("nav.right.Hot.png", State = ImageState.Hot)]
-        [EmbeddedImage("nav.right.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("nav.right.Gray.png", State = ImageState.Disabled)]
         NavBar_Button_Custom_Right,
         [EmbeddedImage("nav.center.On.png", State = ImageState.Pressed)]
         [EmbeddedImage("nav.center.Hot.png", State = ImageState.Hot)]
         [EmbeddedImage("nav.center.png", State = ImageState.Normal)]
-        [EmbeddedImage("nav.center.On.Hot.png", State = ImageState.PressedHot)]
-        [EmbeddedImage("nav.center.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("nav.center.On.Hot.png", State = ImageState.Pressed_Hot)]
+        [EmbeddedImage("nav.center.Gray.png", State = ImageState.Disabled)]
         NavBar_Button_Custom_Center,
 
         /// <summary>
@@ -70,13 +70,13 @@ namespace Valdano.Controls.Internal {
         /// none.
         /// </summary>
         [EmbeddedImage("nav.plus.icon.Blue.png", State = ImageState.Normal)]
-        [EmbeddedImage("nav.plus.icon.White.png", State = ImageState.PressedHot)]
-        [EmbeddedImage("nav.plus.icon.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("nav.plus.icon.White.png", State = ImageState.Pressed_Hot)]
+        [EmbeddedImage("nav.plus.icon.Gray.png", State = ImageState.Disabled)]
         [EmbeddedImage("nav.plus.icon.White.png", State = ImageState.Pressed)]
         Nav_Icon_Plus,
         [EmbeddedImage("nav.minus.icon.Blue.png", State = ImageState.Normal)]
-        [EmbeddedImage("nav.minus.icon.White.png", State = ImageState.PressedHot)]
-        [EmbeddedImage("nav.minus.icon.Gray.png", State = ImageState.Gray)]
+        [EmbeddedImage("nav.minus.icon.White.png", State = ImageState.Pressed_Hot)]
+        [EmbeddedImage("nav.minus.icon.Gray.png", State = ImageState.Disabled)]
         [EmbeddedImage("nav.minus.icon.White.png", State = ImageState.Pressed)]
         Nav_Icon_Minus,
 
@@ -91,7 +91,7 @@ namespace Valdano.Controls.Internal {
         /// Only the unchecked box declares a Gray image; the checked box has none.
         /// </summary>
         [EmbeddedImage("check.off.hover.png", State = ImageState.Hover)]
-        [EmbeddedImage("check.off.disabled.png", State = ImageState.Gray)]
+        [EmbeddedImage("check.off.disabled.png", State = ImageState.Disabled)]
         [EmbeddedImage("check.off.normal.png", State = ImageState.Normal)]
         [EmbeddedImage("check.off.pressed.png", State = ImageState.Pressed)]
         Check_Unchecked,
