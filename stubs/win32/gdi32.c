@@ -44,12 +44,10 @@ EXPORT BOOL WINAPI DeleteDC(HDC hdc)
     return 1;
 }
 
-/* Releases a GDI+ image from Bitmap.GetHbitmap; the stock bitmap is never deleted. */
-EXPORT BOOL WINAPI DeleteObject(HGDIOBJ obj)
+/* Frees an image that libgdiplus handed out (Bitmap.GetHbitmap, Bitmap.GetHicon under Mono). */
+BOOL gdiplus_dispose_image(void *image)
 {
     static int (*dispose_image)(void *);
-    if (!obj || obj == &stock_bitmap)
-        return 0;
     if (!dispose_image) {
         void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
         if (gdiplus)
@@ -57,5 +55,13 @@ EXPORT BOOL WINAPI DeleteObject(HGDIOBJ obj)
         if (!dispose_image)
             return 0;
     }
-    return dispose_image(obj) == 0; /* Ok */
+    return dispose_image(image) == 0; /* Ok */
+}
+
+/* Releases a GDI+ image from Bitmap.GetHbitmap; the stock bitmap is never deleted. */
+EXPORT BOOL WINAPI DeleteObject(HGDIOBJ obj)
+{
+    if (!obj || obj == &stock_bitmap)
+        return 0;
+    return gdiplus_dispose_image(obj);
 }

@@ -55,3 +55,18 @@ EXPORT BOOL WINAPI UpdateLayeredWindow(HWND hwnd, HDC hdcDst, POINT *pptDst, SIZ
     (void)pptSrc; (void)crKey; (void)pblend; (void)flags;
     return 0;
 }
+
+/* Only SM_CLEANBOOT is asked for: this is a normal boot (0); other metrics are unknown (0). */
+EXPORT int WINAPI GetSystemMetrics(int index)
+{
+    (void)index;
+    return 0;
+}
+
+/* Under Mono, Bitmap.GetHicon hands out a GDI+ image copy as the icon handle. */
+EXPORT BOOL WINAPI DestroyIcon(HICON icon)
+{
+    if (!icon)
+        return 0;
+    return gdiplus_dispose_image(icon);
+}

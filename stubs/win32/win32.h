@@ -16,6 +16,7 @@ typedef void *HANDLE;
 typedef void *HWND;
 typedef void *HDC;
 typedef void *HGDIOBJ;
+typedef void *HICON;
 typedef uint32_t COLORREF;
 
 typedef struct { int32_t left, top, right, bottom; } RECT;
@@ -30,5 +31,8 @@ typedef struct {
     BOOL fIncUpdate;
     uint8_t rgbReserved[32];
 } PAINTSTRUCT;
+
+/* gdi32.c: frees an image that libgdiplus handed out. */
+BOOL gdiplus_dispose_image(void *image);
 
 #endif
