@@ -20,7 +20,7 @@ namespace Valdano.Utility.WindowsAPI
         /// A pipe that exists but does not accept a connection within this time is reported as
         /// an Error, so the caller may try again.
         /// </summary>
-        private const int ConnectTimeout = 1000;
+        private const int ConnectTimeout = 100;
 
         private readonly string _pipeName;
         private volatile Win32PipeState _pipeState = Win32PipeState.Unknown;
@@ -150,6 +150,7 @@ namespace Valdano.Utility.WindowsAPI
             NamedPipeServerStream stream = (NamedPipeServerStream)state;
             byte[] buffer = new byte[ReadBufferSize];
             bool holdsTurn = false;
+            bool aborted = false;
             try
             {
                 int length;
@@ -166,6 +167,11 @@ namespace Valdano.Utility.WindowsAPI
                     if (!_alreadyDisposed && handler != null) handler(this, new FileDataEventArgs(data));
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // This process is exiting; the writer did not close.
+                aborted = true;
+            }
             catch (Exception)
             {
                 // The writer went away or Dispose closed the stream: the same as a close.
@@ -179,7 +185,7 @@ namespace Valdano.Utility.WindowsAPI
                 }
                 stream.Dispose();
                 EventHandler handler = PipeBrokenEvent;
-                if (!_alreadyDisposed && handler != null) handler(this, EventArgs.Empty);
+                if (!_alreadyDisposed && !aborted && handler != null) handler(this, EventArgs.Empty);
             }
         }
 

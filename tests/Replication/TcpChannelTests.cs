@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Valdano.IPC;
+using Valdano.IPC.Channels;
+using Xunit;
+
+namespace Valdano.Tests.Replication
+{
+    public class TcpChannelTests
+    {
+        [Fact]
+        public void ClientRegistersAndInvokesTheServerOverTheTcpPair()
+        {
+            Process server = PeerProcess.Start("server tcp");
+            try
+            {
+                Assert.Equal("ready", server.StandardOutput.ReadLine());
+                Process client = PeerProcess.Start("client tcp");
+                Assert.True(client.WaitForExit(30000));
+                Assert.Equal(server.Id.ToString(), client.StandardOutput.ReadLine());
+            }
+            finally
+            {
+                PeerProcess.Stop(server);
+            }
+        }
+
+        [Fact]
+        public void FrameThatArrivesInTwoReadsIsParsedWhole()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 2001);
+            listener.Start();
+            try
+            {
+                ClientTcpChannel channel = new ClientTcpChannel();
+                byte[] payload = null;
+                channel.WiCenterMessageRecieved += (sender, e) => payload = e.Message.Payload;
+                channel.Start(Guid.NewGuid(), "FrameTest");
+                using (TcpClient service = listener.AcceptTcpClient())
+                {
+                    byte[] frame = new AsyncronousRequest(new byte[] { 1, 2, 3, 4, 5 }, Guid.Empty, 0).ToBytes();
+                    NetworkStream stream = service.GetStream();
+                    stream.Write(frame, 0, 10);
+                    Thread.Sleep(300);
+                    stream.Write(frame, 10, frame.Length - 10);
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (payload == null && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+                    Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, payload);
+                }
+                channel.Stop();
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+}
