@@ -8,7 +8,6 @@ using System.Threading;
 
 namespace Valdano.Replication
 {
-
     public static class ReplicationManager
     {
         #region vars
