@@ -7,3 +7,4 @@ using System.Runtime.InteropServices;
 // The service side sets internal state of the shared wireless types.
 [assembly: InternalsVisibleTo("Valdano.Wireless.SDK")]
 [assembly: InternalsVisibleTo("Valdano.Wireless.SDK.Ultrawideband")]
+[assembly: InternalsVisibleTo("Valdano.Tests")]
