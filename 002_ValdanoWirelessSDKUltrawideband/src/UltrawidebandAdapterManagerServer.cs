@@ -410,7 +410,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             DwaDevice dwaDevice = null;
             uint hParent = 0;
             WirelessUsbAdapterProtocolServer dwaParentPal = null;
-            PhysicalDeviceType dwaParentType = PhysicalDeviceType.None;
+            PhysicalDeviceType dwaParentType = PhysicalDeviceType.PAL_PHYSICAL_DEVICE_TYPE_UNKNOWN;
             int timeToWait = 0;
 
             systemDevice = SetupApi.GetSystemDevice(DwaDeviceClass, dwaAdapter.AdapterDevicePath, HardwarePresent.Present);
@@ -446,7 +446,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             dwaDevice.PdoPath = systemDevice.PdoPath;
             dwaDevice.OpenDwaDevice(dwaAdapter, dwaParentType);
             // The DWA is bound to its remote device only once that remote is Connected or
-            // Authenticated. The loop polls every 50 ms and gives up after about 201 tries,
+            // ConnectedInterferenceCheck. The loop polls every 50 ms and gives up after about 201 tries,
             // roughly ten seconds. It also ends at once if the DWA device closes.
             while (dwaDevice.IsOpen)
             {
@@ -455,7 +455,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 dwaParent = FindWirelessDevice(dwaParentPal, systemDevice.DeviceAddress);
                 if (dwaParent != null)
                 {
-                    if (dwaParent.ConnectionState == WirelessProtocolConnectionState.Connected || dwaParent.ConnectionState == WirelessProtocolConnectionState.Authenticated)
+                    if (dwaParent.ConnectionState == WirelessProtocolConnectionState.Connected || dwaParent.ConnectionState == WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                     {
                         dwaParent.SetDwaDevice(dwaDevice);
                         break;
@@ -699,9 +699,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         if (dockAlreadySecure)
                         {
-                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         }
-                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Encrypted)
+                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic)
                         {
                             dockAlreadySecure = true;
                         }
@@ -710,9 +710,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     {
                         if (monitorAlreadySecure)
                         {
-                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                            radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         }
-                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Encrypted)
+                        else if (radio.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic)
                         {
                             monitorAlreadySecure = true;
                         }
@@ -757,7 +757,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             try
             {
                 ValdanoWusbDeviceType remoteType = remoteRadio.ValdanoDeviceType;
-                if (val == RemoteConnectionSecurityStatus.Encrypted)
+                if (val == RemoteConnectionSecurityStatus.Automatic)
                 {
                     // Encrypting one remote downgrades the others, but only those with exactly the
                     // same ValdanoDeviceType, and only when the matching limit-to-one setting is
@@ -771,7 +771,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                             {
                                 if (radio.ValdanoDeviceType == remoteType)
                                 {
-                                    radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Unencrypted;
+                                    radio.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                                 }
                             }
                         }
@@ -991,19 +991,19 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             }
             // The event is raised even when no association matches the identifier. Only matching
             // associations record the args for later resends.
-            base.RaiseEvent(UltrawidebandAdapterManagerEvents.AdapterManagerAssociationEvent, e);
+            base.RaiseEvent(UltrawidebandAdapterManagerEvents.AssociationEvent, e);
         }
 
         internal override void EnterSuspendMode()
         {
             try
             {
-                // Only protocols in the Running state are stopped. LeaveSuspendMode does not
+                // Only protocols in the Enabled state are stopped. LeaveSuspendMode does not
                 // restart them.
                 foreach (WirelessUsbAdapterProtocolServer adapterProtocol in AdapterProtocols.SafeList)
                 {
                     // Unload the devices...
-                    if (adapterProtocol.InitializationState == AdapterProtocolInitializationState.Running)
+                    if (adapterProtocol.InitializationState == AdapterProtocolInitializationState.Enabled)
                     {
                         adapterProtocol.StopManagement();
                     }
@@ -1205,7 +1205,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             Logging.Add(string.Format("UltrawidebandAdapterManagerServer.EnableAirplaneMode: Completed."), MessageLevel.Debug);
         }
 
-        protected override void OnItemInitialized()
+        protected internal override void OnItemInitialized()
         {
             try
             {
@@ -1267,7 +1267,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         session.FriendlyName = base.MasterFriendlyName;
                     }
                 }
-                else if (property == UltrawidebandAdapterManagerProperty.OpenToNewDevices)
+                else if (property == UltrawidebandAdapterManagerProperty.CbafStatus)
                 {
                     // Records that the user changed whether new devices may connect.
                     HasUserCbafStatusBeenChanged = true;
@@ -1284,7 +1284,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         public override AssociationError AssociationComplete(Guid associationId, bool success)
         {
             UltrawidebandAssociation assoc = null;
-            AssociationError resultCode = AssociationError.Failure;
+            AssociationError resultCode = AssociationError.CommandFailed;
             try
             {
                 assoc = FindAssociation(associationId);
@@ -1297,7 +1297,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 else
                 {
                     Logging.Add("UltrawidebandAdapterManagerServer.AssociationComplete: Could not find the specified association", MessageLevel.Warning);
-                    resultCode = AssociationError.UnknownErrorCode;
+                    resultCode = AssociationError.Unknown;
                 }
             }
             catch (Exception ex)
@@ -1309,7 +1309,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         public override AssociationError AssociationComplete(Guid associationId, String pinCode, bool success)
         {
             UltrawidebandAssociation assoc = null;
-            AssociationError resultCode = AssociationError.Failure;
+            AssociationError resultCode = AssociationError.CommandFailed;
             try
             {
                 assoc = FindAssociation(associationId);
@@ -1320,7 +1320,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 else
                 {
                     Logging.Add("UltrawidebandAdapterManagerServer.AssociationComplete: Could not find the specified association", MessageLevel.Warning);
-                    resultCode = AssociationError.UnknownErrorCode;
+                    resultCode = AssociationError.Unknown;
                 }
             }
             catch (Exception ex)
@@ -1340,11 +1340,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 foreach (WirelessUsbRemoteRadioServer temp in WirelessProtocols.SafeList)
                 {
-                    // Resets the connection state of every remote under this parent to None. After
+                    // Resets the connection state of every remote under this parent to NotConnected. After
                     // disposal it does nothing.
                     if (temp.ParentAdapterProtocol == parent)
                     {
-                        temp.SetConnectionState(WirelessProtocolConnectionState.None);
+                        temp.SetConnectionState(WirelessProtocolConnectionState.NotConnected);
                     }
                 }
             }

@@ -34,9 +34,9 @@ namespace Valdano.WusbLite
             try
             {
                 WirelessProtocolConnectionState state = remoteDevice.ConnectionState;
-                // Authenticated and Connected both count as connected. Any other state, including
+                // ConnectedInterferenceCheck and Connected both count as connected. Any other state, including
                 // Connecting, leads to a connect attempt.
-                if (state == WirelessProtocolConnectionState.Authenticated ||
+                if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                     state == WirelessProtocolConnectionState.Connected)
                 {
                     DisconnectDevice(remoteDevice);
@@ -57,10 +57,10 @@ namespace Valdano.WusbLite
             bool success = false;
             try
             {
-                // Only IPv6AndAvc devices still in the Discovered state can be connected here.
+                // Only IPv6AndAvc devices still in the Disconnected (connectable) state can be connected here.
                 // Anything else is logged and returns false.
                 if (remoteDevice.ConnectionModel == WirelessUsbConnectionModel.IPv6AndAvc &&
-                    remoteDevice.ConnectionState == WirelessProtocolConnectionState.Discovered)
+                    remoteDevice.ConnectionState == WirelessProtocolConnectionState.Disconnected)
                 {
                     success = PerformQuickLink(remoteDevice);
                 }
@@ -82,7 +82,7 @@ namespace Valdano.WusbLite
             try
             {
                 WirelessProtocolConnectionState state = remoteDevice.ConnectionState;
-                if (state == WirelessProtocolConnectionState.Authenticated ||
+                if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                     state == WirelessProtocolConnectionState.Connected)
                 {
                     // The default device is never disconnected by this helper.
@@ -113,7 +113,7 @@ namespace Valdano.WusbLite
             {
                 // A device that is already secure and connected is disconnected before its
                 // security is changed.
-                if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Secure &&
+                if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Automatic &&
                     remoteDevice.ConnectionState == WirelessProtocolConnectionState.Connected)
                 {
                     remoteDevice.Disconnect();
@@ -156,17 +156,17 @@ namespace Valdano.WusbLite
                             {
                                 // Lowered to Unsecure before the disconnect, so the two devices
                                 // are never both secure.
-                                discRemoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                                discRemoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                                 discRemoteDevice.Disconnect();
                             }
 
-                            if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Unsecure)
+                            if (remoteDevice.ConnectionSecurity == RemoteConnectionSecurityStatus.Manual)
                             {
-                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Secure;
+                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                             }
                             else
                             {
-                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                                remoteDevice.ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                             }
                         }
                         catch (Exception ex)
@@ -207,7 +207,7 @@ namespace Valdano.WusbLite
                         if (dev != remoteDevice)
                         {
                             WirelessProtocolConnectionState state = dev.ConnectionState;
-                            if (state == WirelessProtocolConnectionState.Authenticated ||
+                            if (state == WirelessProtocolConnectionState.ConnectedInterferenceCheck ||
                                 state == WirelessProtocolConnectionState.Connected ||
                                 state == WirelessProtocolConnectionState.Connecting)
                             {
