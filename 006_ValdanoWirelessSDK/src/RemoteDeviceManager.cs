@@ -109,17 +109,17 @@ namespace Valdano.Wireless.SDK
 
         public WirelessDevice[] GetAllDevices()
         {
-            // CopyTo fills the array passed by reference; starting from null leaves the collection
-            // to size it.
+            // CopyTo creates the array, sized to the collection, and hands it back through its
+            // out parameter.
             WirelessDevice[] copy = null;
-            WirelessDevices.CopyTo(ref copy, 0);
+            WirelessDevices.CopyTo(out copy, 0);
             return copy;
         }
 
         public WirelessProtocol[] GetAllWirelessProtocols()
         {
             WirelessProtocol[] copy = null;
-            WirelessProtocols.CopyTo(ref copy, 0);
+            WirelessProtocols.CopyTo(out copy, 0);
             return copy;
         }
 
