@@ -16,6 +16,24 @@ namespace Valdano.Utility.WindowsAPI
         [DllImport(User32Dll, SetLastError = true)]
         public static extern bool DestroyIcon(IntPtr hIcon);
 
+        [DllImport(User32Dll)]
+        public static extern IntPtr BeginPaint(IntPtr hwnd, ref PAINTSTRUCT lpPaint);
+
+        [DllImport(User32Dll)]
+        public static extern bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT lpPaint);
+
+        [DllImport(User32Dll)]
+        public static extern bool GetWindowRect(IntPtr hWnd, ref RECT lpRect);
+
+        [DllImport(User32Dll)]
+        public static extern IntPtr GetDC(IntPtr hWnd);
+
+        [DllImport(User32Dll)]
+        public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+        [DllImport(User32Dll)]
+        public static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr hdcDst, ref POINT pptDst, ref SIZE psize, IntPtr hdcSrc, ref POINT pptSrc, int crKey, ref BLENDFUNCTION pblend, LayeredWindowFlags dwFlags);
+
         /// <summary>
         /// Returns the notification handle, or IntPtr.Zero on failure. For a service, hRecipient
         /// is the status handle from Advapi32.RegisterServiceCtrlHandlerEx.
