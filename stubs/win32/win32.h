@@ -14,6 +14,28 @@ typedef int32_t BOOL;
 typedef uint32_t DWORD;
 typedef uint32_t UINT;
 typedef void *HANDLE;
+typedef void *HWND;
+typedef void *HDC;
+typedef void *HGDIOBJ;
+typedef void *HICON;
+typedef uint32_t COLORREF;
+
+typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef struct { int32_t x, y; } POINT;
+typedef struct { int32_t cx, cy; } SIZE;
+typedef struct { uint8_t BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; } BLENDFUNCTION;
+typedef struct {
+    HDC hdc;
+    BOOL fErase;
+    RECT rcPaint;
+    BOOL fRestore;
+    BOOL fIncUpdate;
+    uint8_t rgbReserved[32];
+} PAINTSTRUCT;
+
+/* gdi32.c: frees an image that libgdiplus handed out. */
+BOOL gdiplus_dispose_image(void *image);
+
 typedef uint16_t WCHAR; /* UTF-16, as on Windows */
 typedef struct { uint32_t Data1; uint16_t Data2; uint16_t Data3; uint8_t Data4[8]; } GUID;
 
