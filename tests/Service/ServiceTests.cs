@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Valdano.Wireless.API;
+using Valdano.Wireless.API.Ultrawideband;
+using Valdano.Wireless.Core;
 using Xunit;
 
 namespace Valdano.Tests.Service
@@ -41,12 +43,19 @@ namespace Valdano.Tests.Service
                 {
                     EventHandler onRegistered = delegate { registered.Set(); };
                     WiCenterAPI.ApplicationRegisteredEvent += onRegistered;
+                    // The plug-in (002) lies beside the exe here; a client names the radio assembly it takes.
+                    WiCenterAPI.RegisterClientRadioExtension(typeof(UltrawidebandAdapterManager).Assembly);
                     try
                     {
                         Assert.Equal(RegistrationResult.Success, WiCenterAPI.RegisterApplication(Guid.NewGuid(), "ServiceTests"));
                         Assert.True(registered.WaitOne(20000));
                         Assert.NotNull(WiCenterAPI.DeviceManager);
                         Assert.NotNull(WiCenterAPI.HardwareManager);
+                        UltrawidebandAdapterManager manager = null;
+                        Assert.True(WaitFor(() => WiCenterAPI.HardwareManager.AdapterManagers != null &&
+                            (manager = WiCenterAPI.HardwareManager.GetAdapterManager<UltrawidebandAdapterManager>()) != null &&
+                            manager.ManagerState == AdapterManagerState.Running));
+                        Assert.Empty(manager.Adapters.SafeList);
                     }
                     finally
                     {
