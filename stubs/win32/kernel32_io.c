@@ -185,15 +185,38 @@ void winstub_remove_device(const struct winstub_device *device)
         if (devices[i] == device)
             devices[i] = NULL;
     }
-    /* Requests still open on the device end as if it had been unplugged. */
+    /* Requests still open on the device end as if it had been unplugged, and the handles
+     * opened on it answer no more. */
     struct winstub_io *io = pending;
     while (io != NULL) {
         struct winstub_io *next = io->next;
-        if (io->device == device)
+        if (io->device == device) {
+            if (device->cancel != NULL)
+                device->cancel(device->context, io);
             complete_locked(io, ERROR_GEN_FAILURE, 0);
+        }
         io = next;
     }
+    for (int i = 0; i < MAX_OBJECTS; i++) {
+        if (objects[i].kind == OBJECT_FILE && objects[i].device == device)
+            objects[i].device = NULL;
+    }
     pthread_mutex_unlock(&k32_lock);
+}
+
+void winstub_io_lock(void)
+{
+    pthread_mutex_lock(&k32_lock);
+}
+
+void winstub_io_unlock(void)
+{
+    pthread_mutex_unlock(&k32_lock);
+}
+
+void winstub_io_complete_locked(struct winstub_io *io, DWORD error, DWORD bytes)
+{
+    complete_locked(io, error, bytes);
 }
 
 void winstub_io_complete(struct winstub_io *io, DWORD error, DWORD bytes)
@@ -307,7 +330,7 @@ EXPORT BOOL WINAPI DeviceIoControl(HANDLE hDevice, DWORD dwIoControlCode, void *
     if (file == NULL || file->device == NULL) {
         pthread_mutex_unlock(&k32_lock);
         free(io);
-        errno = ERROR_INVALID_HANDLE;
+        errno = (file == NULL) ? ERROR_INVALID_HANDLE : ERROR_GEN_FAILURE; /* its device left */
         return FALSE;
     }
     io->file = hDevice;

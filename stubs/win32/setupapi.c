@@ -381,6 +381,7 @@ static struct device_info_set *info_set(HANDLE handle)
 EXPORT HANDLE WINAPI SetupDiGetClassDevsW(const GUID *ClassGuid, const WCHAR *Enumerator, HANDLE hwndParent, DWORD Flags)
 {
     (void)hwndParent;
+    winstub_adapter_start();
     if (ClassGuid == NULL || Enumerator != NULL || !(Flags & DIGCF_DEVICEINTERFACE)) {
         errno = ERROR_INVALID_PARAMETER;
         return INVALID_HANDLE_VALUE;

@@ -43,6 +43,10 @@ typedef struct { uint32_t Data1; uint16_t Data2; uint16_t Data3; uint8_t Data4[8
  * registered for its class; returns how many it reached. */
 EXPORT int WinStubDeviceInterfaceEvent(DWORD deviceEvent, const GUID *classGuid, const WCHAR *devicePath);
 
+/* device_adapter.c: the stand-in ultrawideband adapter, started with the first search of the
+ * device tree (SetupDiGetClassDevs), so it is there in the process that looks for it. */
+void winstub_adapter_start(void);
+
 /* setupapi.c: the plug-and-play device tree, a plain table that stand-in devices fill in while
  * holding winstub_devnodes_lock; a devnode's DEVINST is its index + 1. Text is ASCII. */
 #define WINSTUB_MAX_DEVNODES 32
@@ -71,7 +75,7 @@ BOOL winstub_service_control(HANDLE status, DWORD control, DWORD eventType, void
  * winstub_add_device; its ioctl handler answers an IOCTL with ERROR_SUCCESS (*returned bytes
  * written to out) or an error code, or returns ERROR_IO_PENDING and keeps io to finish it later
  * with winstub_io_complete, after writing its answer to the out buffer it was given. cancel (may
- * be NULL) is told of a kept request that CancelIo or CloseHandle ends. */
+ * be NULL) is told of a kept request that CancelIo, CloseHandle or the device's removal ends. */
 struct winstub_io;
 struct winstub_device {
     const char *path; /* the device path, compared without case */
@@ -83,6 +87,12 @@ struct winstub_device {
 int winstub_add_device(const struct winstub_device *device);
 void winstub_remove_device(const struct winstub_device *device);
 void winstub_io_complete(struct winstub_io *io, DWORD error, DWORD bytes);
+/* The lock that guards the requests, for a device that keeps them in state of its own: with it
+ * held, winstub_io_complete_locked completes a kept request, which no cancel can end meanwhile.
+ * The cancel handler runs with it held; the ioctl handler without. */
+void winstub_io_lock(void);
+void winstub_io_unlock(void);
+void winstub_io_complete_locked(struct winstub_io *io, DWORD error, DWORD bytes);
 /* A DeviceIoControl without OVERLAPPED on a handle CreateFile returned; 0 or the Win32 error. */
 DWORD winstub_device_ioctl(HANDLE device, DWORD code, const void *in, DWORD in_length, void *out, DWORD out_length, DWORD *returned);
 

@@ -30,7 +30,8 @@ namespace Valdano.Utility.WindowsAPI
         private NamedPipeServerStream _listeningStream;
         private List<NamedPipeServerStream> _connectedStreams = new List<NamedPipeServerStream>();
         /// <summary>
-        /// Held by the writer whose data is being delivered, from its first read until it closes.
+        /// Held by the writer whose data is being delivered, taken in the order the writers
+        /// connected and kept until it closes.
         /// </summary>
         private SemaphoreSlim _readerTurn = new SemaphoreSlim(1, 1);
 
@@ -125,6 +126,7 @@ namespace Valdano.Utility.WindowsAPI
                         _connectedStreams.Add(stream);
                         _listeningStream = NewServerStream();
                     }
+                    _readerTurn.Wait();
                     Thread readThread = new Thread(ReadThread);
                     readThread.IsBackground = true;
                     readThread.Start(stream);
@@ -149,18 +151,12 @@ namespace Valdano.Utility.WindowsAPI
         {
             NamedPipeServerStream stream = (NamedPipeServerStream)state;
             byte[] buffer = new byte[ReadBufferSize];
-            bool holdsTurn = false;
             bool aborted = false;
             try
             {
                 int length;
                 while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    if (!holdsTurn)
-                    {
-                        _readerTurn.Wait();
-                        holdsTurn = true;
-                    }
                     byte[] data = new byte[length];
                     Buffer.BlockCopy(buffer, 0, data, 0, length);
                     EventHandler<FileDataEventArgs> handler = DataAvailable;
@@ -178,7 +174,7 @@ namespace Valdano.Utility.WindowsAPI
             }
             finally
             {
-                if (holdsTurn) _readerTurn.Release();
+                _readerTurn.Release();
                 lock (_connectedStreams)
                 {
                     _connectedStreams.Remove(stream);

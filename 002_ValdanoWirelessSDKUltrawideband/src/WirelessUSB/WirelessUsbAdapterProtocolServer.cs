@@ -198,6 +198,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         Logging.Add("WirelessUsbAdapterProtocolServer.StartManagement: The PAL could not be opened.", MessageLevel.Error);
                         return WiCenterResultCode.OperationFailed;
                     }
+                    FirmwareVersion = _pal.FirmwareVersionString;
 
                     if (_radioParent != null && _radioParent.Open())
                     {
@@ -308,18 +309,33 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             }
         }
 
+        /// <summary>
+        /// The manager settles on AirplaneMode.Disabled only after it has told every adapter, and
+        /// the radio refuses to be enabled before that; so the radio is enabled from the thread
+        /// pool once the manager has settled.
+        /// </summary>
         internal void LeaveAirplaneMode()
         {
             lock (_stateLock)
             {
                 _airplaneMode = false;
-                if (!IsRunning)
-                {
-                    return;
-                }
-                EnableRadio();
             }
-            ProccessAutoQuickLink();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                while (Manager != null && Manager.AirplaneModeState == AirplaneMode.Disabling)
+                {
+                    Thread.Sleep(50);
+                }
+                lock (_stateLock)
+                {
+                    if (_airplaneMode || !IsRunning)
+                    {
+                        return;
+                    }
+                    EnableRadio();
+                }
+                ProccessAutoQuickLink();
+            });
         }
 
         /// <summary>

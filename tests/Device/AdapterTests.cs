@@ -1,0 +1,111 @@
+using System;
+using System.Linq;
+using Valdano.Tests.Service;
+using Valdano.Wireless.API.Ultrawideband;
+using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
+using Valdano.Wireless.Core;
+using Valdano.Wireless.SDK.Ultrawideband;
+using Xunit;
+
+namespace Valdano.Tests.Device
+{
+    /// <summary>
+    /// The jobs of the Radios tab, through the service with the stand-in adapter plugged in
+    /// (stubs/win32/device_*.c) and the client API.
+    /// </summary>
+    public class AdapterTests
+    {
+        [Fact]
+        public void RadioAppearsWithItsNameAndFirmwareVersion()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                WirelessUsbAdapterProtocol adapter = WaitForRunningAdapter(service.Register("AdapterTests"));
+
+                Assert.Equal("Wireless USB Host Adapter", adapter.SystemDescription);
+                Assert.Equal("HWA(1.2.3)", adapter.FirmwareVersion);
+                Assert.Equal(PhysicalBusType.PAL_PHYSICAL_BUS_TYPE_USB, Radio(adapter).BusType);
+            }
+        }
+
+        [Fact]
+        public void AppliedChannelBecomesTheRadiosChannel()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                WirelessUsbAdapterProtocol adapter = WaitForRunningAdapter(service.Register("AdapterTests"));
+                UltrawidebandRadio radio = Radio(adapter);
+                UwbPhyChannels channel = radio.Channel == UwbPhyChannels.Channel_49 ? UwbPhyChannels.Channel_25 : UwbPhyChannels.Channel_49;
+
+                adapter.SetParameters(adapter.CHID, false, channel, true, PhyDataRates.None, true);
+
+                Assert.True(ServiceProcess.WaitFor(() => radio.Channel == channel && radio.BeaconState == BeaconState.Beaconing));
+                Assert.Equal(channel, radio.ManualChannel);
+            }
+        }
+
+        [Fact]
+        public void AirplaneModeTurnsTheRadioOffAndBackOn()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                UltrawidebandAdapterManager manager = service.Register("AdapterTests");
+                UltrawidebandRadio radio = Radio(WaitForRunningAdapter(manager));
+
+                manager.EnableAirplaneMode();
+                Assert.True(ServiceProcess.WaitFor(() => manager.AirplaneModeState == AirplaneMode.Enabled && radio.RadioMode == RadioMode.Disabled));
+                manager.DisableAirplaneMode();
+                Assert.True(ServiceProcess.WaitFor(() => manager.AirplaneModeState == AirplaneMode.Disabled &&
+                    radio.RadioMode == RadioMode.Enabled && radio.BeaconState == BeaconState.Beaconing));
+            }
+        }
+
+        [Fact]
+        public void DebugIoctlReturnsTheRadiosAnswer()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                UltrawidebandRadio radio = Radio(WaitForRunningAdapter(service.Register("AdapterTests")));
+
+                byte[] reply = radio.SendIoctl(UltrawidebandRadioControllerIoctls.IOCTL_URC_QUERY_CHANNEL, new byte[4]);
+
+                Assert.Equal(radio.Channel.GetChannelNumber(), BitConverter.ToUInt32(reply, 0));
+                Assert.Equal(4, reply.Length);
+                Assert.Null(radio.SendIoctl(UltrawidebandRadioControllerIoctls.IOCTL_URC_WAIT_EVENT + 4, new byte[4]));
+            }
+        }
+
+        [Fact]
+        public void UnpluggedAdapterLeavesAndPluggedReturns()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                WirelessUsbAdapterProtocol adapter = WaitForRunningAdapter(service.Register("AdapterTests"));
+
+                service.SetAdapterPlugged(false);
+                Assert.True(ServiceProcess.WaitFor(() => !adapter.IsPresent && adapter.InitializationState != AdapterProtocolInitializationState.Enabled));
+                service.SetAdapterPlugged(true);
+                Assert.True(ServiceProcess.WaitFor(() => adapter.IsPresent && adapter.InitializationState == AdapterProtocolInitializationState.Enabled &&
+                    Radio(adapter).BeaconState == BeaconState.Beaconing));
+            }
+        }
+
+        /// <summary>
+        /// The adapter once the service has started it, its radio beaconing.
+        /// </summary>
+        private static WirelessUsbAdapterProtocol WaitForRunningAdapter(UltrawidebandAdapterManager manager)
+        {
+            WirelessUsbAdapterProtocol adapter = null;
+            Assert.True(ServiceProcess.WaitFor(() =>
+                (adapter = manager.AdapterProtocols.SafeList.OfType<WirelessUsbAdapterProtocol>().FirstOrDefault()) != null &&
+                adapter.IsPresent && adapter.InitializationState == AdapterProtocolInitializationState.Enabled &&
+                Radio(adapter) != null && Radio(adapter).BeaconState == BeaconState.Beaconing));
+            return adapter;
+        }
+
+        private static UltrawidebandRadio Radio(WirelessUsbAdapterProtocol adapter)
+        {
+            return adapter.ParentRadio as UltrawidebandRadio;
+        }
+    }
+}
