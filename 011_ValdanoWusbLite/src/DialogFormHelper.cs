@@ -10,6 +10,13 @@ namespace Valdano.WusbLite
     public static class DialogFormHelper
     {
         /// <summary>
+        /// The window messages of a key pressed and released, for the message filters of the
+        /// dialogs.
+        /// </summary>
+        public const int WM_KEYDOWN = 0x0100;
+        public const int WM_KEYUP = 0x0101;
+
+        /// <summary>
         /// Every access to this list is guarded by locking on the list itself.
         /// </summary>
         private static List<Form> ActiveForm = new List<Form>();

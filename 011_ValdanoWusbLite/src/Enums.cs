@@ -254,7 +254,7 @@ namespace Valdano.WusbLite
         Notification_Info_CbafInitiated_Title,
         Notification_Info_CbafInitiated_Tip,
         Notification_Info_CableAssocRefreshed_Title,
-        Notification_Error_CableAssocRefreshed_Tip,
+        Notification_Info_CableAssocRefreshed_Tip,
         Notification_Info_CableAssocIgnored_Title,
         Notification_Info_CableAssocIgnored_Tip,
 

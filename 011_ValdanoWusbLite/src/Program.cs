@@ -226,7 +226,7 @@ namespace Valdano.WusbLite
         MessageTargets recipients = MessageTargets.Others;
         // A posted broadcast returns without waiting. The loop below polls the mutex for up to 10
         // seconds to see the other instance exit.
-        User32.BroadcastSystemMessage(BroadcastFlags.PostMessage | BroadcastFlags.ForceIfHung, ref recipients, Convert.ToUInt32(CloseId), IntPtr.Zero, IntPtr.Zero);
+        User32.BroadcastSystemMessage(BroadcastFlags.BSF_POSTMESSAGE | BroadcastFlags.BSF_FORCEIFHUNG, ref recipients, Convert.ToUInt32(CloseId), IntPtr.Zero, IntPtr.Zero);
 
         AccurateTimer t = new AccurateTimer();
 
@@ -262,12 +262,12 @@ namespace Valdano.WusbLite
         // this also remove the process form the system tray, if it was there
         
         MessageTargets recipients = MessageTargets.Others;
-        User32.BroadcastSystemMessage(BroadcastFlags.PostMessage | BroadcastFlags.ForceIfHung, ref recipients, Convert.ToUInt32(MaximizeId), IntPtr.Zero, IntPtr.Zero);
+        User32.BroadcastSystemMessage(BroadcastFlags.BSF_POSTMESSAGE | BroadcastFlags.BSF_FORCEIFHUNG, ref recipients, Convert.ToUInt32(MaximizeId), IntPtr.Zero, IntPtr.Zero);
 
         if (openTab)
         {
           // The tab number travels in wParam and is read back by MainFormContext.
-          User32.BroadcastSystemMessage(BroadcastFlags.PostMessage | BroadcastFlags.ForceIfHung, ref recipients, Convert.ToUInt32(OpenTabMsgId), new IntPtr(tabPage), IntPtr.Zero);
+          User32.BroadcastSystemMessage(BroadcastFlags.BSF_POSTMESSAGE | BroadcastFlags.BSF_FORCEIFHUNG, ref recipients, Convert.ToUInt32(OpenTabMsgId), new IntPtr(tabPage), IntPtr.Zero);
         }
 
         return false;

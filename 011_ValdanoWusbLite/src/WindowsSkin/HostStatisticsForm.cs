@@ -65,27 +65,27 @@ namespace Valdano.WusbLite.WindowsSkin
             this.InitializeStrings();
             // The handlers are attached before monitoring begins. Dispose ends monitoring and
             // detaches both, because static events would otherwise keep this form reachable.
-            Valdano.WusbLite.WindowsSkin.BandwidthTracker.BandwidthTrackingListUpdatedEvent += new System.EventHandler(BandwidthTracker_BandwidthTrackingListUpdatedEvent);
-            Valdano.WusbLite.WindowsSkin.BandwidthTracker.BandwidthTrackingPropertyUpdatedEvent += new System.EventHandler(BandwidthTracker_BandwidthTrackingPropertyUpdatedEvent);
-            Valdano.WusbLite.WindowsSkin.BandwidthTracker.BeginPerformanceMonitoring();
+            Valdano.WusbLite.BandwidthTracker.BandwidthTrackingListUpdatedEvent += new System.EventHandler(BandwidthTracker_BandwidthTrackingListUpdatedEvent);
+            Valdano.WusbLite.BandwidthTracker.BandwidthTrackingPropertyUpdatedEvent += new System.EventHandler(BandwidthTracker_BandwidthTrackingPropertyUpdatedEvent);
+            Valdano.WusbLite.BandwidthTracker.BeginPerformanceMonitoring();
 
-            Valdano.WusbLite.WindowsSkin.DialogFormHelper.AddActiveDialog(this);
+            Valdano.WusbLite.DialogFormHelper.AddActiveDialog(this);
         }
 
         private void InitializeStrings()
         {
             // Set form title
-            this.Text = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Title);
+            this.Text = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Title);
 
             // Set column texts
-            _mbpsStr = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_MegaBitsPerSecond);
-            _MBStr = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_MB);
-            _MBpsStr = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_MegaBytesPerSecond);
-            _currentString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_Current);
-            _avgString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_Average);
+            _mbpsStr = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_MegaBitsPerSecond);
+            _MBStr = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_MB);
+            _MBpsStr = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_MegaBytesPerSecond);
+            _currentString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_Current);
+            _avgString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_Average);
 
             // Set chart text
-            chartBandwidth.SetNoKeyLinesText(Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_NoMeasurements));
+            chartBandwidth.SetNoKeyLinesText(Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_NoMeasurements));
 
             // The chart keeps 300 seconds, which is five minutes of samples.
             chartBandwidth.SetMaxTimeToStoreMeasurements(new TimeSpan(0, 0, 300));
@@ -134,7 +134,7 @@ namespace Valdano.WusbLite.WindowsSkin
                     if (image == null)
                     {
                         newImage = true;
-                        image = Valdano.WusbLite.WindowsSkin.CompactWusbImagesHelper.GetImage(usbDeviceType, Valdano.Utility.ResourceManagement.ImageState.Normal);
+                        image = Valdano.WusbLite.CompactWusbImagesHelper.GetImage(usbDeviceType, Valdano.Utility.ResourceManagement.ImageState.Normal);
                         _images.Add(usbDeviceType, image);
                     }
                 }
@@ -224,7 +224,7 @@ namespace Valdano.WusbLite.WindowsSkin
                         Valdano.Controls.Charting.ValdanoChartingLine chartLine = chartBandwidth.AddChartMeasurement(bandwidthType, stringValue, 2.5f, listItem.Checked, -1, color);
 
                         // add initial value from array
-                        foreach (Valdano.WusbLite.WindowsSkin.BandwidthTrackerContainer container in Valdano.WusbLite.WindowsSkin.BandwidthTracker.GetMeasurements(selectedObject))
+                        foreach (Valdano.WusbLite.BandwidthTrackerContainer container in Valdano.WusbLite.BandwidthTracker.GetMeasurements(selectedObject))
                         {
                             // Stored samples are replayed so the chart opens with the tracker's
                             // history instead of starting empty.
@@ -303,10 +303,10 @@ namespace Valdano.WusbLite.WindowsSkin
                 {
                     // The tracker list stays locked for the whole enumeration of Measurements and
                     // is released in the finally block, even if a row fails to build.
-                    Valdano.WusbLite.WindowsSkin.BandwidthTracker.LockList();
+                    Valdano.WusbLite.BandwidthTracker.LockList();
 
                     // Add initial chart line
-                    foreach (KeyValuePair<Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure, List<Valdano.WusbLite.WindowsSkin.BandwidthTrackerContainer>> keyValue in Valdano.WusbLite.WindowsSkin.BandwidthTracker.Measurements)
+                    foreach (KeyValuePair<Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure, List<Valdano.WusbLite.BandwidthTrackerContainer>> keyValue in Valdano.WusbLite.BandwidthTracker.Measurements)
                     {
                         if (keyValue.Key.PerformanceParent == selectedMeasure || keyValue.Key == selectedMeasure)
                         {
@@ -344,7 +344,7 @@ namespace Valdano.WusbLite.WindowsSkin
                                 Valdano.Controls.Charting.ValdanoChartingLine chartLine = chartBandwidth.AddChartMeasurement(keyValue.Key, name, 2.5f, initialChecked, initialScaleModifier, color);
 
                                 // add initial value from array
-                                foreach (Valdano.WusbLite.WindowsSkin.BandwidthTrackerContainer container in Valdano.WusbLite.WindowsSkin.BandwidthTracker.GetMeasurements(keyValue.Key))
+                                foreach (Valdano.WusbLite.BandwidthTrackerContainer container in Valdano.WusbLite.BandwidthTracker.GetMeasurements(keyValue.Key))
                                 {
                                     chartLine.AddMeasurement(new Valdano.Controls.Charting.ValdanoMeasurementContainer(chartLine, container._entry, container._stats.TotalBytes));
                                 }
@@ -356,7 +356,7 @@ namespace Valdano.WusbLite.WindowsSkin
                 }
                 finally
                 {
-                    Valdano.WusbLite.WindowsSkin.BandwidthTracker.ReleaseLock();
+                    Valdano.WusbLite.BandwidthTracker.ReleaseLock();
                 }
 
                 // Remove items no longer in the list
@@ -415,19 +415,19 @@ namespace Valdano.WusbLite.WindowsSkin
             switch (bandwidth)
             {
                 case BandwidthType.BulkIn:
-                    retString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_BulkIn);
+                    retString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_BulkIn);
                     break;
                 case BandwidthType.BulkOut:
-                    retString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_BulkOut);
+                    retString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_BulkOut);
                     break;
                 case BandwidthType.IsocIn:
-                    retString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_IsocIn);
+                    retString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_IsocIn);
                     break;
                 case BandwidthType.IsocOut:
-                    retString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_IsocOut);
+                    retString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_IsocOut);
                     break;
                 case BandwidthType.TotalBandwidth:
-                    retString = Valdano.WusbLite.WindowsSkin.CompactWusbStringsHelper.GetString(Valdano.WusbLite.WindowsSkin.CompactWusbStrings.ResourceMonitorDialog_Label_Totals);
+                    retString = Valdano.WusbLite.CompactWusbStringsHelper.GetString(Valdano.WusbLite.CompactWusbStrings.ResourceMonitorDialog_Label_Totals);
                     break;
                 default:
                     retString = string.Empty;
@@ -466,11 +466,11 @@ namespace Valdano.WusbLite.WindowsSkin
                 // both should take them in the same order.
                 lock (_nodes)
                 {
-                    Valdano.WusbLite.WindowsSkin.BandwidthTracker.LockList();
+                    Valdano.WusbLite.BandwidthTracker.LockList();
 
                     try
                     {
-                        foreach (KeyValuePair<Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure, List<Valdano.WusbLite.WindowsSkin.BandwidthTrackerContainer>> keyValue in Valdano.WusbLite.WindowsSkin.BandwidthTracker.Measurements)
+                        foreach (KeyValuePair<Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure, List<Valdano.WusbLite.BandwidthTrackerContainer>> keyValue in Valdano.WusbLite.BandwidthTracker.Measurements)
                         {
                             // Look up an existing tree node for this item
                             _nodes.TryGetValue(keyValue.Key, out newNode);
@@ -523,7 +523,7 @@ namespace Valdano.WusbLite.WindowsSkin
                     }
                     finally
                     {
-                        Valdano.WusbLite.WindowsSkin.BandwidthTracker.ReleaseLock();
+                        Valdano.WusbLite.BandwidthTracker.ReleaseLock();
 
                     }
 
@@ -721,7 +721,7 @@ namespace Valdano.WusbLite.WindowsSkin
                 return;
             }
 
-            Valdano.WusbLite.WindowsSkin.BandwidthTrackerContainer container = null;
+            Valdano.WusbLite.BandwidthTrackerContainer container = null;
             float value = 0;
             Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure selectedMeasure = null;
 
@@ -745,7 +745,7 @@ namespace Valdano.WusbLite.WindowsSkin
 
                             // All five per-type lines read from the same last sample of the
                             // selected measure.
-                            container = Valdano.WusbLite.WindowsSkin.BandwidthTracker.GetLastMeasurement(selectedMeasure);
+                            container = Valdano.WusbLite.BandwidthTracker.GetLastMeasurement(selectedMeasure);
 
                             if (type == BandwidthType.IsocIn)
                             {
@@ -770,7 +770,7 @@ namespace Valdano.WusbLite.WindowsSkin
                         }
                         else if (chartLine.Tag is Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure)
                         {
-                            container = Valdano.WusbLite.WindowsSkin.BandwidthTracker.GetLastMeasurement(chartLine.Tag as Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure);
+                            container = Valdano.WusbLite.BandwidthTracker.GetLastMeasurement(chartLine.Tag as Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure);
                             // A child with no samples yet gets no chart update.
                             if (container != null)
                             {
@@ -809,7 +809,7 @@ namespace Valdano.WusbLite.WindowsSkin
                     selectedObject = tvStats.SelectedNode as Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure;
                 }
 
-                Valdano.WusbLite.WindowsSkin.BandwidthTracker.ClearMeasurements(selectedObject);
+                Valdano.WusbLite.BandwidthTracker.ClearMeasurements(selectedObject);
 
                 chartBandwidth.ClearChartMeasurements();
             }
@@ -879,9 +879,9 @@ namespace Valdano.WusbLite.WindowsSkin
             if (disposing)
             {
                 // Pairs with BeginPerformanceMonitoring in the constructor.
-                Valdano.WusbLite.WindowsSkin.BandwidthTracker.EndPerformanceMonitoring();
-                Valdano.WusbLite.WindowsSkin.BandwidthTracker.BandwidthTrackingListUpdatedEvent -= new EventHandler(BandwidthTracker_BandwidthTrackingListUpdatedEvent);
-                Valdano.WusbLite.WindowsSkin.BandwidthTracker.BandwidthTrackingPropertyUpdatedEvent -= new EventHandler(BandwidthTracker_BandwidthTrackingPropertyUpdatedEvent);
+                Valdano.WusbLite.BandwidthTracker.EndPerformanceMonitoring();
+                Valdano.WusbLite.BandwidthTracker.BandwidthTrackingListUpdatedEvent -= new EventHandler(BandwidthTracker_BandwidthTrackingListUpdatedEvent);
+                Valdano.WusbLite.BandwidthTracker.BandwidthTrackingPropertyUpdatedEvent -= new EventHandler(BandwidthTracker_BandwidthTrackingPropertyUpdatedEvent);
 
                 _updateChart = false;
                 _MBStr = null;
