@@ -279,17 +279,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         //the CONNECTED state, the admin device communication is dead and we cannot get any new gigabit link errors
                         //from the device.
                         if (wpcs != WirelessProtocolConnectionState.Connected && wpcs != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
-                            LastError = WirelessRadioErrorState.NoError;
+                            LastError = WirelessRadioErrorState.None;
 
 
                         IsPerformanceActive = (wpcs == WirelessProtocolConnectionState.Connected) ||
                                               (wpcs == WirelessProtocolConnectionState.ConnectedInterferenceCheck);
                         // The device counts as present while it waits for a firmware update, or
                         // while an admin driver is attached.
-                        IsPresent = (wpcs == WirelessProtocolConnectionState.ReadyForFirmwareUpdate) ||
+                        IsPresent = (wpcs == WirelessProtocolConnectionState.Associated) ||
                                     (_adminDevice != null);
                     }
-                    else if (p == Wireless.Core.WirelessProtocol.Properties.FriendlyName)
+                    else if (p == Wireless.Core.WirelessProtocol.Properties.Name)
                     {
                         string str = args.PropertyValue as string;
                         // An empty name from the device falls back to the stored friendly name,
@@ -308,7 +308,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         UsbDev = usbDev;
                     }
-                    else if (p1 == WirelessUsbRemoteRadioProperty.ConnectionSecurityStatus)
+                    else if (p1 == WirelessUsbRemoteRadioProperty.ConnectionSecurity)
                     {
                         if (mgr != null)
                             mgr.WirelessUsbDeviceConnectionSecuritySwapped(this, (RemoteConnectionSecurityStatus)args.PropertyValue);
@@ -483,7 +483,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             try
             {
                 Logging.Add(string.Format("WirelessUsbRemoteRadioServer.IndicateFailedConnectionAttempt: {0}", this.Name), MessageLevel.Informational);
-                WirelessUsbError = WirelessUsbRemoteRadioError.IndicationFailedConnectionAttempt;
+                WirelessUsbError = WirelessUsbRemoteRadioError.FailedConnectAttempt;
                 // The failed-attempt error is shown for 6 s and then cleared by
                 // ClearErrorTimerCallback.
                 this._clearErrorTimer.Change(6000, Timeout.Infinite);
@@ -503,7 +503,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 // An authenticated but unsecured device that is not connected is offered as
                 // connectable again instead of being reported as a failure.
                 if (this.AuthenticationState == WirelessRadioAuthentication.Authenticated
-                    && this.ConnectionSecurity == RemoteConnectionSecurityStatus.Unsecure
+                    && this.ConnectionSecurity == RemoteConnectionSecurityStatus.Manual
                     && this.ConnectionState != WirelessProtocolConnectionState.Connected
                     && this.ConnectionState != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                 {
@@ -512,7 +512,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 }
                 // The failed-attempt indication is raised only for devices using the manual link
                 // model.
-                if (indicated && this.ConnectionModel == WirelessUsbConnectionModel.ManualLinkModel)
+                if (indicated && this.ConnectionModel == WirelessUsbConnectionModel.Normal)
                     IndicateFailedConnectionAttempt();
             }
             catch (Exception ex)
@@ -670,18 +670,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
                 // n is never zero here because the slot just written holds a non-negative LQI, so
                 // at least one of the five values counts. Example: stored values 10, 14, 8, -1, -1
-                // give x = 32 / 3 = 10 (integer division), which reads as Moderate.
+                // give x = 32 / 3 = 10 (integer division), which reads as Level4.
                 x /= n;
                 Logging.Add(string.Format("LQI: {0}, RSSI: {1}, AVG LQI: {2}", lqi, rssi, x), MessageLevel.Informational);
 
-                // Thresholds on the averaged LQI: 12 and above is Strong, 7 to 11 is Moderate, and
-                // below 7 is Weak.
+                // Thresholds on the averaged LQI: 12 and above is Level6, 7 to 11 is Level4, and
+                // below 7 is Level2.
                 if (x >= 12)
-                    signal = SignalStrength.Strong;
+                    signal = SignalStrength.Level6;
                 else if (x >= 7)
-                    signal = SignalStrength.Moderate;
+                    signal = SignalStrength.Level4;
                 else
-                    signal = SignalStrength.Weak;
+                    signal = SignalStrength.Level2;
 
                 Signal = signal;
             }
@@ -837,12 +837,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             this._clearConnectableTimer.Change(Timeout.Infinite, Timeout.Infinite);
                             this._clearConnectingTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-                            Signal = SignalStrength.Strong;
+                            Signal = SignalStrength.Level6;
                             // usb can be null here if UnderlyingUsbDevice is not a
                             // UsbDeviceServer. In that case this throws and the remaining
                             // first-connection steps are skipped, with the exception logged.
                             UpdateErrorState(usb.ErrorState, true);
-                            WirelessUsbError = Wireless.API.Ultrawideband.WirelessUSB.WirelessUsbRemoteRadioError.NoError;
+                            WirelessUsbError = Wireless.API.Ultrawideband.WirelessUSB.WirelessUsbRemoteRadioError.None;
                         }
                         // This runs after the state changes above so that UpdateErrorState sees
                         // the old state. If the state is not yet Connected, this simply resets
@@ -895,7 +895,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         if (usb != null)
                             usb.HandleDeviceDisconnected();
                         UpdateErrorState(0, true);
-                        WirelessUsbError = WirelessUsbRemoteRadioError.NoError;
+                        WirelessUsbError = WirelessUsbRemoteRadioError.None;
                         if (setConnectable == false)
                             Signal = SignalStrength.None;
                         DeviceBandwidthDetails = new DEVICE_BANDWIDTH_STATISTICS();
@@ -951,17 +951,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     ConnectionState != WirelessProtocolConnectionState.ConnectedInterferenceCheck)
                 {
 
-                    LastError = WirelessRadioErrorState.NoError;
+                    LastError = WirelessRadioErrorState.None;
                     return;
                 }
 
                 switch (error)
                 {
-                    case UsbErrorState.NoError:
-                        if (LastError != WirelessRadioErrorState.NoError)
+                    case UsbErrorState.None:
+                        if (LastError != WirelessRadioErrorState.None)
                         {
                             Logging.Add(string.Format("WirelessUsbAdapterProtocolServer.UpdateErrorState: Clearing '{0}' error state", this.Name), MessageLevel.Informational);
-                            LastError = WirelessRadioErrorState.NoError;
+                            LastError = WirelessRadioErrorState.None;
                         }
                         break;
                     case UsbErrorState.MemoryAllocationIssue:
@@ -1007,7 +1007,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     // therefore cleared only for an unauthenticated quick-link device that was
                     // already NotConnected, for example after a nested call from SetNotConnected
                     // has set it.
-                    if (ConnectionState == WirelessProtocolConnectionState.NotConnected && ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel && AuthenticationState != WirelessRadioAuthentication.Authenticated)
+                    if (ConnectionState == WirelessProtocolConnectionState.NotConnected && ConnectionModel == WirelessUsbConnectionModel.ConnectToMe && AuthenticationState != WirelessRadioAuthentication.Authenticated)
                     {
                         UpdateCdid(WusbRadioId.Empty);
                     }
@@ -1069,10 +1069,10 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             }
                         }
 
-                        ConnectionSecurity = RemoteConnectionSecurityStatus.Unsecure;
+                        ConnectionSecurity = RemoteConnectionSecurityStatus.Manual;
                         if (makeConnection == true)
                         {
-                            ConnectionSecurity = RemoteConnectionSecurityStatus.Secure;
+                            ConnectionSecurity = RemoteConnectionSecurityStatus.Automatic;
                         }
                         AuthenticationState = WirelessRadioAuthentication.Authenticated;
                     }
@@ -1432,7 +1432,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                 CanFlashFirmware = false;
                 // A device that was waiting for an update without an admin driver is no longer
                 // reachable, so it is marked NotConnected.
-                if (ConnectionState == WirelessProtocolConnectionState.ReadyForFirmwareUpdate)
+                if (ConnectionState == WirelessProtocolConnectionState.Associated)
                     SetConnectionState(WirelessProtocolConnectionState.NotConnected);
             }
             catch (Exception ex)
@@ -1464,7 +1464,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         UpdateErrorState((UsbErrorState)e.PropertyValue, false);
                     }
-                    else if (p == UsbDevice.UsbDevicePropertyEnum.DeviceAddress)
+                    else if (p == UsbDevice.UsbDevicePropertyEnum.UsbDeviceAddress)
                     {
                         HasAuthenticatedDeviceAddress = WusbConstants.IsAuthenticatedAddress((uint)e.PropertyValue);
                     }
@@ -1574,7 +1574,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         {
                             // A quick-link device that is the adapter's current quick-link target
                             // is retried. Other devices have their authentication context removed.
-                            if (ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel)
+                            if (ConnectionModel == WirelessUsbConnectionModel.ConnectToMe)
                             {
                                 if (wa.QuickLinkDevice == this)
                                 {
@@ -1623,7 +1623,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         {
             try
             {
-                WirelessUsbError = WirelessUsbRemoteRadioError.NoError;
+                WirelessUsbError = WirelessUsbRemoteRadioError.None;
             }
             catch (Exception ex)
             {
@@ -1667,8 +1667,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         {
                             // The error is raised and then cleared straight away, so the change is
                             // published as a single notification pulse.
-                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.IsocronousBandwidthFailure;
-                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.NoError;
+                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.DeviceNotSupportedIsoch;
+                            parent.ErrorWirelessUsb = WirelessUsbAdapterProtocolError.None;
                         }
                         else
                         {
@@ -1781,7 +1781,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             try
             {
                 Logging.Add("WirelessUsbDeviceServer.FlashPrepareDevice: Starting...", MessageLevel.Informational);
-                if (ConnectionState == WirelessProtocolConnectionState.ReadyForFirmwareUpdate)
+                if (ConnectionState == WirelessProtocolConnectionState.Associated)
                 {
                     if (_cbafDevice != null)
                     {
@@ -1879,7 +1879,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                             if (_firmwarePrepThreadEnabled == false)
                                 throw (new Exception("FirmwarePrepareThread has been killed"));
                             //if Device is Default Device, disable this check because we will run into loop trying to DFU Authenticate it.
-                            if (IsDefault == false && ConnectionModel == WirelessUsbConnectionModel.QuickLinkModel && ConnectionState == WirelessProtocolConnectionState.Disconnected)
+                            if (IsDefault == false && ConnectionModel == WirelessUsbConnectionModel.ConnectToMe && ConnectionState == WirelessProtocolConnectionState.Disconnected)
                             {
                                 Logging.Add("FlashPrepareDevice: Issuing quick link request on Quick Link device", MessageLevel.Informational);
                                 if (ConnectToMe() == false)
