@@ -1,11 +1,12 @@
 namespace Valdano.Utility.WindowsAPI
 {
     /// <summary>
-    /// Whether a present device is enabled.
+    /// Whether a system device is enabled (SystemDevice.DeviceEnabled); a disabled device
+    /// reports CmProblem.CM_PROB_DISABLED.
     /// </summary>
     public enum HardwareEnabled
     {
+        Enabled,
         Disabled,
-        Enabled
     }
 }

@@ -1,13 +1,16 @@
 namespace Valdano.Utility.WindowsAPI
 {
     /// <summary>
-    /// Bus a device is attached through.
+    /// The bus a system device sits on, from the enumerator that names its instance id.
     /// </summary>
     public enum SystemDeviceType
     {
         Unknown,
         Pci,
         Usb,
-        CF
+        /// <summary>
+        /// CompactFlash, on the PCMCIA bus.
+        /// </summary>
+        CF,
     }
 }
