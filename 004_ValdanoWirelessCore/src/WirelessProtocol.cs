@@ -50,7 +50,7 @@ namespace Valdano.Wireless.Core
 		public string Name
 		{
 			get { return GetProperty<string>(Properties.Name); }
-			protected internal set { SetProperty<string>(Properties.Name, value); }
+			set { SetProperty<string>(Properties.Name, value); }
 		}
 
 		[ReplicationProperty(Properties.ParentAdapterProtocol)]

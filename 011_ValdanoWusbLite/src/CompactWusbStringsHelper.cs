@@ -12,6 +12,7 @@ using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 using Valdano.Wireless.Core;
 using Valdano.Utility.Log;
+using Log = Valdano.Utility.Log;
 
 namespace Valdano.WusbLite
 {

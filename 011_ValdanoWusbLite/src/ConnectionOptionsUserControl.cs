@@ -3,13 +3,11 @@ using System.Windows.Forms;
 
 using Valdano.Controls;
 using Valdano.Utility.WindowsAPI;
-using Valdano.Utility.WindowsAPI.WDF;
 using Valdano.Utility.Log;
 using Valdano.Replication;
 using Valdano.Wireless.API;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
-using Valdano.Wireless.API.Ultrawideband.ACPRules;
 using Valdano.Wireless.Core;
 using Valdano.Utility.Helpers;
 
@@ -49,8 +47,8 @@ namespace Valdano.WusbLite
             lbWirelessAssocState.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.Tab_Connections_Label_WirelessAssociations_NotAllowed);
             btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.On, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnIcon));
             btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.Off, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffIcon));
-            btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.Transition1, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnOffIcon));
-            btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.Transition2, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffOnDisabledIcon));
+            btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.Hot, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnOffIcon));
+            btWirelessAssoc.SetStateImage(TwoStateButton.TwoStateButtonState.Disabled, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffOnDisabledIcon));
             btWirelessAssoc.ScaleSize = 0.85f;
         }
 

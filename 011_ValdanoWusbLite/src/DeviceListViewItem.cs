@@ -11,14 +11,10 @@ using Valdano.Controls;
 using Valdano.Replication;
 using Valdano.Utility.Log;
 using Valdano.Wireless.Core;
-using Valdano.Wireless.ICS.API;
-using Valdano.Wireless.API.UWB.TI;
-using Valdano.Wireless.ICS.StarSolid;
 using Valdano.Wireless.API.Ultrawideband;
 using System.Drawing.Imaging;
 using Valdano.Utility;
 using Valdano.Utility.ResourceManagement;
-using Valdano.Utility.Forms;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 
 namespace Valdano.WusbLite {
@@ -441,20 +437,20 @@ namespace Valdano.WusbLite {
 				Monitor.Enter(_createDestroyObjLock, ref lockWasTaken);
 				if(_connectAlert == null) {
 					_connectAlert = new WiCenterButton();
-					_connectAlert.SetButtonStyle(WiCenterButtonStyles.Style1, true);
-					_connectAlert.SetButtonStyle(WiCenterButtonStyles.Style2, true);
+					_connectAlert.SetButtonStyle(WiCenterButtonStyles.AutoSizeButtonHeight, true);
+					_connectAlert.SetButtonStyle(WiCenterButtonStyles.AutoSizeButtonWidth, true);
 					_connectAlert.Click += _connectAlert_Click;
 					_connectAlert.MouseEnter += _connectAlert_MouseEnter;
 					_connectAlert.MouseLeave += _connectAlert_MouseLeave;
 					_connectAlert.Text = CompactWusbStringsHelper.GetString(CompactWusbStrings.Tab_Devices_DeviceMenu_Connect);
-					_connectAlert.DisplayStyle = WiCenterButtonDisplayStyle.Both;
+					_connectAlert.DisplayStyle = WiCenterButtonDisplayStyle.TextAndIcon;
 					_connectAlert.ContentAlignment = ContentAlignment.MiddleCenter;
 					_connectAlert.Font = Font;
 					_connectAlert.TabIndex = 0;
 					// A new button is visible only if the pointer is already over the tile.
 					_connectAlert.Visible = _mouseOver;
 					_connectAlert.Enabled = true;
-					WiCenterButtonHelper.LoadTemplate(WiCenterButtonTemplate.InstanceStyle, _connectAlert);
+					WiCenterButtonHelper.LoadTemplate(WiCenterButtonTemplate.DialogCustom, _connectAlert);
 					UpdateBounds(_bounds, true);
 					_parent.Controls.Add(_connectAlert);
 				}

@@ -15,7 +15,6 @@ using Valdano.Utility.Log;
 using Valdano.Wireless.API;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes.WirelessUsb;
-using Valdano.Wireless.API.Ultrawideband.Interfaces.WirelessUsb;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 using Valdano.WusbLite.Properties;
 using Valdano.WusbLite.WindowsSkin;
@@ -26,7 +25,6 @@ using Valdano.Utility.WindowsAPI;
 using Valdano.Utility.ResourceManagement;
 using ManagedIcon = Valdano.Utility.ResourceManagement.ManagedIcon;
 using Valdano.Replication;
-using ProtocolSortBy = Valdano.Wireless.API.Ultrawideband.SortBy;
 
 namespace Valdano.WusbLite
 {
@@ -300,8 +298,8 @@ namespace Valdano.WusbLite
 
       pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.On, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnIcon));
       pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.Off, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffIcon));
-      pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.OnOff, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnOffIcon));
-      pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.OffOnDisabled, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffOnDisabledIcon));
+      pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.Hot, CompactWusbImagesHelper.GetImage(CompactWusbImages.OnOffIcon));
+      pnAirplaneMode.SetStateImage(TwoStateButton.TwoStateButtonState.Disabled, CompactWusbImagesHelper.GetImage(CompactWusbImages.OffOnDisabledIcon));
       pnAirplaneMode.ScaleSize = .85F;
 
       UpdateNotifyIcon();
@@ -2302,10 +2300,9 @@ namespace Valdano.WusbLite
         UltrawidebandAdapterProtocol.UltrawidebandAdapterProtocolProperties prop =
           (UltrawidebandAdapterProtocol.UltrawidebandAdapterProtocolProperties)e.PropertyIdentifier;
 
-        // A change of parent radio or of channel-change permission affects the Apply button only
-        // for the selected adapter.
-        if( (prop == UltrawidebandAdapterProtocol.UltrawidebandAdapterProtocolProperties.ParentRadio ||
-            prop == UltrawidebandAdapterProtocol.UltrawidebandAdapterProtocolProperties.ChannelChangeAllowed) &&
+        // A change of channel-change permission affects the Apply button only for the selected
+        // adapter.
+        if( prop == UltrawidebandAdapterProtocol.UltrawidebandAdapterProtocolProperties.ChannelChangeAllowed &&
            SelectedProtocol == sender )
         {
           EnableDisableControls();
@@ -2318,6 +2315,11 @@ namespace Valdano.WusbLite
            prop == AdapterProtocol.Properties.ParentAdapter )
         {
           connectionOptionsUserControl1.UpdateControls();
+        }
+        // A change of parent radio affects the Apply button only for the selected adapter.
+        else if( prop == AdapterProtocol.Properties.ParentRadio && SelectedProtocol == sender )
+        {
+          EnableDisableControls();
         }
       }
     }
@@ -2449,7 +2451,7 @@ namespace Valdano.WusbLite
           (UltrawidebandRadio.UltrawidebandRadioProperty)e.PropertyIdentifier;
 
         if( prop == UltrawidebandRadio.UltrawidebandRadioProperty.SupportedChannels ||
-           prop == UltrawidebandRadio.UltrawidebandRadioProperty.RadioEnabled )
+           prop == UltrawidebandRadio.UltrawidebandRadioProperty.BusType )
         {
           if( updateProperties )
             EnableDisableControls();
@@ -2467,7 +2469,7 @@ namespace Valdano.WusbLite
       else if( e.PropertyIdentifier is AdapterRadio.AdapterRadioProperties )
       {
         AdapterRadio.AdapterRadioProperties prop = (AdapterRadio.AdapterRadioProperties)e.PropertyIdentifier;
-        if( prop == AdapterRadio.AdapterRadioProperties.BusType ||
+        if( prop == AdapterRadio.AdapterRadioProperties.RadioEnabled ||
            prop == AdapterRadio.AdapterRadioProperties.RadioOperationsAllowed )
         {
           connectionOptionsUserControl1.UpdateControls();

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Threading;
 
+using Valdano.Wireless.API;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Utility.Log;
 using Valdano.Utility.WindowsAPI;

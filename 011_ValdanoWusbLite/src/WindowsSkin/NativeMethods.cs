@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Valdano.Utility.WindowsAPI;
 
 namespace Valdano.WusbLite.WindowsSkin
 {
