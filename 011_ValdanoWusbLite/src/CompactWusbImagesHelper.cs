@@ -187,7 +187,7 @@ namespace Valdano.WusbLite
                             {
                                 oldAssemblyName = newAssemblyName;
                                 // Loaded by file name from the application's own directory.
-                                ExternalAssembly = Assembly.LoadFile(Path.GetDirectoryName(Application.ExecutablePath) + "\\" + oldAssemblyName);
+                                ExternalAssembly = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), oldAssemblyName));
                             }
 
                             // GetType returns null for an unknown type name, and Enum.Parse then

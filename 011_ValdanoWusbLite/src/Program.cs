@@ -72,10 +72,10 @@ namespace Valdano.WusbLite
         {
           // A file named LOG in the startup folder turns on information-level logging to that file
           // and to the debugger.
-          if (File.Exists(Application.StartupPath + "\\LOG"))
+          if (File.Exists(Path.Combine(Application.StartupPath, "LOG")))
           {
             Logging.MinimumMessageLevel = MessageLevel.Informational;
-            Logging.LogFileName = Application.StartupPath + "\\LOG";
+            Logging.LogFileName = Path.Combine(Application.StartupPath, "LOG");
             Logging.WriteToFile = true;
             Logging.WriteToDebugger = true;
           }
