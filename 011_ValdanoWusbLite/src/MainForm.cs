@@ -1240,9 +1240,10 @@ namespace Valdano.WusbLite
         DeviceHelper.Parent = this;
 
         StartWiCenterAPI();
-        // If the form starts minimized, it goes straight to the tray and is never shown.
+        // If the form starts minimized, it goes to the tray as soon as Show has finished: a form
+        // hidden while it loads is still shown by the Show that loads it.
         if( WindowState == FormWindowState.Minimized )
-          HideAndEnterSystemTray();
+          BeginInvoke(new MethodInvoker(HideAndEnterSystemTray));
       }
       catch( Exception ex )
       {
