@@ -10,8 +10,8 @@ namespace Valdano.Utility.WindowsAPI
     /// A one-way named pipe, built on System.IO.Pipes (a Unix domain socket under Mono). An object
     /// either listens and reads (CreatePipe) or connects and writes (ConnectToPipe, Write, Close).
     /// The pipe carries a byte stream: each writer's data reaches DataAvailable whole and in
-    /// order, and the data of two writers is never mixed, because one writer at a time is read
-    /// until it closes.
+    /// order, and the data of two writers is never mixed, because the writers are delivered one
+    /// after another, in the order they connected, each until it closes.
     /// </summary>
     public class Win32NamedPipe : IDisposable
     {
@@ -30,9 +30,12 @@ namespace Valdano.Utility.WindowsAPI
         private NamedPipeServerStream _listeningStream;
         private List<NamedPipeServerStream> _connectedStreams = new List<NamedPipeServerStream>();
         /// <summary>
-        /// Held by the writer whose data is being delivered, from its first read until it closes.
+        /// Writers are numbered as they connect; _deliveringWriter is the number of the one whose
+        /// data is delivered now, from its first read until it closes.
         /// </summary>
-        private SemaphoreSlim _readerTurn = new SemaphoreSlim(1, 1);
+        private readonly object _turnLock = new object();
+        private long _connectedWriters;
+        private long _deliveringWriter;
 
         private NamedPipeClientStream _writeStream;
         private object _writeLock = new object();
@@ -127,7 +130,7 @@ namespace Valdano.Utility.WindowsAPI
                     }
                     Thread readThread = new Thread(ReadThread);
                     readThread.IsBackground = true;
-                    readThread.Start(stream);
+                    readThread.Start(new KeyValuePair<NamedPipeServerStream, long>(stream, _connectedWriters++));
                 }
             }
             catch (Exception)
@@ -141,13 +144,14 @@ namespace Valdano.Utility.WindowsAPI
         }
 
         /// <summary>
-        /// Reads one writer until it closes. Example: two writers A and B connected at once; A's
-        /// reads are all delivered, then B's, so a reader that cuts frames by length never sees
-        /// half of A's frame followed by B's.
+        /// Reads one writer until it closes. Example: writer A connects, then B; A's reads are all
+        /// delivered, then B's, so a reader that cuts frames by length never sees half of A's frame
+        /// followed by B's, and a client's messages arrive in the order it sent them.
         /// </summary>
         private void ReadThread(object state)
         {
-            NamedPipeServerStream stream = (NamedPipeServerStream)state;
+            NamedPipeServerStream stream = ((KeyValuePair<NamedPipeServerStream, long>)state).Key;
+            long writer = ((KeyValuePair<NamedPipeServerStream, long>)state).Value;
             byte[] buffer = new byte[ReadBufferSize];
             bool holdsTurn = false;
             bool aborted = false;
@@ -158,7 +162,7 @@ namespace Valdano.Utility.WindowsAPI
                 {
                     if (!holdsTurn)
                     {
-                        _readerTurn.Wait();
+                        WaitForTurn(writer);
                         holdsTurn = true;
                     }
                     byte[] data = new byte[length];
@@ -178,7 +182,12 @@ namespace Valdano.Utility.WindowsAPI
             }
             finally
             {
-                if (holdsTurn) _readerTurn.Release();
+                if (!holdsTurn) WaitForTurn(writer);
+                lock (_turnLock)
+                {
+                    _deliveringWriter++;
+                    Monitor.PulseAll(_turnLock);
+                }
                 lock (_connectedStreams)
                 {
                     _connectedStreams.Remove(stream);
@@ -186,6 +195,15 @@ namespace Valdano.Utility.WindowsAPI
                 stream.Dispose();
                 EventHandler handler = PipeBrokenEvent;
                 if (!_alreadyDisposed && !aborted && handler != null) handler(this, EventArgs.Empty);
+            }
+        }
+
+        private void WaitForTurn(long writer)
+        {
+            lock (_turnLock)
+            {
+                while (_deliveringWriter != writer && !_alreadyDisposed)
+                    Monitor.Wait(_turnLock);
             }
         }
 
@@ -283,6 +301,10 @@ namespace Valdano.Utility.WindowsAPI
         {
             if (_alreadyDisposed) return;
             _alreadyDisposed = true;
+            lock (_turnLock)
+            {
+                Monitor.PulseAll(_turnLock);
+            }
             Close();
             lock (_connectedStreams)
             {
