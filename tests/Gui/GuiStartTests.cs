@@ -30,29 +30,29 @@ namespace Valdano.Tests.Gui
                 "<values>\n<value name=\"LogToFile\" type=\"string\">True</value>\n</values>\n");
             File.Delete(serviceLog);
             int pid = 0;
+            Process gui = null;
             try
             {
                 ProcessStartInfo start = new ProcessStartInfo("mono-service",
                     string.Format("-l:{0} -d:{1} {2}", lockFile, Folder, Path.Combine(Folder, "Valdano.WiCenterService.exe")));
                 start.UseShellExecute = false;
                 start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(work, "registry");
+                start.EnvironmentVariables["TMPDIR"] = work;
                 Process.Start(start).WaitForExit();
                 Assert.True(WaitFor(() => File.Exists(serviceLog) && Read(serviceLog).Contains("WiCenterDaemon has successfully started.")),
                     "the service did not start");
                 pid = int.Parse(File.ReadAllText(lockFile).Trim());
 
-                using (Process gui = StartGui())
-                {
-                    Assert.True(WaitFor(() => ReadLog().Contains("WiCenterAPI.Client_ClientRegistered: Success")), ReadLog());
-                    List<string> windows = WindowNames();
-                    Assert.Contains("Wireless USB Manager", windows);
-                    Assert.Contains("Known Devices", windows);
-                    Assert.DoesNotContain("Wireless USB Manager: service stopped", windows);
-                    gui.Kill();
-                }
+                gui = StartGui(work);
+                Assert.True(WaitFor(() => ReadLog().Contains("WiCenterAPI.Client_ClientRegistered: Success")), ReadLog());
+                List<string> windows = WindowNames();
+                Assert.Contains("Wireless USB Manager", windows);
+                Assert.Contains("Known Devices", windows);
+                Assert.DoesNotContain("Wireless USB Manager: service stopped", windows);
             }
             finally
             {
+                Stop(gui);
                 if (pid != 0)
                 {
                     Process.Start("kill", pid.ToString()).WaitForExit();
@@ -66,28 +66,45 @@ namespace Valdano.Tests.Gui
         [Fact]
         public void StartedWithoutTheServiceShowsTheServiceLostMessage()
         {
+            // A temp folder of its own holds no service pipe.
+            string work = Path.Combine(Path.GetTempPath(), "wicenter-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            Process gui = null;
             try
             {
-                using (Process gui = StartGui())
-                {
-                    Assert.True(WaitFor(() => WindowNames().Contains("Wireless USB Manager: service stopped")), ReadLog());
-                    Assert.Contains("Client failed to open the service IPC Channel", ReadLog());
-                    gui.Kill();
-                }
+                gui = StartGui(work);
+                Assert.True(WaitFor(() => WindowNames().Contains("Wireless USB Manager: service stopped")), ReadLog());
+                Assert.Contains("Client failed to open the service IPC Channel", ReadLog());
             }
             finally
             {
+                Stop(gui);
+                Directory.Delete(work, true);
                 File.Delete(Log);
             }
         }
 
-        private static Process StartGui()
+        /// <summary>
+        /// The GUI, with the temp folder (where the service's pipes are) given.
+        /// </summary>
+        private static Process StartGui(string tempFolder)
         {
             File.WriteAllText(Log, string.Empty);
             ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Folder, "Valdano.WusbLite.exe"));
             start.UseShellExecute = false;
             start.WorkingDirectory = Folder;
+            start.EnvironmentVariables["TMPDIR"] = tempFolder;
             return Process.Start(start);
+        }
+
+        private static void Stop(Process process)
+        {
+            if (process == null)
+                return;
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
+            process.Dispose();
         }
 
         private static string ReadLog()
