@@ -205,7 +205,7 @@ static void *watch_control_file(void *unused)
         usleep(POLL_MICROSECONDS);
         BOOL present = wants_plugged();
         pthread_t change;
-        if (present != plugged && pthread_create(&change, NULL, plug, present ? &plugged : NULL) == 0)
+        if (present != plugged && pthread_create(&change, NULL, plug, present ? (void *)1 : NULL) == 0)
             pthread_join(change, NULL);
     }
     return NULL;

@@ -65,12 +65,14 @@ namespace Valdano.Tests.Device
         {
             using (ServiceProcess service = new ServiceProcess(true))
             {
-                UltrawidebandRadio radio = Radio(WaitForRunningAdapter(service.Register("AdapterTests")));
+                WirelessUsbAdapterProtocol adapter = WaitForRunningAdapter(service.Register("AdapterTests"));
+                UltrawidebandRadio radio = Radio(adapter);
 
+                // The form's two drivers: the radio controller and the host PAL.
                 byte[] reply = radio.SendIoctl(UltrawidebandRadioControllerIoctls.IOCTL_URC_QUERY_CHANNEL, new byte[4]);
-
                 Assert.Equal(radio.Channel.GetChannelNumber(), BitConverter.ToUInt32(reply, 0));
                 Assert.Equal(4, reply.Length);
+                Assert.Equal(new byte[] { 1, 0, 0, 0 }, adapter.SendIoctl(UltrawidebandPALIoctls.IOCTL_PAL_QUERY_PAL_ENABLE, new byte[4]));
                 Assert.Null(radio.SendIoctl(UltrawidebandRadioControllerIoctls.IOCTL_URC_WAIT_EVENT + 4, new byte[4]));
             }
         }

@@ -700,6 +700,21 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
 
         #endregion
 
+        /// <summary>
+        /// A raw IOCTL to the host PAL, as the debug form sends it: the PAL's reply, or null when
+        /// the PAL does not take it.
+        /// </summary>
+        public override byte[] SendIoctl(int ioctl, byte[] inData)
+        {
+            byte[] outData = null;
+            WirelessUSBPAL pal = _pal;
+            if (pal == null || pal.SendCommand(ioctl, inData, out outData) != WUSBErrorCode.Success)
+            {
+                Logging.Add("WirelessUsbAdapterProtocolServer.SendIoctl: The PAL did not take the IOCTL.", MessageLevel.Error);
+            }
+            return outData;
+        }
+
         #region Statistics
 
         public override void BeginPerformanceMonitor()
