@@ -482,11 +482,11 @@ namespace Valdano.Replication
       if (correctVersion == false)
       {
         Logging.Add("PersistentReplication: Version information did not match - clearing registry values", MessageLevel.Warning);
-        // Every subkey except "Logging" is deleted. Values stored directly on the base key are
-        // left in place.
+        // Every subkey except "Logging" (in any case: registry names are case-insensitive) is
+        // deleted. Values stored directly on the base key are left in place.
         foreach (string subKey in BaseRegistryKey.GetSubKeyNames())
         {
-          if (subKey == "Logging") // We want to keep the log
+          if (String.Equals(subKey, "Logging", StringComparison.OrdinalIgnoreCase)) // We want to keep the log
             continue;
           BaseRegistryKey.DeleteSubKeyTree(subKey);
         }
