@@ -9,7 +9,8 @@
  * The control file is $WINSTUB_UWB_ADAPTER, else $TMPDIR/winstub-uwb-adapter (/tmp when TMPDIR
  * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in.
  *
- * Also here: the event queue that the URC's and the PAL's wait IOCTLs read. */
+ * Also here: the event queue that the URC's and the PAL's wait IOCTLs read, and the clock of the
+ * remote device (device_remote.c), which reads its own lines of the control file. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -172,16 +173,22 @@ static void set_plugged(BOOL present)
     }
 }
 
+void uwb_control_path(char *path, size_t size)
+{
+    const char *file = getenv("WINSTUB_UWB_ADAPTER");
+    if (file != NULL && *file != '\0') {
+        snprintf(path, size, "%s", file);
+    } else {
+        const char *tmp = getenv("TMPDIR");
+        snprintf(path, size, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
+    }
+}
+
 static BOOL wants_plugged(void)
 {
     char path[1024], word[16] = "";
-    const char *file = getenv("WINSTUB_UWB_ADAPTER");
-    if (file == NULL || *file == '\0') {
-        const char *tmp = getenv("TMPDIR");
-        snprintf(path, sizeof path, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
-        file = path;
-    }
-    FILE *control = fopen(file, "r");
+    uwb_control_path(path, sizeof path);
+    FILE *control = fopen(path, "r");
     if (control != NULL) {
         if (fscanf(control, "%15s", word) != 1)
             word[0] = '\0';
@@ -207,6 +214,7 @@ static void *watch_control_file(void *unused)
         pthread_t change;
         if (present != plugged && pthread_create(&change, NULL, plug, present ? (void *)1 : NULL) == 0)
             pthread_join(change, NULL);
+        uwb_remote_tick(plugged);
     }
     return NULL;
 }

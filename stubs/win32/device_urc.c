@@ -226,3 +226,27 @@ static void urc_cancel(void *context, struct winstub_io *io)
 }
 
 const struct winstub_device uwb_urc_device = { URC_PATH, urc_ioctl, urc_cancel, NULL };
+
+/* Beacons are heard while the radio beacons on its channel and does not scan; an ASIE filter
+ * lets through only beacons with an ASIE of its specifier, which the remote device's has. */
+void uwb_urc_beacon_received(const void *beacon, uint32_t length, uint32_t lqi, uint32_t rssi, uint32_t device_address)
+{
+    static struct urc_event_scan_result event;
+    static uint32_t superframe;
+    pthread_mutex_lock(&urc_lock);
+    if (urc.beacon_state == BEACONING && urc.scan.state == SCAN_DISABLED && length <= sizeof event.beacon &&
+        (!urc.asie.filter || urc.asie.specifier == 0x0113)) {
+        memset(&event, 0, sizeof event);
+        event.header.type = URC_EVENT_SCAN_RESULT;
+        event.header.size = sizeof event - sizeof event.header;
+        event.channel = urc.channel;
+        event.superframe = ++superframe;
+        event.lqi = lqi;
+        event.rssi = rssi;
+        event.device_address = device_address;
+        event.length = length;
+        memcpy(event.beacon, beacon, length);
+        uwb_post_event(&urc_events, &event, sizeof event);
+    }
+    pthread_mutex_unlock(&urc_lock);
+}

@@ -54,6 +54,7 @@ enum {
     URC_EVENT_RADIO_STATE = 3,
     URC_EVENT_SCAN_STATUS = 4,
     URC_EVENT_BEACON_STATE = 5,
+    URC_EVENT_SCAN_RESULT = 10,
     URC_EVENT_FIRMWARE_VERSION = 0x22,
     URC_EVENT_CHANNEL_CHANGE = 0x24,
 };
@@ -99,6 +100,12 @@ struct urc_event_address_change { struct urc_event_header header; struct urc_add
 struct urc_event_two_values { struct urc_event_header header; uint32_t state, result; };   /* radio state, beacon state */
 struct urc_event_scan_status { struct urc_event_header header; uint32_t state, channel, requested, result; };
 struct urc_event_result { struct urc_event_header header; uint32_t result; };                /* channel change */
+/* URC_SCANRESULT_EVENT_HEADER: a beacon the radio received. */
+struct urc_event_scan_result {
+    struct urc_event_header header;
+    uint32_t channel, superframe, beacon_type, lqi, rssi, device_address, length;
+    uint8_t beacon[512];
+};
 
 /* ---- host PAL ---- */
 #define PAL_SPECIFIC_IOCTL(index) UWB_IOCTL(0x900 + (index))
@@ -110,6 +117,17 @@ enum {
     IOCTL_PAL_WAIT_EVENT = UWB_IOCTL(0x820),
     IOCTL_PAL_QUERY_PAL_FIRMWARE_VERSION = UWB_IOCTL(0x830),
     IOCTL_WUSB_HOST_PAL_SET_ASSOCIATION_MODE = PAL_SPECIFIC_IOCTL(0x00),
+    IOCTL_WUSB_HOST_PAL_SET_CONNECTION_DATA = PAL_SPECIFIC_IOCTL(0x02),
+    IOCTL_WUSB_HOST_PAL_SET_SECURITY_DATA = PAL_SPECIFIC_IOCTL(0x03),
+    IOCTL_WUSB_HOST_PAL_DELETE_SECURITY_DATA = PAL_SPECIFIC_IOCTL(0x04),
+    IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_REQUEST_DATA = PAL_SPECIFIC_IOCTL(0x05),
+    IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_RESULT_DATA = PAL_SPECIFIC_IOCTL(0x06),
+    IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_PIN_REQUEST_DATA = PAL_SPECIFIC_IOCTL(0x07),
+    IOCTL_WUSB_HOST_PAL_DISCONNECT_DEVICE = PAL_SPECIFIC_IOCTL(0x0C),
+    IOCTL_WUSB_HOST_PAL_WUSB_HOST_CONNECT = PAL_SPECIFIC_IOCTL(0x0D),
+    IOCTL_WUSB_HOST_PAL_GET_BANDWIDTH_STATS = PAL_SPECIFIC_IOCTL(0x0E),
+    IOCTL_WUSB_HOST_PAL_CLEAR_BANDWIDTH_STATS = PAL_SPECIFIC_IOCTL(0x0F),
+    IOCTL_WUSB_DEVICE_BOOT_SELECT = PAL_SPECIFIC_IOCTL(0x14),
     IOCTL_WUSB_DEVICE_SET_WORKAROUND_FLAGS = PAL_SPECIFIC_IOCTL(0x15),
 };
 
@@ -127,6 +145,60 @@ struct pal_workaround_flags { uint32_t flags[4]; uint16_t max_packet_size_overri
 /* PALEventDataHeader_t: for a Wireless USB host PAL, size counts the header too. */
 struct pal_event_header { uint32_t type, size; };
 
+/* ---- Wireless USB host PAL and its remote device (WUSBHostPal.cs, WUSBHostPALStructs.cs) ---- */
+
+/* WusbPalMonitorEventCode */
+enum {
+    WUSB_EVENT_DEVICE_INFORMATION_REQUEST = 0x1000,
+    WUSB_EVENT_NUMERIC_ASSOCIATION_REQUEST = 0x1002,
+    WUSB_EVENT_NUMERIC_ASSOCIATION_RESULT = 0x1004,
+    WUSB_EVENT_DEVICE_CONNECTION_STATUS = 0x1006,
+    WUSB_EVENT_PIN_REQUEST = 0x21000,
+    WUSB_EVENT_PIN_RESULT = 0x21002,
+};
+/* EventConnectionStatus, DeviceConnectionDataFlag, the numeric result and PIN statuses */
+enum { WUSB_CONNECTED = 0, WUSB_DISCONNECTED = 1, WUSB_AUTHENTICATION_FAILED = 5 };
+enum { WUSB_PERFORM_ASSOCIATION = 1, WUSB_PERFORM_AUTHENTICATION = 2 };
+enum { WUSB_STATUS_SUCCESS = 0, WUSB_STATUS_FAILURE = 1 };
+/* BootSelectImage */
+enum { WUSB_BOOT_PRODUCT = 0x00, WUSB_BOOT_ADMIN = 0xFD };
+
+struct wusb_event_information_request { struct pal_event_header header; uint32_t flags, device_address; uwb_radio_id cdid; };
+struct wusb_event_numeric_request { struct pal_event_header header; uint32_t device_address; uwb_radio_id cdid; };
+struct wusb_event_numeric_result {
+    struct pal_event_header header;
+    uint32_t device_address;
+    uwb_radio_id cdid, ck;
+    uint8_t mac[6];
+    uint32_t digits, number;
+};
+struct wusb_event_connection_status {
+    struct pal_event_header header;
+    uint32_t status, device_address;
+    uwb_radio_id cdid;
+    uint32_t link_quality, reason;
+};
+struct wusb_event_pin_request { struct pal_event_header header; uint32_t status, device_address; uwb_radio_id cdid; uint32_t minimum, maximum; };
+struct wusb_event_pin_result { struct pal_event_header header; uint32_t status, device_address; uwb_radio_id cdid, ck; uint8_t mac[6]; };
+
+/* WUSBHostPALDeviceConnectionData_t, WUSBHOSTPAL_SECURITYDATA, the wire forms of the numeric
+ * association request and PIN data (GetBytes, ToBytes), WUSBHOSTPAL_NUMERICASSOCIATIONRESULTDATA,
+ * PAL_DISCONNECTDEVICEDATA, WUSBHostPALHostConnect_t, WUSBHostPALDeviceBootSelect_t */
+struct wusb_connection_data { uwb_radio_id cdid; uint32_t device_address; uwb_radio_id ck; uint32_t flags; };
+struct wusb_security_data { uwb_radio_id cdid, ck; };
+struct wusb_numeric_request_data { uint32_t device_address, status, language; uint8_t random[32]; uint32_t name_length; char name[64]; };
+struct wusb_numeric_result_data { uint32_t device_address, status; };
+struct wusb_pin_data { uint32_t device_address, status, length; char pin[16]; };
+struct wusb_disconnect_data { uint32_t device_address, reason; };
+struct wusb_host_connect { uint8_t mac[2][6]; int32_t enabled; };
+struct wusb_boot_select { uint32_t image; uint8_t mac[6]; uint16_t reserved; };
+
+/* WUSBHostPALBandwidthStatisticsRequest_t: the traffic of up to 16 devices, each named by its
+ * PDO path (UTF-16) and counted in DEVICE_BANDWIDTH_STATISTICS. */
+struct wusb_device_statistics { uint64_t bulk_sent, bulk_received, isoc_sent, isoc_received; };
+struct wusb_child_statistics { WCHAR pdo_path[128]; struct wusb_device_statistics counters; };
+struct wusb_statistics { uint32_t size, version, count; struct wusb_child_statistics children[16]; };
+
 _Static_assert(sizeof(struct urc_information) == 28, "URC_INFORMATION");
 _Static_assert(sizeof(struct urc_address_information) == 16, "URC_ADDRESSINFORMATION");
 _Static_assert(sizeof(struct urc_flash_information) == 45, "QueryFlashInformation");
@@ -137,6 +209,15 @@ _Static_assert(sizeof(struct urc_asie_mask) == 6, "URC_SetASIENotificationMask")
 _Static_assert(sizeof(struct pal_information) == 44, "PALInformation_t");
 _Static_assert(sizeof(struct pal_parameters) == 36, "WUSBHOSTPAL_PARAMETERS");
 _Static_assert(sizeof(struct pal_workaround_flags) == 20, "DEVICE_WORKAROUND_FLAGS");
+_Static_assert(sizeof(struct wusb_event_numeric_result) == 60, "WUSBHostPALEventNumericAssociationResultEvent_t");
+_Static_assert(sizeof(struct wusb_event_connection_status) == 40, "WUSBHostPALEventDeviceConnectionStatusEvent_t");
+_Static_assert(sizeof(struct wusb_event_pin_result) == 56, "WUSBHostPALEventNumericAssociationPINResultEvent_t");
+_Static_assert(sizeof(struct wusb_connection_data) == 40, "WUSBHostPALDeviceConnectionData_t");
+_Static_assert(sizeof(struct wusb_numeric_request_data) == 112, "WUSBHostPALNumericAssociationRequestData_t");
+_Static_assert(sizeof(struct wusb_pin_data) == 28, "WUSBHostPALNumericAssociationPINRequestData_t");
+_Static_assert(sizeof(struct wusb_host_connect) == 16, "WUSBHostPALHostConnect_t");
+_Static_assert(sizeof(struct wusb_boot_select) == 12, "WUSBHostPALDeviceBootSelect_t");
+_Static_assert(sizeof(struct wusb_statistics) == 4624, "WUSBHostPALBandwidthStatisticsRequest_t");
 
 /* ---- the adapter (device_adapter.c) ---- */
 
@@ -191,5 +272,19 @@ extern const uint16_t uwb_vendor_id, uwb_product_id;
 extern const struct winstub_device uwb_urc_device, uwb_pal_device;
 void uwb_urc_reset(void);
 void uwb_pal_reset(void);
+
+/* device_pal.c, for the remote device: whether the adapter's PAL is enabled (and the host's
+ * CHID), whether the PAL holds a device's connection key, and a host event to post. */
+BOOL uwb_pal_host(uwb_radio_id *chid);
+BOOL uwb_pal_holds_key(const uwb_radio_id *cdid, const uwb_radio_id *ck);
+void uwb_pal_post(const void *event, size_t size);
+/* device_urc.c: a beacon that the radio received, reported as a scan result while it beacons. */
+void uwb_urc_beacon_received(const void *beacon, uint32_t length, uint32_t lqi, uint32_t rssi, uint32_t device_address);
+/* device_remote.c: the Wireless USB device in range of the adapter. The PAL hands it the IOCTLs
+ * that reach it; the control file's watch (device_adapter.c) runs its clock. */
+DWORD uwb_remote_ioctl(DWORD code, const void *in, DWORD in_length, void *out, DWORD out_length, DWORD *returned);
+void uwb_remote_tick(BOOL plugged);
+/* device_adapter.c: the path of the control file. */
+void uwb_control_path(char *path, size_t size);
 
 #endif

@@ -942,7 +942,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     remote.IndicateConnecting(this);
                 }
             }
-            else if ((ConnectibilityStatus & Connectibility.NewConnections) == Connectibility.NewConnections)
+            else if (NewConnectionsAllowed || (ConnectibilityStatus & Connectibility.NewConnections) == Connectibility.NewConnections)
             {
                 _pal.SetDeviceInformation(request.CDID, request.DeviceAddress, true);
             }
