@@ -57,9 +57,9 @@ namespace Valdano.WusbLite
             bool success = false;
             try
             {
-                // Only IPv6AndAvc devices still in the Disconnected (connectable) state can be connected here.
-                // Anything else is logged and returns false.
-                if (remoteDevice.ConnectionModel == WirelessUsbConnectionModel.IPv6AndAvc &&
+                // Only devices the host asks to connect (ConnectToMe) still in the Disconnected (connectable)
+                // state can be connected here. Anything else is logged and returns false.
+                if (remoteDevice.ConnectionModel == WirelessUsbConnectionModel.ConnectToMe &&
                     remoteDevice.ConnectionState == WirelessProtocolConnectionState.Disconnected)
                 {
                     success = PerformQuickLink(remoteDevice);

@@ -180,7 +180,9 @@ namespace Valdano.WusbLite
         lvDevices.BeginUpdate();
         lvDevices.View = Settings.Default.DeviceView;
         lvDevices.HideSelection = false;
-        lvDevices.LabelEdit = true;
+        // The list's own label edit stays off: DeviceListView cancels it for its own rename box,
+        // and Mono's list, ending a cancelled edit, loses the clicked item and throws.
+        lvDevices.LabelEdit = false;
         // The sort is applied between BeginUpdate and EndUpdate so the list repaints once.
         lvDevices.UpdateSortingMethod(Settings.Default.DeviceSortBy, Settings.Default.DeviceAscending);
         lvDevices.EndUpdate();
@@ -1515,7 +1517,8 @@ namespace Valdano.WusbLite
 
             showDeviceDetails = Control.ModifierKeys == Keys.Control;
 
-            isAlwaysAssociateLegacyModel = remoteDevice.ConnectionModel == WirelessUsbConnectionModel.AlwaysAssociateLegacy;
+            // The default device is the one the host asks to connect whenever it is in range.
+            isAlwaysAssociateLegacyModel = remoteDevice.ConnectionModel == WirelessUsbConnectionModel.ConnectToMe;
             isDefaultDevice = remoteDevice.IsDefault;
 
 

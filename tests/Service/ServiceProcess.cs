@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Valdano.Wireless.API;
 using Valdano.Wireless.API.Ultrawideband;
@@ -52,11 +53,12 @@ namespace Valdano.Tests.Service
         }
 
         /// <summary>
-        /// Plugs the stand-in adapter in or out, through its control file.
+        /// Plugs the stand-in adapter in or out, through its control file; the other lines are
+        /// for the device in its range (stubs/win32/device_remote.c).
         /// </summary>
-        public void SetAdapterPlugged(bool plugged)
+        public void SetAdapterPlugged(bool plugged, params string[] deviceLines)
         {
-            File.WriteAllText(Path.Combine(_work, "adapter"), plugged ? "plug\n" : "unplug\n");
+            File.WriteAllText(Path.Combine(_work, "adapter"), (plugged ? "plug\n" : "unplug\n") + string.Concat(deviceLines.Select(line => line + "\n")));
         }
 
         /// <summary>

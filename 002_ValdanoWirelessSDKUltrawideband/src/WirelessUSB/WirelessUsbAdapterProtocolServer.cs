@@ -1375,9 +1375,15 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             remote.ValdanoDeviceType = beacon.DeviceType;
             remote.IsValdanoAutoAssociateCapable = beacon.AutoAssociateSupport;
             remote.IsValdanoBootSelectable = beacon.IsBootSelectable;
+            remote.ConnectionModel = beacon.HostConnectSupport ? WirelessUsbConnectionModel.ConnectToMe : WirelessUsbConnectionModel.Normal;
             if (!string.IsNullOrEmpty(beacon.FirmwareVersion))
             {
                 remote.FirmwareVersion = beacon.FirmwareVersion;
+            }
+            // A device this adapter hears is connected through it.
+            if (remote.ParentAdapterProtocol == null)
+            {
+                remote.ParentAdapterProtocol = this;
             }
             remote.IndicateConnectable(false);
             if (remote.IsDefault)
