@@ -224,6 +224,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     }
 
                     ConnectibilityStatus = Connectibility.AssociatedDevices;
+                    PerformanceDescription = SystemDescription;
+                    IsPerformanceActive = true;
                     InitializationState = AdapterProtocolInitializationState.Enabled;
                 }
                 catch (Exception ex)
@@ -278,6 +280,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         SendDiscoveryCompletedEvent();
                     }
+                    IsPerformanceActive = false;
                     SetInitializationStateDisabled();
                 }
                 catch (Exception ex)

@@ -806,7 +806,7 @@ namespace Valdano.WusbLite.WindowsSkin
             {
                 if (tvStats.SelectedNode != null)
                 {
-                    selectedObject = tvStats.SelectedNode as Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure;
+                    selectedObject = tvStats.SelectedNode.Tag as Valdano.Wireless.API.Ultrawideband.IPerformanceMeasure;
                 }
 
                 Valdano.WusbLite.BandwidthTracker.ClearMeasurements(selectedObject);
@@ -955,7 +955,7 @@ namespace Valdano.WusbLite.WindowsSkin
             this.btClearStats.TabIndex = 1;
             this.btClearStats.Text = "Reset";
             this.btClearStats.UseVisualStyleBackColor = true;
-            this.btClearStats.Visible = false;
+            this.btClearStats.Visible = true;
             this.btClearStats.Click += new System.EventHandler(this.btClearStats_Click);
             // 
             // timerGui
