@@ -52,8 +52,9 @@ enum link_state { IDLE, ASKING, ASSOCIATING, AUTHENTICATING, CONNECTED };
 static pthread_mutex_t remote_lock = PTHREAD_MUTEX_INITIALIZER;
 static struct {
     BOOL in_range, pin, host;       /* host: the adapter is plugged in and its PAL enabled */
+    BOOL by_pin;                    /* the association in progress asks for a PIN */
     uwb_radio_id chid;              /* the host's */
-    uwb_radio_id known_chid;        /* the host it last associated with */
+    uwb_radio_id known_chid;        /* the host it last connected to */
     enum link_state state;
     uint32_t countdown;             /* ticks to the next request, or left to wait for the key */
     uint32_t ticks;
@@ -80,7 +81,7 @@ static uint32_t link_quality(void)
     return 0x80000000u | (12 + second % 4) | ((190 - second % 6) << 8);
 }
 
-static void post_header(struct pal_event_header *header, uint32_t type, size_t size)
+static void set_header(struct pal_event_header *header, uint32_t type, size_t size)
 {
     header->type = type;
     header->size = (uint32_t)size;
@@ -89,7 +90,7 @@ static void post_header(struct pal_event_header *header, uint32_t type, size_t s
 static void ask(void)
 {
     struct wusb_event_information_request request;
-    post_header(&request.header, WUSB_EVENT_DEVICE_INFORMATION_REQUEST, sizeof request);
+    set_header(&request.header, WUSB_EVENT_DEVICE_INFORMATION_REQUEST, sizeof request);
     request.flags = memcmp(&device.known_chid, &device.chid, sizeof device.chid) == 0 ? 0 : 1; /* ExistingDevice, NewDevice */
     request.device_address = DEVICE_ADDRESS;
     request.cdid = device_cdid;
@@ -101,7 +102,7 @@ static void ask(void)
 static void post_connection_status(uint32_t status)
 {
     struct wusb_event_connection_status event;
-    post_header(&event.header, WUSB_EVENT_DEVICE_CONNECTION_STATUS, sizeof event);
+    set_header(&event.header, WUSB_EVENT_DEVICE_CONNECTION_STATUS, sizeof event);
     event.status = status;
     event.device_address = DEVICE_ADDRESS;
     event.cdid = device_cdid;
@@ -110,7 +111,7 @@ static void post_connection_status(uint32_t status)
     uwb_pal_post(&event, sizeof event);
 }
 
-static void connect(void)
+static void link_up(void)
 {
     memset(&device.counters, 0, sizeof device.counters);
     device.known_chid = device.chid;
@@ -119,7 +120,7 @@ static void connect(void)
 }
 
 /* The link ends: the image a boot select picked runs from now on. */
-static void disconnect(BOOL tell_host)
+static void link_down(BOOL tell_host)
 {
     if (tell_host)
         post_connection_status(WUSB_DISCONNECTED);
@@ -133,7 +134,7 @@ static void authenticate(void)
 {
     uwb_radio_id ck = connection_key(&device.chid);
     if (uwb_pal_holds_key(&device_cdid, &ck)) {
-        connect();
+        link_up();
     } else {
         post_connection_status(WUSB_AUTHENTICATION_FAILED);
         device.state = IDLE;
@@ -153,7 +154,7 @@ static void post_numeric_result(const uint8_t random[32])
 {
     struct wusb_event_numeric_result result;
     memset(&result, 0, sizeof result);
-    post_header(&result.header, WUSB_EVENT_NUMERIC_ASSOCIATION_RESULT, sizeof result);
+    set_header(&result.header, WUSB_EVENT_NUMERIC_ASSOCIATION_RESULT, sizeof result);
     result.device_address = DEVICE_ADDRESS;
     result.cdid = device_cdid;
     result.ck = connection_key(&device.chid);
@@ -167,7 +168,7 @@ static void post_pin_result(BOOL success)
 {
     struct wusb_event_pin_result result;
     memset(&result, 0, sizeof result);
-    post_header(&result.header, WUSB_EVENT_PIN_RESULT, sizeof result);
+    set_header(&result.header, WUSB_EVENT_PIN_RESULT, sizeof result);
     result.status = success ? WUSB_STATUS_SUCCESS : WUSB_STATUS_FAILURE;
     result.device_address = DEVICE_ADDRESS;
     result.cdid = device_cdid;
@@ -187,9 +188,10 @@ static DWORD connection_data(const struct wusb_connection_data *data)
         return ERROR_DEVICE_NOT_CONNECTED;
     if (data->flags & WUSB_PERFORM_ASSOCIATION) {
         device.state = ASSOCIATING;
-        if (device.pin) {
+        device.by_pin = device.pin;
+        if (device.by_pin) {
             struct wusb_event_pin_request request;
-            post_header(&request.header, WUSB_EVENT_PIN_REQUEST, sizeof request);
+            set_header(&request.header, WUSB_EVENT_PIN_REQUEST, sizeof request);
             request.status = WUSB_STATUS_SUCCESS;
             request.device_address = DEVICE_ADDRESS;
             request.cdid = device_cdid;
@@ -197,7 +199,7 @@ static DWORD connection_data(const struct wusb_connection_data *data)
             uwb_pal_post(&request, sizeof request);
         } else {
             struct wusb_event_numeric_request request;
-            post_header(&request.header, WUSB_EVENT_NUMERIC_ASSOCIATION_REQUEST, sizeof request);
+            set_header(&request.header, WUSB_EVENT_NUMERIC_ASSOCIATION_REQUEST, sizeof request);
             request.device_address = DEVICE_ADDRESS;
             request.cdid = device_cdid;
             uwb_pal_post(&request, sizeof request);
@@ -245,7 +247,7 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
     }
     case IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_REQUEST_DATA: {
         UWB_INPUT(struct wusb_numeric_request_data, data);
-        if (data.device_address != DEVICE_ADDRESS || device.pin)
+        if (data.device_address != DEVICE_ADDRESS || device.by_pin)
             return ERROR_INVALID_PARAMETER;
         if (device.state != ASSOCIATING)
             return ERROR_DEVICE_NOT_CONNECTED;
@@ -257,7 +259,7 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
     }
     case IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_RESULT_DATA: {
         UWB_INPUT(struct wusb_numeric_result_data, data);
-        if (data.device_address != DEVICE_ADDRESS || device.pin)
+        if (data.device_address != DEVICE_ADDRESS || device.by_pin)
             return ERROR_INVALID_PARAMETER;
         if (device.state != ASSOCIATING)
             return ERROR_DEVICE_NOT_CONNECTED;
@@ -269,7 +271,7 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
     }
     case IOCTL_WUSB_HOST_PAL_SET_NUMERIC_ASSOCIATION_PIN_REQUEST_DATA: {
         UWB_INPUT(struct wusb_pin_data, data);
-        if (data.device_address != DEVICE_ADDRESS || !device.pin || data.length > sizeof data.pin)
+        if (data.device_address != DEVICE_ADDRESS || !device.by_pin || data.length > sizeof data.pin)
             return ERROR_INVALID_PARAMETER;
         if (device.state != ASSOCIATING)
             return ERROR_DEVICE_NOT_CONNECTED;
@@ -290,14 +292,14 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
             return ERROR_INVALID_PARAMETER;
         if (device.state != CONNECTED)
             return ERROR_DEVICE_NOT_CONNECTED;
-        disconnect(1);
+        link_down(1);
         return ERROR_SUCCESS;
     }
     case IOCTL_WUSB_HOST_PAL_WUSB_HOST_CONNECT: {
         UWB_INPUT(struct wusb_host_connect, request);
         if (memcmp(request.mac[0], device_mac, sizeof device_mac) != 0)
             return ERROR_INVALID_PARAMETER;
-        if (!device.in_range)
+        if (!device.in_range || !device.host)
             return ERROR_DEVICE_NOT_CONNECTED;
         if (request.enabled && device.state == IDLE)
             device.countdown = 1; /* it asks to connect on its next tick */
@@ -411,7 +413,7 @@ void uwb_remote_tick(BOOL plugged)
         /* A PAL that is disabled, or a device that leaves, ends the link; an adapter that is
          * unplugged takes the host with it. */
         if (device.state == CONNECTED)
-            disconnect(plugged);
+            link_down(plugged);
         device.state = IDLE;
         device.countdown = 0;
     } else if (!device.host || !device.in_range) {
@@ -432,7 +434,7 @@ void uwb_remote_tick(BOOL plugged)
     case AUTHENTICATING: {
         uwb_radio_id ck = connection_key(&device.chid);
         if (uwb_pal_holds_key(&device_cdid, &ck))
-            connect();
+            link_up();
         else if (--device.countdown == 0)
             authenticate();
         break;

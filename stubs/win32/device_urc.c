@@ -227,15 +227,26 @@ static void urc_cancel(void *context, struct winstub_io *io)
 
 const struct winstub_device uwb_urc_device = { URC_PATH, urc_ioctl, urc_cancel, NULL };
 
-/* Beacons are heard while the radio beacons on its channel and does not scan; an ASIE filter
- * lets through only beacons with an ASIE of its specifier, which the remote device's has. */
+/* Whether the beacon (MAC_BeaconParameters_t, then its IEs) holds an application-specific IE
+ * of the specifier. */
+static BOOL has_asie(const uint8_t *beacon, uint32_t length, uint16_t specifier)
+{
+    for (uint32_t offset = 8; offset + 2 <= length; offset += 2 + beacon[offset + 1])
+        if (beacon[offset] == 255 && beacon[offset + 1] >= 2 && offset + 4 <= length &&
+            (beacon[offset + 2] | (beacon[offset + 3] << 8)) == specifier)
+            return 1;
+    return 0;
+}
+
+/* Beacons are heard while the radio beacons on its channel and does not scan; with the ASIE
+ * filter on, only beacons that hold an ASIE of its specifier. */
 void uwb_urc_beacon_received(const void *beacon, uint32_t length, uint32_t lqi, uint32_t rssi, uint32_t device_address)
 {
     static struct urc_event_scan_result event;
     static uint32_t superframe;
     pthread_mutex_lock(&urc_lock);
     if (urc.beacon_state == BEACONING && urc.scan.state == SCAN_DISABLED && length <= sizeof event.beacon &&
-        (!urc.asie.filter || urc.asie.specifier == 0x0113)) {
+        (!urc.asie.filter || has_asie(beacon, length, urc.asie.specifier))) {
         memset(&event, 0, sizeof event);
         event.header.type = URC_EVENT_SCAN_RESULT;
         event.header.size = sizeof event - sizeof event.header;

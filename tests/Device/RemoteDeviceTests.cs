@@ -80,6 +80,24 @@ namespace Valdano.Tests.Device
         }
 
         [Fact]
+        public void WrongPinEndsTheAssociationWithoutADevice()
+        {
+            using (ServiceProcess service = new ServiceProcess(true))
+            {
+                service.SetAdapterPlugged(true, "pin");
+                UltrawidebandAdapterManager manager = service.Register("RemoteDeviceTests");
+                Guid association = WaitForAssociation<WirelessUsbPinAssociationEventArgs>(manager,
+                    e => e.AssociationStage == PinAssociationStage.WaitingForPin).AssociationIdentifier;
+
+                WirelessUsbPinAssociationEventArgs refused = WaitForAssociation<WirelessUsbPinAssociationEventArgs>(manager,
+                    e => e.AssociationIdentifier == association && e.ErrorOccured, () => manager.AssociationComplete(association, "1111", true));
+
+                Assert.Equal(AssociationError.AssociationRefused, refused.Error);
+                Assert.Empty(manager.WirelessProtocols.SafeList.OfType<WirelessUsbRemoteRadio>());
+            }
+        }
+
+        [Fact]
         public void DisconnectAndConnectChangeTheConnectionState()
         {
             using (ServiceProcess service = new ServiceProcess(true))
@@ -187,6 +205,8 @@ namespace Valdano.Tests.Device
                 UltrawidebandAdapterManager manager = service.Register("RemoteDeviceTests");
                 Associate(manager);
                 WirelessUsbAdapterProtocol adapter = manager.AdapterProtocols.SafeList.OfType<WirelessUsbAdapterProtocol>().Single();
+                // The performance monitor lists only active objects.
+                Assert.True(adapter.IsPerformanceActive);
 
                 adapter.BeginPerformanceMonitor();
                 Assert.True(ServiceProcess.WaitFor(() => adapter.DeviceBandwidthDetails.BulkBytesRecieved > 1000000));
