@@ -244,7 +244,8 @@ namespace Valdano.Utility.WindowsAPI
 
         /// <summary>
         /// Writes the whole array before returning. A failed write closes the connection and
-        /// raises PipeClosed.
+        /// raises PipeClosed on a pool thread, as a completion would on Windows, so the writer's
+        /// caller is not re-entered (it may be looping over its connections).
         /// </summary>
         public void Write(ref byte[] data)
         {
@@ -266,7 +267,7 @@ namespace Valdano.Utility.WindowsAPI
                 }
             }
             EventHandler handler = PipeClosed;
-            if (handler != null) handler(this, EventArgs.Empty);
+            if (handler != null) ThreadPool.QueueUserWorkItem(state => handler(this, EventArgs.Empty));
         }
 
         public void WaitForWriteCompleted()
