@@ -49,6 +49,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
         protected string _devicePath;
         private IntPtr _deviceHandle = IntPtr.Zero;
+        private IntPtr _removalRegistration = IntPtr.Zero;
         private readonly object _handleLock = new object();
         private bool _alreadyDisposed;
 
@@ -80,7 +81,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         public event EventHandler OpenedEvent;
 
         /// <summary>
-        /// Raised when the device goes away: the pending wait IOCTL fails and the handle is closed.
+        /// Raised when the device goes away: the pending wait IOCTL fails, or, for a device opened
+        /// without one, its interface is removed; the handle is closed.
         /// </summary>
         public event EventHandler ClosedEvent;
 
@@ -164,6 +166,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 _deviceHandle = handle;
                 _stopMonitor = false;
             }
+            RegisterForRemoval();
 
             OnOpenedHandleEvent();
             if (useWaitEvent)
@@ -205,14 +208,54 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         private void CloseHandle()
         {
             IntPtr handle;
+            IntPtr registration;
             lock (_handleLock)
             {
                 handle = _deviceHandle;
                 _deviceHandle = IntPtr.Zero;
+                registration = _removalRegistration;
+                _removalRegistration = IntPtr.Zero;
+            }
+            if (registration != IntPtr.Zero)
+            {
+                HardwareWatcher.UnregisterDeviceInterface(registration);
             }
             if (Kernel32.IsHandleValid(handle))
             {
                 Kernel32.CloseHandle(handle);
+            }
+        }
+
+        /// <summary>
+        /// Watches the interface class that ends the device path (\\?\...#{class}) for the removal
+        /// of this device.
+        /// </summary>
+        private void RegisterForRemoval()
+        {
+            int start = _devicePath.LastIndexOf('{');
+            Guid interfaceClass;
+            if (start >= 0 && Guid.TryParse(_devicePath.Substring(start), out interfaceClass))
+            {
+                IntPtr registration = HardwareWatcher.RegisterDeviceInterface(interfaceClass, HandleHardwareEvent);
+                lock (_handleLock)
+                {
+                    _removalRegistration = registration;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A device that a monitor reads learns of its removal from its failing wait IOCTL; one
+        /// opened without a wait is closed here when its interface is removed.
+        /// </summary>
+        private void HandleHardwareEvent(HardwareWatcherEventArgs args)
+        {
+            if ((args.DeviceEvent == NotifyDeviceEvent.DEVICE_QUERY_REMOVE || args.DeviceEvent == NotifyDeviceEvent.DEVICE_REMOVE_COMPLETE) &&
+                string.Equals(args.DevicePath, _devicePath, StringComparison.OrdinalIgnoreCase) && _monitorThread == null && IsOpen)
+            {
+                CloseHandle();
+                RaiseEvent(ClosedEvent);
+                RaiseEvent(CompletelyClosed);
             }
         }
 

@@ -60,8 +60,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         InvalidParameter,
         Other,
         PinNotEntered,
-        UnresponsiveRemote,
-        AssociationConfigurationRefreshed
+        UnresponsiveRemote
     }
 
     /// <summary>

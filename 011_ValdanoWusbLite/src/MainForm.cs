@@ -2623,11 +2623,11 @@ namespace Valdano.WusbLite
       {
         Logging.Add(string.Format("Cbaf Error Occured: {0}", args.AssociationIdentifier), MessageLevel.Warning);
 
-        // AssociationConfigurationRefreshed is reported as information. Other errors are reported
-        // as failures, and None produces nothing.
+        // A known device plugged in again (KnownDeviceDetected) is reported as a refreshed
+        // association. Other errors are reported as failures, and Success produces nothing.
         if( args.Error != AssociationError.Success )
         {
-          if( args.Error != AssociationError.AssociationConfigurationRefreshed )
+          if( args.Error != AssociationError.KnownDeviceDetected )
           {
             NotificationHandler.AddNotification(
                                                 CompactWusbStringsHelper.GetString(CompactWusbStrings.Notification_Error_CableAssocFailed_Title),

@@ -7,7 +7,8 @@
  * or removal goes to the services registered for them.
  *
  * The control file is $WINSTUB_UWB_ADAPTER, else $TMPDIR/winstub-uwb-adapter (/tmp when TMPDIR
- * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in.
+ * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in. A line
+ * "cbaf" in it plugs in the cable-association device of device_cbaf.c.
  *
  * Also here: the event queue that the URC's and the PAL's wait IOCTLs read. */
 #include <stdio.h>
@@ -172,16 +173,20 @@ static void set_plugged(BOOL present)
     }
 }
 
+const char *uwb_control_path(char *path, size_t size)
+{
+    const char *file = getenv("WINSTUB_UWB_ADAPTER");
+    if (file != NULL && *file != '\0')
+        return file;
+    const char *tmp = getenv("TMPDIR");
+    snprintf(path, size, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
+    return path;
+}
+
 static BOOL wants_plugged(void)
 {
     char path[1024], word[16] = "";
-    const char *file = getenv("WINSTUB_UWB_ADAPTER");
-    if (file == NULL || *file == '\0') {
-        const char *tmp = getenv("TMPDIR");
-        snprintf(path, sizeof path, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
-        file = path;
-    }
-    FILE *control = fopen(file, "r");
+    FILE *control = fopen(uwb_control_path(path, sizeof path), "r");
     if (control != NULL) {
         if (fscanf(control, "%15s", word) != 1)
             word[0] = '\0';
@@ -207,6 +212,7 @@ static void *watch_control_file(void *unused)
         pthread_t change;
         if (present != plugged && pthread_create(&change, NULL, plug, present ? (void *)1 : NULL) == 0)
             pthread_join(change, NULL);
+        uwb_cbaf_watch();
     }
     return NULL;
 }
@@ -228,6 +234,7 @@ static void start(void)
 
     if (wants_plugged())
         set_plugged(1);
+    uwb_cbaf_start();
     pthread_t watcher;
     if (pthread_create(&watcher, NULL, watch_control_file, NULL) == 0)
         pthread_detach(watcher);

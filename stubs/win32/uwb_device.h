@@ -192,4 +192,11 @@ extern const struct winstub_device uwb_urc_device, uwb_pal_device;
 void uwb_urc_reset(void);
 void uwb_pal_reset(void);
 
+/* device_adapter.c: the path of the control file, written to path. */
+const char *uwb_control_path(char *path, size_t size);
+/* device_cbaf.c: the USB hub and the cable-association device on it, added with the adapter;
+ * watch plugs the device in or out as the control file says. */
+void uwb_cbaf_start(void);
+void uwb_cbaf_watch(void);
+
 #endif

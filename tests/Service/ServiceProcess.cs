@@ -60,6 +60,15 @@ namespace Valdano.Tests.Service
         }
 
         /// <summary>
+        /// Plugs the stand-in cable-association device (stubs/win32/device_cbaf.c) in or out, with
+        /// the adapter plugged in.
+        /// </summary>
+        public void SetCablePlugged(bool plugged)
+        {
+            File.WriteAllText(Path.Combine(_work, "adapter"), plugged ? "plug\ncbaf\n" : "plug\n");
+        }
+
+        /// <summary>
         /// Registers this process with the service and returns the ultrawideband manager once it
         /// runs.
         /// </summary>
