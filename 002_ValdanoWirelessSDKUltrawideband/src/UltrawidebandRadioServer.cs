@@ -1613,7 +1613,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                         // Flash information is read only while the radio is off.
                         if (!RadioEnabled)
                         {
-                            URC.QueryFlashInfo(out flashInfo);
+                            URC.IsFlashable = URC.QueryFlashInfo(out flashInfo);
                         }
 
                     }

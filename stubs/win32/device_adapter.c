@@ -22,7 +22,7 @@
 #define DN_STARTED 0x8
 #define POLL_MICROSECONDS 200000
 
-const struct uwb_firmware_version uwb_firmware = { 1, 2, 3, 0, "HWA" };
+struct uwb_firmware_version uwb_firmware = { 1, 2, 3, 0, "HWA" };
 const uint16_t uwb_vendor_id = 0x1234, uwb_product_id = 0x5700;
 
 static const GUID urc_interface = { 0x4D5C8F26, 0xBAB0, 0x4ce2, { 0x91, 0x5A, 0x76, 0xBF, 0x1C, 0xD3, 0x5F, 0x89 } };

@@ -2,12 +2,28 @@
  * radio's state, the URC IOCTLs answered from it, and the events its wait IOCTL returns: a set
  * radio mode, beacon mode or scan state is reported by the query and announced by its event, a
  * channel change by its event, an address set or queried by an address event, and a firmware
- * version query is answered by the firmware version event. */
+ * version query is answered by the firmware version event.
+ *
+ * The radio chip's flash (device_flash.c) is kept while the adapter is unplugged; each plug-in
+ * boots the image it selects. In passthrough mode the radio hands the general RET vendor commands
+ * to the chip's boot protocol and returns each answer in a vendor-specific event. */
 #include <string.h>
 #include "uwb_device.h"
 
 #define QUERY_FIRMWARE_OPERATIONAL 1
 #define REGION_RUSSIA 6
+#define VENDOR_VALDANO_RET 0xF0
+#define COMMAND_GENERAL_RET 0x0001
+#define RET_DATA_MAXIMUM 512
+
+/* T_S_VENDOR_SPECIFIC_COMMAND and the vendor-specific event (T_S_VENDOR_SPECIFIC_EVENT) */
+struct __attribute__((packed)) urc_vendor_command { uint8_t type; uint16_t command; uint8_t context; uint16_t length; uint8_t data[RET_DATA_MAXIMUM]; };
+struct __attribute__((packed)) urc_event_vendor {
+    struct urc_event_header header;
+    uint8_t type; uint16_t command; uint8_t context;
+    uint32_t length; uint8_t data[RET_DATA_MAXIMUM];
+};
+_Static_assert(sizeof(struct urc_vendor_command) == 518, "T_S_VENDOR_SPECIFIC_COMMAND");
 
 static pthread_mutex_t urc_lock = PTHREAD_MUTEX_INITIALIZER;
 static struct {
@@ -21,14 +37,22 @@ static struct {
     struct urc_asie_mask asie;
     uint32_t maximum_mas;
     struct urc_daa_command daa;
+    uint32_t passthrough;
 } urc;
 static struct uwb_events urc_events;
+static struct uwb_flash urc_flash;
 
 void uwb_urc_reset(void)
 {
+    static const uint8_t factory_mac[6] = { 0x02, 0x12, 0x34, 0x57, 0x00, 0x01 };
+    static BOOL formatted;
     pthread_mutex_lock(&urc_lock);
     memset(&urc, 0, sizeof urc);
     urc.scan.state = SCAN_DISABLED;
+    if (!formatted)
+        uwb_flash_format(&urc_flash, factory_mac, uwb_vendor_id, uwb_product_id, "AL5614-HWA", &uwb_firmware);
+    formatted = 1;
+    uwb_flash_boot(&urc_flash, &uwb_firmware); /* an image that does not hold leaves the last one running */
     pthread_mutex_unlock(&urc_lock);
     uwb_clear_events(&urc_events);
 }
@@ -80,8 +104,33 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
         return ERROR_SUCCESS;
     }
     case IOCTL_URC_GET_FLASH_INFORMATION: {
-        struct urc_flash_information flash = { uwb_product_id, 0, uwb_firmware };
+        struct urc_flash_information flash = { uwb_product_id, uwb_flash_boot_select(&urc_flash), uwb_firmware };
         return uwb_answer(out, out_length, &flash, sizeof flash, returned);
+    }
+    case IOCTL_URC_SET_PASS_THROUGH_MODE: {
+        UWB_INPUT(uint32_t, mode);
+        if (mode > 1)
+            return ERROR_INVALID_PARAMETER;
+        urc.passthrough = mode;
+        post_two_values(URC_EVENT_PASS_THROUGH_STATE, mode, 0);
+        return ERROR_SUCCESS;
+    }
+    case IOCTL_URC_SEND_VENDOR_SPECIFIC_CMD: {
+        UWB_INPUT(struct urc_vendor_command, command);
+        if (command.type != VENDOR_VALDANO_RET || command.command != COMMAND_GENERAL_RET || !urc.passthrough)
+            return ERROR_INVALID_PARAMETER;
+        struct urc_event_vendor event;
+        memset(&event, 0, sizeof event);
+        event.header.type = URC_EVENT_VENDOR_SPECIFIC;
+        event.header.size = sizeof event - sizeof event.header;
+        event.type = command.type;
+        event.command = command.command;
+        event.context = command.context;
+        size_t length = command.length < RET_DATA_MAXIMUM ? command.length : RET_DATA_MAXIMUM;
+        event.length = (uint32_t)uwb_flash_request(&urc_flash, command.data, length, event.data, sizeof event.data);
+        if (event.length > 0)
+            uwb_post_event(&urc_events, &event, sizeof event);
+        return ERROR_SUCCESS;
     }
     case IOCTL_URC_SET_RADIO_MODE: {
         UWB_INPUT(uint32_t, mode);

@@ -44,6 +44,8 @@ enum {
     IOCTL_URC_SET_TX_POWER = UWB_IOCTL(0x855),
     IOCTL_URC_SET_DAA_MODE = UWB_IOCTL(0x856),
     IOCTL_URC_QUERY_FIRMWARE_VERSION = UWB_IOCTL(0x857),
+    IOCTL_URC_SET_PASS_THROUGH_MODE = UWB_IOCTL(0x859),
+    IOCTL_URC_SEND_VENDOR_SPECIFIC_CMD = UWB_IOCTL(0x85A),
     IOCTL_URC_GET_FLASH_INFORMATION = UWB_IOCTL(0x85E),
     IOCTL_URC_WAIT_EVENT = UWB_IOCTL(0x860),
 };
@@ -54,6 +56,8 @@ enum {
     URC_EVENT_RADIO_STATE = 3,
     URC_EVENT_SCAN_STATUS = 4,
     URC_EVENT_BEACON_STATE = 5,
+    URC_EVENT_PASS_THROUGH_STATE = 0x20,
+    URC_EVENT_VENDOR_SPECIFIC = 0x21,
     URC_EVENT_FIRMWARE_VERSION = 0x22,
     URC_EVENT_CHANNEL_CHANGE = 0x24,
 };
@@ -182,8 +186,9 @@ BOOL uwb_channel_supported(uint32_t channel);
 #define URC_PATH "\\\\?\\usb#vid_1234&pid_5700&mi_00#6&2f1a7c&0&0000#{4d5c8f26-bab0-4ce2-915a-76bf1cd35f89}"
 #define PAL_PATH "\\\\?\\usb#vid_1234&pid_5700&mi_01#6&2f1a7c&0&0001#{55860c6e-c571-4667-bbb1-fd9b085a2566}"
 
-/* The firmware the adapter runs; the URC and the PAL report the same. */
-extern const struct uwb_firmware_version uwb_firmware;
+/* The firmware the adapter runs, the image its flash boots when it is plugged in (device_urc.c);
+ * the URC and the PAL report the same. */
+extern struct uwb_firmware_version uwb_firmware;
 extern const uint16_t uwb_vendor_id, uwb_product_id;
 
 /* device_urc.c and device_pal.c: the two interfaces of the adapter; reset puts a device in the
@@ -198,5 +203,26 @@ const char *uwb_control_path(char *path, size_t size);
  * watch plugs the device in or out as the control file says. */
 void uwb_cbaf_start(void);
 void uwb_cbaf_watch(void);
+
+/* ---- flash memory of a radio chip (device_flash.c) ---- */
+
+#define UWB_FLASH_SIZE 0x80000
+struct uwb_flash {
+    uint8_t memory[UWB_FLASH_SIZE];
+    struct uwb_firmware_version factory_firmware;
+};
+
+/* The CRC-32 of the flash tables and images. */
+uint32_t uwb_crc32(const void *data, size_t length);
+/* Erases the flash and writes what the factory does: the tables, the factory image of the
+ * firmware (its header naming firmware->text), the factory data with the MAC address, USB ids
+ * and product name. */
+void uwb_flash_format(struct uwb_flash *flash, const uint8_t mac[6], uint16_t vid, uint16_t pid, const char *product,
+                      const struct uwb_firmware_version *firmware);
+/* Power-up: the version of the image the boot selector names, when it is whole; else FALSE. */
+BOOL uwb_flash_boot(const struct uwb_flash *flash, struct uwb_firmware_version *running);
+uint8_t uwb_flash_boot_select(const struct uwb_flash *flash);
+/* One boot-protocol (IMP) packet: its confirmation written to answer, and its length. */
+size_t uwb_flash_request(struct uwb_flash *flash, const uint8_t *packet, size_t length, uint8_t *answer, size_t capacity);
 
 #endif

@@ -5,9 +5,11 @@ using Valdano.Replication;
 using Valdano.Utility.Log;
 using Valdano.Utility.WindowsAPI;
 using Valdano.Wireless.API.Ultrawideband;
+using Valdano.Wireless.API.Ultrawideband.Classes;
 using Valdano.Wireless.API.Ultrawideband.Classes.WirelessUsb;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 using Valdano.Wireless.Core;
+using Valdano.Wireless.SDK.Ultrawideband.Flash;
 using Valdano.Wireless.SDK.Ultrawideband.Pnp;
 
 namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
@@ -199,12 +201,18 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         return WiCenterResultCode.OperationFailed;
                     }
                     FirmwareVersion = _pal.FirmwareVersionString;
+                    DeviceDescriptionName = SystemDescription;
 
                     if (_radioParent != null && _radioParent.Open())
                     {
                         _radioParent.InitializeRadio();
                         DeviceAddress = _radioParent.MacAddr;
                         _pal.SetWorkAroundFlags(_radioParent.VID, _radioParent.PID, _radioParent.REV, 0);
+                        IsFirmwareFlashable = _radioParent.URC.IsFlashable;
+                        if (IsFirmwareFlashable)
+                        {
+                            FlashPrepareDevice();
+                        }
                     }
                     else
                     {
@@ -714,6 +722,52 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             }
             return outData;
         }
+
+        #region Firmware
+
+        /// <summary>
+        /// Reads what the radio's flash holds (factory data, image header, boot ROM) through the
+        /// radio's passthrough; a flash of the radio needs it, and it names the product.
+        /// </summary>
+        public override void FlashPrepareDevice()
+        {
+            UltrawidebandRadioController urc = _radioParent != null ? _radioParent.URC : null;
+            if (urc == null || !urc.IsOpen)
+            {
+                CanFlashFirmware = false;
+                return;
+            }
+            urc.PopulateFirmwareInfo();
+            FirmwareProductString = urc.ProductString;
+            FirmwareDate = urc.FirmwareDate;
+            FirmwareUpdateRequiresComputerRestart = urc.FirmwareUpdateRequiresComputerRestart;
+            FirmwareUpdateUpdateRequiresPowerCycle = urc.FirmwareUpdateRequiresPowerCycle;
+            CanFlashFirmware = urc.FirmwareInfoPopulated;
+        }
+
+        /// <summary>
+        /// The image at firmwarePath (an ALF package) for the radio, to verify and write; null
+        /// while the radio cannot be flashed.
+        /// </summary>
+        public override FirmwareFlashWrapper FlashDevice(string firmwarePath)
+        {
+            UltrawidebandRadioController urc = _radioParent != null ? _radioParent.URC : null;
+            if (!CanFlashFirmware || urc == null || !urc.IsOpen)
+            {
+                Logging.Add("WirelessUsbAdapterProtocolServer.FlashDevice: The radio cannot be flashed now.", MessageLevel.Warning);
+                return null;
+            }
+            return new FirmwareFlashWrapperServer(urc, firmwarePath);
+        }
+
+        /// <summary>
+        /// Nothing was changed to prepare the radio: it runs its firmware until it restarts.
+        /// </summary>
+        public override void FlashEnd()
+        {
+        }
+
+        #endregion
 
         #region Statistics
 
