@@ -10,7 +10,8 @@
  * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in. A line
  * "cbaf" in it plugs in the cable-association device of device_cbaf.c.
  *
- * Also here: the event queue that the URC's and the PAL's wait IOCTLs read. */
+ * Also here: the event queue that the URC's and the PAL's wait IOCTLs read, and the clock of the
+ * remote device (device_remote.c), which reads its own lines of the control file. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -173,20 +174,22 @@ static void set_plugged(BOOL present)
     }
 }
 
-const char *uwb_control_path(char *path, size_t size)
+void uwb_control_path(char *path, size_t size)
 {
     const char *file = getenv("WINSTUB_UWB_ADAPTER");
-    if (file != NULL && *file != '\0')
-        return file;
-    const char *tmp = getenv("TMPDIR");
-    snprintf(path, size, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
-    return path;
+    if (file != NULL && *file != '\0') {
+        snprintf(path, size, "%s", file);
+    } else {
+        const char *tmp = getenv("TMPDIR");
+        snprintf(path, size, "%s/winstub-uwb-adapter", (tmp != NULL && *tmp != '\0') ? tmp : "/tmp");
+    }
 }
 
 static BOOL wants_plugged(void)
 {
     char path[1024], word[16] = "";
-    FILE *control = fopen(uwb_control_path(path, sizeof path), "r");
+    uwb_control_path(path, sizeof path);
+    FILE *control = fopen(path, "r");
     if (control != NULL) {
         if (fscanf(control, "%15s", word) != 1)
             word[0] = '\0';
@@ -213,6 +216,7 @@ static void *watch_control_file(void *unused)
         if (present != plugged && pthread_create(&change, NULL, plug, present ? (void *)1 : NULL) == 0)
             pthread_join(change, NULL);
         uwb_cbaf_watch();
+        uwb_remote_tick(plugged);
     }
     return NULL;
 }

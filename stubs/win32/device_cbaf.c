@@ -403,7 +403,8 @@ static BOOL wants_plugged(void)
 {
     char path[1024], line[64];
     BOOL found = 0;
-    FILE *control = fopen(uwb_control_path(path, sizeof path), "r");
+    uwb_control_path(path, sizeof path);
+    FILE *control = fopen(path, "r");
     if (control != NULL) {
         while (!found && fscanf(control, "%63s", line) == 1)
             found = strcmp(line, "cbaf") == 0;
@@ -429,12 +430,12 @@ void uwb_cbaf_start(void)
                                &hub_interface, HUB_PATH);
         winstub_devnodes[hub_node].present = 1;
         composite_node = add_devnode("USB\\VID_1234&PID_5710\\CB0001", hub_node, "USB Composite Device", "usbccgp",
-                                     "\\Device\\USBPDO-9", NULL, NULL);
+                                     "\\Device\\USBPDO-11", NULL, NULL);
         winstub_devnodes[composite_node].address = CBAF_PORT;
         winstub_devnodes[composite_node].driver = COMPOSITE_DRIVER_KEY;
         winstub_devnodes[composite_node].hardware_ids = "USB\\VID_1234&PID_5710&REV_0100\0USB\\VID_1234&PID_5710\0";
         cbaf_node = add_devnode("USB\\VID_1234&PID_5710&MI_00\\7&3A4B5C6&0&0000", composite_node,
-                                "Wireless USB Cable Association", "ALCBAF", "\\Device\\USBPDO-10", &cbaf_interface, CBAF_PATH);
+                                "Wireless USB Cable Association", "ALCBAF", "\\Device\\USBPDO-12", &cbaf_interface, CBAF_PATH);
         winstub_devnodes[cbaf_node].hardware_ids = "USB\\VID_1234&PID_5710&MI_00\0USB\\Class_EF&SubClass_03&Prot_01\0";
     }
     pthread_mutex_unlock(&winstub_devnodes_lock);

@@ -27,10 +27,12 @@ namespace Valdano.Tests.Device
                 manager.AssociationEvent += delegate(object sender, UltrawidebandAssociationEventArgs e)
                 {
                     lock (events)
-                        events.Add((WirelessUsbCableBasedAssociationEventArgs)e);
+                        if (e is WirelessUsbCableBasedAssociationEventArgs)
+                            events.Add((WirelessUsbCableBasedAssociationEventArgs)e);
                 };
 
-                service.SetCablePlugged(true);
+                // The device in the adapter's range is kept out of it: only the cable device associates.
+                service.SetAdapterPlugged(true, "device out", "cbaf");
                 WirelessUsbCableBasedAssociationEventArgs waiting = null;
                 Assert.True(ServiceProcess.WaitFor(() => (waiting = Find(events, e => e.AssociationStage == CbafAssociationStage.WaitingForResponse)) != null));
                 Assert.Equal("Wireless USB Dock", waiting.AssociatingDeviceName);
@@ -38,20 +40,24 @@ namespace Valdano.Tests.Device
 
                 WirelessUsbRemoteRadio device = null;
                 Assert.True(ServiceProcess.WaitFor(() => Find(events, e => e.AssociationStage == CbafAssociationStage.Complete) != null &&
-                    (device = manager.WirelessProtocols.SafeList.OfType<WirelessUsbRemoteRadio>().FirstOrDefault()) != null &&
+                    (device = Docks(manager).FirstOrDefault()) != null &&
                     device.ConnectionState == WirelessProtocolConnectionState.Associated));
-                Assert.Equal("Wireless USB Dock", device.Name);
                 Assert.Equal(WirelessUsbConnectionType.Cable, device.WirelessUsbConnection);
                 Assert.Equal(AssociationMethod.Cable, device.MethodAssociated);
 
                 // Unplugged, the cable no longer holds the device; plugged in again, the device
                 // names the CDID this host gave it.
-                service.SetCablePlugged(false);
+                service.SetAdapterPlugged(true, "device out");
                 Assert.True(ServiceProcess.WaitFor(() => device.ConnectionState == WirelessProtocolConnectionState.NotConnected));
-                service.SetCablePlugged(true);
+                service.SetAdapterPlugged(true, "device out", "cbaf");
                 Assert.True(ServiceProcess.WaitFor(() => Find(events, e => e.ErrorOccured && e.Error == AssociationError.KnownDeviceDetected) != null));
-                Assert.Single(manager.WirelessProtocols.SafeList.OfType<WirelessUsbRemoteRadio>());
+                Assert.Single(Docks(manager));
             }
+        }
+
+        private static WirelessUsbRemoteRadio[] Docks(UltrawidebandAdapterManager manager)
+        {
+            return manager.WirelessProtocols.SafeList.OfType<WirelessUsbRemoteRadio>().Where(d => d.Name == "Wireless USB Dock").ToArray();
         }
 
         private static WirelessUsbCableBasedAssociationEventArgs Find(List<WirelessUsbCableBasedAssociationEventArgs> events,

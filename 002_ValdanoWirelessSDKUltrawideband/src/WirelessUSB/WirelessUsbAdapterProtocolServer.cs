@@ -996,7 +996,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     remote.IndicateConnecting(this);
                 }
             }
-            else if ((ConnectibilityStatus & Connectibility.NewConnections) == Connectibility.NewConnections)
+            else if (NewConnectionsAllowed || (ConnectibilityStatus & Connectibility.NewConnections) == Connectibility.NewConnections)
             {
                 _pal.SetDeviceInformation(request.CDID, request.DeviceAddress, true);
             }
@@ -1429,9 +1429,15 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
             remote.ValdanoDeviceType = beacon.DeviceType;
             remote.IsValdanoAutoAssociateCapable = beacon.AutoAssociateSupport;
             remote.IsValdanoBootSelectable = beacon.IsBootSelectable;
+            remote.ConnectionModel = beacon.HostConnectSupport ? WirelessUsbConnectionModel.ConnectToMe : WirelessUsbConnectionModel.Normal;
             if (!string.IsNullOrEmpty(beacon.FirmwareVersion))
             {
                 remote.FirmwareVersion = beacon.FirmwareVersion;
+            }
+            // A device this adapter hears is connected through it.
+            if (remote.ParentAdapterProtocol == null)
+            {
+                remote.ParentAdapterProtocol = this;
             }
             remote.IndicateConnectable(false);
             if (remote.IsDefault)
