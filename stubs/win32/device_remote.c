@@ -13,7 +13,9 @@
  * (device_urc.c) reports as a scan result. While connected its link quality changes with time and
  * its traffic counters grow; they start at zero on each connection and when the host clears them.
  * A disconnect, the host's or the device's leaving range, ends the link; a boot select picks the
- * image the device runs after its next disconnect, which its beacon's version then tells.
+ * image the device runs after its next disconnect, which its beacon's version then tells. The
+ * product image is the one its flash boots; the admin image shows the host the interface through
+ * which that flash is written (device_remote_flash.c).
  *
  * Lines of the adapter's control file: "device out" takes the device out of range; "pin" makes it
  * ask for PIN association instead of numeric comparison. */
@@ -31,8 +33,7 @@
 #define WIMEDIA_ADDRESS 0x1A2B       /* its WiMedia device address */
 #define DEVICE_PIN "2468"
 #define NUMBER_DIGITS 4
-#define PRODUCT_VERSION 123          /* the version in its beacon, per image */
-#define ADMIN_VERSION 1
+#define ADMIN_VERSION 1              /* the version in its beacon in the admin image */
 #define DEVICE_TYPE_HDD 5            /* ValdanoWusbDeviceType */
 #define CAPABILITY_HOST_CONNECT 0x02 /* ASIECapabilities_IE */
 #define CAPABILITY_BOOT_SELECT 0x08
@@ -116,6 +117,7 @@ static void connect(void)
     device.known_chid = device.chid;
     device.state = CONNECTED;
     post_connection_status(WUSB_CONNECTED);
+    uwb_remote_admin(device.image == WUSB_BOOT_ADMIN);
 }
 
 /* The link ends: the image a boot select picked runs from now on. */
@@ -126,6 +128,8 @@ static void disconnect(BOOL tell_host)
     device.image = device.boot_image;
     device.state = IDLE;
     device.countdown = 0;
+    uwb_remote_admin(0);
+    uwb_remote_restart();
 }
 
 /* The host authenticates the device with the key its PAL holds. */
@@ -349,7 +353,7 @@ static size_t build_beacon(uint8_t *beacon)
 {
     size_t length = 0, name = sizeof device_name - 1;
     uint8_t capabilities = CAPABILITY_HOST_CONNECT | CAPABILITY_BOOT_SELECT;
-    uint16_t version = device.image == WUSB_BOOT_ADMIN ? ADMIN_VERSION : PRODUCT_VERSION, type = DEVICE_TYPE_HDD;
+    uint16_t version = device.image == WUSB_BOOT_ADMIN ? ADMIN_VERSION : uwb_remote_product_version(), type = DEVICE_TYPE_HDD;
     uint8_t version_data[6] = { 0, 0, 0, 0, (uint8_t)version, (uint8_t)(version >> 8) };
 
     memcpy(beacon, device_mac, sizeof device_mac);

@@ -291,6 +291,11 @@ DWORD uwb_remote_ioctl(DWORD code, const void *in, DWORD in_length, void *out, D
 void uwb_remote_tick(BOOL plugged);
 /* device_adapter.c: the path of the control file. */
 void uwb_control_path(char *path, size_t size);
+/* device_remote_flash.c: the remote device's product image, which it starts again at each
+ * disconnect, and the admin interface it shows the host while it runs its admin image. */
+uint16_t uwb_remote_product_version(void);
+void uwb_remote_restart(void);
+void uwb_remote_admin(BOOL present);
 
 /* device_cbaf.c: the USB hub and the cable-association device on it, added with the adapter;
  * watch plugs the device in or out as the control file says. */

@@ -6,6 +6,7 @@ using Valdano.ElfToAlf;
 using Valdano.Tests.Service;
 using Valdano.Wireless.API.Ultrawideband;
 using Valdano.Wireless.API.Ultrawideband.Classes;
+using Valdano.Wireless.API.Ultrawideband.Classes.WirelessUsb;
 using Valdano.Wireless.API.Ultrawideband.WirelessUSB;
 using Valdano.Wireless.Core;
 using Xunit;
@@ -56,6 +57,53 @@ namespace Valdano.Tests.Device
                     Assert.True(ServiceProcess.WaitFor(() => !adapter.IsPresent));
                     service.SetAdapterPlugged(true);
                     Assert.True(ServiceProcess.WaitFor(() => adapter.IsPresent && adapter.FirmwareVersion == "WHCI-20000(1.2.20000)"));
+                }
+            }
+            finally
+            {
+                File.Delete(package);
+            }
+        }
+
+        [Fact]
+        public void PickedPackageIsFlashedToTheDeviceThroughItsAdminImage()
+        {
+            string package = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".alf");
+            try
+            {
+                using (ServiceProcess service = new ServiceProcess(true))
+                {
+                    UltrawidebandAdapterManager manager = service.Register("FirmwareUpdateTests");
+                    WirelessUsbNumericCompareAssociationEventArgs request = null;
+                    manager.AssociationEvent += delegate(object sender, UltrawidebandAssociationEventArgs e)
+                    {
+                        if (e is WirelessUsbNumericCompareAssociationEventArgs && !e.ErrorOccured)
+                            request = (WirelessUsbNumericCompareAssociationEventArgs)e;
+                    };
+                    manager.ResendPendingAssociationEvents();
+                    Assert.True(ServiceProcess.WaitFor(() => request != null));
+                    manager.AssociationComplete(request.AssociationIdentifier, true);
+                    WirelessUsbRemoteRadio device = null;
+                    Assert.True(ServiceProcess.WaitFor(() =>
+                        (device = manager.WirelessProtocols.SafeList.OfType<WirelessUsbRemoteRadio>().FirstOrDefault()) != null &&
+                        device.ConnectionState == WirelessProtocolConnectionState.Connected && device.IsValdanoBootSelectable &&
+                        device.FirmwareVersion == "123"));
+
+                    // The dialog prepares the device: it restarts in its admin image, whose
+                    // interface the host opens to read the flash.
+                    device.FlashPrepareDevice();
+                    Assert.True(ServiceProcess.WaitFor(() => device.CanFlashFirmware));
+                    Assert.Equal("AL5614-MSD", device.FirmwareProductString);
+
+                    File.WriteAllBytes(package, Alf(ValdanoUltrawidebandChip.Valdano5300, ValdanoProductCategory.BRIDGE_MSD, 0x1234, 0x5720, 130));
+                    FirmwareFlashWrapper flash = device.FlashDevice(package);
+                    Assert.Equal(FirmwareVerifyResult.ValidNewer, flash.VerifyFirmware());
+                    flash.StartFlashProccess();
+                    Assert.True(ServiceProcess.WaitFor(() => flash.Event == FirmwareFlashEvent.FirmwareFlashCompleted));
+                    device.FlashEnd();
+
+                    // Back in its product image, the device runs and beacons the new version.
+                    Assert.True(ServiceProcess.WaitFor(() => device.FirmwareVersion == "130"));
                 }
             }
             finally
