@@ -232,6 +232,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     }
 
                     ConnectibilityStatus = Connectibility.AssociatedDevices;
+                    PerformanceDescription = SystemDescription;
+                    IsPerformanceActive = true;
                     InitializationState = AdapterProtocolInitializationState.Enabled;
                 }
                 catch (Exception ex)
@@ -286,6 +288,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                     {
                         SendDiscoveryCompletedEvent();
                     }
+                    IsPerformanceActive = false;
                     SetInitializationStateDisabled();
                 }
                 catch (Exception ex)
