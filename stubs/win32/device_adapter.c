@@ -7,7 +7,8 @@
  * or removal goes to the services registered for them.
  *
  * The control file is $WINSTUB_UWB_ADAPTER, else $TMPDIR/winstub-uwb-adapter (/tmp when TMPDIR
- * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in.
+ * is not set): "unplug" in it unplugs the adapter, anything else or no file plugs it in. A line
+ * "cbaf" in it plugs in the cable-association device of device_cbaf.c.
  *
  * Also here: the event queue that the URC's and the PAL's wait IOCTLs read, and the clock of the
  * remote device (device_remote.c), which reads its own lines of the control file. */
@@ -22,7 +23,7 @@
 #define DN_STARTED 0x8
 #define POLL_MICROSECONDS 200000
 
-const struct uwb_firmware_version uwb_firmware = { 1, 2, 3, 0, "HWA" };
+struct uwb_firmware_version uwb_firmware = { 1, 2, 3, 0, "HWA" };
 const uint16_t uwb_vendor_id = 0x1234, uwb_product_id = 0x5700;
 
 static const GUID urc_interface = { 0x4D5C8F26, 0xBAB0, 0x4ce2, { 0x91, 0x5A, 0x76, 0xBF, 0x1C, 0xD3, 0x5F, 0x89 } };
@@ -214,6 +215,7 @@ static void *watch_control_file(void *unused)
         pthread_t change;
         if (present != plugged && pthread_create(&change, NULL, plug, present ? (void *)1 : NULL) == 0)
             pthread_join(change, NULL);
+        uwb_cbaf_watch();
         uwb_remote_tick(plugged);
     }
     return NULL;
@@ -236,6 +238,7 @@ static void start(void)
 
     if (wants_plugged())
         set_plugged(1);
+    uwb_cbaf_start();
     pthread_t watcher;
     if (pthread_create(&watcher, NULL, watch_control_file, NULL) == 0)
         pthread_detach(watcher);
