@@ -47,9 +47,14 @@ namespace Valdano.Tests.Service
             start.EnvironmentVariables["WINSTUB_UWB_ADAPTER"] = Path.Combine(_work, "adapter");
             Process.Start(start).WaitForExit();
 
-            Assert.True(WaitFor(() => File.Exists(Log) && ReadLog().Contains("WiCenterDaemon has successfully started.")),
-                File.Exists(Log) ? ReadLog() : "no log");
-            Pid = int.Parse(File.ReadAllText(lockFile).Trim());
+            bool started = WaitFor(() => File.Exists(Log) && ReadLog().Contains("WiCenterDaemon has successfully started."));
+            string log = File.Exists(Log) ? ReadLog() : "no log";
+            if (File.Exists(lockFile))
+                Pid = int.Parse(File.ReadAllText(lockFile).Trim());
+            // A service that did not start is not left running for the next test.
+            if (!started)
+                Dispose();
+            Assert.True(started, log);
         }
 
         /// <summary>
