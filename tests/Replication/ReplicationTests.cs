@@ -61,6 +61,17 @@ namespace Valdano.Tests.Replication
         }
 
         [Fact]
+        public void ClientKilledWithoutUnregisteringCostsTheOtherClientsNothing()
+        {
+            Process killed = PeerProcess.Start("client pipe");
+            Assert.Equal(_fixture.Server.Id.ToString(), killed.StandardOutput.ReadLine());
+            killed.Kill();
+            killed.WaitForExit();
+            _fixture.Host.Spawn("after kill");
+            Assert.True(WaitFor(() => _fixture.Host.Items.ToArray().Any(i => i.Name == "after kill")));
+        }
+
+        [Fact]
         public void ListAddOnTheServerReachesTheClient()
         {
             _fixture.Host.Spawn("listed");

@@ -19,8 +19,8 @@ namespace Valdano.Tests.Replication
             {
                 Assert.Equal("ready", server.StandardOutput.ReadLine());
                 Process client = PeerProcess.Start("client tcp");
-                Assert.True(client.WaitForExit(30000));
                 Assert.Equal(server.Id.ToString(), client.StandardOutput.ReadLine());
+                PeerProcess.Stop(client);
             }
             finally
             {

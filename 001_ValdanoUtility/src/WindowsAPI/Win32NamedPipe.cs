@@ -39,6 +39,7 @@ namespace Valdano.Utility.WindowsAPI
 
         private NamedPipeClientStream _writeStream;
         private object _writeLock = new object();
+        private bool _writeFailed;
 
         #region events
 
@@ -238,6 +239,7 @@ namespace Valdano.Utility.WindowsAPI
             lock (_writeLock)
             {
                 _writeStream = stream;
+                _writeFailed = false;
             }
             _pipeState = Win32PipeState.Connected;
         }
@@ -245,12 +247,14 @@ namespace Valdano.Utility.WindowsAPI
         /// <summary>
         /// Writes the whole array before returning. A failed write closes the connection and
         /// raises PipeClosed on a pool thread, as a completion would on Windows, so the writer's
-        /// caller is not re-entered (it may be looping over its connections).
+        /// caller is not re-entered (it may be looping over its connections). Later writes, made
+        /// before that report is handled, are dropped as the failed one was.
         /// </summary>
         public void Write(ref byte[] data)
         {
             lock (_writeLock)
             {
+                if (_writeFailed) return;
                 if (_writeStream == null) throw new InvalidOperationException("The pipe is not connected.");
                 try
                 {
@@ -263,6 +267,7 @@ namespace Valdano.Utility.WindowsAPI
                 {
                     _writeStream.Dispose();
                     _writeStream = null;
+                    _writeFailed = true;
                     _pipeState = Win32PipeState.Closed;
                 }
             }

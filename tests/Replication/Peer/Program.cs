@@ -10,7 +10,8 @@ namespace Valdano.Tests.ReplicationPeer
 {
     /// <summary>
     /// "server pipe|tcp": serves an item named "host", prints "ready", runs until stdin closes.
-    /// "client tcp": registers, prints the server's process id got through the host, exits.
+    /// "client pipe|tcp": registers, prints the server's process id got through the host, runs
+    /// until stdin closes.
     /// </summary>
     public static class Program
     {
@@ -20,6 +21,7 @@ namespace Valdano.Tests.ReplicationPeer
             if (args[0] == "client")
             {
                 Console.WriteLine(StartClient(ipc).ServerProcessId());
+                Console.In.ReadToEnd();
                 return 0;
             }
             ReplicationManager.RegisterEndPoint(ReplicationEndPoint.Server);
