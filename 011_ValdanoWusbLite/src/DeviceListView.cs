@@ -1325,7 +1325,7 @@ namespace Valdano.WusbLite
 								// updated.
 								if (items.Index >= 0 && items.Group != null)
 								{
-									items.UpdateBounds(items.Bounds);
+									items.UpdateBounds(items.TileBounds);
 								}
 							}
 							catch (System.Exception ex)

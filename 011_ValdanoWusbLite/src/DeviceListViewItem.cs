@@ -201,6 +201,17 @@ namespace Valdano.WusbLite {
 			get { return _remoteDevice == null; }
 		}
 
+		/// <summary>
+		/// The item's tile: in Tile view its location with the list's TileSize (the bounds Windows
+		/// gives a tile; Mono sizes Bounds to the text), else Bounds.
+		/// </summary>
+		public Rectangle TileBounds {
+			get {
+				Rectangle bounds = Bounds;
+				return _parent != null && _parent.View == View.Tile ? new Rectangle(bounds.Location, _parent.TileSize) : bounds;
+			}
+		}
+
 		public WirelessProtocolConnectionState LastConnectionState {
 			get { return _lastConState; }
 		}
@@ -641,7 +652,7 @@ namespace Valdano.WusbLite {
                     }
                 }
 				if(eventUpdate) {
-					UpdateBounds(Bounds, true);
+					UpdateBounds(TileBounds, true);
 					InvalidateThis();
 				}
 			} catch(Exception ex) {
@@ -1236,6 +1247,8 @@ namespace Valdano.WusbLite {
 			if(_parent == null || _parent.View != View.Tile) {
 				return;
 			}
+			// The tile is drawn where the list places it now.
+			UpdateBounds(new Rectangle(e.Bounds.Location, _parent.TileSize));
 			Bitmap img = null;
 			Graphics g = e.Graphics;
 			// Alpha is read once before drawing, so a concurrent UpdateImageTransparency cannot
