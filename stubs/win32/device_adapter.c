@@ -119,36 +119,6 @@ BOOL uwb_channel_supported(uint32_t channel)
 
 /* ---- devnodes, plug and unplug ---- */
 
-static int add_devnode(const char *instance_id, DWORD parent, const char *description, const char *hardware_ids,
-                       const char *pdo_name, const GUID *interface, const char *path)
-{
-    int index = winstub_devnode_count++;
-    struct winstub_devnode *node = &winstub_devnodes[index];
-    memset(node, 0, sizeof *node);
-    node->instance_id = instance_id;
-    node->parent = parent;
-    node->status = DN_STARTED;
-    node->description = node->friendly_name = description;
-    node->manufacturer = "Valdano";
-    node->class_guid = "{36fc9e60-c465-11cf-8056-444553540000}"; /* USB */
-    node->hardware_ids = hardware_ids;
-    node->pdo_name = pdo_name;
-    node->interface_count = 1;
-    node->interfaces[0].class_guid = *interface;
-    node->interfaces[0].path = path;
-    return index;
-}
-
-static void announce(DWORD event, const GUID *interface, const char *path)
-{
-    WCHAR wide[256];
-    size_t i = 0;
-    for (; path[i] != '\0' && i + 1 < sizeof wide / sizeof wide[0]; i++)
-        wide[i] = (unsigned char)path[i];
-    wide[i] = 0;
-    WinStubDeviceInterfaceEvent(event, interface, wide);
-}
-
 static void set_plugged(BOOL present)
 {
     if (present) {
@@ -166,11 +136,11 @@ static void set_plugged(BOOL present)
     plugged = present;
 
     if (present) {
-        announce(DBT_DEVICEARRIVAL, &urc_interface, URC_PATH);
-        announce(DBT_DEVICEARRIVAL, &pal_interface, PAL_PATH);
+        winstub_announce(DBT_DEVICEARRIVAL, &urc_interface, URC_PATH);
+        winstub_announce(DBT_DEVICEARRIVAL, &pal_interface, PAL_PATH);
     } else {
-        announce(DBT_DEVICEREMOVECOMPLETE, &pal_interface, PAL_PATH);
-        announce(DBT_DEVICEREMOVECOMPLETE, &urc_interface, URC_PATH);
+        winstub_announce(DBT_DEVICEREMOVECOMPLETE, &pal_interface, PAL_PATH);
+        winstub_announce(DBT_DEVICEREMOVECOMPLETE, &urc_interface, URC_PATH);
     }
 }
 
@@ -225,10 +195,10 @@ static void start(void)
 {
     pthread_mutex_lock(&winstub_devnodes_lock);
     if (winstub_devnode_count + 2 <= WINSTUB_MAX_DEVNODES) {
-        urc_node = add_devnode("USB\\VID_1234&PID_5700&MI_00\\6&2F1A7C&0&0000", 0, "Ultrawideband Radio Controller",
+        urc_node = winstub_add_devnode("USB\\VID_1234&PID_5700&MI_00\\6&2F1A7C&0&0000", 0, "Ultrawideband Radio Controller",
                                "USB\\VID_1234&PID_5700&MI_00\0USB\\Class_E0&SubClass_02&Prot_02\0", "\\Device\\USBPDO-7",
                                &urc_interface, URC_PATH);
-        pal_node = add_devnode("USB\\VID_1234&PID_5700&MI_01\\6&2F1A7C&0&0001", (DWORD)urc_node + 1, "Wireless USB Host Adapter",
+        pal_node = winstub_add_devnode("USB\\VID_1234&PID_5700&MI_01\\6&2F1A7C&0&0001", (DWORD)urc_node + 1, "Wireless USB Host Adapter",
                                "USB\\VID_1234&PID_5700&MI_01\0USB\\Class_E0&SubClass_02&Prot_01\0", "\\Device\\USBPDO-8",
                                &pal_interface, PAL_PATH);
     }

@@ -347,39 +347,6 @@ static const struct winstub_device hub_device = { HUB_PATH, hub_ioctl, NULL, NUL
 
 /* ---- devnodes, plug and unplug ---- */
 
-/* Called with winstub_devnodes_lock held. */
-static int add_devnode(const char *instance_id, int parent, const char *description, const char *service,
-                       const char *pdo_name, const GUID *interface, const char *path)
-{
-    int index = winstub_devnode_count++;
-    struct winstub_devnode *node = &winstub_devnodes[index];
-    memset(node, 0, sizeof *node);
-    node->instance_id = instance_id;
-    node->parent = (DWORD)(parent + 1);
-    node->status = DN_STARTED;
-    node->description = node->friendly_name = description;
-    node->manufacturer = "Valdano";
-    node->class_guid = "{36fc9e60-c465-11cf-8056-444553540000}"; /* USB */
-    node->service = service;
-    node->pdo_name = pdo_name;
-    if (interface != NULL) {
-        node->interface_count = 1;
-        node->interfaces[0].class_guid = *interface;
-        node->interfaces[0].path = path;
-    }
-    return index;
-}
-
-static void announce(DWORD event)
-{
-    WCHAR wide[256];
-    size_t i = 0;
-    for (; CBAF_PATH[i] != '\0'; i++)
-        wide[i] = (unsigned char)CBAF_PATH[i];
-    wide[i] = 0;
-    WinStubDeviceInterfaceEvent(event, &cbaf_interface, wide);
-}
-
 static void *set_plugged(void *present)
 {
     if (present != NULL) {
@@ -394,7 +361,7 @@ static void *set_plugged(void *present)
     winstub_devnodes[composite_node].present = winstub_devnodes[cbaf_node].present = present != NULL;
     pthread_mutex_unlock(&winstub_devnodes_lock);
     plugged = present != NULL;
-    announce(plugged ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE);
+    winstub_announce(plugged ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE, &cbaf_interface, CBAF_PATH);
     return NULL;
 }
 
@@ -426,17 +393,19 @@ void uwb_cbaf_start(void)
 {
     pthread_mutex_lock(&winstub_devnodes_lock);
     if (winstub_devnode_count + 3 <= WINSTUB_MAX_DEVNODES) {
-        hub_node = add_devnode("USB\\ROOT_HUB20\\4&1B2C3D4&0", -1, "USB Root Hub", "usbhub", "\\Device\\USBPDO-2",
-                               &hub_interface, HUB_PATH);
+        hub_node = winstub_add_devnode("USB\\ROOT_HUB20\\4&1B2C3D4&0", 0, "USB Root Hub", NULL, "\\Device\\USBPDO-2",
+                                       &hub_interface, HUB_PATH);
         winstub_devnodes[hub_node].present = 1;
-        composite_node = add_devnode("USB\\VID_1234&PID_5710\\CB0001", hub_node, "USB Composite Device", "usbccgp",
-                                     "\\Device\\USBPDO-11", NULL, NULL);
+        winstub_devnodes[hub_node].service = "usbhub";
+        composite_node = winstub_add_devnode("USB\\VID_1234&PID_5710\\CB0001", (DWORD)hub_node + 1, "USB Composite Device",
+                                             "USB\\VID_1234&PID_5710&REV_0100\0USB\\VID_1234&PID_5710\0", "\\Device\\USBPDO-11", NULL, NULL);
+        winstub_devnodes[composite_node].service = "usbccgp";
         winstub_devnodes[composite_node].address = CBAF_PORT;
         winstub_devnodes[composite_node].driver = COMPOSITE_DRIVER_KEY;
-        winstub_devnodes[composite_node].hardware_ids = "USB\\VID_1234&PID_5710&REV_0100\0USB\\VID_1234&PID_5710\0";
-        cbaf_node = add_devnode("USB\\VID_1234&PID_5710&MI_00\\7&3A4B5C6&0&0000", composite_node,
-                                "Wireless USB Cable Association", "ALCBAF", "\\Device\\USBPDO-12", &cbaf_interface, CBAF_PATH);
-        winstub_devnodes[cbaf_node].hardware_ids = "USB\\VID_1234&PID_5710&MI_00\0USB\\Class_EF&SubClass_03&Prot_01\0";
+        cbaf_node = winstub_add_devnode("USB\\VID_1234&PID_5710&MI_00\\7&3A4B5C6&0&0000", (DWORD)composite_node + 1,
+                                        "Wireless USB Cable Association", "USB\\VID_1234&PID_5710&MI_00\0USB\\Class_EF&SubClass_03&Prot_01\0",
+                                        "\\Device\\USBPDO-12", &cbaf_interface, CBAF_PATH);
+        winstub_devnodes[cbaf_node].service = "ALCBAF";
     }
     pthread_mutex_unlock(&winstub_devnodes_lock);
     if (cbaf_node >= 0)

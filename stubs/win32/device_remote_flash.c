@@ -93,20 +93,9 @@ static void add_devnode(void)
             pal = (DWORD)(i + 1);
     if (pal == 0 || winstub_devnode_count >= WINSTUB_MAX_DEVNODES)
         return;
-    admin_node = winstub_devnode_count++;
-    struct winstub_devnode *node = &winstub_devnodes[admin_node];
-    memset(node, 0, sizeof *node);
-    node->instance_id = "USB\\VID_1234&PID_5721\\5&1D2E3F&0&2";
-    node->parent = pal;
-    node->status = DN_STARTED;
-    node->description = node->friendly_name = "Valdano Wireless USB Admin Device";
-    node->manufacturer = "Valdano";
-    node->class_guid = "{36fc9e60-c465-11cf-8056-444553540000}"; /* USB */
-    node->hardware_ids = "USB\\VID_1234&PID_5721&REV_0001\0USB\\VID_1234&PID_5721\0";
-    node->pdo_name = "\\Device\\USBPDO-13";
-    node->interface_count = 1;
-    node->interfaces[0].class_guid = admin_interface;
-    node->interfaces[0].path = ADMIN_PATH;
+    admin_node = winstub_add_devnode("USB\\VID_1234&PID_5721\\5&1D2E3F&0&2", pal, "Valdano Wireless USB Admin Device",
+                                     "USB\\VID_1234&PID_5721&REV_0001\0USB\\VID_1234&PID_5721\0", "\\Device\\USBPDO-13",
+                                     &admin_interface, ADMIN_PATH);
 }
 
 /* Brings the admin interface to the state last asked for, on a thread of its own: the services'
@@ -131,11 +120,7 @@ static void *apply(void *unused)
             winstub_devnodes[admin_node].present = wanted;
         pthread_mutex_unlock(&winstub_devnodes_lock);
         admin_present = wanted;
-
-        WCHAR path[sizeof ADMIN_PATH];
-        for (size_t i = 0; i < sizeof ADMIN_PATH; i++)
-            path[i] = (unsigned char)ADMIN_PATH[i];
-        WinStubDeviceInterfaceEvent(wanted ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE, &admin_interface, path);
+        winstub_announce(wanted ? DBT_DEVICEARRIVAL : DBT_DEVICEREMOVECOMPLETE, &admin_interface, ADMIN_PATH);
     }
     pthread_mutex_unlock(&change_lock);
     return NULL;

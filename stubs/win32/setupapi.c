@@ -100,6 +100,28 @@ struct winstub_devnode winstub_devnodes[WINSTUB_MAX_DEVNODES];
 int winstub_devnode_count;
 pthread_mutex_t winstub_devnodes_lock = PTHREAD_MUTEX_INITIALIZER;
 
+int winstub_add_devnode(const char *instance_id, DWORD parent, const char *description, const char *hardware_ids,
+                        const char *pdo_name, const GUID *interface, const char *path)
+{
+    int index = winstub_devnode_count++;
+    struct winstub_devnode *node = &winstub_devnodes[index];
+    memset(node, 0, sizeof *node);
+    node->instance_id = instance_id;
+    node->parent = parent;
+    node->status = DN_STARTED;
+    node->description = node->friendly_name = description;
+    node->manufacturer = "Valdano";
+    node->class_guid = "{36fc9e60-c465-11cf-8056-444553540000}"; /* USB */
+    node->hardware_ids = hardware_ids;
+    node->pdo_name = pdo_name;
+    if (interface != NULL) {
+        node->interface_count = 1;
+        node->interfaces[0].class_guid = *interface;
+        node->interfaces[0].path = path;
+    }
+    return index;
+}
+
 /* A device information set: the interfaces of one class found by SetupDiGetClassDevs. */
 #define SET_MAGIC 0x53444931u
 struct member {
@@ -163,6 +185,13 @@ static void send_events(const struct interface_event *events, int count)
 {
     for (int i = 0; i < count; i++)
         WinStubDeviceInterfaceEvent(events[i].event, &events[i].class_guid, events[i].path);
+}
+
+void winstub_announce(DWORD deviceEvent, const GUID *classGuid, const char *devicePath)
+{
+    WCHAR path[MAX_PATH_CHARS];
+    widen(path, devicePath, MAX_PATH_CHARS);
+    WinStubDeviceInterfaceEvent(deviceEvent, classGuid, path);
 }
 
 /* ---- cfgmgr32 ---- */

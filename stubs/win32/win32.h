@@ -66,6 +66,13 @@ struct winstub_devnode {
 extern struct winstub_devnode winstub_devnodes[WINSTUB_MAX_DEVNODES];
 extern int winstub_devnode_count;
 extern pthread_mutex_t winstub_devnodes_lock;
+/* Adds a started USB devnode of Valdano's below parent (a DEVINST, 0 at the top), with the one
+ * interface given (none when interface is NULL), and returns its index. Called with
+ * winstub_devnodes_lock held, once the caller has checked there is room. */
+int winstub_add_devnode(const char *instance_id, DWORD parent, const char *description, const char *hardware_ids,
+                        const char *pdo_name, const GUID *interface, const char *path);
+/* WinStubDeviceInterfaceEvent for an ASCII device path. */
+void winstub_announce(DWORD deviceEvent, const GUID *classGuid, const char *devicePath);
 
 /* advapi32.c: runs the control handler of the service with this status handle, as the service
  * control manager does. FALSE when no handler is registered under the handle. */
