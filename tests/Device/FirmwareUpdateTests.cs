@@ -92,7 +92,8 @@ namespace Valdano.Tests.Device
                     // The dialog prepares the device: it restarts in its admin image, whose
                     // interface the host opens to read the flash.
                     device.FlashPrepareDevice();
-                    Assert.True(ServiceProcess.WaitFor(() => device.CanFlashFirmware));
+                    // The service sets CanFlashFirmware before the product string, so both are awaited.
+                    Assert.True(ServiceProcess.WaitFor(() => device.CanFlashFirmware && device.FirmwareProductString != null));
                     Assert.Equal("AL5614-MSD", device.FirmwareProductString);
 
                     File.WriteAllBytes(package, Alf(ValdanoUltrawidebandChip.Valdano5300, ValdanoProductCategory.BRIDGE_MSD, 0x1234, 0x5720, 130));
