@@ -222,7 +222,11 @@ namespace Valdano.Utility.Helpers
                             UInt32 result = (UInt32)Advapi32.RegNotifyChangeKeyValue(_hKey,
                                 _watchSubKey, RegistryNotifyType.REG_NOTIFY_CHANGE_NAME | RegistryNotifyType.REG_NOTIFY_CHANGE_LAST_SET, _hEvent.SafeWaitHandle.DangerousGetHandle(), true);
                             if (result == 0)
-                                _waitHandle = ThreadPool.RegisterWaitForSingleObject(_hEvent, RegistryWaitCallbackHandler, this, -1, false);
+                            {
+                                if (_waitHandle != null)
+                                    _waitHandle.Unregister(null);
+                                _waitHandle = ThreadPool.RegisterWaitForSingleObject(_hEvent, RegistryWaitCallbackHandler, this, -1, true);
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -236,6 +240,11 @@ namespace Valdano.Utility.Helpers
 
             public void Unregister()
             {
+                if (_waitHandle != null)
+                {
+                    _waitHandle.Unregister(null);
+                    _waitHandle = null;
+                }
                 if (Kernel32.IsHandleValid(_hKey))
                 {
                     Advapi32.RegCloseKey(_hKey);
