@@ -137,6 +137,7 @@ namespace Valdano.Utility.Helpers
             catch (Exception ex)
             {
                 Logging.Add(ex);
+                return false;
             }
             return true;
         }
@@ -291,6 +292,8 @@ namespace Valdano.Utility.Helpers
         {
             lock (ThreadLock)
             {
+                if (!Running)
+                    return;
                 Running = false;
                 ThreadExitedEvent.WaitOne();
                 Thread.Sleep(10);
