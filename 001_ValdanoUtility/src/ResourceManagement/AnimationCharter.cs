@@ -193,8 +193,11 @@ namespace Valdano.Utility.ResourceManagement
                 // An unknown index is logged as an IndexOutOfRangeException but does not throw. A
                 // lease from GetImageLease(null) is then stored at that index and returned, so
                 // later reads of the same index are not logged again.
-                if (_images.ContainsKey(index))
-                    return _images[index];
+                lock (this._images)
+                {
+                    if (_images.ContainsKey(index))
+                        return _images[index];
+                }
 
                 // Sounds strict, but would be nice to see. Log an exception but proceed silently.
                 try
@@ -212,9 +215,9 @@ namespace Valdano.Utility.ResourceManagement
                     // index since the first check.
                     if (!_images.ContainsKey(index))
                         _images.Add(index, ImageHandler.GetImageLease((Enum)null));
-                } // lock _images
 
-                return _images[index];
+                    return _images[index];
+                } // lock _images
             }
         }
         #endregion
