@@ -158,12 +158,10 @@ namespace Valdano.Utility.Script.Remote
             BinaryFormatter bf = new BinaryFormatter();
 
             ns = client.GetStream();
-            totalBytesRead = ns.Read(buffer, 0, buffer.Length);
+            totalBytesRead = client.Client.Receive(buffer, 1, SocketFlags.Peek);
             if (totalBytesRead > 0)
             {
-                ms.Write(buffer, 0, totalBytesRead);
-                ms.Position = 0;
-                msg = bf.Deserialize(ms) as RemoteScriptMessage;
+                msg = bf.Deserialize(ns) as RemoteScriptMessage;
             }
 
             return msg;
