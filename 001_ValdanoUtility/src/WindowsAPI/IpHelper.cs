@@ -85,18 +85,14 @@ namespace Valdano.Utility.WindowsAPI
                 {
                     foreach (System.Net.NetworkInformation.NetworkInterface i in NetworkInterface.GetAllNetworkInterfaces())
                     {
-                        if (i.GetIPProperties().UnicastAddresses.Count > 0)
+                        // Every unicast address of the adapter is tested; loopback, link-local
+                        // and unspecified addresses do not count as valid.
+                        foreach (UnicastIPAddressInformation unicast in i.GetIPProperties().UnicastAddresses)
                         {
-                            //Determine if the adapter as mutliple IPs
-                            int index = 0;
-                            // With more than one unicast address the second one is tested, so an
-                            // adapter counts by that address rather than its first.
-                            if (i.GetIPProperties().UnicastAddresses.Count > 1)
-                            {
-                                //If there is more than one IP, then take the second IP
-                                index = 1;
-                            }
-                            if (localhost.Equals(i.GetIPProperties().UnicastAddresses[index].Address) == false)
+                            IPAddress address = unicast.Address;
+                            if (localhost.Equals(address) == false && IPAddress.IsLoopback(address) == false &&
+                                address.IsIPv6LinkLocal == false && address.Equals(IPAddress.Any) == false &&
+                                address.Equals(IPAddress.IPv6Any) == false)
                             {
                                 validIP = true;
                             }
@@ -200,9 +196,11 @@ namespace Valdano.Utility.WindowsAPI
                         }
                         else
                         {
-                            // Other errors are logged but the loop keeps retrying with the same
-                            // buffer size while the earlier buffer stays allocated.
+                            // Other errors are logged and the buffer is freed before the loop
+                            // retries.
                             Logging.Add(String.Format("Error: {0}", lReturn.ToString()), MessageLevel.Warning);
+                            Marshal.FreeHGlobal(ptrBase);
+                            ptrBase = IntPtr.Zero;
                         }
                     }
                 }
