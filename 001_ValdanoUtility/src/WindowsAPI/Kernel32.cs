@@ -577,13 +577,13 @@ namespace Valdano.Utility.WindowsAPI {
                 if (InputBuffer != null) {
                     InputBufferLen = (uint) Marshal.SizeOf(InputBuffer);
                     InputBufferPtr = Marshal.AllocHGlobal((int) InputBufferLen);
-                    Marshal.StructureToPtr(InputBuffer, InputBufferPtr, true);
+                    Marshal.StructureToPtr(InputBuffer, InputBufferPtr, false);
                 }
 
                 if (OutputBuffer != null) {
                     OutputBufferLen = (uint) Marshal.SizeOf(OutputBuffer);
                     OutputBufferPtr = Marshal.AllocHGlobal((int) OutputBufferLen);
-                    Marshal.StructureToPtr(OutputBuffer, OutputBufferPtr, true);
+                    Marshal.StructureToPtr(OutputBuffer, OutputBufferPtr, false);
                 }
                 retresult = SynchronousDeviceIoControl(deviceHandle, IoControlCode, InputBufferPtr, InputBufferLen,
                     OutputBufferPtr, OutputBufferLen, out BytesTransfered);
@@ -630,7 +630,7 @@ namespace Valdano.Utility.WindowsAPI {
                 if (InputBuffer != null) {
                     InputBufferLen = (uint) Marshal.SizeOf(InputBuffer);
                     InputBufferPtr = Marshal.AllocHGlobal((int) InputBufferLen);
-                    Marshal.StructureToPtr(InputBuffer, InputBufferPtr, true);
+                    Marshal.StructureToPtr(InputBuffer, InputBufferPtr, false);
                 }
 
                 retresult = SynchronousDeviceIoControl(deviceHandle, IoControlCode, InputBufferPtr, InputBufferLen,
@@ -759,6 +759,7 @@ namespace Valdano.Utility.WindowsAPI {
                             if (WaitTime >= IO_CTRL_TIMEOUT) {
                                 WaitTimedOut = true;
                                 CancelIo(deviceHandle);
+                                GetOverlappedResult(deviceHandle, pOverlap, out BytesReturned, true);
                                 break;
                             }
                             continue;
