@@ -71,7 +71,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
         /// <summary>
         /// Five bits per TPC value; six values fill 30 bits of a word.
         /// </summary>
-        public const int BBP_LAST_TPC_VALUE_MASK = 0xFFFFF;
+        public const int BBP_LAST_TPC_VALUE_MASK = 0x3FFFFFFF;
 
         // the location we will write to/read from in Flash on the BBP ADC & DAC
         public const byte BBP_FLASH_STORAGE_SECTOR = 127;
