@@ -691,7 +691,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
                 tmp_write_buffer = MarshalHelper.StructureToByteArray(pFactoryData);
 
                 // Passing -1 for both progress values means no progress is reported.
-                imp_programRangeFromBuffer(0x0007E000, ref tmp_write_buffer, (uint)tmp_write_buffer.Length, -1, -1);
+                return imp_eraseRange(0x0007E000, FLASH_SECTOR_SIZE, -1, -1)
+                    && imp_programRangeFromBuffer(0x0007E000, ref tmp_write_buffer, (uint)tmp_write_buffer.Length, -1, -1);
             }
             catch (Exception err)
             {
@@ -865,15 +866,16 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
             var mcu_write_req = new DC_Mcu_Write_Req { };
             ushort offset = 0;
             ushort size_remainder = 0;
+            MarshalHelper.ByteArrayToObject(new byte[Marshal.SizeOf(typeof(DC_Mcu_Write_Req))], ref mcu_write_req);
 
-            // Sends packets of at most sizeof(DC_Mcu_Write_Req) bytes. Each packet's MCU offset is
+            // Sends packets of at most the request's data field size. Each packet's MCU offset is
             // write_offset plus the bytes already sent, truncated to 16 bits.
             while (offset < write_data.Length)
             {
                 size_remainder = (ushort)(write_data.Length - offset);
-                if (size_remainder > Marshal.SizeOf(typeof(DC_Mcu_Write_Req)))
+                if (size_remainder > mcu_write_req.data.Length)
                 {
-                    mcu_write_req.size = (byte)Marshal.SizeOf(typeof(DC_Mcu_Write_Req));
+                    mcu_write_req.size = (byte)mcu_write_req.data.Length;
                 }
                 else
                 {
@@ -1569,67 +1571,67 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
             }
 
             // Each selection erases the selector sector first, because flash bits can only be set
-            // by an erase, and then writes the 32-bit selector value. The return values of both
-            // steps are not checked.
+            // by an erase, and then writes the 32-bit selector value. The selection counts as
+            // written only when both steps succeed.
             switch (i)
             {
                 case T_E_BOOT_IMAGE_OPTION.BOOT_DFU:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFE);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFE);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFD);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFD);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_WHCI:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ONE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0x00);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x00);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_TWO:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_HWA:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0x01);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x01);
                     break;
 
                 // RET is selected by leaving the selector sector erased, with no value written.
                 case T_E_BOOT_IMAGE_OPTION.BOOT_RET:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_THREE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_ONE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF0);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF0);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_TWO:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF1);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF1);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_THREE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF2);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF2);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_ONE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0x10);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x10);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_TWO:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0x11);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x11);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_THREE:
-                    imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
-                    imp_writeU32Flash(bootManager_Data.image_selector_address, 0x12);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                        && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x12);
                     break;
                 default:
                     Logging.Add(string.Format("Index {0} not supported",i),MessageLevel.Error);				
                     return (false);
             }
 
-            return (true);
+            return (retVal);
         }
 
         /// <summary>
