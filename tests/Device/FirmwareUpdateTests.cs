@@ -43,6 +43,10 @@ namespace Valdano.Tests.Device
                     File.WriteAllBytes(package, alf);
                     Assert.Equal(FirmwareVerifyResult.Invalid, adapter.FlashDevice(package).VerifyFirmware());
 
+                    // So is one for another chip, though it names this product.
+                    File.WriteAllBytes(package, Alf(ValdanoUltrawidebandChip.Valdano5350, ValdanoProductCategory.WHCI, 0x1234, 0x5700, 20000));
+                    Assert.Equal(FirmwareVerifyResult.Invalid, adapter.FlashDevice(package).VerifyFirmware());
+
                     alf[50] ^= 1;
                     File.WriteAllBytes(package, alf);
                     FirmwareFlashWrapper flash = adapter.FlashDevice(package);

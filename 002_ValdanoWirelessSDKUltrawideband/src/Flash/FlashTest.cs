@@ -316,8 +316,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
         // Dump Alf Results into firmware package
         try {
           // Running in finally, this sets FirmwareResult even after an exception. A matched device
-          // is checked first.
-          if (matchedDevice) {
+          // on a matching chipset is checked first.
+          if (matchedDevice && UWBChipMatchesAlf) {
             int fwSvn = 0;
             int expSvn = 0;
 
