@@ -308,6 +308,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
                 GlobalConnectionContextCacheUpdatedEvent = null;
 
+                WatchingRegistry = false;
                 RegistryWatcher.UnregisterForUpdates(GlobalCacheKey);
             }
         }
