@@ -76,7 +76,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         /// which was allocated by the class driver.
         /// </summary>
         [DllImport("hid.dll", SetLastError = true)]
-        private static extern bool HidD_FreePreparsedData(ref System.IntPtr PreparsedData);
+        private static extern bool HidD_FreePreparsedData(System.IntPtr PreparsedData);
 
 
 
@@ -157,7 +157,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
 
                 // Free the preparsed data buffer
                 if (lpData != IntPtr.Zero)
-                    HidD_FreePreparsedData(ref lpData);
+                    HidD_FreePreparsedData(lpData);
                 // The preparsed buffer belongs to the class driver and is released in finally, so
                 // it is freed whether GetCaps succeeded, failed or threw.
                 lpData = IntPtr.Zero;

@@ -86,12 +86,11 @@ EXPORT BOOL WINAPI HidD_GetPreparsedData(HANDLE HidDeviceObject, void **Preparse
     return TRUE;
 }
 
-EXPORT BOOL WINAPI HidD_FreePreparsedData(void **PreparsedData)
+EXPORT BOOL WINAPI HidD_FreePreparsedData(void *PreparsedData)
 {
-    if (PreparsedData == NULL || *PreparsedData == NULL)
+    if (PreparsedData == NULL)
         return fail(ERROR_INVALID_PARAMETER);
-    free(*PreparsedData);
-    *PreparsedData = NULL;
+    free(PreparsedData);
     return TRUE;
 }
 
