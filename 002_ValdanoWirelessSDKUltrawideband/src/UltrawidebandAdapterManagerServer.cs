@@ -246,6 +246,11 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                     // Hwa Admin Adapter
                     HandleValdanoDfuAdapterCreated(adapter, false, false);
                 }
+                else if (adapter.DeviceInterface == Hid32.HidDeviceInterfaceGuid)
+                {
+                    // Hid Admin Adapter
+                    HandleHidDeviceAdapterCreated(adapter);
+                }
             }
             catch (Exception ex)
             {
