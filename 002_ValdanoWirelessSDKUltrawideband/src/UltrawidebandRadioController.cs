@@ -379,7 +379,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                 command.bCommandType = UrcVendorSpecificCommandReturnType.URC_CMD_TYPE_VENDOR_VALDANO_RET;
                 command.wCommand = UrcVendorSpecificCommand.URC_COMMAND_GENERAL_RET;
                 command.bCommandContext = 0x37;
-                command.CommandLength = 512;
+                command.CommandLength = (UInt16)length;
                 command.Data = sendData;
 
 
