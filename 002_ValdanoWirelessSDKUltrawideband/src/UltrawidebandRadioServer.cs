@@ -1900,7 +1900,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
                                     supportedChannel &= RussianChannels;
                                     break;
                                 case RegionIdentifier.Canada:
-                                    supportedChannel &= JapanChannels;
+                                    supportedChannel &= CanadaChannels;
                                     break;
                                 case RegionIdentifier.Canada_Valdano:
                                     supportedChannel &= BandGroup1OnlyChannels;
