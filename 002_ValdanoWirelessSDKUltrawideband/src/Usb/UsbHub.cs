@@ -108,7 +108,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Usb
                         if (
                             Kernel32.DeviceIoControl(
                                 _hubHandle,
-                                Convert.ToUInt32(UsbIoctls.IOCTL_USB_GET_ROOT_HUB_NAME),
+                                Convert.ToUInt32(UsbIoctls.IOCTL_USB_GET_NODE_INFORMATION),
                                 buffer, // InBuffer
                                 length, // InBufferSize
                                 buffer, // OutBuffer
