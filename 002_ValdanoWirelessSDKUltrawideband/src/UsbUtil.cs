@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Valdano.Utility.WindowsAPI;
@@ -41,6 +42,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         /// <summary>
         /// This method will load the xml files that map usb usb devices to family devices
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void LoadUsbDeviceMaps()
         {
             // Once a load has succeeded, later calls return at once and the check below is
