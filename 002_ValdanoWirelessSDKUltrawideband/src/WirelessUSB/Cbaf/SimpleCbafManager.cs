@@ -28,6 +28,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
         /// </summary>
         private static List<SimpleCbaf> _cbafDeviceList = null;
         private static object openLockObj = new object();
+        private static readonly object listLockObj = new object();
 
         #endregion
 
@@ -54,13 +55,13 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                 // Subscribe for close event
                 cbaf.ClosedEvent += simpleCbaf_ClosedEvent;
 
-                // The null check and creation happen outside the lock, so two first adapters
-                // arriving at once could each create a list.
-                if (_cbafDeviceList == null)
-                    _cbafDeviceList = new List<SimpleCbaf>();
-
-                lock (_cbafDeviceList)
+                // The null check and creation happen inside the list lock, so two first adapters
+                // arriving at once share one list.
+                lock (listLockObj)
                 {
+                    if (_cbafDeviceList == null)
+                        _cbafDeviceList = new List<SimpleCbaf>();
+
                     // Add the item to the list..
                     _cbafDeviceList.Add(cbaf);
                 }
@@ -182,14 +183,17 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
             try
             {
-                if (_cbafDeviceList != null)
+                lock (listLockObj)
                 {
-                    // Remove item from list..
-                    _cbafDeviceList.Remove(simpleCbaf);
+                    if (_cbafDeviceList != null)
+                    {
+                        // Remove item from list..
+                        _cbafDeviceList.Remove(simpleCbaf);
 
-                    // Drops the empty list so the next adapter creation starts a fresh one.
-                    if (_cbafDeviceList.Count == 0)
-                        _cbafDeviceList = null;
+                        // Drops the empty list so the next adapter creation starts a fresh one.
+                        if (_cbafDeviceList.Count == 0)
+                            _cbafDeviceList = null;
+                    }
                 }
 
                 assoc = UltrawidebandSDK.Manager.GetAssociation(simpleCbaf);
@@ -827,9 +831,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
 
         private static SimpleCbaf FindSimpleCbaf(string devicePath)
         {
-            if (_cbafDeviceList != null)
+            lock (listLockObj)
             {
-                lock (_cbafDeviceList)
+                if (_cbafDeviceList != null)
                 {
                     foreach (SimpleCbaf item in _cbafDeviceList)
                     {
@@ -848,9 +852,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
         /// </summary>
         private static SimpleCbaf FindSimpleCbaf(UltrawidebandAssociation assoc)
         {
-            if (_cbafDeviceList != null)
+            lock (listLockObj)
             {
-                lock (_cbafDeviceList)
+                if (_cbafDeviceList != null)
                 {
                     foreach (SimpleCbaf item in _cbafDeviceList)
                     {
