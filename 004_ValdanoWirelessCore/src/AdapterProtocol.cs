@@ -374,7 +374,7 @@ namespace Valdano.Wireless.Core
 			return Invoke<WiCenterResultCode>(AdapterProtocol.Methods.Disconnect);
 		}
 
-		[ReplicationMethod(AdapterProtocol.Methods.Disconnect)]
+		[ReplicationMethod(AdapterProtocol.Methods.Disconnect_Radio)]
 		public virtual WiCenterResultCode Disconnect(WirelessProtocol wirelessProtocol)
 		{
 			return Invoke<WiCenterResultCode>(AdapterProtocol.Methods.Disconnect_Radio, wirelessProtocol);
