@@ -105,6 +105,12 @@ namespace Valdano.Replication
                 else
                 {
                     Logging.Add("ClientReplication.Start: FAILED to start - channel was unable to be opened", MessageLevel.Error);
+
+                    ReplicationManager.InternalReplicatedItemsUpdate -= new EventHandler<ReplicationReplicatedItemsUpdated>(ReplicationManager_ReplicatedItemsUpdate);
+                    WiCenterRemoting.ClientChannel.WiCenterMessageRecieved -= new EventHandler<IpcMessageRecievedEventArgs>(ActiveChannel_WiCenterMessageRecieved);
+                    WiCenterRemoting.ClientChannel.ConnectionError -= new EventHandler(ActiveChannel_ClientPipeConnectionError);
+                    ReplicationManager.InitializeDelegates(null, null, null);
+                    WiCenterRemoting.DestroyClientChannel();
                 }
             }
             else
