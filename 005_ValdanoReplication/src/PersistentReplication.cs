@@ -127,6 +127,12 @@ namespace Valdano.Replication
     static bool Loaded = false;
 
     /// <summary>
+    /// Linked items whose full save is in progress on the current thread
+    /// </summary>
+    [ThreadStatic]
+    static List<ReplicationBase> LinkedItemsBeingSaved;
+
+    /// <summary>
     /// Only additions queue a whole-item save. Removal from the registry goes through
     /// RemovePersistantSettings instead.
     /// </summary>
@@ -916,8 +922,24 @@ namespace Valdano.Replication
       //if this new item is being stored by the user
       if ((e.PropertyValue is ReplicationBase) && (e.PropertyValue as ReplicationBase).RequiresLink)
       {
-        // A linked item stored as a value is saved in full before its owner.
-        SavePersisentProperties(e.PropertyValue as ReplicationBase);
+        // A linked item stored as a value is saved in full before its owner, once per chain.
+        ReplicationBase linkedItem = e.PropertyValue as ReplicationBase;
+        if (LinkedItemsBeingSaved == null)
+        {
+          LinkedItemsBeingSaved = new List<ReplicationBase>();
+        }
+        if (!LinkedItemsBeingSaved.Contains(linkedItem))
+        {
+          LinkedItemsBeingSaved.Add(linkedItem);
+          try
+          {
+            SavePersisentProperties(linkedItem);
+          }
+          finally
+          {
+            LinkedItemsBeingSaved.Remove(linkedItem);
+          }
+        }
       }
 
       //if the base item requires a link, check if its still referenced
