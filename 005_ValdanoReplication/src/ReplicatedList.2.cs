@@ -260,6 +260,7 @@ namespace Valdano.Replication
                             {
                                 didInsert = true;
                                 _internalList.Remove((T)item);
+                                index = Math.Min(index, _internalList.Count);
                             }
                         }
 
@@ -504,6 +505,7 @@ namespace Valdano.Replication
                     {
                         foreach (T item in _internalList)
                         {
+                            UnregisterForDisposal(item);
                             SendInternalItemUpdate(new ReplicatedListEventArgs(item,
                                 ReplicatedListUpdateEnum.ItemRemoved));
                             SendListUpdate(new ReplicatedListUpdatedEventArgs(item,
@@ -666,7 +668,7 @@ namespace Valdano.Replication
                 {
                     if (_internalList != null)
                     {
-                        array = new T[_internalList.Count - arrayIndex];
+                        array = new T[_internalList.Count + arrayIndex];
                         _internalList.CopyTo(array, arrayIndex);
                     }
                 }
