@@ -583,6 +583,7 @@ namespace Valdano.Replication
             }
 
             Dictionary<Enum, PropertyInfo> returnList = null;
+            if (PropertyInfos == null) return returnList;
             bool lockTaken = false;
             try
             {
