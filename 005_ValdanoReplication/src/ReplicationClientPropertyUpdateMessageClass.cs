@@ -126,7 +126,7 @@ namespace Valdano.Replication
             {
                 MarshalHelper.ByteArrayToObject<ReplicationClientPropertyUpdateMessage>(bytes, offset, ref this.BaseMessage);
                 offset += ReplicationClientPropertyUpdateMessage.SizeOf;
-                if (bytes.Length > ReplicationClientPropertyUpdateMessage.SizeOf)
+                if (bytes.Length > offset)
                 {
                     this._updatedValue = new ReplicationObjectDefinitionClass();
                     this._updatedValue.FromBytes(ref bytes, offset);
