@@ -1030,8 +1030,8 @@ namespace Valdano.Replication
         public static bool RemoveItem(Guid itemGuid)
         {
             ReplicationBase baseItem = null;
-            // This lookup does not take the ReplicatedItems lock.
-            if (ReplicatedItems.TryGetValue(itemGuid, out baseItem))
+            // This lookup takes the ReplicatedItems lock.
+            if (TryGetItem(itemGuid, out baseItem))
             {
                 return RemoveItem(baseItem);
             }
