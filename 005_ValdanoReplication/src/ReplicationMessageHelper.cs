@@ -64,7 +64,10 @@ namespace Valdano.Replication
                     Logging.Add(string.Format("ReplicationMessages.BytesToMessage: Unhandled Message: {0}", msg.Message), Valdano.Utility.Log.MessageLevel.Extended);
                     break;
             }
-            message.FromBytes(ref bytes, 0);
+            if (message != null)
+            {
+                message.FromBytes(ref bytes, 0);
+            }
             return message;
         }
     }
