@@ -28,6 +28,14 @@ namespace Valdano.Replication
                 {
                     size = ReplicationSize(typeof(Guid));
                 }
+                else if (type == typeof(Boolean))
+                {
+                    size = sizeof(Boolean);
+                }
+                else if (type == typeof(Char) || type == typeof(Byte) || type == typeof(SByte))
+                {
+                    size = sizeof(Int16);
+                }
                 else
                 {
                     // Marshal.SizeOf throws for types that have no fixed unmanaged layout, such as
@@ -560,12 +568,10 @@ namespace Valdano.Replication
                     }
                     else if (objectType == typeof(Bitmap))
                     {
-                        // new Bitmap is built from the stream, which is disposed when the using
-                        // block ends.
-                        using (MemoryStream ms = new MemoryStream(bytes))
-                        {
-                            o = new Bitmap(ms);
-                        }
+                        // new Bitmap is built from the stream, which stays open for the lifetime
+                        // of the bitmap as GDI+ requires.
+                        MemoryStream ms = new MemoryStream(bytes);
+                        o = new Bitmap(ms);
                         return o;
                     }
                     // If it a subclass of ReplicationType
