@@ -394,8 +394,8 @@ namespace Valdano.Replication
             {
                 if (typeof(T) == typeof(uint))
                 {
-                    // Primitive conversions always assign the value and report no change, so no
-                    // notification is raised. Convert throws OverflowException when the value is
+                    // Primitive conversions always assign the value and report a change only when
+                    // the stored value differs. Convert throws OverflowException when the value is
                     // out of range for T.
                     _t = (T)(Object)Convert.ToUInt32(value);
                 }
@@ -419,6 +419,7 @@ namespace Valdano.Replication
                 {
                     throw new NotImplementedException("Developer: If you add a type we don't support, you need to add it");
                 }
+                changedValue = object.Equals(oldValue, _t) == false;
 
             }
             else
