@@ -172,7 +172,7 @@ namespace Valdano.Replication
         {
             try
             {
-                MarshalHelper.ByteArrayToObject<ReplicationUnsolicitedEventBase>(bytes, ref this.UnsolicitedEventBase);
+                MarshalHelper.ByteArrayToObject<ReplicationUnsolicitedEventBase>(bytes, offset, ref this.UnsolicitedEventBase);
                 offset += ReplicationUnsolicitedEventBase.SizeOf;
                 if (bytes.Length > offset)
                 {
