@@ -229,16 +229,14 @@ namespace Valdano.Wireless.SDK
 				{
 					lock (_adapterManagerRegistrations)
 					{
-						foreach (KeyValuePair<IntPtr, AdapterManager> kv in _adapterManagerRegistrations)
+						foreach (KeyValuePair<IntPtr, AdapterManager> kv in new List<KeyValuePair<IntPtr, AdapterManager>>(_adapterManagerRegistrations))
 						{
 							if (kv.Value == adapterManager)
 							{
 								HardwareWatcher.UnregisterDeviceInterface(kv.Key);
-								// The loop breaks right after Remove, which keeps the enumerator
-								// from being used on the changed dictionary; only the first
-								// registration for this manager is removed.
+								// The loop walks a copy, so removing from the dictionary is safe;
+								// every registration for this manager is removed.
 								_adapterManagerRegistrations.Remove(kv.Key);
-								break;
 							}
 
 						}
