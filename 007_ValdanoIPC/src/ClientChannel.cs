@@ -169,6 +169,8 @@ namespace Valdano.IPC
 
 				System.Threading.Thread.Sleep(15);
 
+				CloseClientReadPipe();
+
 				if (_serverSendPipe != null) { _serverSendPipe.Dispose(); }
 				_serverSendPipe = null;
 
@@ -407,6 +409,15 @@ namespace Valdano.IPC
 			catch (Exception ex)
 			{
 				Logging.Add(ex);
+				try
+				{
+					if (_serverSendPipe != null) { _serverSendPipe.Close(); }
+				}
+				catch (Exception closeEx)
+				{
+					Logging.Add(closeEx);
+				}
+				RegisterForThreadPoolWaitSendMessages();
 			}
 		}
 
@@ -439,24 +450,31 @@ namespace Valdano.IPC
 						break;
 					}
 
-					using (ManagedIpcMessage recContent = new ManagedIpcMessage(ref msg, ndx, ref msgData))
+					try
 					{
-						// Sync responses go only to the waiting SendSyncMessage and are never
-						// raised as events.
-						if (recContent.MessageType == IpcMessageType.SyncronousResponse)
+						using (ManagedIpcMessage recContent = new ManagedIpcMessage(ref msg, ndx, ref msgData))
 						{
-							ProcessSyncronousResponse(recContent);
-						}
-						else
-						{
-							using (IpcMessageRecievedEventArgs e = new IpcMessageRecievedEventArgs(null, recContent))
+							// Sync responses go only to the waiting SendSyncMessage and are never
+							// raised as events.
+							if (recContent.MessageType == IpcMessageType.SyncronousResponse)
 							{
-								if (_eventHandler_messageRecieved != null)
+								ProcessSyncronousResponse(recContent);
+							}
+							else
+							{
+								using (IpcMessageRecievedEventArgs e = new IpcMessageRecievedEventArgs(null, recContent))
 								{
-									_eventHandler_messageRecieved(this, e);
+									if (_eventHandler_messageRecieved != null)
+									{
+										_eventHandler_messageRecieved(this, e);
+									}
 								}
 							}
 						}
+					}
+					catch (Exception msgEx)
+					{
+						Logging.Add(msgEx);
 					}
 					ndx += msg.MessageLength;
 				}
