@@ -118,7 +118,10 @@ namespace Valdano.IPC
             {
                 StopServerProccessThread();
                 DestroyReadPipe();
-                DestroyLists();
+                lock (_objLock)
+                {
+                    DestroyLists();
+                }
                 _started = false;
             }
             else
