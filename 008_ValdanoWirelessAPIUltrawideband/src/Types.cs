@@ -233,7 +233,7 @@ namespace Valdano.Wireless.API.Ultrawideband
         /// Compares the current instance with another WusbRadioId
         /// </summary>
         /// <param name="obj">The object to compare</param>
-        /// <returns>1 if the values are equal, 0 otherwise</returns>
+        /// <returns>0 if the values are equal, a negative or positive value to order them otherwise</returns>
         public int CompareTo(object obj)
         {
             // Null and non-WusbRadioId arguments throw instead of returning a result.
@@ -248,7 +248,8 @@ namespace Valdano.Wireless.API.Ultrawideband
 
             WusbRadioId wri = (WusbRadioId)obj;
 
-            return ((wri.val1 == this.val1) && (wri.val2 == this.val2)) ? 1 : 0;
+            int result = this.val1.CompareTo(wri.val1);
+            return (result != 0) ? result : this.val2.CompareTo(wri.val2);
         }
 
         /// <summary>
