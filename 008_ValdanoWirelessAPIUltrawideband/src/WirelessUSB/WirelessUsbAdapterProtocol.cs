@@ -443,7 +443,10 @@ namespace Valdano.Wireless.API.Ultrawideband.WirelessUSB
         [ReplicationMethod(WirelessUsbAdapterProtocolMethods.SetPowerLevel)]
         public virtual bool SetPowerLevel(byte level)
         {
-            return Invoke<bool>(WirelessUsbAdapterProtocolMethods.SetPowerLevel);
+            object[] parameters = new object[1];
+            parameters[0] = level;
+
+            return Invoke<bool>(WirelessUsbAdapterProtocolMethods.SetPowerLevel, parameters);
         }
 
         /// <summary>
