@@ -110,12 +110,14 @@ namespace Valdano.Controls
                 using (Graphics graphics = Graphics.FromHdc(hDc))
                 {
                     // Create a bitmap in the same dimensions as the area to be updated.
-                    Bitmap bitmap = new Bitmap(r.Width, r.Height);
-                    using (Graphics updateGraphics = Graphics.FromImage(bitmap))
+                    using (Bitmap bitmap = new Bitmap(r.Width, r.Height))
                     {
-                        this.OnPaint(new PaintEventArgs(updateGraphics, r));
+                        using (Graphics updateGraphics = Graphics.FromImage(bitmap))
+                        {
+                            this.OnPaint(new PaintEventArgs(updateGraphics, r));
+                        }
+                        graphics.DrawImageUnscaled(bitmap, 0, 0);
                     }
-                    graphics.DrawImageUnscaled(bitmap, 0, 0);
                 }
 
                 User32.EndPaint(Handle, ref ps);
