@@ -25,6 +25,8 @@ namespace Valdano.Tests.Controls
 
                 Assert.Equal(900, bulkIn.GetLastValue());
                 Assert.Equal(5, totals.GetLastValue());
+                // The statistics' rate: 800 more in 4 s, the oldest reading within the span included.
+                Assert.Equal(200, bulkIn.QueryMeasurementAverage(TimeSpan.FromSeconds(10)));
                 Assert.True(totals.LineVisible);
                 // A line in the background's colour would not show, so it gets one of its own.
                 Assert.NotEqual(chart.BackColor.ToArgb(), bulkIn.LineColor.ToArgb());

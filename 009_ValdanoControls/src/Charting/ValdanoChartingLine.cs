@@ -674,7 +674,7 @@ namespace Valdano.Controls.Charting
 				else
 				{
 					// Walks back from the newest reading until the span first exceeds timeSpan.
-					for (int index = this._measurements.Count - 1; index > 0; index--)
+					for (int index = this._measurements.Count - 1; index >= 0; index--)
 					{
 						container = this._measurements[index];
 						if (endTime == DateTime.MinValue)
