@@ -52,14 +52,14 @@ namespace Valdano.Controls
 			GC.SuppressFinalize(this);
 		}
 
-		protected virtual void Dispose(bool isDisposing)
+		protected override void Dispose(bool isDisposing)
 		{
 			if (_alreadyDisposed) { return; }
 
 			if (isDisposing)
 			{
 				// Only set on the disposing path, so a call from the finalizer leaves the object
-				// unmarked and does nothing.
+				// unmarked and releases no managed resources.
 				_alreadyDisposed = true;
 
 				// Release managed resources.
@@ -73,6 +73,7 @@ namespace Valdano.Controls
 				_colors = null;
 				_angles = null;
 			}
+			base.Dispose(isDisposing);
 		}
 
 		public new bool Enabled
