@@ -51,7 +51,6 @@ namespace Valdano.Controls
 		public CustomButton()
 			: base()
 		{
-			SetStyle(ControlStyles.StandardClick, true);
 			SetStyle(ControlStyles.StandardDoubleClick, true);
 			SetStyle(ControlStyles.AllPaintingInWmPaint, true);
 			SetStyle(ControlStyles.UserPaint, true);
@@ -267,13 +266,7 @@ namespace Valdano.Controls
 					{
 						RemoveStateFlag(CustomButtonState.Pressed);
 						AddStateFlag(CustomButtonState.Normal);
-						// A click fires only when the release happens while the pointer is still
-						// over the button. Leaving first clears Pressed with Hover already off, so
-						// no click is raised.
-						if (IsStateFlagSet(CustomButtonState.Hover))
-						{
-							OnClick(EventArgs.Empty);
-						}
+						// The click itself is raised by the base button's mouse-up handling.
 					}
 				}
 			}
@@ -288,9 +281,8 @@ namespace Valdano.Controls
 		public void PaintThis(PaintEventArgs pevent)
 		{
 			ImageLease image = null;
-			// Bounds is in parent coordinates but is drawn into this control's own Graphics, so
-			// the offset is whatever Location holds.
-			Rectangle rect = Bounds;
+			// ClientRectangle is in this control's own coordinates, matching its Graphics.
+			Rectangle rect = ClientRectangle;
 			Boolean isDisabled = false;
 			CustomButtonState state = _state;
 
