@@ -81,6 +81,7 @@ namespace Valdano.Controls
             SetStyle(ControlStyles.UserPaint, true);
             SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.Selectable, true);
+            AutoCheck = false;
             // Checked with Disabled has no image, so a disabled checked box draws nothing until
             // one is added through SetStateImage.
             SetStateImage(CustomCheckState.Checked, ControlImageHelper.GetImage(ControlImages.Check_Checked, ImageState.Normal));
@@ -180,8 +181,8 @@ namespace Valdano.Controls
 
         protected override void OnMouseLeave(EventArgs e)
         {
-            MouseDown = false;
             MouseOver = false;
+            MouseDown = false;
             base.OnMouseLeave(e);
         }
 
