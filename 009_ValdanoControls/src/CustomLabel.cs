@@ -54,6 +54,13 @@ namespace Valdano.Controls
             base.OnPaintBackground(pevent);
         }
 
+        protected override void OnForeColorChanged(System.EventArgs e)
+        {
+            if (!_alreadyDisposed)
+                InitializeLabel();
+            base.OnForeColorChanged(e);
+        }
+
         /// <summary>
         /// Handles this control's onpaint event
         /// </summary>
