@@ -132,8 +132,8 @@ namespace Valdano.Controls.Internal {
                     _imageLeft.DrawImage(pe.Graphics, target);
                 }
                 //Center image
-                target = new Rectangle(_imageLeft.Width, 0, size.Width - _imageRight.Width, size.Height);
-                if (pe.ClipRectangle.IntersectsWith(target)) {
+                target = new Rectangle(_imageLeft.Width, 0, size.Width - _imageLeft.Width - _imageRight.Width, size.Height);
+                if (target.Width > 0 && pe.ClipRectangle.IntersectsWith(target)) {
                     if (_createCustomImageLease) {
                         // The cache is keyed only on width; a height change reuses the existing
                         // lease and leaves the stretching to DrawImage.
