@@ -87,6 +87,9 @@ namespace Valdano.Wireless.API
         else
         {
           Logging.Add("WiCenterAPI.RegisterApplication: Client has failed to be started", MessageLevel.Warning);
+          ClientReplication.ClientRegistered -= new EventHandler(Client_ClientRegistered);
+          ClientReplication.ClientConnectionError -= new EventHandler(Client_ClientConnectionError);
+          registrationState = RegistrationState.NotRegistered;
           result = RegistrationResult.Failed;
         } 
       }
