@@ -232,6 +232,7 @@ namespace Valdano.WusbLite
                         {
                             break;
                         }
+                        directoryValue = string.Empty;
                     }
                 }
             }
