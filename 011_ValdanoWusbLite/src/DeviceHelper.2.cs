@@ -36,11 +36,11 @@ namespace Valdano.WusbLite
                     {
                         if (wusbDevice != remoteDevice)
                         {
-                            if (UltrawidebandHelper.IsDock(wusbDevice.ValdanoDeviceType) == false || UltrawidebandHelper.IsDock(deviceType))
+                            if (UltrawidebandHelper.IsDock(wusbDevice.ValdanoDeviceType) == UltrawidebandHelper.IsDock(deviceType))
                             {
-                                if (UltrawidebandHelper.IsMonitor(wusbDevice.ValdanoDeviceType) == false || UltrawidebandHelper.IsMonitor(deviceType))
+                                if (UltrawidebandHelper.IsMonitor(wusbDevice.ValdanoDeviceType) == UltrawidebandHelper.IsMonitor(deviceType))
                                 {
-                                    //ok so we have a dock or USB device and is connected
+                                    //ok so we have a device of the same kind and it is connected
                                     if (wusbDevice.ConnectionState == WirelessProtocolConnectionState.Connected
                                         || wusbDevice.ConnectionState == WirelessProtocolConnectionState.Partial
                                         || wusbDevice.ConnectionState == WirelessProtocolConnectionState.VirtualConnected)
