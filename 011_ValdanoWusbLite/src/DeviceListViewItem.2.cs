@@ -93,6 +93,7 @@ namespace Valdano.WusbLite {
             } catch (Exception e) {
                 Logging.Add(e);
             }
+            base.Dispose(isDisposing);
         }
 
         public event EventHandler OnSelectedChanged;
@@ -107,7 +108,7 @@ namespace Valdano.WusbLite {
         public string DeviceName {
             get {
                 if (_strings != null)
-                    return _strings[CollumName.Name];
+                    return GetCollumnText(CollumName.Name);
                 else
                     return "Unknown";
             }
@@ -439,9 +440,11 @@ namespace Valdano.WusbLite {
             try {
                 // Only the property copy runs under _drawLock; layout and Invalidate run after it
                 // is released.
-                lock (_drawLock) {
-                    if (UpdateRemoteDeviceProperties()) {
-                        textUpdate = true;
+                lock (_transparentResourceLock) {
+                    lock (_drawLock) {
+                        if (UpdateRemoteDeviceProperties()) {
+                            textUpdate = true;
+                        }
                     }
                 }
                 if (textUpdate) {
@@ -1037,7 +1040,11 @@ namespace Valdano.WusbLite {
                     }
                 }
                 if (masterUpdate) {
-                    MasterUpdateMethod();
+                    if (InvokeRequired) {
+                        BeginInvoke(new MethodInvoker(MasterUpdateMethod));
+                    } else {
+                        MasterUpdateMethod();
+                    }
                 }
             } catch (Exception ee) {
                 Logging.Add(ee);
