@@ -867,7 +867,7 @@ namespace Valdano.WusbLite {
 						// Hours and Days are components of the span. For example, 45 min shows 45
 						// minutes, 3 h 20 min shows 3 hours, 5 days shows 5 days, and 20 days
 						// shows 20 / 7 = 2 weeks.
-						if(span.Hours == 0) {
+						if(span.Days == 0 && span.Hours == 0) {
 							UpdateCollumnText(CollumName.LastConnected, CompactWusbStringsHelper.GetStringFormatted(CompactWusbStrings.RemoteDevice_Status_LastConnected_Ago, span.Minutes, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_LastConnected_Minutes)));
 						} else if(span.Days == 0) {
 							UpdateCollumnText(CollumName.LastConnected, CompactWusbStringsHelper.GetStringFormatted(CompactWusbStrings.RemoteDevice_Status_LastConnected_Ago, span.Hours, CompactWusbStringsHelper.GetString(CompactWusbStrings.RemoteDevice_Status_LastConnected_Hours)));
@@ -1111,9 +1111,9 @@ namespace Valdano.WusbLite {
 
 		private void UpdateBounds(Rectangle bounds, bool forceUpdate) {
 			try {
-				Rectangle parentBounds = _parent.Bounds;
-				// Work is skipped unless forced or either the tile's bounds or the parent's bounds
-				// changed.
+				Rectangle parentBounds = _parent.ClientRectangle;
+				// Work is skipped unless forced or either the tile's bounds or the parent's client
+				// area changed.
 				if(forceUpdate || _bounds != bounds || _lastParentBounds != parentBounds) {
 					_bounds = bounds;
 					_lastParentBounds = parentBounds;
@@ -1136,7 +1136,7 @@ namespace Valdano.WusbLite {
 					if(!bounds.IsEmpty && parentBounds.IntersectsWith(bounds)) {
 						// The connect button and checkbox are never shown together; while the
 						// button exists the checkbox is hidden and disabled. Both are hidden when
-						// the tile is empty or does not intersect the parent's bounds.
+						// the tile is empty or does not intersect the parent's client area.
 						if(_connectAlert != null) {
 							_connectAlert.Visible = _mouseOver;
 							if(_checkbox != null) {
