@@ -124,8 +124,16 @@ namespace Valdano.WusbLite
                 Logging.Add(e);
             }
 
-            // Reached when either item has no remote device or a property read threw; the first
-            // argument then sorts before the second.
+            // An item with no remote device sorts after one that has a device, and two such items
+            // compare equal; if a property read threw, the first argument sorts before the second.
+            if ((dev1 == null) != (dev2 == null))
+            {
+                return (dev1 == null) ? 1 : -1;
+            }
+            if (dev1 == null)
+            {
+                return 0;
+            }
             return -1;
         }
 
