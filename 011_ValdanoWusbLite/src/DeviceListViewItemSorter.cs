@@ -55,8 +55,13 @@ namespace Valdano.WusbLite
                 remoteDeviceX = itemX.RemoteDevice;
                 remoteDeviceY = itemY.RemoteDevice;
 
-                // If either item has no remote device, or any step below throws, the result falls
+                // Items with no remote device sort last. If any step below throws, the result falls
                 // through to -1.
+                if (remoteDeviceX == null || remoteDeviceY == null)
+                {
+                    return (remoteDeviceX == null ? 1 : 0) - (remoteDeviceY == null ? 1 : 0);
+                }
+
                 if (remoteDeviceX != null && remoteDeviceY != null)
                 {
                     if (SortBy == SortBy.LastConnected)
