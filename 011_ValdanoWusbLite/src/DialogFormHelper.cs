@@ -76,12 +76,14 @@ namespace Valdano.WusbLite
                 {
                     foreach (Form dialogForm in ActiveForm)
                     {
+                        dialogForm.FormClosed -= new FormClosedEventHandler(activeForm_FormClosed);
                         dialogForm.Dispose();
                     }
+
+                    ActiveForm.Clear();
                 }
 
-                // After disposing, this waits up to 2000 ms for the FormClosed handlers to empty
-                // the list.
+                // After disposing, this waits up to 2000 ms for the list to be empty.
                 timer.StartTimer();
 
                 while (ActiveForm.Count > 0)
