@@ -502,6 +502,9 @@ namespace Valdano.WusbLite
       try
       {
         WiCenterAPI.Synchronizer = this;
+        WiCenterAPI.ApplicationRegisteredEvent -= WiCenterAPI_ApplicationRegisteredEvent;
+        WiCenterAPI.ApplicationUnregisteredEvent -= WiCenterAPI_ApplicationUnregisteredEvent;
+        WiCenterAPI.ServiceConnectionLostEvent -= WiCenterAPI_ServiceConnectionLostEvent;
         WiCenterAPI.ApplicationRegisteredEvent += WiCenterAPI_ApplicationRegisteredEvent;
         WiCenterAPI.ApplicationUnregisteredEvent += WiCenterAPI_ApplicationUnregisteredEvent;
         WiCenterAPI.ServiceConnectionLostEvent += WiCenterAPI_ServiceConnectionLostEvent;
@@ -2216,6 +2219,15 @@ namespace Valdano.WusbLite
 
         // Handlers are attached before the initial lists are built, so changes that arrive during
         // population are not lost.
+        UltrawidebandAPI.Manager.OnCachedPropertyUpdate -= Manager_OnCachedPropertyUpdate;
+        UltrawidebandAPI.Manager.WirelessProtocols.OnListItemCachedPropertyUpdate -= WirelessProtocols_OnListItemCachedPropertyUpdate;
+        UltrawidebandAPI.Manager.AssociationEvent -= Manager_AssociationEvent;
+        UltrawidebandAPI.Manager.ConnectionRequestEvent -= Manager_ConnectionRequestEvent;
+        UltrawidebandAPI.Manager.WirelessProtocols.ListUpdated -= WirelessProtocols_ListUpdated;
+        UltrawidebandAPI.Manager.AdapterProtocols.ListUpdated -= AdapterProtocols_ListUpdated;
+        UltrawidebandAPI.Manager.AdapterProtocols.OnListItemCachedPropertyUpdate -= AdapterProtocols_OnListItemCachedPropertyUpdate;
+        WiCenterAPI.HardwareManager.DiscoveryCompletedEvent -= HardwareManager_DiscoveryCompletedEvent;
+        WiCenterAPI.HardwareManager.DiscoveryInitiatedEvent -= HardwareManager_DiscoveryInitiatedEvent;
         UltrawidebandAPI.Manager.OnCachedPropertyUpdate += Manager_OnCachedPropertyUpdate;
         UltrawidebandAPI.Manager.WirelessProtocols.OnListItemCachedPropertyUpdate += WirelessProtocols_OnListItemCachedPropertyUpdate;
         UltrawidebandAPI.Manager.AssociationEvent += Manager_AssociationEvent;
