@@ -360,7 +360,14 @@ namespace Valdano.WusbLite
         // This runs even after an exception. Re-registering is a no-op once Stop has cleared
         // Started, and setting the exit event releases Stop.
         RegisterWaitWithThreadPool();
-        NotificationThreadExitEvent.Set();
+        try
+        {
+          NotificationThreadExitEvent.Set();
+        }
+        catch (Exception x)
+        {
+          Logging.Add(x);
+        }
       }
     }
 
