@@ -17,7 +17,6 @@ namespace Valdano.Controls {
 		float _scale = 1.0f;
 
 		public TwoStateButton () : base () {
-			SetStyle (ControlStyles.StandardClick, true);
 			SetStyle (ControlStyles.StandardDoubleClick, true);
 			SetStyle (ControlStyles.AllPaintingInWmPaint, true);
 			SetStyle (ControlStyles.UserPaint, true);

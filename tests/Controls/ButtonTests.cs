@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Valdano.Controls;
 using Valdano.Utility.ResourceManagement;
@@ -35,6 +36,13 @@ namespace Valdano.Tests.Controls
                 form.Show();
                 button.PerformClick();
                 Assert.Equal(1, clicks);
+
+                // A click of the mouse raises it once too: WM_LBUTTONDOWN and WM_LBUTTONUP inside.
+                MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                IntPtr inside = (IntPtr)((5 << 16) | 5);
+                wndProc.Invoke(button, new object[] { Message.Create(button.Handle, 0x201, (IntPtr)1, inside) });
+                wndProc.Invoke(button, new object[] { Message.Create(button.Handle, 0x202, IntPtr.Zero, inside) });
+                Assert.Equal(2, clicks);
             }
         }
 
