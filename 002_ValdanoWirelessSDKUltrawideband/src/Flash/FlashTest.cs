@@ -420,9 +420,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash {
 
         Logging.Add(String.Format("Updating from {0} to {1}", flash.FirmwareHeader.Version, flashWrapper.FirmwareVersion));
 
-        if (FlashHelper.imp_programImage(flashWrapper.FirmwareImg, flashWrapper.Alf.ElfFileData, flashWrapper.FirmwareVersion)) {
-          // Boot selection is switched only after the image was written successfully.
-          FlashHelper.imp_selectForBoot(flashWrapper.FirmwareImg);
+        // Boot selection is switched only after the image was written successfully.
+        if (FlashHelper.imp_programImage(flashWrapper.FirmwareImg, flashWrapper.Alf.ElfFileData, flashWrapper.FirmwareVersion)
+            && FlashHelper.imp_selectForBoot(flashWrapper.FirmwareImg)) {
 
           // Progress is forced to 100 and the increment buffer reset, whatever the increments
           // summed to.
