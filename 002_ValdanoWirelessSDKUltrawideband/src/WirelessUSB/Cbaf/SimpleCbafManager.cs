@@ -667,7 +667,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                         if (string.Equals(service, "usbccgp", StringComparison.OrdinalIgnoreCase))
                         {
                             // Loop through all CBAF Interfaces...
-                            foreach (SimpleCbaf tempCbaf in _cbafDeviceList.ToArray())
+                            foreach (SimpleCbaf tempCbaf in GetSimpleCbafs())
                             {
                                 if (!object.ReferenceEquals(tempCbaf, cbaf) && tempCbaf.AssociationCompleted)
                                 {
@@ -726,7 +726,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
                         if (string.Equals(service, "usbccgp", StringComparison.OrdinalIgnoreCase))
                         {
                             // Loop through all CBAF Interfaces...
-                            foreach (SimpleCbaf tempCbaf in _cbafDeviceList.ToArray())
+                            foreach (SimpleCbaf tempCbaf in GetSimpleCbafs())
                             {
                                 if (!object.ReferenceEquals(tempCbaf, cbaf) && !tempCbaf.AssociationCompleted)
                                 {
@@ -828,6 +828,14 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf
         #endregion
 
         #region Find SimpleCbaf...
+
+        private static SimpleCbaf[] GetSimpleCbafs()
+        {
+            lock (listLockObj)
+            {
+                return (_cbafDeviceList != null) ? _cbafDeviceList.ToArray() : new SimpleCbaf[0];
+            }
+        }
 
         private static SimpleCbaf FindSimpleCbaf(string devicePath)
         {
