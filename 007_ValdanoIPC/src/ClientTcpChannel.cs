@@ -384,16 +384,23 @@ namespace Valdano.IPC
                     break;
                 }
                 if (ipcMessage.MessageLength > msgData.Length - offset) break;
-                using (ManagedIpcMessage msg = new ManagedIpcMessage(ref ipcMessage, offset, ref msgData))
+                try
                 {
-                    if (ipcMessage.MessageType == IpcMessageType.SyncronousResponse)
+                    using (ManagedIpcMessage msg = new ManagedIpcMessage(ref ipcMessage, offset, ref msgData))
                     {
-                        ProcessSyncronousResponse(ipcMessage, msg.Payload);
+                        if (ipcMessage.MessageType == IpcMessageType.SyncronousResponse)
+                        {
+                            ProcessSyncronousResponse(ipcMessage, msg.Payload);
+                        }
+                        else
+                        {
+                            if (WiCenterMessageRecieved != null) WiCenterMessageRecieved(this, new IpcMessageRecievedEventArgs(null, msg));
+                        }
                     }
-                    else
-                    {
-                        if (WiCenterMessageRecieved != null) WiCenterMessageRecieved(this, new IpcMessageRecievedEventArgs(null, msg));
-                    }
+                }
+                catch (Exception ex)
+                {
+                    Logging.Add(ex);
                 }
                 offset += ipcMessage.MessageLength;
             }

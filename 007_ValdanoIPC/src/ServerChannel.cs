@@ -284,8 +284,8 @@ namespace Valdano.IPC
         /// <summary>
         /// Each frame starts with an IpcMessage header whose MessageLength covers the whole frame,
         /// header included. Example: 100 bytes holding frames of 40 and 50 bytes gives two messages
-        /// and 10 bytes of leftOver. If an exception is thrown, leftOver stays null and the rest of
-        /// the buffer is dropped.
+        /// and 10 bytes of leftOver. A message whose handler throws is logged and the next one is
+        /// read; if the parsing throws, leftOver stays null and the rest of the buffer is dropped.
         /// </summary>
         void ProccessWiCenterMessage(ref Byte[] msgData, out Byte[] leftOver)
         {
@@ -343,9 +343,16 @@ namespace Valdano.IPC
             IpcClientInfo ci = FindClient(ipcMessage.OriginatingGuid);
             if (ci != null)
             {
-                using (ManagedIpcMessage msg = new ManagedIpcMessage(ref ipcMessage, offset, ref msgData))
+                try
                 {
-                    if (WiCenterMessageRecieved != null) WiCenterMessageRecieved(this, new IpcMessageRecievedEventArgs(ci, msg));
+                    using (ManagedIpcMessage msg = new ManagedIpcMessage(ref ipcMessage, offset, ref msgData))
+                    {
+                        if (WiCenterMessageRecieved != null) WiCenterMessageRecieved(this, new IpcMessageRecievedEventArgs(ci, msg));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logging.Add(ex);
                 }
             }
             else
