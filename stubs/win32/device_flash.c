@@ -30,7 +30,7 @@ enum { BOOT_WRITE_FLASH_REQ = 0x10, BOOT_READ_FLASH_REQ = 0x12, BOOT_READ_FLASH_
 enum { CAUSE_SUCCESS = 0, CAUSE_INVALID_PARM = 1, CAUSE_INVALID_ACTION = 6 };
 
 /* The passthrough packets and the flash tables, laid out as the marshaller lays out
- * FlashTypes.cs and FlashHelper.2.cs (natural alignment). */
+ * FlashTypes.cs and BootStructs.cs (natural alignment). */
 struct imp_header { uint8_t protocol, message; uint16_t data_length; uint8_t sequence, reserved_1; uint16_t reserved_2; };
 struct imp_range { uint8_t context, reserved_1; uint16_t reserved_2; uint32_t offset, size; }; /* read/write flash request */
 struct imp_erase { uint8_t context, reserved_1; uint16_t reserved_2; uint32_t sector; };
