@@ -1576,54 +1576,54 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
             switch (i)
             {
                 case T_E_BOOT_IMAGE_OPTION.BOOT_DFU:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFE);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xFD);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_WHCI:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ONE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x00);
                     break;
 
                 case T_E_BOOT_IMAGE_OPTION.BOOT_TWO:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_HWA:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x01);
                     break;
 
                 // RET is selected by leaving the selector sector erased, with no value written.
                 case T_E_BOOT_IMAGE_OPTION.BOOT_RET:
                 case T_E_BOOT_IMAGE_OPTION.BOOT_THREE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99);
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_ONE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF0);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_TWO:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF1);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_ADMIN_THEN_THREE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0xF2);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_ONE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x10);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_TWO:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x11);
                     break;
                 case T_E_BOOT_IMAGE_OPTION.BOOT_USB_ADMIN_OR_THREE:
-                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, (int)FLASH_SECTOR_SIZE, 98, 99)
+                    retVal = imp_eraseRange(bootManager_Data.image_selector_address, FLASH_SECTOR_SIZE, 98, 99)
                         && imp_writeU32Flash(bootManager_Data.image_selector_address, 0x12);
                     break;
                 default:
