@@ -691,8 +691,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
                 tmp_write_buffer = MarshalHelper.StructureToByteArray(pFactoryData);
 
                 // Passing -1 for both progress values means no progress is reported.
-                return imp_eraseRange(0x0007E000, FLASH_SECTOR_SIZE, -1, -1)
-                    && imp_programRangeFromBuffer(0x0007E000, ref tmp_write_buffer, (uint)tmp_write_buffer.Length, -1, -1);
+                return imp_eraseRange(FactoryData.FACTORY_DATA_SECTOR_ADDRESS, FLASH_SECTOR_SIZE, -1, -1)
+                    && imp_programRangeFromBuffer(FactoryData.FACTORY_DATA_SECTOR_ADDRESS, ref tmp_write_buffer, (uint)tmp_write_buffer.Length, -1, -1);
             }
             catch (Exception err)
             {
@@ -984,7 +984,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband.Flash
                 // The factory data is valid only when its stored crc32 matches the CRC of all
                 // bytes before it.
                 calData = new byte[Marshal.SizeOf(typeof(factory_data_t))];
-                retVal = imp_readRange(0x0007E000, (uint)calData.Length, ref calData);
+                retVal = imp_readRange(FactoryData.FACTORY_DATA_SECTOR_ADDRESS, (uint)calData.Length, ref calData);
                 if (retVal)
                 {
                     MarshalHelper.ByteArrayToObject(calData, ref p_factoryData);
