@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Threading;
-using Valdano.Utility.WindowsAPI;
 using Valdano.Utility.Log;
 
 namespace Valdano.WusbLite
@@ -68,8 +66,6 @@ namespace Valdano.WusbLite
         /// </summary>
         public static void CloseActiveDialogs()
         {
-            AccurateTimer timer = new AccurateTimer();
-
             try
             {
                 lock (ActiveForm)
@@ -81,26 +77,6 @@ namespace Valdano.WusbLite
                     }
 
                     ActiveForm.Clear();
-                }
-
-                // After disposing, this waits up to 2000 ms for the list to be empty.
-                timer.StartTimer();
-
-                while (ActiveForm.Count > 0)
-                {
-                    if (timer.HasTimerElapsed(2000))
-                    {
-                        break;
-                    }
-
-                    if (ActiveForm.Count > 0)
-                    {
-                        // A 50 ms sleep gives at most about 40 checks before the timeout.
-                        Thread.Sleep(50);
-                    }
-
-                    // DoEvents pumps messages so the close handlers can run on this thread.
-                    Application.DoEvents();
                 }
             }
             catch (Exception oops)
