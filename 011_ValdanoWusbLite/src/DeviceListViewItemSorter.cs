@@ -57,11 +57,6 @@ namespace Valdano.WusbLite
 
                 // Items with no remote device sort last. If any step below throws, the result falls
                 // through to -1.
-                if (remoteDeviceX == null || remoteDeviceY == null)
-                {
-                    return (remoteDeviceX == null ? 1 : 0) - (remoteDeviceY == null ? 1 : 0);
-                }
-
                 if (remoteDeviceX != null && remoteDeviceY != null)
                 {
                     if (SortBy == SortBy.LastConnected)
@@ -119,6 +114,7 @@ namespace Valdano.WusbLite
                         }
                     }
                 } 
+                return (remoteDeviceX == null ? 1 : 0) - (remoteDeviceY == null ? 1 : 0);
             }
             catch (Exception oops)
             {
