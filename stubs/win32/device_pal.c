@@ -85,6 +85,8 @@ static DWORD command(DWORD code, const void *in, DWORD in_length, void *out, DWO
         pal.parameters = parameters;
         return ERROR_SUCCESS;
     }
+    case IOCTL_PAL_QUERY_PAL_PARAMETERS:
+        return uwb_answer(out, out_length, &pal.parameters, sizeof pal.parameters, returned);
     case IOCTL_PAL_SET_PAL_ENABLE: {
         UWB_INPUT(uint32_t, enable);
         pal.enabled = enable != 0;

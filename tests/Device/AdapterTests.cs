@@ -25,6 +25,8 @@ namespace Valdano.Tests.Device
                 Assert.Equal("Wireless USB Host Adapter", adapter.SystemDescription);
                 Assert.Equal("HWA(1.2.3)", adapter.FirmwareVersion);
                 Assert.Equal(PhysicalBusType.PAL_PHYSICAL_BUS_TYPE_USB, Radio(adapter).BusType);
+                // The device details read the group key from the service, which asks the PAL.
+                Assert.False(adapter.GK.IsEmpty);
             }
         }
 

@@ -153,6 +153,19 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
         }
 
         /// <summary>
+        /// The group key the PAL holds, read from it on each get; Empty while no PAL is open.
+        /// </summary>
+        public override WusbRadioId GK
+        {
+            get
+            {
+                WirelessUSBPAL pal = _pal;
+                WUSBHOSTPAL_PARAMETERS palParams = new WUSBHOSTPAL_PARAMETERS();
+                return pal != null && pal.GetPalParameters(ref palParams) ? palParams.GroupKey : WusbRadioId.Empty;
+            }
+        }
+
+        /// <summary>
         /// The device this adapter last asked to connect to it.
         /// </summary>
         internal WirelessUsbRemoteRadioServer QuickLinkDevice
