@@ -1963,7 +1963,10 @@ namespace Valdano.WusbLite
               w.Close();
             }
 
-            Process.Start("notepad.exe", fn);
+            // The keys stay on disk only while the viewer that shows them is open.
+            Process viewer = Process.Start("notepad.exe", fn);
+            viewer.EnableRaisingEvents = true;
+            viewer.Exited += delegate { File.Delete(fn); };
           }
         }
       }
