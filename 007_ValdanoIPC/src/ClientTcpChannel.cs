@@ -82,6 +82,8 @@ namespace Valdano.IPC
             if (_alreadyDisposed) return;
             if (isDisposing)
             {
+                if (_started) Stop();
+
                 if (_queuedDataEvent != null)
                 {
                     _queuedDataEvent.Close();
@@ -155,8 +157,12 @@ namespace Valdano.IPC
         {
             if (_started)
             {
-                RegisterForThreadPoolEvent();
+                // Cleared first, so both waits are only unregistered; closing the connection
+                // ends the pending read.
                 _started = false;
+                RegisterForThreadPoolEvent();
+                RegisterForThreadPoolRecieveEvent();
+                _tcpClient.Close();
                 return true;
             }
             Logging.Add("Cannot Stop ClientTcpChannel - it's not started", MessageLevel.Error);
@@ -179,7 +185,7 @@ namespace Valdano.IPC
             SyncronousRequestWrapper reqMessage = null;
             byte[] rt = null;
             returnMsgBytes = null;
-            using (syncReq = new SyncronousRequest(msg, _clientGuid, _requestMessageId++))
+            using (syncReq = new SyncronousRequest(msg, _clientGuid, Interlocked.Increment(ref _requestMessageId) - 1))
             {
                 using (reqMessage = new SyncronousRequestWrapper(syncReq))
                 {
@@ -188,7 +194,15 @@ namespace Valdano.IPC
                         _requestMessages.Add(reqMessage);
                     }
                     QueueData(syncReq);
-                    if (reqMessage.WaitForResponse(MaxMillisecondsWaitForResponse) == false) return false;
+                    if (reqMessage.WaitForResponse(MaxMillisecondsWaitForResponse) == false)
+                    {
+                        // A reply that comes later then finds no request to complete.
+                        lock (_requestMessages)
+                        {
+                            _requestMessages.Remove(reqMessage);
+                        }
+                        return false;
+                    }
                     rt = reqMessage.SyncResponse.Payload;
                 }
             }
@@ -254,25 +268,36 @@ namespace Valdano.IPC
             Queue<Byte[]> messagesToSend = new Queue<byte[]>();
             Int32 writeIndex = 0;
             Int32 length = 0;
-            while (_queuedData.Count > 0 && _started)
+            try
             {
-                length = 0;
-                writeIndex = 0;
-                messagesToSend.Clear();
-                while (_queuedData.Count > 0)
+                while (_queuedData.Count > 0 && _started)
                 {
-                    queueData = _queuedData.Dequeue();
-                    messagesToSend.Enqueue(queueData);
-                    length += queueData.Length;
+                    length = 0;
+                    writeIndex = 0;
+                    messagesToSend.Clear();
+                    lock (_queuedData)
+                    {
+                        while (_queuedData.Count > 0)
+                        {
+                            queueData = _queuedData.Dequeue();
+                            messagesToSend.Enqueue(queueData);
+                            length += queueData.Length;
+                        }
+                    }
+                    data = new Byte[length];
+                    while (messagesToSend.Count > 0)
+                    {
+                        queueData = messagesToSend.Dequeue();
+                        Array.Copy(queueData, 0, data, writeIndex, queueData.Length);
+                        writeIndex += queueData.Length;
+                    }
+                    _serverStream.Write(data, 0, data.Length);
                 }
-                data = new Byte[length];
-                while (messagesToSend.Count > 0)
-                {
-                    queueData = messagesToSend.Dequeue();
-                    Array.Copy(queueData, 0, data, writeIndex, queueData.Length);
-                    writeIndex += queueData.Length;
-                }
-                _serverStream.Write(data, 0, data.Length);
+            }
+            catch (Exception)
+            {
+                // A dropped connection is reported as the read side reports it.
+                if (ConnectionError != null) ConnectionError(this, EventArgs.Empty);
             }
             RegisterForThreadPoolEvent();
         }
@@ -374,7 +399,7 @@ namespace Valdano.IPC
             Int32 offset = 0;
             IpcMessage ipcMessage = new IpcMessage();
             Byte[] leftOver = null;
-            while (offset + IpcMessage.SizeOf < msgData.Length)
+            while (offset + IpcMessage.SizeOf <= msgData.Length)
             {
                 MarshalHelper.ByteArrayToObject<IpcMessage>(msgData, offset, ref ipcMessage);
                 if (ipcMessage.MessageLength < IpcMessage.SizeOf)

@@ -49,8 +49,20 @@ namespace Valdano.Tests.Replication
                     Stopwatch watch = Stopwatch.StartNew();
                     while (payload == null && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
                     Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, payload);
+
+                    // A frame of a header alone that ends the read is raised too.
+                    payload = null;
+                    frame = new AsyncronousRequest(new byte[0], Guid.Empty, 0).ToBytes();
+                    stream.Write(frame, 0, frame.Length);
+                    watch.Restart();
+                    while (payload == null && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+                    Assert.Equal(new byte[0], payload);
+
+                    // Stop closes the connection.
+                    channel.Stop();
+                    stream.ReadTimeout = 5000;
+                    Assert.Equal(0, stream.Read(new byte[1], 0, 1));
                 }
-                channel.Stop();
             }
             finally
             {
