@@ -431,7 +431,7 @@ namespace Valdano.IPC
 				// Example: if the header size is under 50, a 250-byte buffer holding messages of
 				// 100 and 100 bytes, followed by a header claiming 120, stops at ndx 200 (200 +
 				// 120 > 250). The last 50 bytes become leftOver.
-				while (ndx + IpcMessage.SizeOf < msgData.Length)
+				while (ndx + IpcMessage.SizeOf <= msgData.Length)
 				{
 
 					MarshalHelper.ByteArrayToObject<IpcMessage>(msgData, ndx, ref msg);
@@ -659,7 +659,7 @@ namespace Valdano.IPC
 			AccurateTimer t = new AccurateTimer();
 
 			bool recievedResponse = false;
-			syncRequest = new SyncronousRequest(msg, _clientGuid, _requestMessageId++);
+			syncRequest = new SyncronousRequest(msg, _clientGuid, Interlocked.Increment(ref _requestMessageId) - 1);
 			syncRequestWrapper = new SyncronousRequestWrapper(syncRequest);
 			//
 			// Add this before we even send data...
@@ -698,6 +698,10 @@ namespace Valdano.IPC
 			}
 			if (!recievedResponse)
 			{
+				lock (_requestMessages)
+				{
+					_requestMessages.Remove(syncRequestWrapper);
+				}
 				Logging.Add("Max timeout exceeded while waiting for Response Message - Ignoring this",
 					MessageLevel.MessageCritical);
 			}

@@ -294,9 +294,9 @@ namespace Valdano.IPC
             leftOver = null;
             try
             {
-                // Strict less-than: a buffer exactly one header long is not parsed yet and is kept
-                // as leftover.
-                while (offset + IpcMessage.SizeOf < msgData.Length)
+                // A buffer exactly one header long is parsed too, as a message may be a header
+                // alone.
+                while (offset + IpcMessage.SizeOf <= msgData.Length)
                 {
                     MarshalHelper.ByteArrayToObject<IpcMessage>(msgData, offset, ref ipcMessage);
                     // A length below the header size would never move offset forward, for example

@@ -163,7 +163,7 @@ namespace Valdano.IPC
         {
             Int32 offset = 0;
             IpcMessage ipcMessage = new IpcMessage();
-            while (offset + IpcMessage.SizeOf < msgData.Length)
+            while (offset + IpcMessage.SizeOf <= msgData.Length)
             {
                 MarshalHelper.ByteArrayToObject<IpcMessage>(msgData, offset, ref ipcMessage);
                 if (ipcMessage.MessageLength < IpcMessage.SizeOf)
