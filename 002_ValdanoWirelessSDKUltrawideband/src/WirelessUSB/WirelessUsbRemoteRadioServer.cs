@@ -317,12 +317,12 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB
                         WusbRadioId cdid = (WusbRadioId)ConnectionContext.CDID;
                         PerformanceUniqueString = cdid.ToString();
                     }
-                    else if (p1 == WirelessUsbRemoteRadioProperty.IsDefault)
+                    else if (p1 == WirelessUsbRemoteRadioProperty.IsLocked)
                     {
                         if (mgr != null)
                             mgr.EnsureConnectionSecurityValidity();
                     }
-                    else if (p1 == WirelessUsbRemoteRadioProperty.IsLocked)
+                    else if (p1 == WirelessUsbRemoteRadioProperty.IsDefault)
                     {
                         if (mgr != null)
                             mgr.HandleIsDefaultPropertyChanged(this, (bool)args.PropertyValue);
