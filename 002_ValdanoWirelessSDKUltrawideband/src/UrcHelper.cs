@@ -561,8 +561,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband
         }
 
         /// <summary>
-        /// Registry DWORDs come back as Int32. Any other type, or a missing value, yields
-        /// defaultvalue.
+        /// Registry DWORDs come back as Int32, whose bits are taken as they are (0x80000000 reads
+        /// back as -2147483648). Any other type, or a missing value, yields defaultvalue.
         /// </summary>
         public static UInt32 GetUIntValueFromRegistry( string regPath, ushort VID, ushort PID, ushort REV, string valueName, UInt32 defaultvalue )
         {
@@ -572,7 +572,7 @@ namespace Valdano.Wireless.SDK.Ultrawideband
             {
                 if ( value is UInt32 || value is Int32 )
                 {
-                    retValue = Convert.ToUInt32( value );
+                    retValue = value is Int32 ? (UInt32)(Int32)value : (UInt32)value;
                 }
             }
 

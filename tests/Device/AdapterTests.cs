@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Valdano.Tests.Service;
 using Valdano.Wireless.API.Ultrawideband;
@@ -88,6 +89,11 @@ namespace Valdano.Tests.Device
 
                 service.SetAdapterPlugged(false);
                 Assert.True(ServiceProcess.WaitFor(() => !adapter.IsPresent && adapter.InitializationState != AdapterProtocolInitializationState.Enabled));
+                // A workaround flag word with its top bit set, which the registry hands back as a
+                // negative DWORD, is applied when the adapter starts again.
+                string key = Path.Combine(service.Registry, "LocalMachine", "software", "valdano", "certificates", "drivers", "urc", "vid_0000&pid_0000");
+                Directory.CreateDirectory(key);
+                File.WriteAllText(Path.Combine(key, "values.xml"), "<values>\n<value name=\"Workarounds\" type=\"int\">-2147483648</value>\n</values>\n");
                 service.SetAdapterPlugged(true);
                 Assert.True(ServiceProcess.WaitFor(() => adapter.IsPresent && adapter.InitializationState == AdapterProtocolInitializationState.Enabled &&
                     Radio(adapter).BeaconState == BeaconState.Beaconing));

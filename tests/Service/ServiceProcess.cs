@@ -20,6 +20,7 @@ namespace Valdano.Tests.Service
         private bool _registered;
 
         public string Log { get; private set; }
+        public string Registry { get { return Path.Combine(_work, "registry"); } }
         public int Pid { get; private set; }
 
         /// <summary>
@@ -29,7 +30,7 @@ namespace Valdano.Tests.Service
         public ServiceProcess(bool adapterPlugged)
         {
             string folder = Path.GetDirectoryName(typeof(Valdano.WiCenterService.BelvoNex).Assembly.Location);
-            string registry = Path.Combine(_work, "registry");
+            string registry = Registry;
             string lockFile = Path.Combine(_work, "service.lock");
             Log = Path.Combine(folder, "Valdano.WiCenterService.log");
             // The service reads its logging settings from the registry; Mono keeps it in files.
