@@ -304,9 +304,8 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                             retVal = AssociationError.CommandFailed;
                         }
 
-                        // Any non-NoErrors result, including an invalid request, breaks out of
-                        // this inner loop only. The outer loop still advances index and keeps
-                        // processing the next association.
+                        // Any non-Success result, including an invalid request, ends this
+                        // association's requests and, below, the associations after it.
                         if (retVal != AssociationError.Success) {
                             break;
                         }
@@ -315,6 +314,9 @@ namespace Valdano.Wireless.SDK.Ultrawideband.WirelessUSB.Cbaf {
                     // The index counts associations, not requests, so it matches the Index
                     // parameter that the extended ioctls expect for each association.
                     index++;
+                    if (retVal != AssociationError.Success) {
+                        break;
+                    }
                 }
 
                 if (retVal == AssociationError.Success) {
