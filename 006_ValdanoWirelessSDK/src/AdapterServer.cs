@@ -71,8 +71,8 @@ namespace Valdano.Wireless.SDK
 		}
 
 		/// <summary>
-		/// Protocols are restarted only while the parent manager manages adapters; otherwise only
-		/// the adapter's own flags change.
+		/// The protocols take the adapter's Ready/present state again, as removal marked them
+		/// absent; they are restarted only while the parent manager manages adapters.
 		/// </summary>
 		private void AdapterArrival()
 		{
@@ -87,13 +87,15 @@ namespace Valdano.Wireless.SDK
 				this.Availability = AdapterAvailability.PresentEnabled;
 				this.IsPresent = true;
 
+				// Properties are copied again first so each protocol starts with the
+				// Ready/present state just set above.
+				foreach (AdapterProtocol adapterProtocol in this.Protocols.SafeList)
+					this.SetAdapterProtocolProperties(adapterProtocol);
+
 				if ((this.ParentManager != null) && (this.ParentManager.ManageAdapters == true))
 				{
 					foreach (AdapterProtocol adapterProtocol in this.Protocols.SafeList)
 					{
-						// Properties are copied again first so each protocol starts with the
-						// Ready/present state just set above.
-						this.SetAdapterProtocolProperties(adapterProtocol);
 						adapterProtocol.StartManagement();
 					}
 				}
