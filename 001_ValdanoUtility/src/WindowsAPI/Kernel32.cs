@@ -282,7 +282,7 @@ namespace Valdano.Utility.WindowsAPI {
         [DllImport(Kernel32Dll, CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool PostQueuedCompletionStatus(
             IntPtr CompletionPort, UInt32 dwNumberOfBytesTransferred,
-            out IntPtr dwCompletionKey, IntPtr lpOverlapped);
+            IntPtr dwCompletionKey, IntPtr lpOverlapped);
 
 
         [DllImport(Kernel32Dll, CharSet = CharSet.Auto, SetLastError = true)]

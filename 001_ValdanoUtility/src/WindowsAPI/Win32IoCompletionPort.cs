@@ -44,7 +44,7 @@ namespace Valdano.Utility.WindowsAPI {
                 GCHandle pOverlap = new GCHandle();
                 try{
                     pOverlap = GCHandle.Alloc( lpOverlap, GCHandleType.Pinned );
-                    if( !Kernel32.PostQueuedCompletionStatus( _portHandle, 0, out CompletionKeyExit, pOverlap.AddrOfPinnedObject() ) )
+                    if( !Kernel32.PostQueuedCompletionStatus( _portHandle, 0, CompletionKeyExit, pOverlap.AddrOfPinnedObject() ) )
                         throw new Exception( "Win32IoCompletionPort.Dispose has failed" );
                 }
                 catch( Exception ex ){
